@@ -1,0 +1,3 @@
+namespace Sydara.Auth;
+
+public sealed record LoginAntiforgeryTokens(string RequestToken);

@@ -1,0 +1,5 @@
+namespace Sydara.Auth;
+public sealed class NullLoginAntiforgeryHelper : ILoginAntiforgeryHelper
+{
+    public LoginAntiforgeryTokens GetTokens() => null;
+}
