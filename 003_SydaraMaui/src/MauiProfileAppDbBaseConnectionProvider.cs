@@ -22,7 +22,7 @@ public sealed class MauiProfileAppDbBaseConnectionProvider : IAppDbBaseConnectio
         _currentUser = currentUser;
     }
 
-    public (string appBaseConnectionString, string masterBaseConnectionString) GetBaseConnectionStrings()
+    public (string appDbBaseConnectionString, string masterDbBaseConnectionString) GetBaseConnectionStrings()
     {
         var claimDataSource = _currentUser.User?.FindFirst("DataSource")?.Value;
         var claimInitialCatalog = _currentUser.User?.FindFirst("InitialCatalog")?.Value;

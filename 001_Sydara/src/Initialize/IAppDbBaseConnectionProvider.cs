@@ -7,5 +7,5 @@ namespace Sydara.Initialize;
 public interface IAppDbBaseConnectionProvider
 {
     /// <summary>Base SQL connection string without <c>Initial Catalog</c> (standalone catalog key and company OA session).</summary>
-    (string StandaloneDevBase, string CompanyOaBase) GetBaseConnectionStrings();
+    (string appDbBaseConnectionString, string masterDbBaseConnectionString) GetBaseConnectionStrings();
 }

@@ -167,7 +167,7 @@ ORDER BY CASE WHEN TRY_CONVERT(int, [RowOrder]) IS NULL THEN 2147483647 ELSE TRY
     private static string BracketIdentifier(string name)
     {
         // Foundation rule: dynamic SQL identifiers must be strict so report queries never ask for invalid columns.
-        SqlIdentifierValidator.EnforceValid(name);
+        SqlIdentifierValidator.EnforceValid(name, nameof(name));
         // Any closing bracket is doubled so the name stays one quoted identifier; "a]b" becomes
         // "[a]]b]".
         return "[" + name.Replace("]", "]]", StringComparison.Ordinal) + "]";

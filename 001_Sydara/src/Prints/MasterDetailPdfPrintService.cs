@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
-using QuestPDF.Fluent;
-using QuestPDF.Helpers;
-using QuestPDF.Infrastructure;
-using QRCoder;
 
 namespace Sydara.Prints;
 

@@ -1,5 +1,4 @@
 using System.Linq;
-using Sydara.Prints.SydaraDB.Data.Contexts;
 using System.Data;
 using System.Data.Common;
 using System.IO;

@@ -1,8 +1,6 @@
 namespace Sydara.Schema;
 
 using System.Collections.Generic;
-using Sydara.Data;
-using Sydara.Identity;
 
 public sealed record EntityListRequest(
   EntitySchema Schema,

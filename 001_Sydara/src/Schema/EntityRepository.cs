@@ -1191,7 +1191,7 @@ public sealed class EntityRepository : IEntityRepository
         }
     }
 
-    public async Task<(EntityRow Master, IReadOnlyList<EntityRow> Detail)> LoadExportRowsAsync(
+    public async Task<(EntityRow Master, IReadOnlyList<EntityRow> Details)> LoadExportRowsAsync(
         EntitySchema masterSchema,
         EntitySchema? detailSchema,
         EntityRow row,
@@ -1589,7 +1589,7 @@ public sealed class EntityRepository : IEntityRepository
 
     private static object? ConvertValue(EntityColumn col, string? raw)
     {
-        return col.ConvertValue(raw, treatEmptyAsDbNull: true);
+        return col.ConvertValue(raw);
     }
 
     private async Task TryInitIdsAsync(EntitySchema schema, EntityRow values, IDbConnection connection, CancellationToken cancellationToken)

@@ -1,3 +1,5 @@
+using Sydara.Permissions;
+
 namespace Sydara.Schema;
 
 public interface INavMenuRepository
@@ -11,7 +13,7 @@ public interface INavMenuRepository
     /// </summary>
     IReadOnlyList<NavMenuGroupView> GetBaseNavMenuGroups();
     IReadOnlyList<NavMenuGroupView> GetNavMenuGroups();
-    (IReadOnlyList<NavMenuGroupView> Groups, IReadOnlyDictionary<int, HashSet<string>> Permissions) GetNavMenuGroupsAndPermissions();
+    (IReadOnlyList<NavMenuGroupView> Groups, IReadOnlyDictionary<int, HashSet<string>> GroupPermissionCache) GetNavMenuGroupsAndPermissions();
     /// <summary>
     /// Unlike the Reference lookups this returns a non-null group.
     /// </summary>
@@ -24,7 +26,7 @@ public interface INavMenuRepository
     NavMenuItemReferenceView? FindNavMenuItemReferenceByPath(string groupId, string path);
     Task UpsertMenuGroupsAsync(IEnumerable<DesignerMenuGroupConfig> groups, string updatedBy, CancellationToken cancellationToken = default);
     Task SaveMenuSchemaConfigAsync(MenuSchemaDesignerConfigDocument document, string updatedBy, CancellationToken cancellationToken = default);
-    Task SavePermissionsAsync(MenuPermissionDocument document, string updatedBy, CancellationToken cancellationToken = default);
+    Task SavePermissionsAsync(GroupAclPermissionDocument document, string updatedBy, CancellationToken cancellationToken = default);
     string GetNavGroupIcon(string id);
 }
 
@@ -33,4 +35,9 @@ public enum NavMenuKind
     MasterDetail,
     Categories,
     Custom,
+    MenuItem,
+    Group,
+    Document,
+    Managed,
+    Dm,
 }

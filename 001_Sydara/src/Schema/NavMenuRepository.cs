@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Text.Encodings.Web;
 using System.Threading;
 using System.Threading.Tasks;
-using Sydara.Domain;
 using Sydara.Initialize;
 using Sydara.Permissions;
 using Dapper;
@@ -425,7 +424,7 @@ public sealed class NavMenuRepository : INavMenuRepository
 
         /// <summary>Persists group menu permissions to sys_MenuPermission.</summary>
         public async Task SavePermissionsAsync(
-            MenuPermissionDocument document,
+            GroupAclPermissionDocument document,
             string updatedBy,
             CancellationToken cancellationToken = default)
         {
@@ -854,7 +853,7 @@ public sealed class NavMenuRepository : INavMenuRepository
         /// permissions.
         /// </summary>
         private async Task SaveMenuPermissionRowsAsync(
-            MenuPermissionDocument permissionDocument,
+            GroupAclPermissionDocument permissionDocument,
             string updatedBy,
             CancellationToken cancellationToken)
         {
@@ -973,7 +972,7 @@ public sealed class NavMenuRepository : INavMenuRepository
         /// list in place: keys are trimmed and lower-cased, blanks are dropped, and duplicates are
         /// removed case-insensitively. This means the document passed by the caller is changed.
         /// </summary>
-        private static void ValidatePermissionDocument(MenuPermissionDocument document)
+        private static void ValidatePermissionDocument(GroupAclPermissionDocument document)
         {
             foreach (var rule in document.GroupRules)
             {

@@ -1,0 +1,8 @@
+namespace Sydara.Auth;
+
+public enum CredentialSignInFailureKind
+{
+    None,
+    MissingCredentials,
+    InvalidCredentials
+}

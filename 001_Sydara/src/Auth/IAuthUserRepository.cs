@@ -1,0 +1,6 @@
+namespace Sydara.Auth;
+
+public interface IAuthUserRepository
+{
+    Task<AuthUserRecord?> GetByUsernameAsync(string username, CancellationToken cancellationToken = default);
+}

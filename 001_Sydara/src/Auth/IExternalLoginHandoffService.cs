@@ -1,0 +1,6 @@
+namespace Sydara.Auth;
+
+public interface IExternalLoginHandoffService
+{
+    Task<ExternalLoginResult> SignInWithGoogleAsync(CancellationToken cancellationToken = default);
+}

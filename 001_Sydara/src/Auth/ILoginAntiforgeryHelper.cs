@@ -1,0 +1,6 @@
+namespace Sydara.Auth;
+
+public interface ILoginAntiforgeryHelper
+{
+    LoginAntiforgeryTokens? GetTokens();
+}
