@@ -115,4 +115,9 @@ public sealed class ResolvedEmailSettings
 /// </summary>
 public sealed class EmailOutboxWorkerOptions
 {
+	public bool Enabled { get; set; } = true;
+	public int IntervalSeconds { get; set; } = 30;
+	public int BatchSize { get; set; } = 20;
+	public int MaxAttempts { get; set; } = 5;
+	public bool CustomOnly { get; set; }
 }

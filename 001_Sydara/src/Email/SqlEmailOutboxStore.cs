@@ -10,12 +10,35 @@ namespace Sydara.Email;
 public sealed class SqlEmailOutboxStore(AppDatabase appDb) : IEmailOutboxStore
 {
 	/// <summary>
-	/// Claim pending rows; pickup is disabled, so no rows are ever claimed.
+	/// Claim pending rows: pending or failed rows under maxAttempts, oldest first. A row is claimed
+	/// by moving it to 'Sending' only if its status is still the one read, so two workers never
+	/// send the same row.
 	/// </summary>
 	public async Task<IReadOnlyList<EmailOutboxRow>> ClaimPendingBatchAsync(int batchSize, int maxAttempts, bool customOnly, CancellationToken cancellationToken = default)
 	{
-		// Returns an empty list whatever the arguments are.
-		return Array.Empty<EmailOutboxRow>();
+		await using SqlConnection conn = appDb.CreateConnection("emailOutboxClaim");
+		await conn.OpenAsync(cancellationToken).ConfigureAwait(false);
+
+		const string pick = @"SELECT TOP (@BatchSize) *
+FROM dbo.sys_EmailOutbox
+WHERE Status IN ('Pending', 'Failed') AND Attempts < @MaxAttempts
+  AND (@CustomOnly = 0 OR EmailSettingMode = 'Custom')
+ORDER BY Id";
+		const string claim = @"UPDATE dbo.sys_EmailOutbox
+SET Status = 'Sending', Attempts = Attempts + 1, UpdatedUtc = SYSUTCDATETIME()
+WHERE Id = @Id AND Status = @Status";
+
+		var claimed = new List<EmailOutboxRow>();
+		foreach (EmailOutboxRow row in await conn.QueryAsync<EmailOutboxRow>(new CommandDefinition(
+			pick, new { BatchSize = batchSize, MaxAttempts = maxAttempts, CustomOnly = customOnly }, cancellationToken: cancellationToken)).ConfigureAwait(false))
+		{
+			if (await conn.ExecuteAsync(new CommandDefinition(claim, new { row.Id, row.Status }, cancellationToken: cancellationToken)).ConfigureAwait(false) == 1)
+			{
+				claimed.Add(row);
+			}
+		}
+
+		return claimed;
 	}
 
 	/// <summary>
