@@ -35,6 +35,7 @@ static class Functions
         c.CreateFunction<object?, object?, object?>("tsql_like", (object? v, object? p) => Like(N(v), N(p), null), true);
         c.CreateFunction<object?, object?, object?, object?>("tsql_like", (object? v, object? p, object? e) => Like(N(v), N(p), N(e) as string), true);
         c.CreateFunction<object?, object?, object?>("tsql_add", (object? a, object? b) => Guard(() => Add(N(a), N(b))), true);
+        c.CreateFunction<object?, object?, long, object?>("tsql_div", (object? a, object? b, long real) => Guard(() => Divide(N(a), N(b), real != 0)), true);
         c.CreateFunction<object?, object?>("tsql_len", (object? v) => N(v) is { } x ? (object)(long)Text(x).TrimEnd(' ').Length : DBNull.Value, true);
         c.CreateFunction<object?, object?>("tsql_datalength", (object? v) => N(v) switch { null => DBNull.Value, byte[] b => (long)b.Length, string s => (long)s.Length * 2, long => 8L, _ => 8L }, true);
         c.CreateFunction<object?, object?, object?>("tsql_right", (object? v, object? n) => N(v) is { } x && N(n) is { } k ? Right(Text(x), (int)Values.ToDouble(k)) : DBNull.Value, true);
@@ -139,6 +140,19 @@ static class Functions
         object nb = b is string s2 ? Values.Convert(s2, s2.Contains('.') || s2.Contains('e') || s2.Contains('E') ? SqlType.Float : SqlType.BigInt, false)! : b;
         if (na is long x && nb is long y) return x + y;
         return Values.ToDouble(na) + Values.ToDouble(nb);
+    }
+
+    static object? Divide(object? a, object? b, bool real)
+    {
+        if (a == null || b == null) return null;
+        if (!real && a is long x && b is long y)
+        {
+            if (y == 0) throw new SqlError(8134, "Divide by zero error encountered.");
+            return x / y;
+        }
+        double d = Values.ToDouble(b);
+        if (d == 0) throw new SqlError(8134, "Divide by zero error encountered.");
+        return Values.ToDouble(a) / d;
     }
 
     static string Right(string s, int n) => n <= 0 ? "" : n >= s.Length ? s : s[^n..];

@@ -254,9 +254,11 @@ sealed partial class Gen
             case BinaryExpressionType.Divide:
             {
                 var t = Arith(tx, ty, '/');
-                // decimals may sit in SQLite as integers: divide them as reals, as T-SQL divides decimals.
-                var left = t.IsInteger ? x.Sql : $"CAST({x.Sql} AS REAL)";
-                return new Ex($"({left} / {y.Sql})", t);
+                // decimals may sit in SQLite as integers: divide them as reals, as T-SQL divides decimals;
+                // a zero divisor raises error 8134 as in SQL Server.
+                if (b.SecondExpression is IntegerLiteral or NumericLiteral && double.TryParse(y.Sql, System.Globalization.NumberStyles.Float, Inv, out var lit) && lit != 0)
+                    return new Ex(t.IsInteger ? $"({x.Sql} / {y.Sql})" : $"(CAST({x.Sql} AS REAL) / {y.Sql})", t);
+                return new Ex($"tsql_div({x.Sql}, {y.Sql}, {(t.IsInteger || t.Kind == TypeKind.Unknown ? 0 : 1)})", t);
             }
             case BinaryExpressionType.Modulo: return new Ex($"({x.Sql} % {y.Sql})", Arith(tx, ty, '%'));
             case BinaryExpressionType.BitwiseAnd: return new Ex($"({x.Sql} & {y.Sql})", SqlType.Higher(tx, ty));
@@ -307,7 +309,7 @@ sealed partial class Gen
         }
         var name = f.FunctionName.Value.ToUpperInvariant();
         var ps = f.Parameters;
-        string DatePartArg() => ps[0] is ColumnReferenceExpression c && c.MultiPartIdentifier != null ? c.MultiPartIdentifier.Identifiers[^1].Value.ToLowerInvariant()
+        string DatePartArg() => ps[0] is IdentifierLiteral il ? il.Value.ToLowerInvariant() : ps[0] is ColumnReferenceExpression c && c.MultiPartIdentifier != null ? c.MultiPartIdentifier.Identifiers[^1].Value.ToLowerInvariant()
             : ps[0] is StringLiteral s ? s.Value.ToLowerInvariant() : throw NotSupported(f, name);
         Ex A(int i) => Scalar(ps[i], sc);
         string Call(string fn, IEnumerable<Ex> a) => fn + "(" + string.Join(", ", a.Select(x => x.Sql)) + ")";

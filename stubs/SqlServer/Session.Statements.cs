@@ -40,6 +40,7 @@ public sealed partial class Session
 
     Flow ExecOne(TSqlStatement st, IResultSink sink)
     {
+        if (CancelRequested) throw new OperationCanceledException();
         try
         {
             return Exec(st, sink);

@@ -30,6 +30,8 @@ public sealed partial class Session : IDisposable
     public string Login { get; }
     public int Spid { get; }
     public string Database { get; private set; } = "";
+    /// <summary>Set when the client sends ATTENTION; the running request stops at the next statement.</summary>
+    public volatile bool CancelRequested;
     readonly string _loginDatabase;
     SqliteConnection _conn = null!;
     Catalog _catalog = null!;
@@ -170,6 +172,7 @@ public sealed partial class Session : IDisposable
         _frame = new Frame();
         try { RunText(sql, sink); }
         catch (SqlError e) { Fail(e, sink); }
+        catch (OperationCanceledException) { }
         finally { EndFrame(_frame); }
     }
 
@@ -196,6 +199,7 @@ public sealed partial class Session : IDisposable
             Fail(e, sink);
             return 0;
         }
+        catch (OperationCanceledException) { return 0; }
         finally { EndFrame(_frame); }
     }
 
@@ -347,6 +351,9 @@ public sealed partial class Session : IDisposable
         var msg = e.Message;
         int q = msg.IndexOf(": ", StringComparison.Ordinal);
         var detail = q >= 0 ? msg[(q + 2)..].Trim().TrimEnd('.').Trim('\'') : msg;
+        int hint = detail.IndexOf(" - should this be", StringComparison.Ordinal);
+        if (hint > 0) detail = detail[..hint];
+        detail = detail.Replace("\"", "");
         var mapped = SqlError.FromSqliteMessage(msg);
         if (mapped == null)
         {

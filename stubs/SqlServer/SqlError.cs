@@ -26,6 +26,8 @@ public sealed class SqlError : Exception
         if (a < 0) return null;
         int b = message.IndexOf('§', a + 1);
         if (b < 0 || !int.TryParse(message.AsSpan(a + 1, b - a - 1), out var n)) return null;
-        return new SqlError(n, message[(b + 1)..].TrimEnd('.', ' ', '\'') is var m && m.Length > 0 ? message[(b + 1)..] : message);
+        var text = message[(b + 1)..];
+        if (text.EndsWith("'.")) text = text[..^2];
+        return new SqlError(n, text);
     }
 }

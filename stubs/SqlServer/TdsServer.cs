@@ -98,9 +98,27 @@ sealed class TdsConnection
         {
             if (!PreLogin()) return;
             if (!Login()) return;
+            // A reader thread takes requests off the wire so that an ATTENTION arriving while a
+            // request runs can stop it between statements; the request then ends, and the queued
+            // ATTENTION is acknowledged in order.
+            var queue = new System.Collections.Concurrent.BlockingCollection<(byte Type, byte Status, byte[] Payload)?>();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        var m = ReadMessage();
+                        if (m?.Type == 6) _session!.CancelRequested = true;
+                        queue.Add(m);
+                        if (m == null) return;
+                    }
+                }
+                catch (Exception) { queue.Add(null); }
+            }) { IsBackground = true, Name = "tds-read-" + _spid }.Start();
             while (true)
             {
-                var msg = ReadMessage();
+                var msg = queue.Take();
                 if (msg == null) return;
                 Dispatch(msg.Value.Type, msg.Value.Status, msg.Value.Payload);
             }
@@ -262,6 +280,7 @@ sealed class TdsConnection
         var session = _session!;
         if (type == 6)
         {
+            session.CancelRequested = false;
             _writer.Done(0x20, 0, 0);
             _writer.EndMessage();
             return;
