@@ -61,7 +61,12 @@ public sealed class Catalog
     {
         lock (Lock)
         {
-            Exec(c, $"CREATE TABLE IF NOT EXISTS {MetaTable}(kind TEXT NOT NULL, name TEXT NOT NULL COLLATE NOCASE, sub TEXT NOT NULL DEFAULT '' COLLATE NOCASE, value TEXT, PRIMARY KEY(kind, name, sub))");
+            using (var check = c.CreateCommand())
+            {
+                check.CommandText = $"SELECT count(*) FROM sqlite_master WHERE name = '{MetaTable}'";
+                if ((long)check.ExecuteScalar()! == 0)
+                    Exec(c, $"CREATE TABLE {MetaTable}(kind TEXT NOT NULL, name TEXT NOT NULL COLLATE NOCASE, sub TEXT NOT NULL DEFAULT '' COLLATE NOCASE, value TEXT, PRIMARY KEY(kind, name, sub))");
+            }
             var meta = new List<(string Kind, string Name, string Sub, string? Value)>();
             using (var cmd = c.CreateCommand())
             {

@@ -297,7 +297,8 @@ sealed partial class Gen
 
     /// <summary>Wraps a value written to a column of type t so it is stored in canonical form.</summary>
     public static string Store(Ex x, SqlType t) =>
-        t.Kind is TypeKind.Bit or TypeKind.Guid || t.IsDateLike ? $"tsql_cast({x.Sql}, '{t}', NULL, 0, '{x.Type}')" : x.Sql;
+        t.Kind is TypeKind.Bit or TypeKind.Guid || t.IsDateLike || (t.IsNumeric && x.Type.IsString)
+            ? $"tsql_cast({x.Sql}, '{t}', NULL, 0, '{x.Type}')" : x.Sql;
 
     // ------------------------------------------------------------------ functions
     Ex Function(FunctionCall f, Scope sc)

@@ -67,7 +67,7 @@ public sealed partial class Session : IDisposable
         Functions.Register(conn, this);
         using (var cmd = conn.CreateCommand())
         {
-            cmd.CommandText = "PRAGMA journal_mode=WAL; PRAGMA busy_timeout=30000; PRAGMA foreign_keys=OFF; PRAGMA recursive_triggers=OFF;";
+            cmd.CommandText = "PRAGMA journal_mode=WAL; PRAGMA synchronous=NORMAL; PRAGMA busy_timeout=30000; PRAGMA foreign_keys=OFF; PRAGMA recursive_triggers=OFF;";
             cmd.ExecuteNonQuery();
         }
         var name = Path.GetFileNameWithoutExtension(file);
