@@ -478,8 +478,13 @@ public sealed partial class Session
         {
             var (target, table, alias) = Target(spec.Target, g);
             sc.Sources.Add(new Source { Alias = alias, Columns = table.Columns });
-            var sets = SetList(spec.SetClauses, table, g, sc, null);
             if (where.Length > 0) where = where.Replace("{W}", g.Predicate(spec.WhereClause!.SearchCondition, sc));
+            if (spec.SetClauses.OfType<AssignmentSetClause>().Any(a => a.Variable != null))
+            {
+                UpdateWithVariables(spec, target, table, where, with, g, sc, sink);
+                return;
+            }
+            var sets = SetList(spec.SetClauses, table, g, sc, null);
             var returning = Returning(spec.OutputClause, spec.OutputIntoClause, table, g, sc, out var outCols);
             RunDml($"{with}UPDATE {target} SET {sets}{where}", g, returning, outCols, spec.OutputIntoClause, sink, CurCmd.Update, table);
             return;
@@ -503,6 +508,35 @@ public sealed partial class Session
         var returning2 = Returning(spec.OutputClause, spec.OutputIntoClause, ttable, g, sc, out var outCols2);
         var sql = $"{with}UPDATE {phys} SET {string.Join(", ", assigns)} FROM (SELECT {Gen.Q(talias)}.rowid AS \"__rid\", {string.Join(", ", values)} FROM {from}{where}) AS \"__u\" WHERE {plain}.rowid = \"__u\".\"__rid\"";
         RunDml(sql, g, returning2, outCols2, spec.OutputIntoClause, sink, CurCmd.Update, ttable);
+    }
+
+    /// <summary>UPDATE … SET @v = col = expr / SET @v = expr: the variables take the last updated row's values.</summary>
+    void UpdateWithVariables(UpdateSpecification spec, string target, TableInfo table, string where, string with, Gen g, Scope sc, IResultSink sink)
+    {
+        var sets = new List<string>();
+        var vars = new List<(string Var, string Sql)>();
+        foreach (var clause in spec.SetClauses)
+        {
+            if (clause is not AssignmentSetClause a) throw new SqlError(40517, "This SET clause is not supported by the stand-in.");
+            if (a.Column != null)
+            {
+                var colName = a.Column.MultiPartIdentifier.Identifiers[^1].Value;
+                var col = table.Find(colName) ?? throw new SqlError(207, $"Invalid column name '{colName}'.");
+                var x = g.Scalar(a.NewValue, sc);
+                if (a.AssignmentKind != AssignmentKind.Equals && a.Variable == null) x = Compound(g.Scalar(a.Column, sc), x, a.AssignmentKind);
+                sets.Add(Gen.Q(col.Name) + " = " + Gen.Store(x, col.Type));
+                if (a.Variable != null) vars.Add((a.Variable.Name, Gen.Q(col.Name)));
+            }
+            else vars.Add((a.Variable.Name, g.Scalar(a.NewValue, sc).Sql));
+        }
+        var sql = sets.Count > 0
+            ? $"{with}UPDATE {target} SET {string.Join(", ", sets)}{where} RETURNING {string.Join(", ", vars.Select(v => v.Sql))}"
+            : $"{with}SELECT {string.Join(", ", vars.Select(v => v.Sql))} FROM {target}{where}";
+        var (rows, _) = Query(sql, g, null);
+        if (rows.Count > 0)
+            for (int i = 0; i < vars.Count; i++) Assign(vars[i].Var, rows[^1][i], AssignmentKind.Equals);
+        _rowCount = rows.Count;
+        sink.StatementDone(CurCmd.Update, _noCount ? null : rows.Count);
     }
 
     static Ex Compound(Ex current, Ex value, AssignmentKind kind)
