@@ -125,7 +125,7 @@ public sealed partial class Session
                 {
                     var sp = r.Name.Identifier?.Value ?? Functions.Text(Eval(r.Name.ValueExpression).Value ?? "");
                     try { Exec("ROLLBACK TO " + Gen.Q(sp)); break; }
-                    catch (SqliteException) { }
+                    catch (SqlError) { }
                 }
                 RollbackTransaction(sink);
                 break;
@@ -673,7 +673,7 @@ public sealed partial class Session
         }
         catch
         {
-            try { Exec("ROLLBACK TO \"__merge\""); Exec("RELEASE \"__merge\""); } catch (SqliteException) { }
+            try { Exec("ROLLBACK TO \"__merge\""); Exec("RELEASE \"__merge\""); } catch (SqlError) { }
             throw;
         }
     }

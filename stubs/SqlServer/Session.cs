@@ -173,6 +173,7 @@ public sealed partial class Session : IDisposable
         try { RunText(sql, sink); }
         catch (SqlError e) { Fail(e, sink); }
         catch (OperationCanceledException) { }
+        catch (Exception e) { Fail(Internal(e), sink); }
         finally { EndFrame(_frame); }
     }
 
@@ -200,7 +201,19 @@ public sealed partial class Session : IDisposable
             return 0;
         }
         catch (OperationCanceledException) { return 0; }
+        catch (Exception e)
+        {
+            Fail(Internal(e), sink);
+            return 0;
+        }
         finally { EndFrame(_frame); }
+    }
+
+    /// <summary>A fault of the stand-in itself reaches the client as an error; the connection lives on.</summary>
+    static SqlError Internal(Exception e)
+    {
+        Console.Error.WriteLine("[sqlserver] " + e);
+        return new SqlError(8624, "Internal Query Processor Error: the stand-in failed on this statement (" + e.GetType().Name + ": " + e.Message + ").");
     }
 
     void Fail(SqlError e, IResultSink sink)
@@ -214,7 +227,7 @@ public sealed partial class Session : IDisposable
     {
         foreach (var t in f.OwnedTempTables)
         {
-            try { Exec("DROP TABLE IF EXISTS temp." + Gen.Q(t)); } catch (SqliteException) { }
+            try { Exec("DROP TABLE IF EXISTS temp." + Gen.Q(t)); } catch (SqlError) { }
             _temp.Remove(t);
         }
         f.OwnedTempTables.Clear();
@@ -224,13 +237,13 @@ public sealed partial class Session : IDisposable
     {
         if (!skipTransaction && _tranCount > 0)
         {
-            try { Exec("ROLLBACK"); } catch (SqliteException) { }
+            try { Exec("ROLLBACK"); } catch (SqlError) { }
             _tranCount = 0;
             if (_ddlInTransaction) { _catalog.Load(_conn); _ddlInTransaction = false; }
         }
         foreach (var t in _temp.Values.Where(t => !t.Physical.StartsWith("sys.") && !t.Physical.StartsWith("INFORMATION_SCHEMA.")).ToList())
         {
-            try { Exec("DROP TABLE IF EXISTS temp." + Gen.Q(t.Physical)); } catch (SqliteException) { }
+            try { Exec("DROP TABLE IF EXISTS temp." + Gen.Q(t.Physical)); } catch (SqlError) { }
             _temp.Remove(t.Name);
         }
         _noCount = _fmtOnly = _xactAbort = false;
@@ -285,7 +298,8 @@ public sealed partial class Session : IDisposable
     {
         using var cmd = _conn.CreateCommand();
         cmd.CommandText = sql;
-        cmd.ExecuteNonQuery();
+        try { cmd.ExecuteNonQuery(); }
+        catch (SqliteException e) { throw Map(e, null); }
     }
 
     internal TSqlScript Parse(string sql)

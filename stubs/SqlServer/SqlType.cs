@@ -35,7 +35,11 @@ public sealed record SqlType(TypeKind Kind, int Length = -1, byte Precision = 0,
     public static readonly SqlType VarBinaryMax = new(TypeKind.Binary);
     public static readonly SqlType Guid = new(TypeKind.Guid);
     public static SqlType NVarChar(int n) => new(TypeKind.String, n);
-    public static SqlType Decimal(int p, int s) => new(TypeKind.Decimal, Precision: (byte)Math.Clamp(p, 1, 38), Scale: (byte)Math.Clamp(s, 0, 38));
+    public static SqlType Decimal(int p, int s)
+    {
+        s = Math.Clamp(s, 0, 38);
+        return new(TypeKind.Decimal, Precision: (byte)Math.Clamp(Math.Max(p, s), 1, 38), Scale: (byte)s);
+    }
 
     public bool IsString => Kind == TypeKind.String || Kind == TypeKind.Xml;
     public bool IsInteger => Kind is TypeKind.Bit or TypeKind.TinyInt or TypeKind.SmallInt or TypeKind.Int or TypeKind.BigInt;
@@ -87,6 +91,7 @@ public sealed record SqlType(TypeKind Kind, int Length = -1, byte Precision = 0,
         TypeKind.String => (Unicode ? (Fixed ? "nchar" : "nvarchar") : (Fixed ? "char" : "varchar")) + "(" + (Length < 0 ? "max" : Length.ToString()) + ")",
         TypeKind.Binary => (Fixed ? "binary" : "varbinary") + "(" + (Length < 0 ? "max" : Length.ToString()) + ")",
         TypeKind.Decimal => $"decimal({Precision},{Scale})",
+        TypeKind.Guid => "uniqueidentifier",
         _ => Kind.ToString().ToLowerInvariant(),
     };
 
