@@ -104,7 +104,6 @@ public sealed partial class Session
                 }
                 catch (SqlError e)
                 {
-                    if (_xactAbort && _tranCount > 0) { /* the transaction stays doomed until the CATCH block rolls back */ }
                     var saved = _frame.CaughtError;
                     _frame.CaughtError = e;
                     try { return ExecList(t.CatchStatements.Statements, sink); }
@@ -484,7 +483,7 @@ public sealed partial class Session
                 UpdateWithVariables(spec, target, table, where, with, g, sc, sink);
                 return;
             }
-            var sets = SetList(spec.SetClauses, table, g, sc, null);
+            var sets = SetList(spec.SetClauses, table, g, sc);
             var returning = Returning(spec.OutputClause, spec.OutputIntoClause, table, g, sc, out var outCols);
             RunDml($"{with}UPDATE {target} SET {sets}{where}", g, returning, outCols, spec.OutputIntoClause, sink, CurCmd.Update, table);
             return;
@@ -551,7 +550,7 @@ public sealed partial class Session
         return new Ex($"({current.Sql} {op} {value.Sql})", current.Type);
     }
 
-    string SetList(IList<SetClause> clauses, TableInfo table, Gen g, Scope sc, string? prefix) =>
+    string SetList(IList<SetClause> clauses, TableInfo table, Gen g, Scope sc) =>
         string.Join(", ", clauses.Select(clause =>
         {
             if (clause is not AssignmentSetClause a || a.Column == null) throw new SqlError(40517, "This SET clause is not supported by the stand-in.");
@@ -631,11 +630,11 @@ public sealed partial class Session
                 string sql = (key, clause.Action) switch
                 {
                     (MergeCondition.Matched, UpdateMergeAction u) =>
-                        $"UPDATE {target} AS {T} SET {SetList(u.SetClauses, table, g, ms, null)} FROM {tmp} AS {S} WHERE ({cond}) AND {guard}",
+                        $"UPDATE {target} AS {T} SET {SetList(u.SetClauses, table, g, ms)} FROM {tmp} AS {S} WHERE ({cond}) AND {guard}",
                     (MergeCondition.Matched, DeleteMergeAction) =>
                         $"DELETE FROM {target} AS {T} WHERE EXISTS (SELECT 1 FROM {tmp} AS {S} WHERE ({cond}) AND {guard})",
                     (MergeCondition.NotMatchedBySource, UpdateMergeAction u) =>
-                        $"UPDATE {target} AS {T} SET {SetList(u.SetClauses, table, g, ms, null)} WHERE NOT EXISTS (SELECT 1 FROM {tmp} AS {S} WHERE {cond}) AND {guard}",
+                        $"UPDATE {target} AS {T} SET {SetList(u.SetClauses, table, g, ms)} WHERE NOT EXISTS (SELECT 1 FROM {tmp} AS {S} WHERE {cond}) AND {guard}",
                     (MergeCondition.NotMatchedBySource, DeleteMergeAction) =>
                         $"DELETE FROM {target} AS {T} WHERE NOT EXISTS (SELECT 1 FROM {tmp} AS {S} WHERE {cond}) AND {guard}",
                     (MergeCondition.NotMatchedByTarget, InsertMergeAction i) => MergeInsert(i, table, target, tmp, S, guard, g, srcOnly),
@@ -664,8 +663,7 @@ public sealed partial class Session
             if (spec.OutputIntoClause != null) InsertInto(spec.OutputIntoClause, outputRows, g);
             else if (spec.OutputClause != null)
             {
-                var (_, cols) = (outputRows, outCols.Select(c => (c.Name ?? "", c.Type.Kind == TypeKind.Unknown ? SqlType.NVarCharMax : c.Type)).ToList());
-                sink.Columns(cols);
+                sink.Columns(outCols.Select(c => (c.Name ?? "", c.Type.Kind == TypeKind.Unknown ? SqlType.NVarCharMax : c.Type)).ToList());
                 foreach (var row in outputRows) sink.Row(row);
             }
             _rowCount = total;

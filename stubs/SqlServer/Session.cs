@@ -357,7 +357,6 @@ public sealed partial class Session : IDisposable
     }
 
     internal Catalog CurrentCatalog => _catalog;
-    internal Dictionary<string, TableInfo> TempTables => _temp;
 
     /// <summary>SQLite's messages in SQL Server's words and numbers.</summary>
     static SqlError Map(SqliteException e, TSqlFragment? at)

@@ -44,7 +44,6 @@ public sealed record SqlType(TypeKind Kind, int Length = -1, byte Precision = 0,
     public bool IsString => Kind == TypeKind.String || Kind == TypeKind.Xml;
     public bool IsInteger => Kind is TypeKind.Bit or TypeKind.TinyInt or TypeKind.SmallInt or TypeKind.Int or TypeKind.BigInt;
     public bool IsNumeric => IsInteger || Kind is TypeKind.Decimal or TypeKind.Money or TypeKind.SmallMoney or TypeKind.Float or TypeKind.Real;
-    public bool IsExactDecimal => Kind is TypeKind.Decimal or TypeKind.Money or TypeKind.SmallMoney;
     public bool IsDateLike => Kind is TypeKind.Date or TypeKind.Time or TypeKind.SmallDateTime or TypeKind.DateTime or TypeKind.DateTime2 or TypeKind.DateTimeOffset;
 
     /// <summary>SQL Server's data type precedence: the higher wins in an expression.</summary>

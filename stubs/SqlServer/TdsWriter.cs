@@ -20,7 +20,7 @@ public interface IResultSink
 
 public static class CurCmd
 {
-    public const ushort None = 0, Select = 0xC1, Insert = 0xC3, Delete = 0xC4, Update = 0xC5, Merge = 0x117, Exec = 0xE0;
+    public const ushort None = 0, Select = 0xC1, Insert = 0xC3, Delete = 0xC4, Update = 0xC5, Merge = 0x117;
 }
 
 public sealed class TdsWriter : IResultSink

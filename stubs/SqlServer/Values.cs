@@ -264,9 +264,6 @@ public static class Values
         return scale >= vscale ? mant * BigInteger.Pow(10, scale - vscale) : mant / BigInteger.Pow(10, vscale - scale);
     }
 
-    /// <summary>True when a storage value is a number.</summary>
-    public static bool IsNumber(object? v) => v is long or double;
-
     public static double ToDouble(object v) => v switch
     {
         long l => l,
