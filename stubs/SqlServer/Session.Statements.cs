@@ -19,6 +19,10 @@ public sealed partial class Session
         var script = Parse(sql);
         if (script.Batches.Count > 1)
             throw new SqlError(102, "Incorrect syntax near 'GO'.", 1, 15) { Line = script.Batches[1].StartLine };
+        var statements = script.Batches.Count == 1 ? script.Batches[0].Statements : new List<TSqlStatement>();
+        foreach (var st in statements.Skip(1))
+            if (st is ProcedureStatementBody or ViewStatementBody)
+                throw new SqlError(111, $"'{(st is ViewStatementBody ? "CREATE VIEW" : "CREATE/ALTER PROCEDURE")}' must be the first statement in a query batch.", 1, 15) { Line = st.StartLine };
         var saved = _scriptText;
         _scriptText = sql;
         try
