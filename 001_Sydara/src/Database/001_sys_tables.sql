@@ -226,11 +226,15 @@ CREATE TABLE dbo.sys_EmailOutbox (
     FromAddress nvarchar(255) NULL,
     FromName nvarchar(255) NULL,
     Status nvarchar(20) NOT NULL DEFAULT N'Pending',
+    Attempts int NOT NULL DEFAULT 0,
     SentUtc datetime2 NULL,
     UpdatedUtc datetime2 NULL,
     LastError nvarchar(4000) NULL,
     SettingsSource nvarchar(50) NULL
 );
+GO
+IF COL_LENGTH('dbo.sys_EmailOutbox', 'Attempts') IS NULL
+ALTER TABLE dbo.sys_EmailOutbox ADD Attempts int NOT NULL DEFAULT 0;
 GO
 -- Document counters used by sys_GetMaDVCS / sys_GetCounter / sys_sTangDVCS / sys_sTangCongTo,
 -- one row per counter key (schema "maCongTo").
