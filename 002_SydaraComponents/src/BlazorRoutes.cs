@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
+using NavigationContext = Microsoft.AspNetCore.Components.Routing.NavigationContext;
 
 namespace Sydara.Components;
 

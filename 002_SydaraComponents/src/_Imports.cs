@@ -9,9 +9,6 @@ namespace Sydara.Components;
 /// <summary>
 /// Holds the namespace imports shared by the components in this namespace.
 /// </summary>
-public class _Imports
+public partial class _Imports
 {
-    protected void Execute()
-    {
-    }
 }

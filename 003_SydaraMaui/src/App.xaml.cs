@@ -5,6 +5,8 @@ using Microsoft.Maui.Controls;
 
 namespace Sydara.Maui
 {
+    using Application = Microsoft.Maui.Controls.Application;
+
     public partial class App : Application
     {
         private static readonly object PendingProtocolGate = new();

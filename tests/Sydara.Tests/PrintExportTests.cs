@@ -65,7 +65,7 @@ public class PrintExportTests
     [Fact]
     public void BarcodePngDecodesToItsValue()
     {
-        using var image = Image.Load<Rgba32>(BarcodePng.CreateCode128(" SP-0042 ")!);
+        using var image = SixLabors.ImageSharp.Image.Load<Rgba32>(BarcodePng.CreateCode128(" SP-0042 ")!);
         var pixels = new byte[image.Width * image.Height * 4];
         image.CopyPixelDataTo(pixels);
         var reader = new BarcodeReaderGeneric { Options = { PossibleFormats = [BarcodeFormat.CODE_128], PureBarcode = true } };

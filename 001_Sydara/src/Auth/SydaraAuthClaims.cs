@@ -72,7 +72,7 @@ public static class SydaraAuthClaims
     }
 
     public static ClaimsPrincipal WithDatabaseSelection(
-        ClaimsPrincipal current,
+        this ClaimsPrincipal current,
         long databaseId,
         string dataSource,
         string initialCatalog)

@@ -236,7 +236,8 @@ internal static class HoaDonBanPromotionApplier
     /// </summary>
     internal static void ApplyKmTangHang(
         MasterPromotionApplyContext ctx,
-        IReadOnlyList<PromoDictRow> dataTable)
+        IReadOnlyList<PromoDictRow> dataTable,
+        HoaDonBanPromotionOptions? opts = null)
     {
         // Quantities are shared across all groups, so a pack consumed by an earlier group is no
         // longer available to later ones.
@@ -265,7 +266,7 @@ internal static class HoaDonBanPromotionApplier
             // Each group runs once, in the order its first row appears in dataTable.
             seenNhom.Add(n);
 
-            ConsumeForTangHang(dtNhomRule, dtHangKM, qtyList, ctx);
+            ConsumeForTangHang(dtNhomRule, dtHangKM, qtyList, ctx, opts);
         }
     }
 
@@ -312,7 +313,8 @@ internal static class HoaDonBanPromotionApplier
         IReadOnlyList<PromoDictRow> dtNhomKm,
         IReadOnlyList<PromoDictRow> dtHangKm,
         List<ItemTemp> qtyList,
-        MasterPromotionApplyContext ctx)
+        MasterPromotionApplyContext ctx,
+        HoaDonBanPromotionOptions? opts)
     {
         // Gộp quà trước khi ghi để tránh duplicate dòng KM khi 1 nhóm có nhiều rule quà trùng MaHang
         // hoặc tiêu thụ được nhiều pack.
@@ -395,6 +397,13 @@ internal static class HoaDonBanPromotionApplier
 
             // Only SoLuong changes on an existing line; name and unit stay as they were.
             existing.SetString("SoLuong", soLuong.ToString(Iv));
+            if (opts?.PatchMoneyAfterQtyChange == true)
+            {
+                var tienHang = Math.Round(soLuong * (existing.GetDecimal(opts.PriceColumnName) ?? 0m), 2, MidpointRounding.AwayFromZero);
+                var thanhTien = tienHang - (existing.GetDecimal("TienCK") ?? 0m) - (existing.GetDecimal("TienCK2") ?? 0m);
+                existing.SetString("TienHang", tienHang.ToString(Iv));
+                existing.SetString("ThanhTien", thanhTien.ToString(Iv));
+            }
         }
     }
 

@@ -2,8 +2,10 @@ namespace Sydara.BanHang;
 
 /// <summary>
 /// Options passed to HoaDonBanPromotionApplier when applying item promotions.
-/// Defaults are TRUE/GiaBan.
+/// Defaults are FALSE/GiaBan/TRUE. PatchMoneyAfterQtyChange recomputes TienHang and ThanhTien of a
+/// promotion line whose quantity the gift branch replaced.
 /// </summary>
 public sealed record HoaDonBanPromotionOptions(
-    bool QuanLyMultiDvt = true,
-    string PriceColumnName = "GiaBan");
+    bool PatchMoneyAfterQtyChange = false,
+    string PriceColumnName = "GiaBan",
+    bool QuanLyMultiDvt = true);

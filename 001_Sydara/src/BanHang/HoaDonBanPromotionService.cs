@@ -93,7 +93,7 @@ public sealed class HoaDonBanPromotionService : IHoaDonBanPromotionService
 
         if (string.Equals(loaiRaw, "KMTangHang", StringComparison.OrdinalIgnoreCase))
         {
-            await ApplyKmTangHangAsync(conn, program, context, cancellationToken).ConfigureAwait(false);
+            await ApplyKmTangHangAsync(conn, program, context, options, cancellationToken).ConfigureAwait(false);
             return;
         }
 
@@ -155,6 +155,7 @@ public sealed class HoaDonBanPromotionService : IHoaDonBanPromotionService
         SqlConnection conn,
         ChuongTrinhKhuyenMaiPick program,
         MasterPromotionApplyContext ctx,
+        HoaDonBanPromotionOptions options,
         CancellationToken ct)
     {
         var raw = await conn.QueryAsync(
@@ -165,6 +166,6 @@ public sealed class HoaDonBanPromotionService : IHoaDonBanPromotionService
             .ConfigureAwait(false);
 
         var rows = HoaDonBanPromotionApplier.ToPromoRows(raw);
-        HoaDonBanPromotionApplier.ApplyKmTangHang(ctx, rows);
+        HoaDonBanPromotionApplier.ApplyKmTangHang(ctx, rows, options);
     }
 }

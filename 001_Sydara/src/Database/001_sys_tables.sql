@@ -128,6 +128,16 @@ CREATE TABLE dbo.sys_Report (
     UpdatedAgent nvarchar(400) NULL
 );
 GO
+-- Entity schemas saved from the menu/schema designer (SchemaMenuRepository), overlaying the embedded ones.
+IF OBJECT_ID(N'dbo.sys_MenuSchema', N'U') IS NULL
+CREATE TABLE dbo.sys_MenuSchema (
+    EntityKey nvarchar(200) NOT NULL PRIMARY KEY,
+    SchemaJson nvarchar(max) NULL,
+    IsActive bit NULL,
+    UpdatedBy nvarchar(100) NULL,
+    UpdatedTime datetime NULL
+);
+GO
 IF OBJECT_ID(N'dbo.sys_Client', N'U') IS NULL
 CREATE TABLE dbo.sys_Client (
     ClientID nvarchar(200) NOT NULL PRIMARY KEY,

@@ -17,4 +17,5 @@ public enum DbBackendMode
     Unknown,
     LocalDb,
     Docker,
+    None,
 }

@@ -9,12 +9,14 @@ namespace Sydara.Schema;
 /// </summary>
 public static class EntityFormColumns
 {
-    /// <summary>Enumerates the schema's form columns.</summary>
-    public static IEnumerable<EntityColumn> EnumerateFormColumns(EntitySchema schema, bool creating)
+    /// <summary>Enumerates the schema's form columns; requirePhysicalBinding keeps only persisted ones.</summary>
+    public static IEnumerable<EntityColumn> EnumerateFormColumns(this EntitySchema schema, bool creating = true,
+        bool includeAutoNumber = true, bool skipMasterCheckbox = false, bool requirePhysicalBinding = false)
     {
-        // The creating flag is not used; create and edit see the same columns.
+        // The creating, includeAutoNumber and skipMasterCheckbox flags are not used; create and edit see the same columns.
         foreach (var c in schema.GetFormColumns())
         {
+            if (requirePhysicalBinding && !c.Persist) continue;
             yield return c;
         }
     }

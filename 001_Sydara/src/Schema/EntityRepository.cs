@@ -753,7 +753,7 @@ public sealed class EntityRepository : IEntityRepository
     /// Định dạng: <c>Tên cột:giá trị</c>, nhiều cặp ngăn cách bằng dấu <c>;</c> hoặc <c>,</c> (tên cột không chứa <c>:</c> / <c>;</c> / <c>,</c>).
     /// Giá trị parse giống cách gộp bool/int trong lọc cố định.
     /// </summary>
-    private static IReadOnlyDictionary<string, object>? ParseFixedFilterSpec(string? spec)
+    internal static IReadOnlyDictionary<string, object>? ParseFixedFilterSpec(string? spec)
     {
         if (string.IsNullOrWhiteSpace(spec))
         {
@@ -791,7 +791,7 @@ public sealed class EntityRepository : IEntityRepository
     /// "true" gives a bool, "5" an int, "5000000000" a long, "1.5" a decimal, and anything else
     /// stays a string.
     /// </summary>
-    private static object CoerceFixedFilterScalar(string raw)
+    internal static object CoerceFixedFilterScalar(string raw)
     {
         if (raw.Length == 0)
         {

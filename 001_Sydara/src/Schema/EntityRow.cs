@@ -36,6 +36,17 @@ public sealed class EntityRow : Dictionary<string, object?>
         return string.IsNullOrEmpty(t) ? defaultValue : t;
     }
 
+    /// <summary>Typed cell read: the string form for string, else the cell converted to T, or defaultValue.</summary>
+    public T GetValue<T>(string columnName, T defaultValue)
+    {
+        if (typeof(T) == typeof(string)) return (T)(object)GetValue(columnName, (string)(object)defaultValue!);
+        if (string.IsNullOrWhiteSpace(columnName) || !TryGetValue(columnName, out var raw) || raw is null or DBNull) return defaultValue;
+        if (raw is T typed) return typed;
+        var target = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
+        try { return (T)Convert.ChangeType(raw, target, CultureInfo.InvariantCulture); }
+        catch (Exception e) when (e is FormatException or InvalidCastException or OverflowException) { return defaultValue; }
+    }
+
     /// <summary>Stores one scalar cell. <c>null</c> stores as-is; prefer non-null values.</summary>
     public void SetValue(string columnName, object? value) => this[columnName] = value;
 

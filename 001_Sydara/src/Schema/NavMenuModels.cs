@@ -6,7 +6,10 @@ public sealed record NavMenuGroupView(string Id, string Title, string Key, NavMe
 /// <summary>A menu entry: Href when set, else the route built from the group key and Path or EntityKey.</summary>
 public sealed record NavMenuItemView(string EntityKey, string Title, int Order, string? Href, string? Icon, string? Path);
 
-public sealed record NavMenuItemReferenceView(string GroupId, string GroupName, NavMenuItemView Item);
+public sealed record NavMenuItemReferenceView(string GroupId, string GroupName, NavMenuItemView Item)
+{
+    public string GroupTitle => GroupName;
+}
 
 public sealed record NavMenuGroupReferenceView(string GroupId, string GroupTitle);
 
@@ -68,6 +71,7 @@ public sealed class DesignerMenuItemConfig
     public string? Href { get; set; }
     public string? Icon { get; set; }
     public int? Order { get; set; }
+    public Dictionary<string, string>? Query { get; set; }
 }
 
 public sealed class MenuSchemaDesignerConfigDocument

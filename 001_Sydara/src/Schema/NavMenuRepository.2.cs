@@ -36,8 +36,10 @@ public enum NavMenuKind
     Categories,
     Custom,
     MenuItem,
-    Group,
     Document,
     Managed,
-    Dm,
+    /// <summary>The entity-key groups that GroupMenuPage lists as "/{MenuId}/{EntityKey}".</summary>
+    Group = MasterDetail,
+    /// <summary>The categories group ("dm").</summary>
+    Dm = Categories,
 }

@@ -803,7 +803,7 @@ public sealed class NavMenuRepository : INavMenuRepository
         /// <summary>
         /// sys_MenuColumn can lag behind Embedded clamps (code has Editable=false, DB still true after upsert).
         /// </summary>
-        private static List<EntityColumn>? TryClampEditableFalseFromEmbedded(
+        internal static List<EntityColumn>? TryClampEditableFalseFromEmbedded(
             List<EntityColumn>? embeddedColumns,
             List<EntityColumn>? runtimeColumns)
         {

@@ -1,6 +1,5 @@
 using Sydara.Application.Services.Auth;
 using Sydara.Auth;
-using Sydara.Components.Desktop;
 using Sydara.Desktop;
 using Sydara.Initialize;
 using Sydara.Resources;

@@ -7,7 +7,7 @@ namespace Sydara.Components.Auth;
 /// <summary>
 /// Components in this namespace inheriting this base get L injected.
 /// </summary>
-public class _Imports
+public partial class _Imports
 {
     /// <summary>
     /// Set by Blazor's injector before first render; default! suppresses null warning.

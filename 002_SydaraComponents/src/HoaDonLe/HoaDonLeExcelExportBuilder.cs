@@ -35,7 +35,7 @@ internal static class HoaDonLeExcelExportBuilder
         // each later source is tried only when the earlier one returns null.
         var templateBytes = await excelTemplateService.TryGetEntityXlsxTemplateFromDatabaseAsync(key, cancellationToken)
             ?? await TryLoadEmbeddedMasterDetailTemplateXlsxBytesAsync(key, cancellationToken)
-            ?? await excelTemplateService.GetOrSeedEntityXlsxTemplateAsync(key, excelBlockCodeOverride: null, cancellationToken);
+            ?? await excelTemplateService.GetOrSeedEntityXlsxTemplateAsync(key, updatedBy: null, cancellationToken);
 
         // An empty array is treated the same as no template.
         if (templateBytes is null || templateBytes.Length == 0)

@@ -209,7 +209,7 @@ public partial class KhachHangView : EntityViewViewBase
             var relatedSchema = await SchemaMenuRepository.ResolveEntitySchemaAsync(tab.Schema.Trim());
             var listSchema = BuildRelatedListSchema(relatedSchema, tab);
             var fixedFilter = BuildFixedFilters(tab, relatedSchema);
-            var request = new EntityListRequest(listSchema, 1, 50, null, null, false)
+            var request = new EntityListRequest(listSchema, 1, 50, null, null, false, false)
             {
                 FixedListFilters = fixedFilter
             };

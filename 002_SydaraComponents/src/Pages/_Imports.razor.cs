@@ -11,8 +11,7 @@ namespace Sydara.Components.Pages;
 /// <summary>
 /// Pages compiled with these imports inherit the namespaces and the injected localizer below.
 /// </summary>
-public class _Imports {
-    protected void Execute() { }
+public partial class _Imports {
     /// <summary>
     /// Set by Blazor injection after construction; null until then, so don't use it in
     /// constructors.

@@ -53,8 +53,8 @@ public partial class PdfTemplateCellDesignerView : ComponentBase
 
     private PdfTemplateSection? SelectedSection => Template?.Sections.FirstOrDefault(s => s.Id == _selection?.SectionId);
 
-    private IReadOnlyList<string> DetailFieldNames => DetailSchema?.Columns.Select(c => c.Name).Where(n => !string.IsNullOrEmpty(n)).ToList() ?? Array.Empty<string>();
-    private IReadOnlyList<string> MasterFieldNames => MasterSchema?.Columns.Select(c => c.Name).Where(n => !string.IsNullOrEmpty(n)).ToList() ?? Array.Empty<string>();
+    private IReadOnlyList<string> DetailFieldNames => DetailSchema?.Columns.Select(c => c.Name).Where(n => !string.IsNullOrEmpty(n)).ToList() ?? (IReadOnlyList<string>)Array.Empty<string>();
+    private IReadOnlyList<string> MasterFieldNames => MasterSchema?.Columns.Select(c => c.Name).Where(n => !string.IsNullOrEmpty(n)).ToList() ?? (IReadOnlyList<string>)Array.Empty<string>();
 
     private bool IsSelected(string sectionId, string role, int index) =>
         _selection != null && _selection.SectionId == sectionId && _selection.Role == role && _selection.Index == index;

@@ -1,10 +1,8 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Globalization;
-using Sydara.DataAccess.SqlServer.Dapper;
 using Sydara.Schema;
 using Sydara.Resources;
-using Sydara.Components.MultiSchemaCrud;
 using Microsoft.Data.SqlClient;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Localization;

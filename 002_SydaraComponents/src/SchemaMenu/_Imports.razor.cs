@@ -4,7 +4,7 @@ using Sydara.Resources;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Localization;
 
-public class _Imports
+public partial class _Imports
 {
     /// <summary>
     /// Set by Blazor dependency injection after construction, so it is unset inside constructors.
@@ -12,7 +12,4 @@ public class _Imports
     [Inject]
     private IStringLocalizer<SharedResource> L { get; set; } = null!;
   
-    protected void Execute()
-    {
-    }
 }

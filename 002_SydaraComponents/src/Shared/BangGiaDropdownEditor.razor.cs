@@ -45,14 +45,14 @@ namespace Sydara.Components.Shared
             // includes a create-new option.
             if (LoaiBG.HasValue)
             {
-                Column.Dropdown.Source = DropdownRepository.BuildBangGiaActiveSql(createNewOption: true);
+                Column.Dropdown.Source = DropdownRepository.BuildBangGiaActiveSql(filterLoaiBg: true);
                 Column.Dropdown.Parameters["loaiBg"] = LoaiBG.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
             }
             else if (string.IsNullOrWhiteSpace(Column.Dropdown.Source))
             {
                 // Only reached when the schema gave no source; the unfiltered query is used and
                 // any stale loaiBg from an earlier typed render is dropped.
-                Column.Dropdown.Source = DropdownRepository.BuildBangGiaActiveSql(createNewOption: false);
+                Column.Dropdown.Source = DropdownRepository.BuildBangGiaActiveSql(filterLoaiBg: false);
                 Column.Dropdown.Parameters.Remove("loaiBg");
             }
             else if (Column.Dropdown.Parameters.ContainsKey("loaiBg"))

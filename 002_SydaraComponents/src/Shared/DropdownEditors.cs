@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using Sydara.Components.Dialogs;
 using Sydara.Schema;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

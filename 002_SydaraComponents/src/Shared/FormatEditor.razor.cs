@@ -1,4 +1,3 @@
-using Sydara.Components.Shared.Services;
 using Microsoft.AspNetCore.Components;
 
 namespace Sydara.Components.Shared;

@@ -1,5 +1,3 @@
-using Sydara.Components.Shared.Resources;
-using Sydara.Components.Shared.Services;
 using Sydara.Schema;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;

@@ -6,7 +6,6 @@ using Sydara.Schema;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using MudBlazor;
-using Sydara.Utility;
 
 namespace Sydara.Components.Shared
 {

@@ -9,7 +9,6 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Data.SqlClient;
 using Microsoft.JSInterop;
 using Sydara.Initialize;
-using Sydara.Metadata;
 using Sydara.Prints;
 using Sydara.Resources;
 using Sydara.Schema;

@@ -287,9 +287,7 @@ internal static class SelectionEditorRepository
         return new DropdownEditorOption(
             Key: key,
             Display: display,
-            Label: display,
-            Icon: null,
-            Raw: raw);
+            Fields: raw);
     }
 
     private static string? ResolveValueColumn(IReadOnlyList<string> availableColumns)

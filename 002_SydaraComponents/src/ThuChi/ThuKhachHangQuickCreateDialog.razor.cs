@@ -2,7 +2,6 @@ using Sydara.Audit;
 using Sydara.Components.Shared;
 using Sydara.Components.Shared.Dialogs;
 using Sydara.Components.Views.MasterView;
-using Sydara.Dtos.Common;
 using Sydara.Initialize;
 using Sydara.Resources;
 using Sydara.Schema;

@@ -7,10 +7,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using Sydara.Desktop;
 using Microsoft.Data.SqlClient;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using SharpCompress.Archives;
 using SharpCompress.Common;
-using Sydara.Data;
 
 namespace Sydara.Maui.Desktop;
 
@@ -35,11 +35,13 @@ public sealed class DemoDatabaseSetupService : IDemoDatabaseSetupService
     private readonly IMauiDockerSetupService _dockerSetup;
     private readonly DesktopSettingsService _desktopSettings;
     private readonly ILogger<DemoDatabaseSetupService> _log;
+    private readonly string _catalogUrl;
+    private readonly string _downloadBaseUrl;
 
-    /// <summary>Catalog of available demo databases (HTTP text file, one entry per line).</summary>
+    /// <summary>Catalog of available demo databases (HTTP text file, one entry per line); setting DemoDatabase:CatalogUrl.</summary>
     private const string CatalogUrl = "https://download.demo-host.example/dbsources/pos/pos_db.json";
 
-    /// <summary>Base URL for database archive downloads — actual file is {entry.FileName}.7z</summary>
+    /// <summary>Base URL for database archive downloads — actual file is {entry.FileName}.7z; setting DemoDatabase:DownloadBaseUrl.</summary>
     private const string DownloadBaseUrl = "https://download.demo-host.example/dbsources/pos/";
 
     /// <summary>LocalDB instance used when the user selects LocalDB mode.</summary>
@@ -59,6 +61,7 @@ public sealed class DemoDatabaseSetupService : IDemoDatabaseSetupService
         IMauiSqlLocalDbService sqlLocalDb,
         IMauiDockerSetupService dockerSetup,
         DesktopSettingsService desktopSettings,
+        IConfiguration config,
         ILogger<DemoDatabaseSetupService> log)
     {
         _httpClientFactory = httpClientFactory;
@@ -66,6 +69,8 @@ public sealed class DemoDatabaseSetupService : IDemoDatabaseSetupService
         _dockerSetup       = dockerSetup;
         _desktopSettings   = desktopSettings;
         _log               = log;
+        _catalogUrl        = config["DemoDatabase:CatalogUrl"] is { Length: > 0 } c ? c : CatalogUrl;
+        _downloadBaseUrl   = config["DemoDatabase:DownloadBaseUrl"] is { Length: > 0 } d ? d : DownloadBaseUrl;
     }
 
     /// <summary>
@@ -82,7 +87,7 @@ public sealed class DemoDatabaseSetupService : IDemoDatabaseSetupService
         using var http = _httpClientFactory.CreateClient();
 
         var raw = await http
-            .GetStringAsync(CatalogUrl, cancellationToken)
+            .GetStringAsync(_catalogUrl, cancellationToken)
             .ConfigureAwait(false);
 
         var results = new List<DemoDatabaseEntry>();
@@ -146,7 +151,7 @@ public sealed class DemoDatabaseSetupService : IDemoDatabaseSetupService
         {
             // Step 1 — Download
             progress.Report($"Downloading {archiveName}...");
-            await DownloadWithProgressAsync(DownloadBaseUrl + archiveName, tempArchivePath, progress, cancellationToken)
+            await DownloadWithProgressAsync(_downloadBaseUrl + archiveName, tempArchivePath, progress, cancellationToken)
                 .ConfigureAwait(false);
 
             // Step 2 — Extract to sub-folder under data

@@ -28,7 +28,7 @@ public sealed class AppUpdateCoordinator : IAppUpdateCoordinator
     public async Task<AppUpdateStatus> CheckForUpdateAsync(CancellationToken cancellationToken = default)
     {
         var options = _options.Value;
-        var currentVersion = NormalizeVersion(AppInfo.Current.VersionString);
+        var currentVersion = NormalizeVersion(CurrentVersionString());
 
         if (!options.Enabled)
         {
@@ -270,7 +270,8 @@ public sealed class AppUpdateCoordinator : IAppUpdateCoordinator
 
         try
         {
-            var process = Process.Start(processStartInfo);
+            // powershell.exe is Windows only; elsewhere the shell would only hand the name to xdg-open.
+            var process = OperatingSystem.IsWindows() ? Process.Start(processStartInfo) : null;
             if (process is null)
             {
                 Log.Warning("Failed to start update helper process.");
@@ -297,7 +298,7 @@ public sealed class AppUpdateCoordinator : IAppUpdateCoordinator
             return null;
         }
 
-        if (!Version.TryParse(NormalizeVersion(AppInfo.Current.VersionString), out var currentSemanticVersion))
+        if (!Version.TryParse(NormalizeVersion(CurrentVersionString()), out var currentSemanticVersion))
         {
             currentSemanticVersion = new Version(0, 0);
         }
@@ -401,6 +402,21 @@ public sealed class AppUpdateCoordinator : IAppUpdateCoordinator
         }
     }
 
+    /// <summary>
+    /// AppInfo has no implementation without a MAUI platform; the app assembly's version stands in.
+    /// </summary>
+    private static string CurrentVersionString()
+    {
+        try
+        {
+            return AppInfo.Current.VersionString;
+        }
+        catch (NotImplementedException)
+        {
+            return typeof(AppUpdateCoordinator).Assembly.GetName().Version?.ToString() ?? "0.0";
+        }
+    }
+
     private static string NormalizeVersion(string value)
     {
         return value.Trim().TrimStart('v', 'V');
@@ -412,6 +428,9 @@ public sealed class AppUpdateCoordinator : IAppUpdateCoordinator
         return manifest.Assets.Windows;
 #elif MACCATALYST
         return manifest.Assets.MacCatalyst;
+#elif !ANDROID && !IOS && !TIZEN
+        // Plain net10.0: the stand-in host plays the Windows platform's part, so it takes the Windows package.
+        return manifest.Assets.Windows;
 #else
         return null;
 #endif

@@ -234,7 +234,7 @@ OFFSET @Offset ROWS FETCH NEXT @PageSize ROWS ONLY;";
     /// Only items whose survey_id equals surveyId are returned, even if a request id belongs to
     /// another survey.
     /// </summary>
-    public async Task<IEnumerable<(long RequestId, long? FieldId, string Answer)>> GetRequestItemsAsync(
+    public async Task<IEnumerable<(long SurveyRequestId, long? FieldId, string ResponseText)>> GetRequestItemsAsync(
         long surveyId, IEnumerable<long> requestIds)
     {
         await using SqlConnection conn = fcc.CreateConnection("crm:surveyRequests:items");

@@ -7,7 +7,7 @@ namespace Sydara.Components.Crm.SurveyRequest;
 /// <summary>
 /// Imports used by .razor pages for the Survey Request CRM components.
 /// </summary>
-public class _Imports
+public partial class _Imports
 {
     /// <summary>
     /// L is resolved by the component activator only when an instance is rendered as a component.

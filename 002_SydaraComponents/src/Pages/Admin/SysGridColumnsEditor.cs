@@ -14,9 +14,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Sydara.Resources;
 using Sydara.Services;
-using Sydara.Components.Controls;
 using Sydara.Components.Shared;
-using static Sydara.Components.Controls.LocalizationHelper;
 
 namespace Sydara.Components.Pages.Admin;
 

@@ -1,8 +1,5 @@
-using Sydara.State.AppState;
-using Sydara.Repositories;
 using Microsoft.JSInterop;
 using Microsoft.AspNetCore.Components;
-using Sydara.Shared.Components;
 using Microsoft.AspNetCore.Authorization;
 using MudBlazor;
 

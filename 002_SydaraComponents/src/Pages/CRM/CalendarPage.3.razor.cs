@@ -1,8 +1,5 @@
-using Sydara.Application.Queries;
 using Sydara.Hosting;
-using Sydara.Application.UseCases;
 using Sydara.Components.Pages;
-using Sydara.Shared;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
@@ -18,7 +15,6 @@ using System.Linq;
 namespace Sydara.Components.Pages.CRM;
 
 [Authorize]
-[Route("/crm/calendar")]
 public partial class CalendarPage : ComponentBase, IDisposable
 {
     /// <summary>
@@ -193,11 +189,12 @@ public partial class CalendarPage : ComponentBase, IDisposable
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         builder.OpenComponent<PageTitle>(0);
-        builder.AddAttribute(1, "ChildContent", new RenderFragment(RenderPageTitle));
+        builder.AddAttribute(1, "ChildContent", new RenderFragment(BuildPageTitle));
         builder.CloseComponent();
         // The popup styles are written into the tree as raw markup on every render, so they apply
         // even where the scoped stylesheet does not cover the popup classes.
         builder.AddMarkupContent(6, CardPopupStyles);
+        builder.AddMarkupContent(5, CalendarLayoutStyles);
 
         builder.OpenComponent<MudPaper>(7);
         builder.AddComponentParameter(8, "Elevation", 0);
@@ -268,9 +265,9 @@ public partial class CalendarPage : ComponentBase, IDisposable
         // This keeps _dialogVisible in step when the dialog closes itself, for example on Escape
         // or a backdrop click. Without it the next render would reopen the dialog.
         builder.AddComponentParameter(709, "VisibleChanged", EventCallback.Factory.Create<bool>(this, value => _dialogVisible = value));
-        builder.AddAttribute(710, "TitleContent", new RenderFragment(RenderDialogTitle));
-        builder.AddAttribute(720, "DialogContent", new RenderFragment(RenderDialogContent));
-        builder.AddAttribute(817, "DialogActions", new RenderFragment(RenderDialogActions));
+        builder.AddAttribute(710, "TitleContent", new RenderFragment(AppendDialogTitle));
+        builder.AddAttribute(720, "DialogContent", new RenderFragment(AppendDialogForm));
+        builder.AddAttribute(817, "DialogActions", new RenderFragment(AppendDialogButtons));
         builder.CloseComponent();
     }
 
@@ -461,7 +458,7 @@ public partial class CalendarPage : ComponentBase, IDisposable
         builder.AddComponentParameter(261, "StartIcon", Icons.Material.Filled.Add);
         builder.AddComponentParameter(262, "Size", Size.Small);
         builder.AddComponentParameter(263, "Variant", Variant.Outlined);
-        builder.AddAttribute(264, "ChildContent", new RenderFragment(RenderDayTimelineEmployeeMenu));
+        builder.AddAttribute(264, "ChildContent", new RenderFragment(RenderHiddenEmployeeMenuItems));
         builder.CloseComponent();
         builder.CloseElement();
 
@@ -542,7 +539,7 @@ public partial class CalendarPage : ComponentBase, IDisposable
             builder.AddAttribute(307, CssScope);
             builder.OpenComponent<MudStack>(308);
             builder.AddComponentParameter(309, "AlignItems", AlignItems.Center);
-            builder.AddAttribute(310, "ChildContent", new RenderFragment(RenderNoEmployees));
+            builder.AddAttribute(310, "ChildContent", new RenderFragment(RenderNoEmployeesPlaceholder));
             builder.CloseComponent();
             builder.CloseElement();
         }
@@ -681,7 +678,7 @@ public partial class CalendarPage : ComponentBase, IDisposable
             builder.AddComponentParameter(441, "Icon", Icons.Material.Filled.Add);
             builder.AddComponentParameter(442, "Size", Size.Medium);
             builder.AddComponentParameter(443, "Title", "Thêm cột nhân viên");
-            builder.AddAttribute(444, "ChildContent", new RenderFragment(RenderDayColumnEmployeeMenu));
+            builder.AddAttribute(444, "ChildContent", new RenderFragment(AppendEmployeeColumnButtons));
             builder.CloseComponent();
             builder.CloseElement();
         }
@@ -797,7 +794,7 @@ public partial class CalendarPage : ComponentBase, IDisposable
         builder.AddComponentParameter(511, "StartIcon", Icons.Material.Filled.Add);
         builder.AddComponentParameter(512, "Size", Size.Small);
         builder.AddComponentParameter(513, "Variant", Variant.Outlined);
-        builder.AddAttribute(514, "ChildContent", new RenderFragment(RenderWeekTimelineEmployeeMenu));
+        builder.AddAttribute(514, "ChildContent", new RenderFragment(AppendEmployeeColumnButtonsSecondary));
         builder.CloseComponent();
         builder.CloseElement();
 

@@ -19,7 +19,6 @@ using System.Threading.Tasks;
 namespace Sydara.Components.Pages.CRM;
 
 [Authorize]
-[Route("/crm/calendar")]
 public partial class CalendarPage : ComponentBase, IDisposable
 {
     [Inject] private AppDatabase AppDb { get; set; } = default!;

@@ -167,7 +167,7 @@ namespace Sydara.Components.Pages.CRM
                 }
 
                 _dialogVisible = false;
-                await LoadDataAsync(refreshJobs: !isNew);
+                await LoadDataAsync(preserveScrollPosition: !isNew);
             }
             catch (Exception ex)
             {
@@ -186,7 +186,7 @@ namespace Sydara.Components.Pages.CRM
                 await CalendarPageRepository.DeleteJobAsync(AppDb, _editingJob.RowId);
                 Snackbar.Add("Calendar item deleted.", Severity.Success);
                 _dialogVisible = false;
-                await LoadDataAsync(refreshJobs: true);
+                await LoadDataAsync(preserveScrollPosition: true);
             }
             catch (Exception ex)
             {
@@ -204,7 +204,7 @@ namespace Sydara.Components.Pages.CRM
             {
                 await CalendarPageRepository.DeleteJobAsync(AppDb, job.RowId);
                 Snackbar.Add("Calendar item deleted.", Severity.Success);
-                await LoadDataAsync(refreshJobs: true);
+                await LoadDataAsync(preserveScrollPosition: true);
             }
             catch (Exception ex)
             {
@@ -223,7 +223,7 @@ namespace Sydara.Components.Pages.CRM
                 await CalendarPageRepository.UpdateJobStatusAsync(AppDb, job.RowId, newStatus, currentUser);
                 var statusName = _statuses.FirstOrDefault(s => s.ListCode == newStatus)?.ListName ?? newStatus;
                 Snackbar.Add($"Calendar item status updated to '{statusName}'.", Severity.Success);
-                await LoadDataAsync(refreshJobs: true);
+                await LoadDataAsync(preserveScrollPosition: true);
             }
             catch (Exception ex)
             {

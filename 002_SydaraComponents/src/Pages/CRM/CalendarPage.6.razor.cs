@@ -1,13 +1,7 @@
 using System.Globalization;
 using Sydara.Components.Shared;
-using Sydara.Components.Shared.Base;
 using Sydara.Components.Shared.Editors;
-using Sydara.Components.Shared.Searchers;
-using Sydara.Components.Shared.Services;
-using Sydara.Infrastructures.Data.Repositories;
 using Sydara.Schema;
-using Sydara.Services.Helpers;
-using Sydara.Services.Navigation;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
@@ -18,7 +12,6 @@ namespace Sydara.Components.Pages.CRM;
 
 public partial class CalendarPage : IDisposable
 {
-    private const string CssScope = "b-4h1wrzxhva";
     private const int EmployeeMenuLimit = 15;
 
     private const string ColumnViewIcon = "<rect fill=\"none\" height=\"24\" width=\"24\"/><g><path d=\"M14.67,5v14H9.33V5H14.67z M15.67,19H21V5h-5.33V19z M8.33,19V5H3v14H8.33z\"/></g>";

@@ -1,10 +1,7 @@
 using System.Globalization;
 using System.Collections.Concurrent;
 using System.Linq.Expressions;
-using Sydara.Components.Pages.Admin.PdfTemplates;
-using Sydara.Constants.Auth;
 using Sydara.Initialize;
-using Sydara.Metadata;
 using Sydara.Prints;
 using Sydara.Resources;
 using System.Text.Json;
@@ -389,6 +386,7 @@ public class HangHoaBarcodeLabelsPage : ComponentBase
         builder.AddComponentParameter(46, "FixedFooter", true);
         builder.AddComponentParameter(47, "Height", "calc(100vh - 420px)");
         builder.AddComponentParameter(48, "RowsPerPage", _rowsPerPage);
+        builder.AddComponentParameter(48, "RowsPerPageChanged", EventCallback.Factory.Create<int>(this, OnRowsPerPageChanged));
         builder.AddComponentParameter(49, "CurrentPage", _currentGridPage);
         builder.AddComponentParameter(50, "CurrentPageChanged", EventCallback.Factory.Create<int>(this, value => _currentGridPage = value));
         builder.AddAttribute(51, "HeaderContent", (RenderFragment)RenderTableHeader);
@@ -491,7 +489,6 @@ public class HangHoaBarcodeLabelsPage : ComponentBase
     {
         builder.OpenComponent<MudTablePager>(0);
         builder.AddComponentParameter(1, "PageSizeOptions", new[] { 10, 20, 50, 100 });
-        builder.AddComponentParameter(2, "RowsPerPageChanged", "OnRowsPerPageChanged");
         builder.CloseComponent();
     }
 

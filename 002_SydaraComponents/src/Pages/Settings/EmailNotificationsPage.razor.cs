@@ -1,4 +1,5 @@
 using Sydara.Components.Shared;
+using Sydara.Email;
 using Sydara.Hosting;
 using Sydara.Initialize;
 using Sydara.Resources;
@@ -31,8 +32,8 @@ public class EmailNotificationsPage : ComponentBase
 
     // --- Listeler ---
     private bool _loading = true;
-    private List<EmailNotificationsPageRepository.EmailProfileRow> _profiles = new();
-    private List<EmailNotificationsPageRepository.EmailRuleRow> _rules = new();
+    private List<EmailSettingsProfile> _profiles = new();
+    private List<EmailNotificationRule> _rules = new();
     private List<string> _entityKeys = new();
 
     // --- Profile formu ---
@@ -71,7 +72,7 @@ public class EmailNotificationsPage : ComponentBase
     // --- Profile işlemleri ---
     private void ClearProfileForm() => _profileForm = new EmailProfileFormModel();
 
-    private void EditProfile(EmailNotificationsPageRepository.EmailProfileRow row)
+    private void EditProfile(EmailSettingsProfile row)
     {
         _profileForm = new EmailProfileFormModel
         {
@@ -167,7 +168,7 @@ public class EmailNotificationsPage : ComponentBase
         }
     }
 
-    private async Task DeleteProfileAsync(EmailNotificationsPageRepository.EmailProfileRow row)
+    private async Task DeleteProfileAsync(EmailSettingsProfile row)
     {
         var confirm = await DialogService.ShowMessageBoxAsync(
             L["Shared_Button_Delete"],
@@ -195,7 +196,7 @@ public class EmailNotificationsPage : ComponentBase
     // --- Rule işlemleri ---
     private void ClearRuleForm() => _ruleForm = new EmailRuleFormModel();
 
-    private void EditRule(EmailNotificationsPageRepository.EmailRuleRow row)
+    private void EditRule(EmailNotificationRule row)
     {
         _ruleForm = new EmailRuleFormModel
         {
@@ -325,7 +326,7 @@ public class EmailNotificationsPage : ComponentBase
         };
     }
 
-    private async Task DeleteRuleAsync(EmailNotificationsPageRepository.EmailRuleRow row)
+    private async Task DeleteRuleAsync(EmailNotificationRule row)
     {
         var confirm = await DialogService.ShowMessageBoxAsync(
             L["Shared_Button_Delete"],

@@ -1,6 +1,7 @@
 using System.Data;
 using Sydara.Initialize;
 using Dapper;
+using Sydara.Email;
 
 namespace Sydara.Components.Pages.Settings;
 
@@ -159,8 +160,8 @@ internal static class EmailNotificationsPageRepository
 		await using var conn = appDb.CreateConnection("emailSettingsLoadAll");
 		await conn.OpenAsync();
 
-		var profiles = (await conn.QueryAsync<EmailProfileRow>(SelectProfiles)).ToList();
-		var rules = (await conn.QueryAsync<EmailRuleRow>(SelectRules)).ToList();
+		var profiles = (await conn.QueryAsync<EmailSettingsProfile>(SelectProfiles)).ToList();
+		var rules = (await conn.QueryAsync<EmailNotificationRule>(SelectRules)).ToList();
 		return new EmailNotificationsLoadResult(profiles, rules);
 	}
 
@@ -236,8 +237,8 @@ internal static class EmailNotificationsPageRepository
 	/// querying again.
 	/// </summary>
 	internal sealed record EmailNotificationsLoadResult(
-		IReadOnlyList<EmailProfileRow> Profiles,
-		IReadOnlyList<EmailRuleRow> Rules);
+		IReadOnlyList<EmailSettingsProfile> Profiles,
+		IReadOnlyList<EmailNotificationRule> Rules);
 
 	/// <summary>
 	/// Mirrors the SelectProfiles columns by name; it has no password property, matching that

@@ -6,11 +6,8 @@ namespace Sydara.Components.Pages.Settings;
 /// <summary>
 /// Supplies the shared localizer to the settings pages in this namespace.
 /// </summary>
-public class _Imports
+public partial class _Imports
 {
-    protected void Execute()
-    {
-    }
 
     [Microsoft.AspNetCore.Components.Inject] private IStringLocalizer<SharedResource> L { get; set; } = null!;
 }

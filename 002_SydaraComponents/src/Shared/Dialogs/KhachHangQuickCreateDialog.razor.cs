@@ -1,9 +1,7 @@
 using Sydara.Components.HoaDonLe;
-using Sydara.Components.Shared.Grid;
 using Sydara.Initialize;
 using Sydara.Resources;
 using Sydara.Schema;
-using Sydara.Schema.Excel;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.Extensions.Localization;

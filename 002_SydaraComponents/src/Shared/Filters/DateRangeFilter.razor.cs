@@ -65,7 +65,7 @@ public class DateRangeFilter : ComponentBase
         builder.OpenComponent<MudButton>(3);
         builder.AddComponentParameter(4, "Variant", Variant.Outlined);
         builder.AddComponentParameter(5, "Color", Color.Default);
-        builder.AddComponentParameter(6, "Margin", "Margin.Dense");
+        builder.AddComponentParameter(6, "Size", Size.Small);
         builder.AddComponentParameter(7, "StartIcon", ClockIcon);
         builder.AddComponentParameter(8, "EndIcon", ArrowDownIcon);
         builder.AddComponentParameter(9, "Disabled", Disabled);

@@ -1,5 +1,3 @@
-using Sydara.Components.Shared.Extensions;
-using Sydara.Components.Shared.Formatting;
 using Sydara.Schema;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
@@ -254,7 +252,7 @@ public class EntityFieldEditor : ComponentBase
             builder.AddComponentParameter(58, "ValueChanged", EventCallback.Factory.Create<decimal?>(this, OnNumberChangedAsync));
             // OnFocus is a plain delegate, so setting the flag does not trigger a re-render; the
             // key is evaluated again only on the next render.
-            builder.AddComponentParameter(59, "OnFocus", new Func<bool>(() => _isFocused = true));
+            builder.AddAttribute(59, "onfocus", new Action(() => _isFocused = true));
             builder.AddComponentParameter(60, "OnBlur", EventCallback.Factory.Create<FocusEventArgs>(this, () => { _isFocused = false; }));
             // The key changes with the stored value when the field is disabled or, while
             // unfocused, when the column has a DetailAggregate, so the numeric field is rebuilt

@@ -1,4 +1,3 @@
-using Sydara.Application.Navigation;
 using Sydara.Prints;
 using Sydara.Schema;
 using Microsoft.AspNetCore.Components;
@@ -25,9 +24,9 @@ public partial class EntityList : ComponentBase, IDisposable
             Page: page,
             PageSize: pageSize,
             Search: string.IsNullOrWhiteSpace(_masterSearch) ? null : _masterSearch,
-            FixedFilter: null,
-            OrderByDesc: false,
-            ActiveOnly: !_masterListActiveOnly)
+            SortColumn: null,
+            SortDescending: false,
+            IncludeSoftDeleted: !_masterListActiveOnly)
         {
             FixedListFilters = BuildRuntimeMasterFixedListFilters()
         };
@@ -118,8 +117,8 @@ public partial class EntityList : ComponentBase, IDisposable
 
 
             var bytes = await ExcelTemplateReportService.TryGenerateEntityTemplateFromEmbeddedAsync(
-                preferListTemplate: true,
-                fallbackColumns: cols);
+                listTemplate: true,
+                columns: cols);
 
             if (bytes is null || bytes.Length == 0)
             {

@@ -489,7 +489,7 @@ public partial class EntityList : ComponentBase, IDisposable
         builder.AddComponentParameter(327, "ColumnSetupSchema", _masterSchema);
         builder.AddComponentParameter(328, "Loading", _loading);
         builder.AddComponentParameter(329, "LoadingText", (string)L["Shared_Loading"]);
-        builder.AddComponentParameter(330, "SortColumn", "_masterSortColumn");
+        builder.AddComponentParameter(330, "SortColumn", _masterSortColumn);
         builder.AddComponentParameter(331, "SortDescending", _masterSortDescending);
         builder.AddComponentParameter(332, "OnSortHeaderClick", EventCallback.Factory.Create<EntityColumn>(this, OnMasterSortHeaderClickAsync));
         builder.AddComponentParameter(333, "EnableColumnFilter", false);

@@ -1,10 +1,7 @@
 using System.Text.Json;
 using Sydara.Components.Shared;
-using Sydara.Components.Shared.EntitySearch;
-using Sydara.Components.Views.DetailView;
 using Sydara.Initialize;
 using Sydara.Prints;
-using Sydara.Prints.Templates.ListView;
 using Sydara.Schema;
 using Sydara.Services;
 using Sydara.Settings;
@@ -18,7 +15,6 @@ using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
 using Microsoft.JSInterop;
 using MudBlazor;
-using SydaraDialogResult = Sydara.Components.Shared.SydaraDialogResult;
 
 namespace Sydara.Components.Views.ListView;
 
@@ -304,12 +300,12 @@ public partial class EntityList : ComponentBase, IDisposable
 
         var inserted = 0;
         var updated = 0;
-        await using var conn = await Repository.AcquireConnectionAsync(operationName: "importMasterRows");
+        await using var conn = await Repository.AcquireConnectionAsync(connectionName: "importMasterRows");
         foreach (var row in rows)
         {
             var pkValue = row.GetPrimaryKeyValue(_masterSchema)?.Trim() ?? "";
             if (!string.IsNullOrWhiteSpace(pkValue) &&
-                await Repository.GetByPrimaryKeyAsync(_masterSchema, pkValue, conn, forceMasterDatabase: true) is not null)
+                await Repository.GetByPrimaryKeyAsync(_masterSchema, pkValue, conn, includeSoftDeleted: true) is not null)
             {
                 await Repository.UpdateAsync(_masterSchema, pkValue, row, conn);
                 updated++;

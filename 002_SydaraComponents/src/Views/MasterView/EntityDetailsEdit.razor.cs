@@ -34,6 +34,7 @@ public partial class EntityDetailsEdit : ComponentBase, IDisposable
     [Inject] private IDialogService DialogService { get; set; } = default!;
     [Inject] private IFormProvider FormProvider { get; set; } = default!;
     [Inject] private IAuditLogWriter AuditLogWriter { get; set; } = default!;
+    [Inject] private IEmailNotificationQueue EmailNotificationQueue { get; set; } = default!;
     [Inject] private IStringLocalizer<Sydara.Resources.SharedResource> L { get; set; } = default!;
     [Inject] private EntityRowPrefillStore PrefillStore { get; set; } = default!;
 
@@ -187,7 +188,7 @@ public partial class EntityDetailsEdit : ComponentBase, IDisposable
         _linkedCategoryIsCreate = false;
         try
         {
-            var row = await Repository.GetByPrimaryKeyAsync(categorySchema, pkVal, allowShowHidden: false);
+            var row = await Repository.GetByPrimaryKeyAsync(categorySchema, pkVal, includeSoftDeleted: false);
             // A missing row opens an empty form in edit mode, and saving it then fails the key
             // check.
             _linkedCategoryModel = row != null ? new EntityRow(row) : new EntityRow();
@@ -667,7 +668,7 @@ public partial class EntityDetailsEdit : ComponentBase, IDisposable
                 var pk = PrimaryKey!.Trim();
                 // The master row and default price list are fetched in parallel; hidden rows may
                 // be opened here by key.
-                var masterRowTask = Repository.GetByPrimaryKeyAsync(_masterSchema, pk, allowShowHidden: true);
+                var masterRowTask = Repository.GetByPrimaryKeyAsync(_masterSchema, pk, includeSoftDeleted: true);
                 var maBgTask = ResolveDefaultMaBGAsync();
                 await Task.WhenAll(masterRowTask, maBgTask);
                 var row = await masterRowTask;
@@ -1299,6 +1300,8 @@ public partial class EntityDetailsEdit : ComponentBase, IDisposable
 
             // The after-save callback receives copies, so handlers cannot alter the editor's rows.
             var saveCtx = BuildSaveContext();
+            if (saveCtx != null)
+                await EmailNotificationQueue.TryEnqueueAfterMasterSaveAsync(saveCtx);
             if (saveCtx != null && OnAfterSaveAsync.HasDelegate)
                 await OnAfterSaveAsync.InvokeAsync(saveCtx);
 

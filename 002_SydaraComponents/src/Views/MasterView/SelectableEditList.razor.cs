@@ -2,7 +2,6 @@ using Sydara.Components.Shared;
 using Sydara.Components.Shared.Forms;
 using Sydara.Resources;
 using Sydara.Schema;
-using Sydara.Schema.Actions;
 using MudBlazor;
 using System.Text.Json;
 using Microsoft.AspNetCore.Components;

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Sydara.Components.Shared;
 using Sydara.Components.Shared.Forms;
 using Sydara.Email;
-using Sydara.Extensions;
 using Sydara.Initialize;
 using Sydara.Resources;
 using Sydara.Schema;
@@ -295,13 +294,13 @@ namespace Sydara.Components.Views.MasterView
                     [_schema.DetailMasterPkParamName] = masterPk
                 };
                 var page = await Repository.ListPagedAsync(new EntityListRequest(
-                        EntitySchema: _detailSchema,
+                        Schema: _detailSchema,
                         Page: 1,
                         PageSize: pageSize,
                         Search: null,
-                        OrderBy: null,
-                        OrderByDescending: false,
-                        FilterEmailNotificationsOnly: false)
+                        SortColumn: null,
+                        SortDescending: false,
+                        IncludeSoftDeleted: false)
                 {
                     SqlParameters = detailParams,
                 });
@@ -678,6 +677,7 @@ namespace Sydara.Components.Views.MasterView
                     var saveContext = BuildSaveContext();
                     if (saveContext != null)
                     {
+                        await EmailNotificationQueue.TryEnqueueAfterMasterSaveAsync(saveContext);
                         if (OnAfterSaveAsync.HasDelegate)
                             await OnAfterSaveAsync.InvokeAsync(saveContext);
                     }

@@ -1,0 +1,9 @@
+namespace Sydara.Components.Shared;
+
+/// <summary>How <see cref="FieldSetupMenu"/> shows its trigger.</summary>
+public enum FieldSetupTriggerStyle
+{
+    Button,
+    Icon,
+    MenuItem
+}

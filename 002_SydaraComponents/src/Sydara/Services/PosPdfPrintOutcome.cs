@@ -1,0 +1,8 @@
+namespace Sydara.Services;
+
+public enum PosPdfPrintOutcome
+{
+  Success,
+  SilentPrintFailed,
+  UsePrintDialog
+}
