@@ -1,30 +1,32 @@
-using System.Security.Claims;
 using Microsoft.Data.SqlClient;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
-using Sydara.Application.Services.Auth;
-using Sydara.Auth;
+using Microsoft.Maui.Hosting;
 using Sydara.Desktop;
-using Sydara.Initialize;
+using Sydara.Maui;
 using Sydara.Schema;
-using Sydara.Settings;
 using Sydara.Stubs.SqlServer;
+
+// Each MauiApp reads the desktop settings folder of the process; the collections run one at a time so
+// that no other test's app (and its start-up migration) meets this fixture's profile.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Sydara.Tests;
 
 /// <summary>
-/// The app as a new user meets it: the SQL stand-in on a free loopback port, a database profile saved
-/// through the app's DesktopSettingsService (app data in a temp folder via XDG_DATA_HOME, which
-/// DesktopPaths' LocalApplicationData follows), the database made by the app's own migrator.
+/// The app as a new user meets it: the SQL stand-in on a free loopback port, the app from
+/// MauiProgram.CreateMauiApp() with its app data in a temp folder (XDG_DATA_HOME, which DesktopPaths'
+/// LocalApplicationData follows), a database profile saved through the app's DesktopSettingsService,
+/// and the database made by the app's own migrator.
 /// </summary>
 public sealed class AppFixture : IAsyncLifetime
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("sydara-tests-").FullName;
+    private readonly string? _xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
     private TdsServer? _server;
+    private MauiApp? _app;
 
-    public IServiceProvider Services { get; private set; } = null!;
+    public IServiceProvider Services => _app!.Services;
     public string ConnectionString { get; private set; } = "";
 
     public async Task InitializeAsync()
@@ -35,60 +37,24 @@ public sealed class AppFixture : IAsyncLifetime
         settings.Logins["sa"] = password;
         _server = new TdsServer(settings);
         _server.Start();
-        // As /desktop/setup builds it.
-        ConnectionString = new SqlConnectionStringBuilder
+        _app = MauiProgram.CreateMauiApp();
+
+        // As /desktop/setup builds and saves it; the new database is made by the migrator.
+        var cs = ConnectionString = new SqlConnectionStringBuilder
         {
             DataSource = "127.0.0.1," + _server.Port, InitialCatalog = "SydaraTest",
             TrustServerCertificate = true, IntegratedSecurity = false, UserID = "sa", Password = password,
         }.ConnectionString;
-
-        Services = BuildServices();
-        Services.GetRequiredService<DesktopSettingsService>().SaveMauiDatabaseSetup("Test", ConnectionString);
-        Assert.True(await MenuSchemaDbMigrator.MigrateAsync(ConnectionString, NullLogger.Instance, default, false, true));
-    }
-
-    // Until 003 builds: the 001 registrations MauiProgram makes for these jobs.
-    private static ServiceProvider BuildServices()
-    {
-        var s = new ServiceCollection().AddLogging();
-        s.AddSingleton<IConfiguration>(new ConfigurationBuilder().Build());
-        s.AddSingleton<IDesktopSettingsDocumentStore, PlainTextDesktopSettingsDocumentStore>();
-        s.AddSingleton<DesktopSettingsService>();
-        s.AddSingleton<IAppDbBaseConnectionProvider, ProfileConnections>();
-        s.AddSingleton<ICurrentUserAccessor, NoUser>();
-        s.AddSingleton<IAuthPrincipalUpdater, NullAuthPrincipalUpdater>();
-        s.AddSingleton<SchemaLoader>().AddSingleton<NavMenuProvider>().AddSingleton<SchemaProvider>();
-        s.AddScoped<AppDatabase>().AddScoped<EntityRepository>();
-        s.AddScoped<IEntityRepository>(sp => sp.GetRequiredService<EntityRepository>());
-        s.AddScoped<IAuthUserRepository, AppDbSysUserAuthRepository>();
-        s.AddScoped<IAuthSessionStore, WebApiAuthSessionStore>();
-        s.AddScoped<IPasswordHasher, DesktopSha256PasswordHasher>();
-        s.AddScoped<ICredentialSignInHandler, CredentialSignInHandler>();
-        s.AddScoped<IGridColumnProvider, GridColumnProvider>();
-        s.AddScoped<ISchemaMenuRepository, SchemaMenuRepository>();
-        s.AddScoped<INavMenuRepository, NavMenuRepository>();
-        return s.BuildServiceProvider();
-    }
-
-    private sealed class ProfileConnections(DesktopSettingsService settings) : IAppDbBaseConnectionProvider
-    {
-        public (string appDbBaseConnectionString, string masterDbBaseConnectionString) GetBaseConnectionStrings()
-        {
-            var cs = settings.GetFallbackAppConnectionString() ?? "";
-            return (cs, cs);
-        }
-    }
-
-    private sealed class NoUser : ICurrentUserAccessor
-    {
-        public ClaimsPrincipal? User => null;
+        Services.GetRequiredService<DesktopSettingsService>().SaveMauiDatabaseSetup("Test", cs);
+        Assert.True(await MenuSchemaDbMigrator.MigrateAsync(cs, NullLogger.Instance, default, false, true));
     }
 
     public Task DisposeAsync()
     {
-        (Services as IDisposable)?.Dispose();
+        _app?.Dispose();
         SqlConnection.ClearAllPools();
         _server?.Dispose();
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _xdg);
         try { Directory.Delete(_dir, true); } catch (IOException) { }
         return Task.CompletedTask;
     }

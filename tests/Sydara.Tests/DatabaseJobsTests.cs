@@ -1,5 +1,6 @@
 using System.Globalization;
 using Dapper;
+using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.DependencyInjection;
 using Sydara.Application.Services.Auth;
@@ -29,6 +30,8 @@ public sealed class DatabaseJobsTests(AppFixture app) : IDisposable
         var signIn = Get<ICredentialSignInHandler>();
         Assert.Equal(CredentialSignInFailureKind.InvalidCredentials, (await signIn.SignInAsync("admin", "wrong", false)).Failure);
         Assert.True((await signIn.SignInAsync("admin", "admin", true)).Success);
+        var principal = (await Get<AuthenticationStateProvider>().GetAuthenticationStateAsync()).User;
+        Assert.Equal(("admin", "3"), (principal.FindFirst("Username")?.Value, principal.FindFirst("GroupType")?.Value));
         // Remember me keeps a session the next start can restore.
         Assert.True(Get<DesktopSettingsService>().TryGetRememberedDesktopLogin(out var user, out var sessionId));
         Assert.Equal("admin", user);
@@ -66,7 +69,7 @@ public sealed class DatabaseJobsTests(AppFixture app) : IDisposable
     }
 
     /// <summary>As EntityDetailsEdit saves a new invoice: master insert (counters), lines, reload by @masterPk, totals, master update, posting.</summary>
-    private async Task<EntityRow> SaveInvoiceAsync(string maKH, params (string Hang, decimal SoLuong, decimal Gia)[] lines)
+    private async Task<(EntityRow Master, List<EntityRow> Lines)> SaveInvoiceAsync(string maKH, params (string Hang, decimal SoLuong, decimal Gia)[] lines)
     {
         var hdb = await Schema("HoaDonBan");
         var detail = hdb.Detail!;
@@ -98,18 +101,17 @@ public sealed class DatabaseJobsTests(AppFixture app) : IDisposable
 
         await Repo.UpdateAsync(hdb, id1, master);
         await Repo.InvokeGhiSoAsync(hdb, master, id1);
-        master["Lines"] = saved;
-        return master;
+        return (master, saved);
     }
 
     [Fact]
     public async Task Sales_invoice_with_two_lines_is_numbered_totalled_and_listed()
     {
         await Repo.InsertAsync(await Schema("KhachHang"), new EntityRow { ["MaKH"] = "KH-HD", ["TenKH_V"] = "Cửa hàng Bình Minh" });
-        var inv = await SaveInvoiceAsync("KH-HD", ("SP-A", 2, 15000), ("SP-B", 1, 30000));
+        var (inv, lines) = await SaveInvoiceAsync("KH-HD", ("SP-A", 2, 15000), ("SP-B", 1, 30000));
         var hdb = await Schema("HoaDonBan");
         var id1 = inv.GetPrimaryKeyValue(hdb)!;
-        Assert.Equal(2, ((List<EntityRow>)inv["Lines"]!).Count);
+        Assert.Equal(2, lines.Count);
         Assert.Matches("^HDBH\\d{6}$", inv.GetValue("ID2"));
 
         var reopened = (await Repo.GetByPrimaryKeyAsync(hdb, id1))!;
@@ -180,8 +182,8 @@ public sealed class DatabaseJobsTests(AppFixture app) : IDisposable
     [Fact]
     public async Task Consecutive_invoices_get_consecutive_numbers_and_a_cancelled_one_leaves_the_list()
     {
-        var a = await SaveInvoiceAsync("KH-SEQ", ("SP-A", 1, 1000));
-        var b = await SaveInvoiceAsync("KH-SEQ", ("SP-A", 1, 1000));
+        var (a, _) = await SaveInvoiceAsync("KH-SEQ", ("SP-A", 1, 1000));
+        var (b, _) = await SaveInvoiceAsync("KH-SEQ", ("SP-A", 1, 1000));
         int No(EntityRow r) => int.Parse(r.GetValue("ID2")[4..]);
         Assert.Equal(No(a) + 1, No(b));
         Assert.NotEqual(a.GetValue("ID1"), b.GetValue("ID1"));

@@ -4,6 +4,9 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Sydara.Tests;
 
+// MAUI's app builder (UseMauiApp) edits static handler mappers: tests that build the MauiApp share
+// this collection so that xunit runs them one at a time.
+[Collection("MauiApp")]
 public class StartupTests
 {
     /// <summary>
