@@ -75,6 +75,7 @@ public static class MauiProgram
         services.AddHttpClient("License");
         services.Configure<AppUpdateOptions>(builder.Configuration.GetSection("AppUpdate"));
         services.Configure<EmailOutboxWorkerOptions>(builder.Configuration.GetSection("EmailOutbox"));
+        services.Configure<EmailSystemOptions>(builder.Configuration.GetSection("Email"));
 
         // The app, its window page and what the app and every web view share (singletons).
         services.AddSingleton<MainPage>();
@@ -126,6 +127,9 @@ public static class MauiProgram
         services.AddScoped<IHoaDonBanPromotionService, HoaDonBanPromotionService>();
         services.AddScoped<IFormProvider, FormProvider>();
         services.AddScoped<IEmailNotificationQueue, SqlEmailNotificationQueue>();
+        services.AddScoped<IEmailOutboxStore, SqlEmailOutboxStore>();
+        services.AddScoped<IEmailSettingsResolver, SqlEmailSettingsResolver>();
+        services.AddScoped<IEmailOutboxSender, SmtpEmailOutboxSender>();
         services.AddScoped<ISysNotifyService, SysNotifyService>();
         services.AddScoped<PdfTemplateProvider>();
         services.AddScoped<SysReportExcelTemplateService>();
@@ -145,6 +149,7 @@ public static class MauiProgram
         GlobalExceptionHandler.Initialize(app.Services.GetRequiredService<ILoggerFactory>());
         app.Services.GetRequiredService<MauiMenuSchemaMigrationStarter>().StartInBackground();
         app.Services.GetRequiredService<MauiLicenseMachineRegistrationStarter>().StartInBackground();
+        app.Services.GetRequiredService<MauiEmailOutboxStarter>().StartInBackground();
         return app;
     }
 }

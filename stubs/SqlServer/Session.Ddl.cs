@@ -155,6 +155,20 @@ public sealed partial class Session
                 DdlDone();
                 return true;
             case CreateDatabaseStatement c:
+                if (c.AttachMode is AttachMode.Attach or AttachMode.AttachRebuildLog)
+                {
+                    // The file is a database in this stand-in's own format (as CreateDatabase makes it). A path
+                    // that is not on this machine (a container path) is looked up by name in the data folder.
+                    var path = c.FileGroups.SelectMany(g => g.FileDeclarations).SelectMany(f => f.Options)
+                        .OfType<FileNameFileDeclarationOption>().Select(o => o.OSFileName.Value).FirstOrDefault() ?? "";
+                    var file = File.Exists(path) ? path : Path.Combine(Engine.DataFolder, Path.GetFileName(path));
+                    if (Engine.DatabaseId(c.DatabaseName.Value) != null)
+                        throw new SqlError(1801, $"Database '{c.DatabaseName.Value}' already exists. Choose a different database name.");
+                    if (!File.Exists(file))
+                        throw new SqlError(5120, $"Unable to open the physical file \"{path}\". Operating system error 2: \"2(The system cannot find the file specified.)\".", 101);
+                    File.Copy(file, Path.Combine(Engine.DataFolder, c.DatabaseName.Value + ".sqlite"));
+                    return true;
+                }
                 if (c.AttachMode != AttachMode.None || c.FileGroups.Count > 0)
                     throw new SqlError(5120, $"Unable to open the physical file for database '{c.DatabaseName.Value}'. The stand-in keeps databases as SQLite files and cannot attach .mdf files.", 101);
                 Engine.CreateDatabase(c.DatabaseName.Value);

@@ -1,6 +1,16 @@
+using System.Reflection;
 using System.Text.Json;
+using Bunit;
+using Dapper;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using MudBlazor;
+using MudBlazor.Services;
 using Sydara.Audit;
+using Sydara.Components.Pages.Entity;
 using Sydara.Components.Shared;
+using Sydara.Components.Views.MasterView;
+using Sydara.Initialize;
 using Sydara.Schema;
 using Sydara.Services;
 
@@ -121,5 +131,182 @@ public class EntityScreensTests
         var schema = new EntitySchema { Columns = [new() { Name = "Ma" }, new() { Name = "TenHienThi", Persist = false }] };
         Assert.Equal(["Ma", "TenHienThi"], schema.EnumerateFormColumns(true).Select(c => c.Name));
         Assert.Equal(["Ma"], EntityFormColumns.EnumerateFormColumns(schema, requirePhysicalBinding: true).Select(c => c.Name));
+    }
+}
+
+/// <summary>The schema-driven screens on the database the app's migrator made, with the app's own services.</summary>
+[Collection(nameof(AppFixture))]
+public sealed class EntityScreensDatabaseTests(AppFixture app) : IDisposable
+{
+    private readonly IServiceScope _scope = app.Services.CreateScope();
+    private T Get<T>() where T : notnull => _scope.ServiceProvider.GetRequiredService<T>();
+    public void Dispose() => _scope.Dispose();
+
+    [Fact]
+    public async Task DesignerSchemasOverlayTheEmbeddedOnesAndCustomItemsJoinTheMenu()
+    {
+        var schemas = Get<ISchemaMenuRepository>();
+        var menus = Get<INavMenuRepository>();
+        var before = (await menus.GetRuntimeMenusAsync("test")).MenuGroups;
+        var embedded = (await schemas.ResolveEntitySchemaAsync("HoaDonBan"))!;
+        Assert.False(embedded.Columns.Single(c => c.Name == "ID2").Editable);
+        await Assert.ThrowsAsync<KeyNotFoundException>(() => schemas.ResolveEntitySchemaAsync("BcThu"));
+
+        // The designer saves every group it loaded plus a new one, with a custom report entity and
+        // an edited copy of an embedded schema that tries to make a read-only column editable.
+        var edited = JsonSerializer.Deserialize<EntitySchema>(JsonSerializer.Serialize(embedded))!;
+        edited.Columns.Single(c => c.Name == "ID2").Editable = true;
+        var custom = """{"title":"Báo cáo thử","listType":"report","tableName":"S00T_HangHoa","primaryKey":"MaHang","columns":[{"name":"MaHang"}],"list":{"sql":"SELECT MaHang FROM dbo.S00T_HangHoa"}}""";
+        var doc = new MenuSchemaDesignerConfigDocument
+        {
+            MenuGroups = [.. before, new DesignerMenuGroupConfig { Id = "thu", Title = "Nhóm thử", Items = [new DesignerMenuItemConfig { EntityKey = "BcThu", Title = "Báo cáo thử", Mode = "custom", Level = 1 }] }],
+            SchemaOverrides = [new() { EntityKey = "BcThu", SchemaJson = custom }, new() { EntityKey = "HoaDonBan", SchemaJson = JsonSerializer.Serialize(edited) }]
+        };
+        try
+        {
+            await menus.SaveMenuSchemaConfigAsync(doc, "admin");
+
+            var report = (await schemas.ResolveEntitySchemaAsync("BcThu"))!;
+            Assert.Equal(("BcThu", "Báo cáo thử", "report"), (report.EntityKey, report.Title, report.ListType));
+            Assert.Equal("Báo cáo thử", (await schemas.LoadRuntimeEntitySchemaAsync("bcthu"))!.Title);
+            Assert.False((await schemas.ResolveEntitySchemaAsync("HoaDonBan"))!.Columns.Single(c => c.Name == "ID2").Editable);
+
+            var group = menus.FindNavMenuGroup("thu");
+            Assert.NotNull(group);
+            Assert.Equal("/thu/BcThu", Assert.Single(group!.Items).Href);
+            var again = (await menus.GetRuntimeMenusAsync("test")).MenuGroups;
+            Assert.Equal(before.Select(g => g.Id).Append("thu"), again.Select(g => g.Id));
+        }
+        finally
+        {
+            await menus.SaveMenuSchemaConfigAsync(new MenuSchemaDesignerConfigDocument { MenuGroups = [.. before] }, "admin");
+            await using var conn = Get<AppDatabase>().CreateConnection("test");
+            await conn.ExecuteAsync("DELETE FROM dbo.sys_MenuSchema WHERE EntityKey IN ('BcThu', 'HoaDonBan')");
+        }
+        Assert.Null(menus.FindNavMenuGroup("thu"));
+    }
+
+    private BunitContext Screen(string uri)
+    {
+        var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddMudServices();
+        ctx.Services.AddScoped<EntityNavigation>();
+        ctx.Services.AddFallbackServiceProvider(_scope.ServiceProvider);
+        ctx.AddAuthorization().SetAuthorized("admin");
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo(uri);
+        ctx.Render<MudPopoverProvider>();
+        return ctx;
+    }
+
+    private static T Field<T>(object component, string name) =>
+        (T)component.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(component)!;
+
+    [Fact]
+    public async Task ANewDocumentTakesItsPrefillAndSavesMasterThenDetailsWithAudit()
+    {
+        var token = Get<EntityRowPrefillStore>().Store(
+            new EntityRow { ["MaKH"] = "KH-PF", ["TenKH"] = "Khách điền sẵn", ["GhiChu"] = "từ kiểm kê" },
+            [new EntityRow { ["MaHang"] = "SP-PF", ["MaBienThe"] = "SP-PF", ["TenHang2"] = "Hàng điền sẵn", ["SoLuong"] = "2", ["GiaBan"] = "15000" }]);
+        await using var ctx = Screen("/bh/HoaDonBan/new?prefill=" + token);
+        var page = ctx.Render<MasterEditPage>(p => p.Add(x => x.MenuId, "bh").Add(x => x.EntityKey, "HoaDonBan"));
+        var edit = page.FindComponent<EntityDetailsEdit>();
+        page.WaitForAssertion(() => Assert.Single(Field<List<EntityRow>>(edit.Instance, "_detailRows")), TimeSpan.FromSeconds(20));
+        var model = Field<EntityRow>(edit.Instance, "_model");
+        Assert.Equal(("KH-PF", "từ kiểm kê"), (model.GetValue("MaKH"), model.GetValue("GhiChu")));
+        Assert.Null(Get<EntityRowPrefillStore>().TakePayload(token));
+
+        // Loaders may still re-render the form; the click is taken once the toolbar has settled.
+        await Task.Delay(1000);
+        page.FindAll("button").First(b => b.TextContent.Trim() == "Lưu").Click();
+        page.WaitForAssertion(() => Assert.Contains("/bh/HoaDonBan/edit/", ctx.Services.GetRequiredService<NavigationManager>().Uri), TimeSpan.FromSeconds(20));
+
+        await using var conn = Get<AppDatabase>().CreateConnection("test");
+        var master = await conn.QuerySingleAsync<(string ID1, string ID2)>("SELECT CAST(ID1 AS nvarchar(50)), ID2 FROM dbo.S04T_HOADONBAN_INFO WHERE MaKH = 'KH-PF'");
+        Assert.False(string.IsNullOrWhiteSpace(master.ID2));
+        // The detail row carries the key the master got when it was inserted first.
+        Assert.Equal(2m, await conn.QuerySingleAsync<decimal>("SELECT SoLuong FROM dbo.S04T_HOADONBAN_ITEM WHERE ID1 = @ID1 AND MaHang = 'SP-PF'", new { master.ID1 }));
+        var changes = await conn.QuerySingleAsync<string>("SELECT Changes FROM dbo.sys_AuditLog WHERE Id1 = @ID1 AND Action = 'insert'", new { master.ID1 });
+        var audit = JsonSerializer.Deserialize<AuditData>(changes, new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
+        Assert.Equal("KH-PF", audit.Info["MaKH"].ToString());
+        Assert.Equal("SP-PF", Assert.Single(audit.Items)["MaHang"].ToString());
+        await conn.ExecuteAsync("DELETE FROM dbo.S04T_HOADONBAN_ITEM WHERE ID1 = @ID1; DELETE FROM dbo.S04T_HOADONBAN_INFO WHERE ID1 = @ID1;", new { master.ID1 });
+    }
+
+    [Fact]
+    public async Task TheListShowsActiveRowsNarrowedByTheMenuFixedFilter()
+    {
+        await using (var conn = Get<AppDatabase>().CreateConnection("test"))
+        {
+            await conn.ExecuteAsync("DELETE FROM dbo.S00T_HangHoa WHERE MaHang LIKE 'LST%'");
+            foreach (var (ma, nhom, huy) in new[] { ("LST1", "NL1", false), ("LST2", "NL2", false), ("LST3", "NL1", true) })
+                await conn.ExecuteAsync("INSERT INTO dbo.S00T_HangHoa (MaHang, TenHang_V, DVT, NhomHang, Huy) VALUES (@ma, @ma, N'Cái', @nhom, @huy)", new { ma, nhom, huy });
+        }
+
+        try
+        {
+            await using var ctx = Screen("/dm/HangHoa");
+            var list = ctx.Render<Sydara.Components.Views.ListView.EntityList>(p => p
+                .Add(x => x.EntityKey, "HangHoa").Add(x => x.MasterDetailRoutePrefix, "dm").Add(x => x.FixedFilter, "NhomHang:NL1"));
+            list.WaitForAssertion(() => Assert.Contains("LST1", list.Markup), TimeSpan.FromSeconds(20));
+            Assert.DoesNotContain("LST2", list.Markup);
+            // A soft-deleted row stays out of the active list.
+            Assert.DoesNotContain("LST3", list.Markup);
+        }
+        finally
+        {
+            await using var conn = Get<AppDatabase>().CreateConnection("test");
+            await conn.ExecuteAsync("DELETE FROM dbo.S00T_HangHoa WHERE MaHang LIKE 'LST%'");
+        }
+    }
+
+    [Fact]
+    public async Task ARecordOpensInTheViewItsEntityNames()
+    {
+        await using (var conn = Get<AppDatabase>().CreateConnection("test"))
+        {
+            await conn.ExecuteAsync("DELETE FROM dbo.S00T_KhachHang WHERE MaKH = 'KHVIEW'");
+            await conn.ExecuteAsync("INSERT INTO dbo.S00T_KhachHang (MaKH, TenKH_V, DienThoai, Huy) VALUES ('KHVIEW', N'Cửa hàng Bình An', '0287654321', 0)");
+        }
+
+        try
+        {
+            await using var ctx = Screen("/dm/KhachHang/view/KHVIEW");
+            var page = ctx.Render<EntityViewPage>(p => p.Add(x => x.EntityKey, "KhachHang").Add(x => x.PrimaryKey, "KHVIEW"));
+            page.WaitForAssertion(() => Assert.Contains("Cửa hàng Bình An", page.Markup), TimeSpan.FromSeconds(20));
+            Assert.NotNull(page.FindComponent<Sydara.Components.KhachHang.KhachHangView>());
+        }
+        finally
+        {
+            await using var conn = Get<AppDatabase>().CreateConnection("test");
+            await conn.ExecuteAsync("DELETE FROM dbo.S00T_KhachHang WHERE MaKH = 'KHVIEW'");
+        }
+    }
+
+    [Fact]
+    public async Task AReportSchemaRunsItsSqlAndItsSummary()
+    {
+        await using var conn = Get<AppDatabase>().CreateConnection("test");
+        await conn.ExecuteAsync("DELETE FROM dbo.S00T_HangHoa WHERE MaHang LIKE 'RPT%'");
+        await conn.ExecuteAsync("INSERT INTO dbo.S00T_HangHoa (MaHang, TenHang_V, DVT, NhomHang, Huy) VALUES ('RPT1', N'Bánh', N'Gói', 'RP', 0), ('RPT2', N'Kẹo', N'Gói', 'RP', 0)");
+        await conn.ExecuteAsync("DELETE FROM dbo.sys_MenuSchema WHERE EntityKey = 'BcNhomRP'");
+        await conn.ExecuteAsync("INSERT INTO dbo.sys_MenuSchema (EntityKey, SchemaJson, IsActive) VALUES ('BcNhomRP', @Json, 1)", new
+        {
+            Json = """{"title":"Hàng nhóm RP","listType":"report","tableName":"S00T_HangHoa","primaryKey":"MaHang","columns":[{"name":"MaHang"},{"name":"TenHang_V"}],"list":{"sql":"SELECT MaHang, TenHang_V FROM dbo.S00T_HangHoa WHERE NhomHang = 'RP'","orderBy":"MaHang"},"summary":{"fields":[{"key":"n","label":"Số mặt hàng","type":"rowCount","format":"N0"}]}}"""
+        });
+        try
+        {
+            await using var ctx = Screen("/bh/BcNhomRP");
+            var page = ctx.Render<EntityListPage>(p => p.Add(x => x.MenuId, "bh").Add(x => x.EntityKey, "BcNhomRP"));
+            page.WaitForAssertion(() => Assert.Contains("Kẹo", page.Markup), TimeSpan.FromSeconds(20));
+            Assert.NotNull(page.FindComponent<Sydara.Components.Views.ReportView.ReportList>());
+            Assert.Contains("Bánh", page.Markup);
+            page.WaitForAssertion(() => Assert.Contains("value=\"2\"", page.Markup));
+        }
+        finally
+        {
+            await conn.ExecuteAsync("DELETE FROM dbo.sys_MenuSchema WHERE EntityKey = 'BcNhomRP'");
+            await conn.ExecuteAsync("DELETE FROM dbo.S00T_HangHoa WHERE MaHang LIKE 'RPT%'");
+        }
     }
 }

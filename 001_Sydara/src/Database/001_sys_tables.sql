@@ -138,6 +138,17 @@ CREATE TABLE dbo.sys_MenuSchema (
     UpdatedTime datetime NULL
 );
 GO
+-- Files attached to documents (SysAttachmentService); Kind is AttachmentKind.
+IF OBJECT_ID(N'dbo.sys_Attachment', N'U') IS NULL
+CREATE TABLE dbo.sys_Attachment (
+    Id bigint IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    ID1 nvarchar(100) NOT NULL,
+    Kind int NOT NULL,
+    RelativePath nvarchar(1000) NOT NULL,
+    CreatedDate datetime NULL DEFAULT GETDATE(),
+    CreatedBy nvarchar(100) NULL
+);
+GO
 IF OBJECT_ID(N'dbo.sys_Client', N'U') IS NULL
 CREATE TABLE dbo.sys_Client (
     ClientID nvarchar(200) NOT NULL PRIMARY KEY,

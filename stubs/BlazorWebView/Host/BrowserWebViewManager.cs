@@ -94,7 +94,7 @@ public sealed class BrowserWebViewManager : WebViewManager
     private async Task RunWebViewAsync(WebSocket socket, CancellationToken cancellationToken)
     {
         var outgoing = Channel.CreateUnbounded<string>(new UnboundedChannelOptions { SingleReader = true });
-        Interlocked.Exchange(ref _outgoing, outgoing)?.Writer.TryComplete();
+        var attached = false;
         var sending = Task.Run(async () =>
         {
             await foreach (var message in outgoing.Reader.ReadAllAsync(CancellationToken.None))
@@ -128,6 +128,14 @@ public sealed class BrowserWebViewManager : WebViewManager
                 message.Write(buffer, 0, result.Count);
                 if (result.EndOfMessage)
                 {
+                    if (!attached)
+                    {
+                        // The new page takes over the web view in the renderer's queue, so whatever the
+                        // previous page's renderer still sends goes to the previous tab, not this one.
+                        attached = true;
+                        await Dispatcher.InvokeAsync(() => Interlocked.Exchange(ref _outgoing, outgoing)?.Writer.TryComplete());
+                    }
+
                     // A tab that a newer one replaced (a reload) is no longer the web view's page.
                     if (ReferenceEquals(Volatile.Read(ref _outgoing), outgoing))
                     {

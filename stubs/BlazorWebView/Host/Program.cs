@@ -12,6 +12,7 @@ var appBaseUri = new Uri($"http://127.0.0.1:{port}/");
 var builder = WebApplication.CreateBuilder(args);
 builder.WebHost.UseStaticWebAssets();
 builder.WebHost.UseUrls(appBaseUri.ToString());
+builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
 var web = builder.Build();
 
 using var platform = new HostPlatform(appBaseUri, web.Environment.WebRootFileProvider);

@@ -112,12 +112,17 @@ public partial class EntityList : ComponentBase, IDisposable
         // initial sheet name.
         if (_importOpen && _masterSchema is not null)
         {
-            builder.OpenComponent<ImportListDialog>(504);
+            // An entity's own import dialog (schema.ImportDialogType, e.g. ImportHangHoaDialog) writes its rows itself and reports OnImportCompleted.
+            var importDialogType = _masterSchema.ImportDialogType ?? typeof(ImportListDialog);
+            builder.OpenComponent(504, importDialogType);
             builder.AddComponentParameter(505, "Open", _importOpen);
             builder.AddComponentParameter(506, "OpenChanged", EventCallback.Factory.Create<bool>(this, OnImportOpenChanged));
             builder.AddComponentParameter(507, "Schema", _masterSchema);
             builder.AddComponentParameter(508, "InitialSheetName", _masterSchema.EntityKey);
-            builder.AddComponentParameter(509, "OnRowsImported", EventCallback.Factory.Create<ImportListDialog.ImportRowsBatch>(this, OnImportRowsAsync));
+            if (importDialogType == typeof(ImportListDialog))
+                builder.AddComponentParameter(509, "OnRowsImported", EventCallback.Factory.Create<ImportListDialog.ImportRowsBatch>(this, OnImportRowsAsync));
+            else
+                builder.AddComponentParameter(510, "OnImportCompleted", EventCallback.Factory.Create(this, RefreshMasterAsync));
             builder.CloseComponent();
         }
     }

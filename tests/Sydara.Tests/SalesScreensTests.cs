@@ -1,0 +1,117 @@
+using Bunit;
+using Dapper;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using MudBlazor;
+using MudBlazor.Services;
+using Sydara.BanHang;
+using Sydara.Components.HoaDonLe;
+using Sydara.Components.KhachHang;
+using Sydara.Components.Views.MasterView;
+using Sydara.Initialize;
+using Sydara.Schema;
+
+namespace Sydara.Tests;
+
+/// <summary>The POS, the sales invoice's promotion draft and the customer view, rendered with the app's own services (issue C3).</summary>
+[Collection(nameof(AppFixture))]
+public sealed class SalesScreensTests(AppFixture app) : IAsyncDisposable
+{
+    private readonly IServiceScope _scope = app.Services.CreateScope();
+    private readonly BunitContext _ctx = new();
+
+    private AppDatabase Db => _scope.ServiceProvider.GetRequiredService<AppDatabase>();
+
+    private async Task ExecAsync(string sql)
+    {
+        await using var conn = Db.CreateConnection("test");
+        await conn.ExecuteAsync(sql);
+    }
+
+    private async Task<List<T>> QueryAsync<T>(string sql)
+    {
+        await using var conn = Db.CreateConnection("test");
+        return (await conn.QueryAsync<T>(sql)).ToList();
+    }
+
+    private void UseAppServices()
+    {
+        _ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        _ctx.Services.AddMudServices();
+        _ctx.Services.AddFallbackServiceProvider(_scope.ServiceProvider);
+        _ctx.AddAuthorization().SetAuthorized("admin");
+        _ctx.Render<MudPopoverProvider>();
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await _ctx.DisposeAsync();
+        _scope.Dispose();
+    }
+
+    [Fact]
+    public async Task Pos_sells_two_of_a_gallery_product_and_saves_a_retail_invoice()
+    {
+        await ExecAsync("""
+            INSERT INTO dbo.S00T_HangHoa (MaHang, TenHang_V, DVT, Huy) VALUES ('C3-POS', N'Hàng POS', 'cai', 0);
+            INSERT INTO dbo.S00T_DMGiaBan_Item (MaBG, MaHang, MaHangPrimary, MaDVT, Gia1, Huy) VALUES ('BGLE', 'C3-POS', 'C3-POS', 'cai', 15000, 0);
+            """);
+        UseAppServices();
+        var pos = _ctx.Render<HoaDonLePos>();
+        pos.WaitForAssertion(() => Assert.Contains("Hàng POS", pos.Markup), TimeSpan.FromSeconds(20));
+        for (var i = 0; i < 2; i++)
+            await pos.InvokeAsync(() => pos.FindAll(".cursor-pointer").First(e => e.TextContent.Contains("Hàng POS")).Click());
+        pos.WaitForAssertion(() => Assert.Contains("30.000 đ", pos.Markup));
+
+        var pay = _scope.ServiceProvider.GetRequiredService<Microsoft.Extensions.Localization.IStringLocalizer<Sydara.Resources.SharedResource>>()["HoaDonLe_Pos_Pay"].Value;
+        await pos.InvokeAsync(() => pos.FindAll("button").First(b => b.TextContent.Contains(pay)).Click());
+
+        const string savedSql = "SELECT i.ID1, i.TongTien, i.MaKH, i.SiLe FROM dbo.S04T_HOADONBAN_INFO i WHERE EXISTS (SELECT 1 FROM dbo.S04T_HOADONBAN_ITEM d WHERE d.ID1 = i.ID1 AND d.MaHang = 'C3-POS')";
+        for (var i = 0; i < 50 && (await QueryAsync<string>(savedSql)).Count == 0; i++)
+            await Task.Delay(200);
+        var inv = Assert.Single(await QueryAsync<(string ID1, decimal TongTien, string MaKH, bool SiLe)>(savedSql));
+        Assert.Equal((30000m, "KhachLe", true), (inv.TongTien, inv.MaKH, inv.SiLe));
+        var line = Assert.Single(await QueryAsync<(double SoLuong, decimal GiaBan, decimal ThanhTien)>($"SELECT SoLuong, GiaBan, ThanhTien FROM dbo.S04T_HOADONBAN_ITEM WHERE ID1 = '{inv.ID1}'"));
+        Assert.Equal((2d, 15000m, 30000m), line);
+    }
+
+    [Fact]
+    public async Task Gift_promotion_lands_in_the_sales_invoice_draft_as_a_numbered_line()
+    {
+        await ExecAsync("""
+            INSERT INTO dbo.S07T_ChuongTrinhKM_INFO (ID1, ID2, TenKM_V, LoaiKMai, Huy) VALUES ('C3-KM3', 'C3-KM3', N'Mua 3 tặng 1', 'KMTangHang', 0);
+            INSERT INTO dbo.S07T_ChuongTrinhKM_ITEM (ID1, NhomKM, MaHang, SoLuong, KMai) VALUES ('C3-KM3', 1, 'C3-A', 3, 0);
+            INSERT INTO dbo.S07T_ChuongTrinhKM_ITEM (ID1, NhomKM, MaHang, TenHang, MaDVT, SoLuong, KMai) VALUES ('C3-KM3', 1, 'C3-G', N'Quà', 'cai', 1, 1);
+            """);
+        UseAppServices();
+        var edit = _ctx.Render<EntityDetailsEdit>(p => p.Add(x => x.EntityKey, "HoaDonBan"));
+        edit.WaitForAssertion(() => Assert.Equal(1, edit.Instance.GetDraftDetailRowCount()), TimeSpan.FromSeconds(20));
+        var promotions = _scope.ServiceProvider.GetRequiredService<IHoaDonBanPromotionService>();
+
+        await edit.InvokeAsync(() => edit.Instance.ApplyPromotionDraftAsync(async (ctx, ct) =>
+        {
+            ctx.DetailRows[0]["MaHang"] = ctx.DetailRows[0]["MaBienThe"] = "C3-A";
+            ctx.DetailRows[0]["SoLuong"] = "7";
+            ctx.DetailRows[0]["GiaBan"] = "10";
+            await promotions.ApplyProgramAsync(new ChuongTrinhKhuyenMaiPick("C3-KM3", "KMTangHang", "C3-KM3", ""), ctx, new HoaDonBanPromotionOptions(PatchMoneyAfterQtyChange: true, "GiaBan"), ct);
+        }));
+
+        Assert.Equal((2, 9m, 70m, 3m), (edit.Instance.GetDraftDetailRowCount(), edit.Instance.GetDraftDetailNumericSum("SoLuong"),
+            edit.Instance.GetDraftDetailNumericSum("ThanhTien"), edit.Instance.GetDraftDetailNumericSum("RowOrder")));
+    }
+
+    [Fact]
+    public async Task Customer_view_shows_sales_collected_and_outstanding()
+    {
+        await ExecAsync("""
+            INSERT INTO dbo.S00T_KhachHang (MaKH, TenKH_V, Huy) VALUES ('C3-KH', N'Khách C3', 0);
+            INSERT INTO dbo.S04T_HOADONBAN_INFO (ID1, ID2, NgayLap, MaKH, TenKH, TongTien, TienHang, SiLe, Huy) VALUES ('C3-H1', 'C3-HD1', GETDATE(), 'C3-KH', N'Khách C3', 1234567, 1234567, 0, 0);
+            INSERT INTO dbo.S04T_HOADONBAN_ITEM (ID1, MaHang, MaBienThe, TenHang2, SoLuong, GiaBan, TienHang, ThanhTien) VALUES ('C3-H1', 'C3-A', 'C3-A', N'Hàng A', 1, 1234567, 1234567, 1234567);
+            """);
+        UseAppServices();
+        var view = _ctx.Render<KhachHangView>(p => p.Add(x => x.PrimaryKey, "C3-KH"));
+        view.WaitForAssertion(() => Assert.Equal(4, view.FindAll(".khachhang-metric").Count), TimeSpan.FromSeconds(20));
+        Assert.Contains("1.234.567 đ", view.FindAll(".khachhang-metric")[0].TextContent);
+        Assert.Contains("1.234.567 đ", view.FindAll(".khachhang-metric")[2].TextContent);
+    }
+}
