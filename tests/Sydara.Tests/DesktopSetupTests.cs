@@ -3,10 +3,22 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Authorization;
+using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Localization;
+using MudBlazor;
+using MudBlazor.Services;
 using Sydara.Application.Services.Auth;
 using Sydara.Desktop;
+using Sydara.Initialize;
+using Sydara.Maui.Components.Pages.Desktop;
 using Sydara.Maui.Desktop;
+using Sydara.Maui.Initialize;
+using Sydara.Resources;
+using Sydara.Stubs.SqlServer;
 
 namespace Sydara.Tests;
 
@@ -86,6 +98,54 @@ public sealed class DesktopSetupTests : IDisposable
                 try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { }
             }
         }
+    }
+
+    [Fact]
+    public async Task Setup_page_adds_a_profile_fails_its_test_on_a_wrong_password_saves_it_fixed_and_switches_to_it()
+    {
+        var settings = new ServerSettings { Port = 0, DataFolder = Path.Combine(_dir, "sql") };
+        settings.Logins["sa"] = "Right-1";
+        using var server = new TdsServer(settings);
+        server.Start();
+        using var app = Sydara.Maui.MauiProgram.CreateMauiApp();
+        await app.Services.GetRequiredService<MauiStartupMigrationState>().WaitForInitialMigrationAsync(TimeSpan.FromSeconds(60));
+        var desktop = app.Services.GetRequiredService<DesktopSettingsService>();
+        var ds = "127.0.0.1," + server.Port;
+        // The profile a demo install leaves behind.
+        desktop.SaveMauiDatabaseSetup("Demo", new SqlConnectionStringBuilder { DataSource = ds, InitialCatalog = "master", UserID = "sa", Password = "Right-1", TrustServerCertificate = true }.ConnectionString);
+
+        await using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddMudServices();
+        var l = app.Services.GetRequiredService<IStringLocalizer<SharedResource>>();
+        ctx.Services.AddSingleton(l).AddSingleton(app.Services.GetRequiredService<AuthenticationStateProvider>());
+        ctx.Services.AddFallbackServiceProvider(app.Services);
+        ctx.Render<MudPopoverProvider>();
+        var dialogs = ctx.Render<MudDialogProvider>();
+        var page = ctx.Render<DesktopSetup>();
+        IEnumerable<AngleSharp.Dom.IElement> Button(string text) => page.FindAll("button").Where(b => b.TextContent.Trim() == text);
+
+        Button("Add Connection").Single().Click();
+        dialogs.WaitForElement("input").Input("Second");
+        await dialogs.FindAll("button").Last().ClickAsync(new());
+        var fields = page.FindAll("input.mud-input-slot");
+        fields[0].Input(ds);
+        fields[1].Input("tempdb");
+        fields[2].Input("sa");
+        fields[3].Input("Wrong-1");
+        await Button(l["DesktopSetupTestConnection"]).Single().ClickAsync(new());
+        page.WaitForAssertion(() => Assert.Contains("Login failed for user 'sa'.", page.Find(".mud-alert").TextContent), TimeSpan.FromSeconds(20));
+
+        page.FindAll("input.mud-input-slot")[3].Input("Right-1");
+        await Button(l["DesktopSetupSave"]).Single().ClickAsync(new());
+        page.WaitForAssertion(() => Assert.Equal("Second", desktop.GetActiveMauiProfileName()), TimeSpan.FromSeconds(20));
+        await Button("Switch to Second").Single().ClickAsync(new());
+
+        Assert.EndsWith("/login", ctx.Services.GetRequiredService<NavigationManager>().Uri);
+        var (appDb, _) = app.Services.GetRequiredService<IAppDbBaseConnectionProvider>().GetBaseConnectionStrings();
+        Assert.Equal(desktop.GetProfileConnectionString("Second"), appDb);
+        var user = (await app.Services.GetRequiredService<AuthenticationStateProvider>().GetAuthenticationStateAsync()).User;
+        Assert.Equal((ds, "tempdb"), (user.FindFirst("DataSource")?.Value, user.FindFirst("InitialCatalog")?.Value));
     }
 
     private void Set(string name, string? value)
