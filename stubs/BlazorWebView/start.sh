@@ -6,7 +6,7 @@ set -euo pipefail
 cd "$(dirname "$0")/../.."
 dotnet build stubs/SqlServer/Sydara.SqlServer.csproj -nologo -v q -clp:ErrorsOnly
 dotnet build stubs/BlazorWebView/Host/Sydara.Maui.Host.csproj -nologo -v q -clp:ErrorsOnly
-dotnet stubs/SqlServer/bin/Debug/net10.0/Sydara.SqlServer.dll --port 14330 &
+dotnet stubs/SqlServer/bin/Debug/net10.0/Sydara.SqlServer.dll --port 14330 --database Sydara &
 sql=$!
 trap 'kill $sql 2>/dev/null' EXIT
 cd stubs/BlazorWebView/Host

@@ -189,7 +189,8 @@ public sealed partial class Session : IDisposable
                     throw new SqlError(214, "Procedure expects parameter '@statement' of type 'ntext/nchar/nvarchar'.");
                 foreach (var p in ps.Skip(2))
                     _frame.Vars[p.Name] = new Variable { Type = p.Type.Kind == TypeKind.Unknown ? SqlType.NVarChar(4000) : p.Type, Value = p.Value };
-                RunText(stmt, sink);
+                var fmtOnly = _fmtOnly; // SET inside dynamic SQL ends with it (SqlClient's SchemaOnly sends SET FMTONLY ON in the statement)
+                try { RunText(stmt, sink); } finally { _fmtOnly = fmtOnly; }
                 return 0;
             }
             var args = ps.Select(p => new ProcArg(string.IsNullOrEmpty(p.Name) ? null : p.Name, p.Value, p.Type, false, null)).ToList();

@@ -5,6 +5,7 @@ using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.DependencyInjection;
 using Sydara.Application.Services.Auth;
 using Sydara.Auth;
+using Sydara.Components.Shared;
 using Sydara.Desktop;
 using Sydara.Initialize;
 using Sydara.Schema;
@@ -193,5 +194,19 @@ public sealed class DatabaseJobsTests(AppFixture app) : IDisposable
         var listed = await Repo.ListPagedAsync(new EntityListRequest(hdb, 1, 50, "HDBH", null, false, false));
         Assert.DoesNotContain(listed.Items, r => r.GetValue("ID2") == a.GetValue("ID2"));
         Assert.Contains(listed.Items, r => r.GetValue("ID2") == b.GetValue("ID2"));
+    }
+    [Fact]
+    public async Task Invoice_line_picker_finds_products_after_reading_its_columns()
+    {
+        await Repo.InsertAsync(await Schema("HangHoa"), new EntityRow { ["MaHang"] = "PK01", ["TenHang_V"] = "Bút chì đỏ", ["DVT"] = "Cây" });
+        // A parameterised source: its columns are read schema-only first, then searched on the same connection.
+        var column = new EntityColumn { Name = "MaBienThe", Dropdown = new EntityDropdownDefinition
+        {
+            Source = "SELECT Code = MaHang, Label = TenHang_V FROM dbo.S00T_HangHoa WHERE ISNULL(Huy, 0) = 0 AND @maBG = @maBG",
+            Parameters = { ["maBG"] = "BGLE" },
+        } };
+
+        var option = Assert.Single(await Get<IDropdownDataRepository>().SearchAsync(column, "chì đỏ", default));
+        Assert.Equal(("PK01", "Bút chì đỏ"), (option.Key, option.Display));
     }
 }

@@ -1444,7 +1444,7 @@ public class EntityDetailsGridEditor : ComponentBase, IAsyncDisposable
             builder.AddComponentParameter(16, "ReadOnly", false);
             builder.AddComponentParameter(17, "Bordered", true);
             builder.AddComponentParameter(18, "FixedHeader", true);
-            builder.AddComponentParameter(19, "EditMode", DataGridEditMode.Form);
+            builder.AddComponentParameter(19, "EditMode", DataGridEditMode.Cell);
             builder.AddComponentParameter(20, "EditTrigger", DataGridEditTrigger.OnRowClick);
             builder.AddComponentParameter(21, "RowClick",
                 EventCallback.Factory.Create<DataGridRowClickEventArgs<EntityRow>>(this, OnGridRowClickAsync));
