@@ -123,23 +123,24 @@ public sealed class DesktopSetupTests : IDisposable
         ctx.Render<MudPopoverProvider>();
         var dialogs = ctx.Render<MudDialogProvider>();
         var page = ctx.Render<DesktopSetup>();
-        IEnumerable<AngleSharp.Dom.IElement> Button(string text) => page.FindAll("button").Where(b => b.TextContent.Trim() == text);
+        // Each find and its event run in one renderer turn, so a re-render can't swap the element in between.
+        Task Click(string text) => page.InvokeAsync(() => page.FindAll("button").Single(b => b.TextContent.Trim() == text).Click());
+        Task Type(int field, string value) => page.InvokeAsync(() => page.FindAll("input.mud-input-slot")[field].Input(value));
 
-        Button("Add Connection").Single().Click();
+        await Click("Add Connection");
         dialogs.WaitForElement("input").Input("Second");
-        await dialogs.FindAll("button").Last().ClickAsync(new());
-        var fields = page.FindAll("input.mud-input-slot");
-        fields[0].Input(ds);
-        fields[1].Input("tempdb");
-        fields[2].Input("sa");
-        fields[3].Input("Wrong-1");
-        await Button(l["DesktopSetupTestConnection"]).Single().ClickAsync(new());
+        await dialogs.InvokeAsync(() => dialogs.FindAll("button").Last().Click());
+        await Type(0, ds);
+        await Type(1, "tempdb");
+        await Type(2, "sa");
+        await Type(3, "Wrong-1");
+        await Click(l["DesktopSetupTestConnection"]);
         page.WaitForAssertion(() => Assert.Contains("Login failed for user 'sa'.", page.Find(".mud-alert").TextContent), TimeSpan.FromSeconds(20));
 
-        page.FindAll("input.mud-input-slot")[3].Input("Right-1");
-        await Button(l["DesktopSetupSave"]).Single().ClickAsync(new());
+        await Type(3, "Right-1");
+        await Click(l["DesktopSetupSave"]);
         page.WaitForAssertion(() => Assert.Equal("Second", desktop.GetActiveMauiProfileName()), TimeSpan.FromSeconds(20));
-        await Button("Switch to Second").Single().ClickAsync(new());
+        await Click("Switch to Second");
 
         Assert.EndsWith("/login", ctx.Services.GetRequiredService<NavigationManager>().Uri);
         var (appDb, _) = app.Services.GetRequiredService<IAppDbBaseConnectionProvider>().GetBaseConnectionStrings();

@@ -216,9 +216,9 @@ public sealed class EntityScreensDatabaseTests(AppFixture app) : IDisposable
         Assert.Equal(("KH-PF", "từ kiểm kê"), (model.GetValue("MaKH"), model.GetValue("GhiChu")));
         Assert.Null(Get<EntityRowPrefillStore>().TakePayload(token));
 
-        // Loaders may still re-render the form; the click is taken once the toolbar has settled.
+        // Loaders may still re-render the form: the find and the click run in one renderer turn.
         await Task.Delay(1000);
-        page.FindAll("button").First(b => b.TextContent.Trim() == "Lưu").Click();
+        await page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Trim() == "Lưu").Click());
         page.WaitForAssertion(() => Assert.Contains("/bh/HoaDonBan/edit/", ctx.Services.GetRequiredService<NavigationManager>().Uri), TimeSpan.FromSeconds(20));
 
         await using var conn = Get<AppDatabase>().CreateConnection("test");
