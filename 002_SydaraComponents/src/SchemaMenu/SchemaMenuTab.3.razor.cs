@@ -62,7 +62,7 @@ namespace Sydara.Components.SchemaMenu
             return "[" + name.Replace("]", "]]", StringComparison.Ordinal) + "]";
         }
 
-        private static List<DesignerMenuGroupConfig> CloneMenuGroups(IEnumerable<DesignerMenuGroupConfig> source) =>
+        internal static List<DesignerMenuGroupConfig> CloneMenuGroups(IEnumerable<DesignerMenuGroupConfig> source) =>
             source.Select(g => new DesignerMenuGroupConfig
             {
                 Id = g.Id,
