@@ -52,7 +52,8 @@ BEGIN
 END
 GO
 -- Posting: rewrites the ledger rows of document @sID1. Sales invoices (MaNVu HDBH/HDBLe) post
--- stock issues, a receivable line and a general-ledger line; a cancelled invoice posts nothing.
+-- stock issues, a receivable line and a general-ledger line; stock slips post receipts (PNK) or
+-- issues (PXK); a cancelled document posts nothing.
 CREATE OR ALTER PROCEDURE dbo.sys_GhiSo
     @sID1 nvarchar(50),
     @MaNVu nvarchar(50),
@@ -82,6 +83,26 @@ BEGIN
         SELECT ID1, MaKH, NgayLap, TenKH, N'Hóa đơn bán hàng', ID2, N'Hóa đơn', @LoaiCT, ISNULL(TongTien, 0)
         FROM dbo.S04T_HOADONBAN_INFO
         WHERE ID1 = @sID1 AND ISNULL(Huy, 0) = 0;
+    END
+    -- Goods receipt (NhapKho): stock in, to the line's warehouse or the slip's KhoNhap.
+    IF @MaNVu = N'PNK'
+    BEGIN
+        INSERT INTO dbo.S10T_SoHangHoa (ID1, ID2, LoaiPhieu, LoaiCT, NgayLap, MaKH, MaKho, MaHang, MaBienThe, DVT, SLNhap, SLXuat, SoLuong, Gia, DonGia, TienHang)
+        SELECT m.ID1, m.ID2, N'Nhập', @LoaiCT, m.NgayLap, m.MaKH, ISNULL(NULLIF(i.MaKho, N''), m.KhoNhap), i.MaHang, ISNULL(i.MaBienThe, i.MaHang), i.MaDVT,
+               ISNULL(i.SoLuong, 0), 0, ISNULL(i.SoLuong, 0), i.GiaVon, i.GiaVon, i.ThanhTien
+        FROM dbo.S01T_PhieuNXCKho_ITEM i
+        INNER JOIN dbo.S01T_PhieuNXCKho_INFO m ON m.ID1 = i.ID1
+        WHERE m.ID1 = @sID1 AND ISNULL(m.Huy, 0) = 0 AND ISNULL(i.Huy, 0) = 0 AND ISNULL(i.MaHang, N'') <> N'';
+    END
+    -- Goods issue (XuatKho): stock out, from the line's warehouse or the slip's KhoXuat.
+    IF @MaNVu = N'PXK'
+    BEGIN
+        INSERT INTO dbo.S10T_SoHangHoa (ID1, ID2, LoaiPhieu, LoaiCT, NgayLap, MaKH, MaKho, MaHang, MaBienThe, DVT, SLNhap, SLXuat, SoLuong, Gia, DonGia, TienHang)
+        SELECT m.ID1, m.ID2, N'Xuất', @LoaiCT, m.NgayLap, m.MaKH, ISNULL(NULLIF(i.MaKho, N''), m.KhoXuat), i.MaHang, ISNULL(i.MaBienThe, i.MaHang), i.MaDVT,
+               0, ISNULL(i.SoLuong, 0), ISNULL(i.SoLuong, 0), i.GiaVon, i.GiaVon, i.ThanhTien
+        FROM dbo.S01T_PhieuNXCKho_ITEM i
+        INNER JOIN dbo.S01T_PhieuNXCKho_INFO m ON m.ID1 = i.ID1
+        WHERE m.ID1 = @sID1 AND ISNULL(m.Huy, 0) = 0 AND ISNULL(i.Huy, 0) = 0 AND ISNULL(i.MaHang, N'') <> N'';
     END
 END
 GO
