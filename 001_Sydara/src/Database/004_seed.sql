@@ -15,8 +15,6 @@ IF NOT EXISTS (SELECT 1 FROM dbo.S00T_HeThong WHERE MaTS = N'CongNoHDS')
     INSERT INTO dbo.S00T_HeThong (MaTS, TenTS, GiaTri) VALUES (N'CongNoHDS', N'Lấy nợ cũ khách hàng vào hóa đơn bán', N'0');
 IF NOT EXISTS (SELECT 1 FROM dbo.S00T_HeThong WHERE MaTS = N'ApTheoTyLeCKMaster')
     INSERT INTO dbo.S00T_HeThong (MaTS, TenTS, GiaTri) VALUES (N'ApTheoTyLeCKMaster', N'Áp chiết khấu tổng theo tỷ lệ cho từng dòng', N'0');
-IF NOT EXISTS (SELECT 1 FROM dbo.S00T_HeThong WHERE MaTS = N'DiemQuyDoi')
-    INSERT INTO dbo.S00T_HeThong (MaTS, TenTS, GiaTri) VALUES (N'DiemQuyDoi', N'Giá trị quy đổi một điểm thẻ VIP', N'1000');
 IF NOT EXISTS (SELECT 1 FROM dbo.S00T_HeThong WHERE MaTS = N'CanhBaoXuatDuoiMin')
     INSERT INTO dbo.S00T_HeThong (MaTS, TenTS, GiaTri) VALUES (N'CanhBaoXuatDuoiMin', N'Cảnh báo xuất dưới tồn tối thiểu', N'0');
 IF NOT EXISTS (SELECT 1 FROM dbo.S00T_HeThong WHERE MaTS = N'CanhBaoXuatVuotDonHang')

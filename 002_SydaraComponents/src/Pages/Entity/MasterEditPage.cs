@@ -146,6 +146,10 @@ public class MasterEditPage : ComponentBase
         {
             _resolvedForEntityKey = ek;
             _customEditViewType = EditViewResolver.TryResolve(ek);
+            // A form that takes Schema/Model/IsCreate (e.g. TheVipEditView) is no page of its own:
+            // EntityDetailsEdit hosts it as the inline master form.
+            if (MasterFormTypeResolver.TryResolveInlineMasterFormType(_customEditViewType) != null)
+                _customEditViewType = null;
             _resolvedSchemaEditTypeForEntityKey = null;
             // Default: full-page master/detail editor until the schema asks for a single form.
             _useMasterSingle = false;
