@@ -110,7 +110,7 @@ public static class MauiProgram
         services.AddSingleton<NavMenuProvider>();
         services.AddSingleton<SchemaProvider>();
         services.AddSingleton<EncryptionService>();
-        services.AddSingleton<IUploadService>(_ => new LocalUploadService(appDataFolder));
+        services.AddSingleton<IUploadService>(_ => new LocalUploadService(SydaraBlazorWebView.UploadWebRoot));
 
         // Per web view (scoped): the database and everything that reads it.
         services.AddScoped<AppDatabase>();

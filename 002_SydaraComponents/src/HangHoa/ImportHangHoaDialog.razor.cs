@@ -56,11 +56,12 @@ public class ImportHangHoaDialog : ComponentBase
 
     /// <summary>
     /// These price columns are carried through to the rows unchanged, so the repository can write
-    /// them into the chosen price lists.
+    /// them into the chosen price lists; TenNhomHang names the groups the import creates.
     /// </summary>
     private static readonly IReadOnlyDictionary<string, string> PassThroughHeaderMap =
         new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
+            ["TenNhomHang"] = "TenNhomHang",
             ["GiaBan"] = "GiaBan",
             ["GiaLe"] = "GiaLe",
             ["GiaMua"] = "GiaMua"

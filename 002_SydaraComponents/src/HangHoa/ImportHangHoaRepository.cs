@@ -260,13 +260,14 @@ internal static class ImportHangHoaRepository
         for (var i = 0; i < sourceRows.Count; i++)
         {
             p.Add($"MaHang{i}", sourceRows[i].MaHang);
-            p.Add($"MaHang2{i}", sourceRows[i].MaHang2);
+            // "MaHang2_{i}", not "MaHang2{i}": row 1's "MaHang21" would be row 21's "MaHang{i}".
+            p.Add($"MaHang2_{i}", sourceRows[i].MaHang2);
             // TenHang_V falls back to the product code, so an inserted product never gets a NULL
             // name.
             p.Add($"TenHangV{i}", sourceRows[i].TenHangV ?? sourceRows[i].MaHang);
             p.Add($"Dvt{i}", sourceRows[i].Dvt);
             p.Add($"NhomHang{i}", sourceRows[i].NhomHang);
-            valuesList.Add($"(@MaHang{i}, @MaHang2{i}, @TenHangV{i}, @Dvt{i}, @NhomHang{i})");
+            valuesList.Add($"(@MaHang{i}, @MaHang2_{i}, @TenHangV{i}, @Dvt{i}, @NhomHang{i})");
         }
 
         var valuesClause = string.Join(", ", valuesList);

@@ -48,8 +48,11 @@ public sealed class HostPlatform : IPlatformApplication, IDisposable
 
         var blazorWebView = _window.Page!.GetVisualTreeDescendants().OfType<BlazorWebView>().Single();
         var hostPage = blazorWebView.HostPage ?? "wwwroot/index.html";
-        // The web view's root is the host page's folder (wwwroot), which static web assets put at "/".
-        _webViewManager = new BrowserWebViewManager(_mauiApp.Services, _appBaseUri, _staticWebAssets, Path.GetFileName(hostPage));
+        // The web view's root is the host page's folder (wwwroot), which static web assets put at "/";
+        // the files come through the control's CreateFileProvider, as the real handler asks for them.
+        blazorWebView.PlatformFileProvider = _ => _staticWebAssets;
+        var fileProvider = blazorWebView.CreateFileProvider(Path.GetDirectoryName(hostPage) ?? "");
+        _webViewManager = new BrowserWebViewManager(_mauiApp.Services, _appBaseUri, fileProvider, Path.GetFileName(hostPage));
         foreach (var root in blazorWebView.RootComponents)
         {
             _ = _webViewManager.AddRootComponentAsync(

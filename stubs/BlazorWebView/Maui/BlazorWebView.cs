@@ -1,6 +1,8 @@
 // Stand-in for Microsoft.AspNetCore.Components.WebView.Maui.BlazorWebView (package not served here):
-// the control with HostPage, StartPath, RootComponents and TryDispatchAsync. Whoever plays the
-// platform's part (stubs/BlazorWebView/Host) sets WebViewManager, as the real handler does.
+// the control with HostPage, StartPath, RootComponents, CreateFileProvider and TryDispatchAsync. Whoever
+// plays the platform's part (stubs/BlazorWebView/Host) sets PlatformFileProvider and WebViewManager, as the
+// real handler does.
+using Microsoft.Extensions.FileProviders;
 using Microsoft.Maui.Controls;
 
 namespace Microsoft.AspNetCore.Components.WebView.Maui;
@@ -27,6 +29,16 @@ public class BlazorWebView : View
     }
 
     public RootComponentsCollection RootComponents { get; } = new();
+
+    /// <summary>The platform's own file provider for a content root (the host page's folder); set by the platform.</summary>
+    public Func<string, IFileProvider>? PlatformFileProvider { get; set; }
+
+    /// <summary>
+    /// The file provider for the web view's static assets. The default serves the platform's files;
+    /// override it and combine the base result with a CompositeFileProvider to serve more.
+    /// </summary>
+    public virtual IFileProvider CreateFileProvider(string contentRootDir) =>
+        PlatformFileProvider?.Invoke(contentRootDir) ?? new NullFileProvider();
 
     /// <summary>The manager of the running web view; null until the platform attaches one.</summary>
     public WebViewManager? WebViewManager { get; set; }

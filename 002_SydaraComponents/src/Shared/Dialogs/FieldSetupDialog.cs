@@ -48,6 +48,12 @@ public sealed class FieldSetupDialog : ComponentBase
         var meta = EffectiveKey.Length == 0
             ? new Dictionary<string, ColumnDisplayMetadata>()
             : await GridColumns.GetAsync(EffectiveKey, names);
+        // The ticks start from what the grid shows: its columns resolved the way the grid resolves
+        // them (the list columns, or the saved visible ones).
+        var shown = Schema is null || EffectiveKey.Length == 0
+            ? null
+            : (await GridColumns.LoadEntityColumnsAsync(Schema, EffectiveKey, Schema.GetListColumns())).Columns
+                .Select(c => c.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
         _items = names
             .Select((n, i) => (n, i, m: meta.TryGetValue(n, out var m) ? m : null))
             .OrderBy(x => x.m?.DisplayIndex ?? int.MaxValue).ThenBy(x => x.i)
@@ -56,7 +62,7 @@ public sealed class FieldSetupDialog : ComponentBase
                 Name = x.n,
                 Caption = x.m?.HeaderCaption ?? x.n,
                 OriginalCaption = x.m?.HeaderCaption ?? x.n,
-                Visible = x.m?.IsVisible ?? !(Schema?.Columns.FirstOrDefault(c => c.Name == x.n)?.Hidden ?? false)
+                Visible = shown?.Contains(x.n) ?? x.m?.IsVisible ?? !(Schema?.Columns.FirstOrDefault(c => c.Name == x.n)?.Hidden ?? false)
             })
             .ToList();
         _loading = false;

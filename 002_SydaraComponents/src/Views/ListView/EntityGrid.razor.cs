@@ -237,6 +237,10 @@ public class EntityGrid : ComponentBase
         }));
         builder.AddComponentParameter(25, "LoadingContent", (RenderFragment)(content => RenderLoadingStack(content, "pa-4")));
         builder.AddComponentParameter(26, "NoRecordsContent", (RenderFragment)RenderNoRecords);
+        // A click selects the row (SelectedKey), e.g. for the list's PDF print, and shades it.
+        builder.AddComponentParameter(27, "RowClick", EventCallback.Factory.Create<DataGridRowClickEventArgs<EntityRow>>(this, e => OnRowClick.InvokeAsync(e.Item)));
+        builder.AddComponentParameter(28, "RowStyleFunc", new Func<EntityRow, int, string>((row, _) =>
+            SelectedKey is not null && GetRowKey(row) == SelectedKey ? "background-color: var(--mud-palette-action-default-hover);" : ""));
         // GridRenderKey includes _columnsRevision, so a column change rebuilds the data grid
         // instead of diffing against the old column set.
         builder.SetKey(GridRenderKey);
@@ -566,6 +570,14 @@ public class EntityGrid : ComponentBase
 
     [Parameter]
     public EventCallback<EntityRow> OnDelete { get; set; }
+
+    /// <summary>Raised when a row is clicked.</summary>
+    [Parameter]
+    public EventCallback<EntityRow> OnRowClick { get; set; }
+
+    /// <summary>Key (see <see cref="GetRowKey"/>) of the row shown as selected.</summary>
+    [Parameter]
+    public string? SelectedKey { get; set; }
 
     [Parameter]
     public IReadOnlyList<EntityColumn> VisibleColumns { get; set; } = Array.Empty<EntityColumn>();

@@ -277,6 +277,29 @@ public partial class EntityList : ComponentBase, IDisposable
             .ToList();
     }
 
+    /// <summary>editDetail "dialog": rows open, and new rows start, in the quick-edit dialog over the list.</summary>
+    private bool EditsInDetailDialog =>
+        string.Equals(_masterSchema?.EditDetail?.Trim(), "dialog", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>The opened row becomes the selected one.</summary>
+    private async Task OpenDetailDialogAsync(string pkVal)
+    {
+        var row = await Repository.GetByPrimaryKeyAsync(_masterSchema!, pkVal);
+        if (row is null)
+            return;
+        _selectedMasterPk = pkVal;
+        OpenDetailDialog(row, isCreate: false);
+    }
+
+    private void OpenDetailDialog(EntityRow model, bool isCreate)
+    {
+        _detailSchema = _masterSchema;
+        _detailEditModel = model;
+        _detailIsCreate = isCreate;
+        _detailError = null;
+        _detailDialogOpen = true;
+    }
+
     private async Task SaveDetailAsync()
     {
         if (_detailSchema is null || _detailEditModel is null) return;
@@ -297,8 +320,9 @@ public partial class EntityList : ComponentBase, IDisposable
             }
 
             // The dialog closes only after a successful save; on failure it stays open with the
-            // error text.
+            // error text. The list then shows the saved row.
             await CloseDetailDialogAsync();
+            await RefreshMasterAsync();
         }
         catch (Exception ex)
         {

@@ -505,6 +505,9 @@ public partial class EntityList : ComponentBase, IDisposable
         builder.AddComponentParameter(338, "OnEdit", EventCallback.Factory.Create<EntityRow>(this, StartEditMasterAsync));
         builder.AddComponentParameter(339, "OnDelete", EventCallback.Factory.Create<EntityRow>(this, OnGridDelete));
         builder.AddAttribute(340, "RowActions", (RenderFragment<EntityRow>)RenderMasterRowActions);
+        // A clicked row becomes the selected master row that the PDF viewer prints.
+        builder.AddComponentParameter(700, "OnRowClick", EventCallback.Factory.Create<EntityRow>(this, row => _selectedMasterPk = row.GetPrimaryKeyValue(_masterSchema)));
+        builder.AddComponentParameter(701, "SelectedKey", _selectedMasterPk);
         builder.SetKey("master:" + EntityKey);
         builder.CloseComponent();
     }

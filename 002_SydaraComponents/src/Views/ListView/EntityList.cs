@@ -285,7 +285,8 @@ public partial class EntityList : ComponentBase, IDisposable
     private void OnImportOpenChanged(bool open) => _importOpen = open;
 
     /// <summary>
-    /// Each row is looked up by primary key on one shared connection: a found record is updated,
+    /// Each row is looked up by primary key on one shared connection: a found record is updated
+    /// with the sheet's values over its stored ones (columns the sheet lacks keep theirs),
     /// otherwise the row is inserted. A row with a blank key is always inserted. The counts are
     /// written back on the batch for the caller to read.
     /// </summary>
@@ -305,9 +306,11 @@ public partial class EntityList : ComponentBase, IDisposable
         {
             var pkValue = row.GetPrimaryKeyValue(_masterSchema)?.Trim() ?? "";
             if (!string.IsNullOrWhiteSpace(pkValue) &&
-                await Repository.GetByPrimaryKeyAsync(_masterSchema, pkValue, conn, includeSoftDeleted: true) is not null)
+                await Repository.GetByPrimaryKeyAsync(_masterSchema, pkValue, conn, includeSoftDeleted: true) is { } stored)
             {
-                await Repository.UpdateAsync(_masterSchema, pkValue, row, conn);
+                foreach (var kv in row)
+                    stored[kv.Key] = kv.Value;
+                await Repository.UpdateAsync(_masterSchema, pkValue, stored, conn);
                 updated++;
             }
             else

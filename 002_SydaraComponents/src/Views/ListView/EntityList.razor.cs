@@ -118,6 +118,11 @@ public partial class EntityList : ComponentBase, IDisposable
 	{
 		if (string.IsNullOrWhiteSpace(EntityKey))
 			return;
+		if (EditsInDetailDialog)
+		{
+			OpenDetailDialog(EntityQuickEditDialog.CreateBlankCreateModel(_masterSchema!), isCreate: true);
+			return;
+		}
 		Navigation.NavigateToEdit(MasterDetailRoutePrefix, EntityKey, null);
 	}
 
@@ -132,7 +137,11 @@ public partial class EntityList : ComponentBase, IDisposable
 
 		try
 		{
-			await Repository.UpdateAsync(_masterSchema, pk, e.Row);
+			// The list row holds only the list's columns; the stored record takes the one edited
+			// cell, so the update leaves every other column as it is.
+			var stored = await Repository.GetByPrimaryKeyAsync(_masterSchema, pk, includeSoftDeleted: true) ?? e.Row;
+			stored[e.Column.Name] = e.Row.GetValueOrDefault(e.Column.Name);
+			await Repository.UpdateAsync(_masterSchema, pk, stored);
 			Snackbar.Add(L["Shared_Msg_SavedSuccessfully"], Severity.Success);
 		}
 		catch (Exception ex)
@@ -168,6 +177,9 @@ public partial class EntityList : ComponentBase, IDisposable
 			Nav.NavigateTo(redirectPath, forceLoad: false);
 			return Task.CompletedTask;
 		}
+		// editDetail "dialog": the row opens in the quick-edit dialog over the list.
+		if (EditsInDetailDialog)
+			return OpenDetailDialogAsync(pkVal);
 		// A registered view for the entity takes precedence over the generic edit page.
 		if (ViewResolver.TryResolve(_masterSchema.EntityKey) != null)
 			Navigation.NavigateToView(MasterDetailRoutePrefix, EntityKey, pkVal);
