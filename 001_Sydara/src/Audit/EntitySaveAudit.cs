@@ -32,7 +32,8 @@ public static class EntitySaveAudit
 
         return writer.WriteAsync(new AuditLogEntry
         {
-            EntityKey = entityKey,
+            // AuditEntityTypeMap types entities by table (S00T_KhachHang); the screen's key is the fallback.
+            EntityKey = string.IsNullOrWhiteSpace(masterSchema.TableName) ? entityKey : masterSchema.TableName,
             Action = action,
             PrimaryKey = pk.Trim(),
             PayloadJson = JsonSerializer.Serialize(data)

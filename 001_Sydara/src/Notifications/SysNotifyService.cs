@@ -51,6 +51,19 @@ ORDER BY ID DESC;",
     return rows.Select(Map).ToList();
   }
 
+  public async Task AddAsync(long? topic, string? id1, int? actionType, string? title, string? createdUser, CancellationToken cancellationToken = default) {
+    try {
+      await using var conn = _appDb.CreateConnection("sysNotify:add");
+      await conn.OpenAsync(cancellationToken).ConfigureAwait(false);
+      await conn.ExecuteAsync(new CommandDefinition(
+        "INSERT INTO dbo.sys_Notify (Topic, ID1, ActionType, Title, CreatedUser, CreatedTime) VALUES (@Topic, @Id1, @ActionType, @Title, @CreatedUser, @CreatedTime);",
+        new { Topic = topic, Id1 = id1, ActionType = actionType, Title = title, CreatedUser = createdUser, CreatedTime = DateTime.Now },
+        cancellationToken: cancellationToken)).ConfigureAwait(false);
+    } catch (Exception ex) when (ex is not OperationCanceledException) {
+      _log.LogWarning(ex, "sys_Notify write failed for topic {Topic} {Id1}", topic, id1);
+    }
+  }
+
   private SysNotifyItem Map(SysNotifyDbRow row) {
     var fields = ParseEventFields(row.EventData);
     return new SysNotifyItem(

@@ -109,7 +109,15 @@ public sealed class MauiExternalLoginHandoffService : IExternalLoginHandoffServi
         }
 
         var principal = SydaraAuthSessionPrincipal.WithSessionId(SydaraAuthClaims.CreateCookiePrincipal(user), sessionId);
+        // As the password sign-in: the active profile's database claims, and the sign-in event.
+        var active = scope.ServiceProvider.GetService<Sydara.Desktop.DesktopSettingsService>()?.GetActiveMauiProfileName();
+        var database = (await scope.ServiceProvider.GetRequiredService<IAccessibleDatabaseProvider>().GetForUserAsync(user.UserId))
+            .FirstOrDefault(d => string.Equals(d.ProfileName, active, StringComparison.OrdinalIgnoreCase));
+        if (database is not null)
+            principal = principal.WithDatabaseSelection(database.Id, database.DataSource, database.InitialCatalog);
         _principalUpdater.ReplacePrincipal(principal);
+        await scope.ServiceProvider.GetRequiredService<Sydara.Notifications.ISysNotifyService>()
+            .AddAsync(1001, user.Username, null, $"{user.Username} đăng nhập", user.Username);
         return ExternalLoginResult.Ok(LoginRedirect.GetPostLoginPath(query.TryGetValue("returnUrl", out var r) ? r.ToString() : null));
     }
 }

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using Sydara.Audit;
+using Sydara.Email;
 using Sydara.Components.Views.EditView;
 using Sydara.Resources;
 using Sydara.Services;
@@ -30,6 +32,8 @@ public class EntityEditPage : ComponentBase
     [Inject] private IEntityRepository Repository { get; set; } = null!;
     [Inject] private ISchemaMenuRepository SchemaMenuRepository { get; set; } = null!;
     [Inject] private IStringLocalizer<SharedResource> L { get; set; } = null!;
+    [Inject] private IEmailNotificationQueue EmailNotificationQueue { get; set; } = null!;
+    [Inject] private IAuditLogWriter AuditLogWriter { get; set; } = null!;
     private EntitySchema? _schema;
     private EntityRow? _model;
     private bool _isCreate;
@@ -266,6 +270,14 @@ public class EntityEditPage : ComponentBase
             }
 
             _error = null;
+
+            // As the document editors do after a save: the e-mail rules, then the history and its notification.
+            var action = _isCreate ? "insert" : "update";
+            await EmailNotificationQueue.TryEnqueueAfterMasterSaveAsync(new MasterEntitySaveContext
+            {
+                MasterSchema = _schema, Model = new EntityRow(_model), IsCreate = _isCreate, PrimaryKeyValue = pkVal, MenuId = "dm", Action = action
+            });
+            await EntitySaveAudit.WriteMasterDetailAsync(EntityKey, _schema, null, _model, null, action, AuditLogWriter);
 
             // For the entity that stays on the page, a new record reloads at its edit URL so later
             // saves update it instead of inserting again.

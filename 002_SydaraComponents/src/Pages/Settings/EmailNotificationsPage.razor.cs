@@ -121,7 +121,7 @@ public class EmailNotificationsPage : ComponentBase
                     ProfileKey = _profileForm.ProfileKey.Trim(), IsActive = _profileForm.IsActive,
                     SmtpHost = NullIfEmpty(_profileForm.SmtpHost), SmtpPort = _profileForm.SmtpPort,
                     UseSsl = _profileForm.UseSsl, AuthMode = _profileForm.AuthMode.Trim(),
-                    SmtpUser = NullIfEmpty(_profileForm.SmtpUser), PasswordEnc = passwordEnc,
+                    SmtpUser = NullIfEmpty(_profileForm.SmtpUser), SmtpPasswordEnc = passwordEnc,
                     FromAddress = NullIfEmpty(_profileForm.FromAddress), FromName = NullIfEmpty(_profileForm.FromName)
                 });
             }
@@ -143,7 +143,7 @@ public class EmailNotificationsPage : ComponentBase
                     Id = _profileForm.Id, ProfileKey = _profileForm.ProfileKey.Trim(), IsActive = _profileForm.IsActive,
                     SmtpHost = NullIfEmpty(_profileForm.SmtpHost), SmtpPort = _profileForm.SmtpPort,
                     UseSsl = _profileForm.UseSsl, AuthMode = _profileForm.AuthMode.Trim(),
-                    SmtpUser = NullIfEmpty(_profileForm.SmtpUser), PasswordEnc = passwordEnc,
+                    SmtpUser = NullIfEmpty(_profileForm.SmtpUser), SmtpPasswordEnc = passwordEnc,
                     FromAddress = NullIfEmpty(_profileForm.FromAddress), FromName = NullIfEmpty(_profileForm.FromName)
                 });
             }
@@ -256,7 +256,7 @@ public class EmailNotificationsPage : ComponentBase
             {
                 // Passing null here, not passwordEnc, is harmless because this branch only runs
                 // when passwordEnc is already null; the shared parameter object still carries a
-                // PasswordEnc member, set to null, which this update statement is expected to
+                // SmtpPasswordEnc member, set to null, which this update statement is expected to
                 // leave out.
                 await EmailNotificationsPageRepository.UpdateRuleWithoutPasswordAsync(AppDb,
                     BuildRuleParameters(null));
@@ -315,7 +315,7 @@ public class EmailNotificationsPage : ComponentBase
             UseSsl = (bool?)_ruleForm.UseSsl,
             AuthMode = authMode,
             SmtpUser = NullIfEmpty(_ruleForm.SmtpUser),
-            PasswordEnc = passwordEnc,
+            SmtpPasswordEnc = passwordEnc,
             FromAddress = NullIfEmpty(_ruleForm.FromAddress),
             FromName = NullIfEmpty(_ruleForm.FromName),
             ToAddresses = NullIfEmpty(_ruleForm.ToAddresses),
