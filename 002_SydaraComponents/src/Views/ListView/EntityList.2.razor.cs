@@ -85,6 +85,7 @@ public partial class EntityList : ComponentBase, IDisposable
                 createdBy = "";
             var reportKey = _masterSchema.EntityKey.Trim();
 
+            await SeedListTemplateAsync();
             var bytes = await ExcelTemplateReportService.GetOrSeedEntityXlsxTemplateAsync(SysReportListTemplateKey, createdBy);
             var fileName = reportKey + ".xlsx";
             await JS.InvokeVoidAsync(
@@ -109,11 +110,7 @@ public partial class EntityList : ComponentBase, IDisposable
         {
             var reportKey = _masterSchema.EntityKey.Trim();
 
-            var cols = (MasterDisplayColumns.Count > 0 ? MasterDisplayColumns : _masterListColumns)
-                .Select(c => new SysReportExcelTemplateService.TemplateHeaderColumn(
-                    c.Name,
-                    GetMasterHeaderText(c)))
-                .ToList();
+            var cols = ListTemplateHeaderColumns();
 
 
             var bytes = await ExcelTemplateReportService.TryGenerateEntityTemplateFromEmbeddedAsync(
@@ -141,6 +138,28 @@ public partial class EntityList : ComponentBase, IDisposable
         }
     }
 
+    private List<SysReportExcelTemplateService.TemplateHeaderColumn> ListTemplateHeaderColumns() =>
+        (MasterDisplayColumns.Count > 0 ? MasterDisplayColumns : _masterListColumns)
+            .Select(c => new SysReportExcelTemplateService.TemplateHeaderColumn(
+                c.Name,
+                GetMasterHeaderText(c)))
+            .ToList();
+
+    /// <summary>
+    /// The list template ("{EntityKey}_List") is seeded from the shipped list template with this
+    /// list's columns in its header rows, so the blank download, the designer and the filled export
+    /// meet a template whose placeholders name real columns. An existing template is kept.
+    /// </summary>
+    private async Task SeedListTemplateAsync()
+    {
+        if (await ExcelTemplateReportService.TryGetEntityXlsxTemplateFromDatabaseAsync(SysReportListTemplateKey) is not null)
+            return;
+        var bytes = await ExcelTemplateReportService.TryGenerateEntityTemplateFromEmbeddedAsync(listTemplate: true, columns: ListTemplateHeaderColumns());
+        if (bytes is not { Length: > 0 })
+            return;
+        var createdBy = (await AuthStateProvider.GetAuthenticationStateAsync()).User.Identity?.Name?.Trim() ?? "";
+        await ExcelTemplateReportService.SaveEntityXlsxTemplateAsync(SysReportListTemplateKey, bytes, createdBy);
+    }
 
     private string GetMasterPdfFileName()
     {
@@ -182,10 +201,19 @@ public partial class EntityList : ComponentBase, IDisposable
 
     private Task<byte[]?> LoadMasterReportCompanyLogoAsync() => Repository.GetCompanyLogoAsync();
 
-    private void NavigateToCategoryExcelTemplateDesigner()
+    private async Task NavigateToCategoryExcelTemplateDesigner()
     {
         if (_masterSchema is null || string.IsNullOrWhiteSpace(_masterSchema.EntityKey))
             return;
+        try
+        {
+            await SeedListTemplateAsync();
+        }
+        catch (Exception ex)
+        {
+            Snackbar.Add(L["Shared_Msg_Error", ex.Message], Severity.Error);
+            return;
+        }
         // The entity key is URL-escaped because it becomes a path segment; saveAsList asks the
         // designer to store the result as the list template.
         Nav.NavigateTo(

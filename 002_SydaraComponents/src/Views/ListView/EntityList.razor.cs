@@ -530,6 +530,7 @@ public partial class EntityList : ComponentBase, IDisposable
 			var templateLookupKey = SysReportListTemplateKey;
 			_excelProgressPercent = 8;
 			_excelProgressText = L["EntityList_Progress_FetchingDataChunks"];
+			await SeedListTemplateAsync();
 			var resolve = await ResolveListExportTemplateBytesAsync(templateLookupKey);
 			// A cancelled pick ends the export without a message; the finally block still resets
 			// the busy state and the progress.

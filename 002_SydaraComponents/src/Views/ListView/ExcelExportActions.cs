@@ -48,13 +48,13 @@ public sealed class ExcelExportActions : ComponentBase
         builder.AddComponentParameter(5, "ChildContent", (RenderFragment)(m =>
         {
             m.OpenRegion(0);
-            Item(m, "CSV", Icons.Material.Filled.TableView, OnExportCurrentCsv);
+            Item(m, L["ExcelExport_Menu_Csv"], Icons.Material.Filled.TableView, OnExportCurrentCsv);
             if (ShowReportTemplateActions)
             {
-                Item(m, "Excel", Icons.Material.Filled.GridOn, OnReportTemplateFilledExport, ReportTemplateExportDisabled);
-                Item(m, "Excel template (blank)", Icons.Material.Filled.Description, OnReportTemplateBlankDownload);
-                Item(m, "Excel template (generate)", Icons.Material.Filled.AutoFixHigh, OnReportTemplateGenerateTemplate);
-                Item(m, "Excel template designer", Icons.Material.Filled.DesignServices, OnReportTemplateDesignExcel);
+                Item(m, L["ExcelExport_Menu_FilledExcel"], Icons.Material.Filled.GridOn, OnReportTemplateFilledExport, ReportTemplateExportDisabled);
+                Item(m, L["ExcelExport_Menu_BlankTemplate"], Icons.Material.Filled.Description, OnReportTemplateBlankDownload);
+                Item(m, L["ExcelExport_Menu_GenerateTemplate"], Icons.Material.Filled.AutoFixHigh, OnReportTemplateGenerateTemplate);
+                Item(m, L["ExcelExport_Menu_TemplateDesigner"], Icons.Material.Filled.DesignServices, OnReportTemplateDesignExcel);
             }
             m.CloseRegion();
         }));
