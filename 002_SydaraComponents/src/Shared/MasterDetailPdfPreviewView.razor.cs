@@ -31,6 +31,7 @@ public class MasterDetailPdfPreviewView : ComponentBase
     [Inject] private IJSRuntime JS { get; set; } = default!;
     [Inject] private IStringLocalizer<SharedResource> L { get; set; } = default!;
     [Inject] private PdfTemplateProvider TemplateProvider { get; set; } = default!;
+    [Inject] private Sydara.Settings.IGridColumnProvider GridColumnProvider { get; set; } = default!;
 
     [Parameter, EditorRequired] public string EntityKey { get; set; } = "";
     [Parameter, EditorRequired] public string PrimaryKey { get; set; } = "";
@@ -232,7 +233,8 @@ public class MasterDetailPdfPreviewView : ComponentBase
             if (!string.IsNullOrWhiteSpace(_loaiBaoCao))
             {
                 var saved = await TemplateProvider.ListSavedAsync(_loaiBaoCao);
-                _reports = saved.ToList();
+                // Only .json rows are PDF layouts; the entity's Excel templates share its LoaiBaoCao.
+                _reports = saved.Where(r => r.FileReport?.EndsWith(".json", StringComparison.OrdinalIgnoreCase) == true).ToList();
                 // The first saved layout becomes the default selection.
                 if (_reports.Count > 0)
                     _selectedReportId = _reports[0].ID;
@@ -376,6 +378,10 @@ public class MasterDetailPdfPreviewView : ComponentBase
             template = TemplateProvider.GetCached(EntityKey);
         }
         template ??= TemplateProvider.GetCached(EntityKey);
+        // A category has no detail lines, so the sales slip does not fit it: without a saved layout
+        // its record prints its own fields under their captions.
+        if (template is null && _schema.Detail is null)
+            template = await BuildRecordTemplateAsync(_schema);
 
         var (masterRow, detailRows) =
             await MasterDetailPdfPreviewDataLoader.LoadMasterDetailAsync(AppDb, _schema, PrimaryKey, CancellationToken.None);
@@ -390,6 +396,30 @@ public class MasterDetailPdfPreviewView : ComponentBase
             return TemplatePdfRenderer.Render(template, masterRow, detailRows, company, logo, CancellationToken.None, PdfImagePathResolver);
 
         return MasterDetailPdfExport.Build(EntityKey, masterRow, detailRows, company);
+    }
+
+    private async Task<PdfTemplate> BuildRecordTemplateAsync(EntitySchema schema)
+    {
+        var columns = schema.GetFormColumns().Where(c => !c.Hidden).Select(c => c.Name).ToList();
+        var captions = await GridColumnProvider.GetPreferredTranslatedCaptionsAsync(schema.LangKey ?? schema.EntityKey, columns);
+        return new PdfTemplate
+        {
+            EntityKey = EntityKey,
+            Sections =
+            [
+                PdfSectionTypes.CreateDefault(PdfSectionTypes.CompanyHeader),
+                new PdfTemplateSection { Type = PdfSectionTypes.Title, Text = schema.Title ?? EntityKey, FontSize = 15, Bold = true, Align = "Center" },
+                new PdfTemplateSection
+                {
+                    Type = PdfSectionTypes.MasterFields,
+                    LeftFields = columns.Select(c => new PdfFieldBinding
+                    {
+                        Label = captions.TryGetValue(c, out var caption) && !string.IsNullOrWhiteSpace(caption) ? caption : c,
+                        Field = c
+                    }).ToList()
+                }
+            ]
+        };
     }
 
     private async Task SetIframeAsync(byte[] pdfBytes)
