@@ -177,6 +177,8 @@ public class SysGridColumnsEditor : ComponentBase
         builder.AddComponentParameter(43, "Bordered", true);
         builder.AddComponentParameter(44, "ReadOnly", !EditMode || _saving);
         builder.AddComponentParameter(45, "EditMode", (DataGridEditMode?)DataGridEditMode.Form);
+        // A row click opens its edit form (caption, order, width, format, colour and flags).
+        builder.AddComponentParameter(46, "EditTrigger", DataGridEditTrigger.OnRowClick);
         builder.AddComponentParameter(46, "SortMode", SortMode.None);
         builder.AddComponentParameter(47, "Filterable", false);
         builder.AddComponentParameter(48, "Groupable", false);
