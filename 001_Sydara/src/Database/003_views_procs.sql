@@ -52,7 +52,8 @@ BEGIN
 END
 GO
 -- Posting: rewrites the ledger rows of document @sID1. Sales invoices (MaNVu HDBH/HDBLe) post
--- stock issues, a receivable line and a general-ledger line; a cancelled invoice posts nothing.
+-- stock issues, a receivable line and a general-ledger line; purchase invoices (HDMH) post stock
+-- receipts and a payable line; a cancelled invoice posts nothing.
 CREATE OR ALTER PROCEDURE dbo.sys_GhiSo
     @sID1 nvarchar(50),
     @MaNVu nvarchar(50),
@@ -64,6 +65,7 @@ BEGIN
     DELETE FROM dbo.S10T_SoHangHoa WHERE ID1 = @sID1;
     DELETE FROM dbo.S10T_CongNoCT_PhaiThu WHERE ID1 = @sID1;
     DELETE FROM dbo.S10T_SoTongHop WHERE ID1 = @sID1;
+    DELETE FROM dbo.S10T_CongNoCT_PhaiTra WHERE ID1 = @sID1;
     IF @MaNVu IN (N'HDBH', N'HDBLe')
     BEGIN
         INSERT INTO dbo.S10T_SoHangHoa (ID1, ID2, LoaiPhieu, LoaiCT, NgayLap, MaKH, MaKho, MaHang, MaBienThe, DVT, SLNhap, SLXuat, SoLuong, Gia, DonGia, TienHang)
@@ -81,6 +83,21 @@ BEGIN
         INSERT INTO dbo.S10T_SoTongHop (ID1, MaKH, NgayLap, NguoiNop, DienGiai, SoPhieu, LoaiPhieu, LoaiCT, TienHangPhaiThu)
         SELECT ID1, MaKH, NgayLap, TenKH, N'Hóa đơn bán hàng', ID2, N'Hóa đơn', @LoaiCT, ISNULL(TongTien, 0)
         FROM dbo.S04T_HOADONBAN_INFO
+        WHERE ID1 = @sID1 AND ISNULL(Huy, 0) = 0;
+    END
+    -- Purchase invoice (HDMH): stock in, and a payable line for the supplier (MaKH).
+    IF @MaNVu = N'HDMH'
+    BEGIN
+        INSERT INTO dbo.S10T_SoHangHoa (ID1, ID2, LoaiPhieu, LoaiCT, NgayLap, MaKH, MaKho, MaHang, MaBienThe, DVT, SLNhap, SLXuat, SoLuong, Gia, DonGia, TienHang)
+        SELECT m.ID1, m.ID2, N'Nhập', @LoaiCT, m.NgayLap, m.MaKH, ISNULL(i.MaKho, m.MaKho), i.MaHang, ISNULL(i.MaBienThe, i.MaHang), i.MaDVT,
+               ISNULL(i.SoLuong, 0), 0, ISNULL(i.SoLuong, 0), i.DonGia, i.DonGia, i.ThanhTien
+        FROM dbo.S03T_HoaDonMua_ITEM i
+        INNER JOIN dbo.S03T_HoaDonMua_INFO m ON m.ID1 = i.ID1
+        WHERE m.ID1 = @sID1 AND ISNULL(m.Huy, 0) = 0 AND ISNULL(i.MaHang, N'') <> N'';
+
+        INSERT INTO dbo.S10T_CongNoCT_PhaiTra (ID1, ID2, MaKH, LoaiCT, NgayLap, DienGiai, HetNo, TongThanhToan, DaThanhToan, TienConNo, NgayHoaDon)
+        SELECT ID1, ID2, MaKH, @LoaiCT, NgayLap, N'Hóa đơn mua hàng ' + ISNULL(ID2, N''), 0, ISNULL(TongTien, 0), 0, ISNULL(TongTien, 0), NgayLap
+        FROM dbo.S03T_HoaDonMua_INFO
         WHERE ID1 = @sID1 AND ISNULL(Huy, 0) = 0;
     END
 END
@@ -106,7 +123,8 @@ BEGIN
       AND ID1 <> ISNULL(@ID1, N'');
 END
 GO
--- Opening payables: no purchase posting exists in this database, so every supplier starts at 0.
+-- Open payables up to @DenNgay from the purchase invoices' postings: one row for supplier @MaKH,
+-- or one row per supplier when @MaKH is blank.
 CREATE OR ALTER PROCEDURE dbo.S10S_LayCongNoDK_PhaiTra
     @DenNgay nvarchar(max) = N'',
     @MaKH nvarchar(max) = N'',
@@ -115,7 +133,19 @@ CREATE OR ALTER PROCEDURE dbo.S10S_LayCongNoDK_PhaiTra
     @User nvarchar(max) = N''
 AS
 BEGIN
-    SELECT MaKH = @MaKH, DuDK = CAST(0 AS float);
+    DECLARE @d datetime = GETDATE();
+    IF ISNULL(@DenNgay, N'') <> N''
+        SET @d = DATEADD(day, 1, CAST(@DenNgay AS date));
+    IF ISNULL(@MaKH, N'') <> N''
+        SELECT MaKH = @MaKH, DuDK = CAST(ISNULL(SUM(TienConNo), 0) AS float)
+        FROM dbo.S10T_CongNoCT_PhaiTra
+        WHERE MaKH = @MaKH AND HetNo = 0 AND NgayLap < @d;
+    ELSE
+        SELECT MaKH, DuDK = CAST(SUM(TienConNo) AS float)
+        FROM dbo.S10T_CongNoCT_PhaiTra
+        WHERE HetNo = 0 AND NgayLap < @d
+        GROUP BY MaKH
+        ORDER BY MaKH;
 END
 GO
 -- Stock on hand of item @MaHang in warehouse @MaKho at @DenNgay.
