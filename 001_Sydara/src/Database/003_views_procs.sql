@@ -52,7 +52,8 @@ BEGIN
 END
 GO
 -- Posting: rewrites the ledger rows of document @sID1. Sales invoices (MaNVu HDBH/HDBLe) post
--- stock issues, a receivable line and a general-ledger line; a cancelled invoice posts nothing.
+-- stock issues, a receivable line and a general-ledger line; receipts (TCN/TTH) a credit line and a
+-- general-ledger line; a cancelled document posts nothing.
 CREATE OR ALTER PROCEDURE dbo.sys_GhiSo
     @sID1 nvarchar(50),
     @MaNVu nvarchar(50),
@@ -83,6 +84,10 @@ BEGIN
         FROM dbo.S04T_HOADONBAN_INFO
         WHERE ID1 = @sID1 AND ISNULL(Huy, 0) = 0;
     END
+    -- Receipts (TCN against invoices, TTH deposits) post their credit, and every receipt or invoice posting
+    -- settles the customer's invoices again (dbo.S05S_GhiSo_PhieuThu in 008_receipts_receivables.sql).
+    IF @MaNVu IN (N'TCN', N'TTH', N'HDBH', N'HDBLe')
+        EXEC dbo.S05S_GhiSo_PhieuThu @sID1, @MaNVu, @LoaiCT;
 END
 GO
 -- Customer's open receivable up to @DenNgay, leaving out document @ID1 (the invoice being edited).

@@ -1351,6 +1351,9 @@ public sealed class EntityRepository : IEntityRepository
         await conn.OpenAsync(cancellationToken).ConfigureAwait(false);
         await conn.ExecuteAsync(
             new CommandDefinition(sql, param, cancellationToken: cancellationToken, flags: CommandFlags.Buffered)).ConfigureAwait(false);
+        // A deleted posted document is posted again; sys_GhiSo posts nothing for it, so its ledger rows go.
+        if (schema.GhiSo?.Allow == true)
+            await InvokeGhiSoAfterCommitAsync(schema, new EntityRow(), primaryKeyValue, cancellationToken).ConfigureAwait(false);
     }
 
     public async Task SoftDeleteAsync(EntitySchema schema, string primaryKeyValue, CancellationToken cancellationToken = default)
