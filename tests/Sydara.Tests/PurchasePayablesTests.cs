@@ -146,15 +146,15 @@ public sealed class PurchasePayablesTests(AppFixture app) : IAsyncDisposable
         var list = _ctx.Render<ReportList>(p => p.Add(x => x.EntityKey, "PhaiTra").Add(x => x.DateRange, new DateRange(new DateTime(2026, 11, 1), new DateTime(2026, 11, 30))));
         list.WaitForAssertion(() => Assert.Contains("NCC-R", list.Markup), TimeSpan.FromSeconds(20));
         var supplier = list.FindAll(".entity-mobile-card").Single(r => r.TextContent.Contains("NCC-R")).TextContent;
-        Assert.Matches(@"DuDK\s*50000\.00.*PSCo\s*50000\.00.*PSNo\s*0\.00.*DuCK\s*100000\.00", System.Text.RegularExpressions.Regex.Replace(supplier, @"\s+", " "));
+        Assert.Matches(@"DuDauKy 50[.,]000 PhatSinhCo 50[.,]000 PhatSinhNo 0 DuCuoiKy 100[.,]000", System.Text.RegularExpressions.Regex.Replace(supplier, @"\s+", " "));
         var nav = _ctx.Services.GetRequiredService<NavigationManager>();
         nav.NavigateTo("/congno/PhaiTra/NCC-R?tuNgay=11%2F01%2F2026&denNgay=11%2F30%2F2026");
 
         var page = _ctx.Render<PhaiTraChiTietPage>(p => p.Add(x => x.MenuId, "congno").Add(x => x.MaKH, "NCC-R"));
         page.WaitForAssertion(() => Assert.Contains(second.GetValue("ID2"), page.Markup), TimeSpan.FromSeconds(20));
         // An opening row, then each invoice with its running balance; the document number opens the invoice.
-        var balances = page.FindAll(".entity-mobile-card").Select(c => c.QuerySelectorAll(".entity-mobile-card__value").Last().TextContent.Trim());
-        Assert.Equal(["50000.00", "70000.00", "100000.00"], balances);
+        var balances = page.FindAll(".entity-mobile-card").Select(c => c.QuerySelectorAll(".entity-mobile-card__value").Last().TextContent.Trim().Replace('.', ','));
+        Assert.Equal(["50,000", "70,000", "100,000"], balances);
         var link = page.FindAll("a").Single(a => a.TextContent.Trim() == first.GetValue("ID2"));
         Assert.Equal("/mh/hoadonmua/edit/" + first.GetValue("ID1"), link.GetAttribute("href"));
     }

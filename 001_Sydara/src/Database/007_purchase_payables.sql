@@ -87,28 +87,31 @@ IF NOT EXISTS (SELECT 1 FROM dbo.sys_CongTo WHERE MaCongTo = N'DHM')
 IF NOT EXISTS (SELECT 1 FROM dbo.sys_CongTo WHERE MaCongTo = N'HDMH')
     INSERT INTO dbo.sys_CongTo (MaCongTo, TienTo, SoDVCS, SoCongTo) VALUES (N'HDMH', N'HDMH', 0, 0);
 GO
--- Payables by supplier for @TuNgay..@DenNgay: opening balance (open amounts dated before the range),
--- increases (PSCo) and payments (PSNo) dated in the range, closing balance.
-CREATE OR ALTER PROCEDURE dbo.S10S_BC_CongNoPhaiTra
+-- Payables by supplier for @TuNgay..@DenNgay: opening balance (documents dated before the range),
+-- increases (PhatSinhCo: purchase invoices) and payments (PhatSinhNo) dated in the range, closing balance.
+CREATE OR ALTER PROCEDURE dbo.S10S_BC_CongNoPhaiTra_TongHop
     @TuNgay datetime,
     @DenNgay datetime
 AS
 BEGIN
     SELECT c.MaKH,
            TenKH = MAX(k.TenKH_V),
-           DuDK = SUM(CASE WHEN c.NgayLap < @TuNgay THEN ISNULL(c.TienConNo, 0) ELSE 0 END),
-           PSCo = SUM(CASE WHEN c.NgayLap >= @TuNgay THEN ISNULL(c.TongThanhToan, 0) ELSE 0 END),
-           PSNo = SUM(CASE WHEN c.NgayLap >= @TuNgay THEN ISNULL(c.DaThanhToan, 0) ELSE 0 END),
-           DuCK = SUM(ISNULL(c.TienConNo, 0))
-    FROM dbo.S10T_CongNoCT_PhaiTra c
+           DuDauKy = SUM(CASE WHEN c.NgayLap < @TuNgay THEN c.PsCo - c.PsNo ELSE 0 END),
+           PhatSinhNo = SUM(CASE WHEN c.NgayLap >= @TuNgay THEN c.PsNo ELSE 0 END),
+           PhatSinhCo = SUM(CASE WHEN c.NgayLap >= @TuNgay THEN c.PsCo ELSE 0 END),
+           DuCuoiKy = SUM(c.PsCo - c.PsNo)
+    FROM (
+        SELECT MaKH, NgayLap, PsCo = ISNULL(TongThanhToan, 0), PsNo = ISNULL(DaThanhToan, 0)
+        FROM dbo.S10T_CongNoCT_PhaiTra
+        WHERE NgayLap < DATEADD(day, 1, @DenNgay)
+    ) c
     LEFT JOIN dbo.S00T_KhachHang k ON k.MaKH = c.MaKH
-    WHERE c.NgayLap < DATEADD(day, 1, @DenNgay)
     GROUP BY c.MaKH
     ORDER BY c.MaKH;
 END
 GO
--- Payables of supplier @MaKH for @TuNgay..@DenNgay: an opening row, then one row per document with
--- its running balance (DuCK). @MaDa and @lang are the page's fixed parameters.
+-- Payable documents of supplier @MaKH for @TuNgay..@DenNgay with a running balance (SoDu), after an
+-- opening-balance row. @MaDa and @lang are the detail page's fixed parameters.
 CREATE OR ALTER PROCEDURE dbo.S10S_BC_CongNoPhaiTra_ChiTiet
     @TuNgay datetime,
     @DenNgay datetime,
@@ -117,21 +120,23 @@ CREATE OR ALTER PROCEDURE dbo.S10S_BC_CongNoPhaiTra_ChiTiet
     @lang nvarchar(10) = N'v'
 AS
 BEGIN
-    DECLARE @DuDK decimal(18,2) = 0;
-    SELECT @DuDK = ISNULL(SUM(TienConNo), 0)
+    DECLARE @DuDauKy decimal(18,2) = 0;
+    SELECT @DuDauKy = ISNULL(SUM(ISNULL(TongThanhToan, 0) - ISNULL(DaThanhToan, 0)), 0)
     FROM dbo.S10T_CongNoCT_PhaiTra
     WHERE MaKH = @MaKH AND NgayLap < @TuNgay;
 
-    SELECT NgayLap = CAST(@TuNgay AS datetime), SoCT = N'', ID1 = N'', LoaiCT = N'', DienGiai = N'Số dư đầu kỳ',
-           PSCo = CAST(0 AS decimal(18,2)), PSNo = CAST(0 AS decimal(18,2)), DuCK = @DuDK
+    SELECT NgayLap = @TuNgay, SoCT = N'', ID1 = N'', LoaiCT = N'', DienGiai = N'Số dư đầu kỳ',
+           PhatSinhNo = CAST(0 AS decimal(18,2)), PhatSinhCo = CAST(0 AS decimal(18,2)), SoDu = @DuDauKy, STT = CAST(0 AS bigint)
     UNION ALL
     SELECT NgayLap, SoCT = ID2, ID1, LoaiCT, DienGiai,
-           PSCo = ISNULL(TongThanhToan, 0), PSNo = ISNULL(DaThanhToan, 0),
-           DuCK = @DuDK + SUM(ISNULL(TongThanhToan, 0) - ISNULL(DaThanhToan, 0)) OVER (ORDER BY NgayLap, ID)
+           PhatSinhNo = ISNULL(DaThanhToan, 0), PhatSinhCo = ISNULL(TongThanhToan, 0),
+           SoDu = @DuDauKy + SUM(ISNULL(TongThanhToan, 0) - ISNULL(DaThanhToan, 0)) OVER (ORDER BY NgayLap, ID),
+           STT = ROW_NUMBER() OVER (ORDER BY NgayLap, ID)
     FROM dbo.S10T_CongNoCT_PhaiTra
     WHERE MaKH = @MaKH
       AND NgayLap >= @TuNgay
-      AND NgayLap < DATEADD(day, 1, @DenNgay);
+      AND NgayLap < DATEADD(day, 1, @DenNgay)
+    ORDER BY STT;
 END
 GO
 -- Column captions (sys_I18n, by schema langKey).
@@ -196,10 +201,10 @@ IF NOT EXISTS (SELECT 1 FROM dbo.sys_I18n WHERE I18nForm = N'PhaiTra')
 BEGIN
     INSERT INTO dbo.sys_I18n (I18nForm, I18nCode, I18nCaption) VALUES (N'PhaiTra', N'MaKH', N'Mã nhà cung cấp');
     INSERT INTO dbo.sys_I18n (I18nForm, I18nCode, I18nCaption) VALUES (N'PhaiTra', N'TenKH', N'Tên nhà cung cấp');
-    INSERT INTO dbo.sys_I18n (I18nForm, I18nCode, I18nCaption) VALUES (N'PhaiTra', N'DuDK', N'Dư đầu kỳ');
-    INSERT INTO dbo.sys_I18n (I18nForm, I18nCode, I18nCaption) VALUES (N'PhaiTra', N'PSCo', N'Phát sinh tăng');
-    INSERT INTO dbo.sys_I18n (I18nForm, I18nCode, I18nCaption) VALUES (N'PhaiTra', N'PSNo', N'Đã trả');
-    INSERT INTO dbo.sys_I18n (I18nForm, I18nCode, I18nCaption) VALUES (N'PhaiTra', N'DuCK', N'Dư cuối kỳ');
+    INSERT INTO dbo.sys_I18n (I18nForm, I18nCode, I18nCaption) VALUES (N'PhaiTra', N'DuDauKy', N'Dư đầu kỳ');
+    INSERT INTO dbo.sys_I18n (I18nForm, I18nCode, I18nCaption) VALUES (N'PhaiTra', N'PhatSinhNo', N'Đã trả');
+    INSERT INTO dbo.sys_I18n (I18nForm, I18nCode, I18nCaption) VALUES (N'PhaiTra', N'PhatSinhCo', N'Phát sinh phải trả');
+    INSERT INTO dbo.sys_I18n (I18nForm, I18nCode, I18nCaption) VALUES (N'PhaiTra', N'DuCuoiKy', N'Dư cuối kỳ');
 END
 GO
 IF NOT EXISTS (SELECT 1 FROM dbo.sys_I18n WHERE I18nForm = N'PhaiTraChiTiet')
@@ -207,8 +212,8 @@ BEGIN
     INSERT INTO dbo.sys_I18n (I18nForm, I18nCode, I18nCaption) VALUES (N'PhaiTraChiTiet', N'NgayLap', N'Ngày');
     INSERT INTO dbo.sys_I18n (I18nForm, I18nCode, I18nCaption) VALUES (N'PhaiTraChiTiet', N'SoCT', N'Số chứng từ');
     INSERT INTO dbo.sys_I18n (I18nForm, I18nCode, I18nCaption) VALUES (N'PhaiTraChiTiet', N'DienGiai', N'Diễn giải');
-    INSERT INTO dbo.sys_I18n (I18nForm, I18nCode, I18nCaption) VALUES (N'PhaiTraChiTiet', N'PSCo', N'Phát sinh tăng');
-    INSERT INTO dbo.sys_I18n (I18nForm, I18nCode, I18nCaption) VALUES (N'PhaiTraChiTiet', N'PSNo', N'Đã trả');
-    INSERT INTO dbo.sys_I18n (I18nForm, I18nCode, I18nCaption) VALUES (N'PhaiTraChiTiet', N'DuCK', N'Số dư');
+    INSERT INTO dbo.sys_I18n (I18nForm, I18nCode, I18nCaption) VALUES (N'PhaiTraChiTiet', N'PhatSinhNo', N'Đã trả');
+    INSERT INTO dbo.sys_I18n (I18nForm, I18nCode, I18nCaption) VALUES (N'PhaiTraChiTiet', N'PhatSinhCo', N'Phát sinh phải trả');
+    INSERT INTO dbo.sys_I18n (I18nForm, I18nCode, I18nCaption) VALUES (N'PhaiTraChiTiet', N'SoDu', N'Số dư');
 END
 GO
