@@ -91,6 +91,9 @@ public sealed class ReceivablesTests(AppFixture app) : IAsyncDisposable
         Assert.Equal(("TCN", "KH-R1", 40000m, invoice.GetValue("ID2")), saved);
         const string open = "SELECT DaThanhToan, TienConNo, HetNo FROM dbo.S10T_CongNoCT_PhaiThu WHERE ID1 = @id1";
         Assert.Equal((40000m, 60000m, false), Assert.Single(await QueryAsync<(decimal, decimal, bool)>(open, new { id1 })));
+        // Posting the invoice again (saved once more) keeps what was collected on it.
+        await Repo.InvokeGhiSoAsync(await Get<SchemaProvider>().GetEntitySchemaAsync("HoaDonBan"), invoice, id1);
+        Assert.Equal((40000m, 60000m, false), Assert.Single(await QueryAsync<(decimal, decimal, bool)>(open, new { id1 })));
 
         // The second receipt takes the whole remaining 60,000 as the dialog proposes it.
         Assert.NotNull(await ReceiveAsync(dialogs, invoice));
@@ -144,16 +147,26 @@ public sealed class ReceivablesTests(AppFixture app) : IAsyncDisposable
     }
 
     [Fact]
-    public async Task Deleting_a_posted_invoice_takes_it_out_of_stock_receivables_and_the_previous_debt()
+    public async Task A_deleted_invoice_or_receipt_stops_counting_in_stock_and_receivables()
     {
         var inv1 = await InvoiceAsync("KH-R4", 100000m);
-        await InvoiceAsync("KH-R4", 50000m);
-        var hdb = await Get<SchemaProvider>().GetEntitySchemaAsync("HoaDonBan");
-        await Repo.DeleteAsync(hdb, inv1.GetValue("ID1"));
+        var inv2 = await InvoiceAsync("KH-R4", 50000m);
+        var tcn = await Get<SchemaProvider>().GetEntitySchemaAsync("ThuChungTu");
+        var receipt = new EntityRow { ["MaKH"] = "KH-R4", ["TongThanhToan"] = "30000" };
+        await Repo.InsertAsync(tcn, receipt);
+        var rid = receipt.GetPrimaryKeyValue(tcn)!;
+        await Repo.InsertAsync(tcn.Detail!, new EntityRow { ["ID1"] = rid, ["MaKH"] = "KH-R4", ["MaHD"] = inv2.GetValue("ID1"), ["TienTT"] = "30000" });
+        await Repo.InvokeGhiSoAsync(tcn, receipt, rid);
+        async Task<decimal> NoCu() => (await QueryAsync<(string MaKH, decimal DuDK)>("EXEC dbo.S10S_LayCongNoDK_PhaiThu_HDS @DenNgay = N'', @MaKH = N'KH-R4'")).Single().DuDK;
+        Assert.Equal(120000m, await NoCu());
 
+        await Repo.DeleteAsync(await Get<SchemaProvider>().GetEntitySchemaAsync("HoaDonBan"), inv1.GetValue("ID1"));
         Assert.Equal(0, (await QueryAsync<int>("SELECT COUNT(*) FROM dbo.S10T_SoHangHoa WHERE ID1 = @id", new { id = inv1.GetValue("ID1") })).Single());
-        Assert.Equal(0, (await QueryAsync<int>("SELECT COUNT(*) FROM dbo.S10T_CongNoCT_PhaiThu WHERE ID1 = @id", new { id = inv1.GetValue("ID1") })).Single());
-        var noCu = await QueryAsync<(string MaKH, decimal DuDK)>("EXEC dbo.S10S_LayCongNoDK_PhaiThu_HDS @DenNgay = N'', @MaKH = N'KH-R4'");
-        Assert.Equal(50000m, noCu.Single().DuDK);
+        Assert.Equal(20000m, await NoCu());
+
+        // The receipt cancelled, the invoice it paid is open again for its whole amount.
+        await Repo.DeleteAsync(tcn, rid);
+        Assert.Equal(50000m, await NoCu());
+        Assert.Equal((0m, false), Assert.Single(await QueryAsync<(decimal, bool)>("SELECT DaThanhToan, HetNo FROM dbo.S10T_CongNoCT_PhaiThu WHERE ID1 = @id", new { id = inv2.GetValue("ID1") })));
     }
 }
