@@ -913,8 +913,9 @@ public class EntityQuickEditDialog : ComponentBase
             else if (Model is not null && Schema is not null)
             {
                 var pk = Model.GetPrimaryKeyValue(Schema);
-                // A blank primary key means an insert, and any other value means an update.
-                if (!string.IsNullOrWhiteSpace(pk))
+                // Create mode, or a blank primary key, means an insert (a key typed on create is a
+                // new record's key); any other value means an update.
+                if (!IsCreate && !string.IsNullOrWhiteSpace(pk))
                 {
                     await Repository.UpdateAsync(Schema, pk, Model);
                 }
