@@ -9,6 +9,7 @@ using Sydara.Components.HangHoa;
 using Sydara.Components.HoaDonLe;
 using Sydara.Components.Pages.BangGia;
 using Sydara.Components.Pages.Entity;
+using Sydara.Components.Shared.Dialogs;
 using Sydara.Initialize;
 using Sydara.Resources;
 using Sydara.Schema;
@@ -106,6 +107,29 @@ public sealed class PriceListReportTests(AppFixture app) : IDisposable
         // The POS gallery prices its lines from the list.
         var gallery = await HoaDonLeRepository.LoadGalleryPageAsync(Get<AppDatabase>(), "0J1-BG", true, 0, 10, "J1-P");
         Assert.Equal([("J1-P2", 20000m), ("J1-P1", 10000m)], gallery.Select(r => (r.MaBienThe, r.Gia1)));
+    }
+
+    [Fact]
+    public async Task ANewPurchasePriceListIsInsertedWithTheKeyTypedAndTheRoutesListType()
+    {
+        await ExecAsync("DELETE FROM dbo.S00T_DMGiaBan_Info WHERE MaBG = 'J1-MUA'");
+        await using var ctx = Screen("/mh/BangGiaMua");
+        var dialogs = ctx.Render<MudDialogProvider>();
+        var parameters = new DialogParameters<EntityQuickEditDialog>
+        {
+            { x => x.Schema, (await Get<ISchemaMenuRepository>().ResolveEntitySchemaAsync("BangGiaMua"))! },
+            { x => x.IsCreate, true },
+            { x => x.CreatePrefill, new Dictionary<string, string> { ["LoaiBG"] = "2" } },
+        };
+        var dialog = await dialogs.InvokeAsync(() => ctx.Services.GetRequiredService<IDialogService>().ShowAsync<EntityQuickEditDialog>("", parameters));
+        dialogs.WaitForAssertion(() => Assert.True(dialogs.FindAll("input.mud-input-slot").Count >= 2), TimeSpan.FromSeconds(10));
+        await dialogs.InvokeAsync(() => dialogs.FindAll("input.mud-input-slot")[0].Change("J1-MUA"));
+        await dialogs.InvokeAsync(() => dialogs.FindAll("input.mud-input-slot")[1].Change("Giá mua J1"));
+        var save = Get<IStringLocalizer<SharedResource>>()["Shared_Button_Save"].Value;
+        await dialogs.InvokeAsync(() => dialogs.FindAll("button").Last(b => b.TextContent.Trim() == save).Click());
+
+        Assert.False((await dialog.Result)!.Canceled);
+        Assert.Equal(("Giá mua J1", 2), Assert.Single(await QueryAsync<(string, int)>("SELECT TenBG_V, LoaiBG FROM dbo.S00T_DMGiaBan_Info WHERE MaBG = 'J1-MUA'")));
     }
 
     [Fact]
