@@ -1,0 +1,160 @@
+using System.Reflection;
+using Bunit;
+using Dapper;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using MudBlazor;
+using MudBlazor.Services;
+using Sydara.BanHang;
+using Sydara.Components.Pages.Entity;
+using Sydara.Components.TheVip;
+using Sydara.Components.Views.MasterView;
+using Sydara.Initialize;
+using Sydara.Schema;
+using Sydara.Services;
+
+namespace Sydara.Tests;
+
+/// <summary>Loyalty cards, point redemption and promotions from the km menu, on the fixture's database (issue J2).</summary>
+[Collection(nameof(AppFixture))]
+public sealed class LoyaltyPromotionTests(AppFixture app) : IDisposable
+{
+    private readonly IServiceScope _scope = app.Services.CreateScope();
+    private T Get<T>() where T : notnull => _scope.ServiceProvider.GetRequiredService<T>();
+    public void Dispose() => _scope.Dispose();
+
+    private async Task<List<T>> QueryAsync<T>(string sql)
+    {
+        await using var conn = Get<AppDatabase>().CreateConnection("test");
+        return (await conn.QueryAsync<T>(sql)).ToList();
+    }
+
+    private async Task ExecAsync(string sql)
+    {
+        await using var conn = Get<AppDatabase>().CreateConnection("test");
+        await conn.ExecuteAsync(sql);
+    }
+
+    private BunitContext Screen(string uri)
+    {
+        var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddMudServices();
+        ctx.Services.AddScoped<EntityNavigation>();
+        ctx.Services.AddFallbackServiceProvider(_scope.ServiceProvider);
+        ctx.AddAuthorization().SetAuthorized("admin");
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo(uri);
+        ctx.Render<MudPopoverProvider>();
+        return ctx;
+    }
+
+    private static T Field<T>(object component, string name) =>
+        (T)component.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(component)!;
+
+    /// <summary>Fills the new record's draft through <paramref name="fill"/>, saves it from the km menu's edit page.</summary>
+    private static async Task SaveNewAsync(BunitContext ctx, string entityKey, Action<EntityRow, List<EntityRow>> fill)
+    {
+        var page = ctx.Render<MasterEditPage>(p => p.Add(x => x.MenuId, "km").Add(x => x.EntityKey, entityKey));
+        var edit = page.FindComponent<EntityDetailsEdit>();
+        page.WaitForAssertion(() => Assert.NotNull(Field<EntityRow?>(edit.Instance, "_model")), TimeSpan.FromSeconds(20));
+        await Task.Delay(1000);
+        fill(Field<EntityRow>(edit.Instance, "_model"), Field<List<EntityRow>>(edit.Instance, "_detailRows"));
+        await page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Trim() == "Lưu").Click());
+        page.WaitForAssertion(() => Assert.Contains($"/km/{entityKey}/edit/", ctx.Services.GetRequiredService<NavigationManager>().Uri), TimeSpan.FromSeconds(20));
+    }
+
+    [Fact]
+    public async Task ACardMadeFromTheKmMenuTakesItsTypeRateAndShowsItsPointsAndInvoices()
+    {
+        Assert.Contains(Get<INavMenuRepository>().FindNavMenuGroup("km").Items, i => i.EntityKey == "TheVip");
+        await ExecAsync("INSERT INTO dbo.S07T_LoaiTheVip (MaLoaiThe, TenLoaiThe_V, DiemQuyDoiMD, HeSoQuyDoiTien) VALUES ('J2-LT', N'Thẻ bạc', 100, 1000)");
+        await using var ctx = Screen("/km/TheVip/new");
+
+        // The card form (TheVipEditView) sits inside the document editor and sets the new card's defaults.
+        await SaveNewAsync(ctx, "TheVip", (card, _) =>
+        {
+            Assert.Equal("1", card.GetValue("HeSoQuyDoiDiem"));
+            card["MaThe"] = "J2-VIP";
+            card["TenThe_V"] = "Thẻ J2";
+            card["LoaiThe"] = "J2-LT";
+            card["SoDiemMacDinh"] = "150";
+        });
+        await ExecAsync("INSERT INTO dbo.S04T_HOADONBAN_INFO (ID1, ID2, NgayLap, MaKH, TenKH, TongTien, MaTheVip, TrangThaiCT, Huy) VALUES ('J2-H1', 'J2-HD1', GETDATE(), 'KH1', N'Khách J2', 250000, 'J2-VIP', 'Moi', 0)");
+
+        var view = ctx.Render<TheVipView>(p => p.Add(x => x.PrimaryKey, "J2-VIP"));
+        view.WaitForAssertion(() => Assert.Contains("J2-HD1", view.Markup), TimeSpan.FromSeconds(20));
+        Assert.Contains("<strong>150</strong>", view.Markup);
+        // The card type's rate reaches the redemption dialog through the view's card query.
+        Assert.Equal("1000", Field<EntityRow>(view.Instance, "_model").GetValue("HeSoQuyDoiTien"));
+    }
+
+    [Fact]
+    public async Task RedeemingMoreThanTheCardHoldsIsCutToTheCardsPoints()
+    {
+        // A database prepared before carries the seeded DiemQuyDoi switch row; the migrator takes it out.
+        await ExecAsync("INSERT INTO dbo.S00T_HeThong (MaTS, TenTS, GiaTri) VALUES (N'DiemQuyDoi', N'Giá trị quy đổi một điểm thẻ VIP', N'1000')");
+        Assert.True(await MenuSchemaDbMigrator.MigrateAsync(app.ConnectionString, NullLogger.Instance, default, false, true));
+        Assert.Empty(await QueryAsync<string>("SELECT MaTS FROM dbo.S00T_HeThong WHERE MaTS = 'DiemQuyDoi'"));
+
+        await using var ctx = Screen("/km/TheVip/view/J2-VIP2");
+        var provider = ctx.Render<MudDialogProvider>();
+        var parameters = new DialogParameters<DoiDiemDialog>
+        {
+            { x => x.MaThe, "J2-VIP2" }, { x => x.SoDiemMacDinh, 100d }, { x => x.DiemTichLuy, 50d }, { x => x.HeSoQuyDoiTien, 1000d },
+        };
+        var dialog = await provider.InvokeAsync(() => ctx.Services.GetRequiredService<IDialogService>().ShowAsync<DoiDiemDialog>("", parameters));
+        // Without a setting the dialog proposes 200 points, more than the card's 150: it starts at 150.
+        provider.WaitForAssertion(() => Assert.Equal("150", provider.Find("input").GetAttribute("value")), TimeSpan.FromSeconds(10));
+        await provider.InvokeAsync(() => provider.Find("input").Change("500"));
+        provider.WaitForAssertion(() => Assert.Contains(150000d.ToString("N0"), provider.Markup));
+        Assert.DoesNotContain(500000d.ToString("N0"), provider.Markup);
+
+        await provider.InvokeAsync(() => provider.FindAll("button").Last(b => b.TextContent.Contains("Đổi điểm")).Click());
+        Assert.False((await dialog.Result)!.Canceled);
+        Assert.Equal([150000m], await QueryAsync<decimal>("SELECT TongTien FROM dbo.S04T_PhieuTraHangKH_INFO WHERE MaTheVip = 'J2-VIP2'"));
+    }
+
+    [Fact]
+    public async Task AnInvoiceProgrammeSavedFromTheKmMenuIsOfferedAndDiscountsTheInvoice()
+    {
+        await using var ctx = Screen("/km/KhuyenMaiHoaDon/new");
+        await SaveNewAsync(ctx, "KhuyenMaiHoaDon", (programme, bands) =>
+        {
+            programme["TenKM_V"] = "J2 giảm theo hóa đơn";
+            programme["MaKH"] = "J2-KH";
+            bands[0]["TuGiaTri"] = "0";
+            bands[0]["CK"] = "5";
+        });
+
+        var promotions = Get<IHoaDonBanPromotionService>();
+        var offered = Assert.Single(await promotions.FetchProgramsAsync(DateTime.Today, "J2-KH", "v"), p => p.TenKmV == "J2 giảm theo hóa đơn");
+        Assert.Equal("KMHoaDon", offered.LoaiKMai);
+        var master = new EntityRow();
+        var lines = new List<EntityRow> { new() { ["MaHang"] = "A", ["TienHang"] = "200000" } };
+        await promotions.ApplyProgramAsync(offered, new MasterPromotionApplyContext { Master = master, DetailRows = lines, AppendDetailRow = lines.Add }, new HoaDonBanPromotionOptions());
+        Assert.Equal(5m, master.GetDecimal("CK"));
+
+        // The programme belongs to its own kind's list only.
+        var mh = await Get<ISchemaMenuRepository>().ResolveEntitySchemaAsync("KhuyenMaiMaHang");
+        Assert.Equal("LoaiKMai:KMMaHang", mh.List!.FixedFilter);
+    }
+
+    [Fact]
+    public async Task OnlyProgrammesRunningOnTheInvoiceDateForItsCustomerAreOffered()
+    {
+        await ExecAsync("""
+            INSERT INTO dbo.S07T_ChuongTrinhKM_INFO (ID1, ID2, TenKM_V, LoaiKMai, TuNgay, DenNgay, MaKH, Huy) VALUES
+              ('J2-P1', 'J2-P1', N'Mọi khách', 'KMHoaDon', NULL, NULL, NULL, 0),
+              ('J2-P2', 'J2-P2', N'Riêng khách', 'KMHoaDon', DATEADD(day, -3, CAST(GETDATE() AS date)), CAST(GETDATE() AS date), 'J2-KH2', 0),
+              ('J2-P3', 'J2-P3', N'Khách khác', 'KMHoaDon', NULL, NULL, 'J2-KHX', 0),
+              ('J2-P4', 'J2-P4', N'Đã hết', 'KMHoaDon', NULL, DATEADD(day, -1, CAST(GETDATE() AS date)), NULL, 0),
+              ('J2-P5', 'J2-P5', N'Chưa tới', 'KMHoaDon', DATEADD(day, 1, CAST(GETDATE() AS date)), NULL, NULL, 0),
+              ('J2-P6', 'J2-P6', N'Đã hủy', 'KMHoaDon', NULL, NULL, NULL, 1);
+            """);
+
+        var offered = await Get<IHoaDonBanPromotionService>().FetchProgramsAsync(DateTime.Today.AddHours(15), "J2-KH2", "v");
+
+        Assert.Equal(["J2-P1", "J2-P2"], offered.Select(p => p.Id1).Where(id => id.StartsWith("J2-P")));
+    }
+}
