@@ -245,7 +245,7 @@ CREATE OR ALTER PROCEDURE dbo.S04S_GetDonDatHangBanItem
     @masterId1 nvarchar(50)
 AS
 BEGIN
-    SELECT IDItemReft = ID, MaHang, MaBienThe, TenHang2, MaDVT, MaKho, SoLuong, GiaBan = DonGia, TienHang, CK, TienCK, ThanhTien, RowOrder
+    SELECT IDItemReft = ID, MaHang, MaBienThe, TenHang2, MaDVT, MaKho, SoLuong, GiaBan = DonGia, DonGia, TienHang, CK, TienCK, ThanhTien, RowOrder
     FROM dbo.S04T_DonDatHangBan_ITEM
     WHERE ID1 = @masterId1
     ORDER BY RowOrder, ID;
