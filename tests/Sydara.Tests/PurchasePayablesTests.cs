@@ -96,9 +96,11 @@ public sealed class PurchasePayablesTests(AppFixture app) : IAsyncDisposable
     }
 
     [Fact]
-    public async Task Purchase_order_row_menu_closes_the_order_and_finds_the_sales_order_that_names_it()
+    public async Task Purchase_order_row_menu_opens_its_sales_order_and_closes_the_order()
     {
-        var order = await SaveDocumentAsync("DonHangMua", new EntityRow { ["NgayLap"] = "2026-11-06 08:00:00", ["MaKH"] = "NCC-O", ["TrangThaiCT"] = "Moi" }, ("H2-A", 5, 20000));
+        var sale = new EntityRow { ["NgayLap"] = "2026-11-05 08:00:00", ["MaKH"] = "KH-O", ["TrangThaiCT"] = "Moi" };
+        await Repo.InsertAsync(await Schema("DonHangBan"), sale);
+        var order = await SaveDocumentAsync("DonHangMua", new EntityRow { ["NgayLap"] = "2026-11-06 08:00:00", ["MaKH"] = "NCC-O", ["ID1Ref"] = sale.GetValue("ID1"), ["TrangThaiCT"] = "Moi" }, ("H2-A", 5, 20000));
         var id1 = order.GetValue("ID1");
         Assert.Matches("^DHM\\d{6}$", order.GetValue("ID2"));
         var listed = Assert.Single((await Repo.ListPagedAsync(new EntityListRequest(await Schema("DonHangMua"), 1, 20, order.GetValue("ID2"), null, false, false))).Items);
@@ -106,6 +108,8 @@ public sealed class PurchasePayablesTests(AppFixture app) : IAsyncDisposable
 
         var dialogs = UseAppServices();
         var menu = _ctx.Render<DonHangMuaRowActions>(p => p.Add(x => x.Row, listed));
+        await menu.InvokeAsync(() => menu.FindAll(".mud-menu-item").Single(e => e.TextContent.Contains("Truy vấn đơn hàng bán")).Click());
+        dialogs.WaitForAssertion(() => Assert.Contains(sale.GetValue("ID2"), dialogs.Markup), TimeSpan.FromSeconds(20));
         await menu.InvokeAsync(() => menu.FindAll(".mud-menu-item").Single(e => e.TextContent.Contains("Đóng đơn hàng")).Click());
         await dialogs.InvokeAsync(() => dialogs.WaitForElements("button").Single(b => b.TextContent.Trim() == "Đóng").Click());
         for (var i = 0; i < 50 && (await QueryAsync<string>("SELECT TrangThaiCT FROM dbo.S03T_DonDatHangMua_INFO WHERE ID1 = @id1", new { id1 })).Single() != "Dong"; i++)
@@ -114,7 +118,7 @@ public sealed class PurchasePayablesTests(AppFixture app) : IAsyncDisposable
     }
 
     [Fact]
-    public async Task Purchase_invoice_row_menu_opens_its_purchase_order()
+    public async Task Purchase_invoice_row_menu_opens_its_purchase_order_and_prefills_an_issue_slip()
     {
         var order = await SaveDocumentAsync("DonHangMua", new EntityRow { ["NgayLap"] = "2026-11-07 08:00:00", ["MaKH"] = "NCC-L", ["TrangThaiCT"] = "Moi" }, ("H2-A", 1, 1000));
         var inv = await SaveHoaDonMuaAsync("NCC-L", "2026-11-07 09:00:00", order.GetValue("ID1"), ("H2-A", 1, 1000));
@@ -124,6 +128,8 @@ public sealed class PurchasePayablesTests(AppFixture app) : IAsyncDisposable
         var menu = _ctx.Render<HoaDonMuaRowActions>(p => p.Add(x => x.Row, row));
         await menu.InvokeAsync(() => menu.FindAll(".mud-menu-item").Single(e => e.TextContent.Contains("Truy vấn đơn hàng")).Click());
         dialogs.WaitForAssertion(() => Assert.Contains(order.GetValue("ID2"), dialogs.Markup), TimeSpan.FromSeconds(20));
+        await menu.InvokeAsync(() => menu.FindAll(".mud-menu-item").Single(e => e.TextContent.Contains("Tạo phiếu xuất kho")).Click());
+        dialogs.WaitForAssertion(() => Assert.Contains("Tạo từ hóa đơn mua " + inv.GetValue("ID2"), dialogs.Markup), TimeSpan.FromSeconds(20));
     }
 
     [Fact]
@@ -146,7 +152,7 @@ public sealed class PurchasePayablesTests(AppFixture app) : IAsyncDisposable
         var list = _ctx.Render<ReportList>(p => p.Add(x => x.EntityKey, "PhaiTra").Add(x => x.DateRange, new DateRange(new DateTime(2026, 11, 1), new DateTime(2026, 11, 30))));
         list.WaitForAssertion(() => Assert.Contains("NCC-R", list.Markup), TimeSpan.FromSeconds(20));
         var supplier = list.FindAll(".entity-mobile-card").Single(r => r.TextContent.Contains("NCC-R")).TextContent;
-        Assert.Matches(@"DuDauKy 50[.,]000 PhatSinhCo 50[.,]000 PhatSinhNo 0 DuCuoiKy 100[.,]000", System.Text.RegularExpressions.Regex.Replace(supplier, @"\s+", " "));
+        Assert.Matches(@"DuDauKy\s*50[.,]000\s*PhatSinhCo\s*50[.,]000\s*PhatSinhNo\s*0\s*DuCuoiKy\s*100[.,]000", supplier);
         var nav = _ctx.Services.GetRequiredService<NavigationManager>();
         nav.NavigateTo("/congno/PhaiTra/NCC-R?tuNgay=11%2F01%2F2026&denNgay=11%2F30%2F2026");
 

@@ -209,6 +209,7 @@ END
 GO
 IF NOT EXISTS (SELECT 1 FROM dbo.sys_I18n WHERE I18nForm = N'PhaiTraChiTiet')
 BEGIN
+    INSERT INTO dbo.sys_I18n (I18nForm, I18nCode, I18nCaption) VALUES (N'PhaiTraChiTiet', N'STT', N'STT');
     INSERT INTO dbo.sys_I18n (I18nForm, I18nCode, I18nCaption) VALUES (N'PhaiTraChiTiet', N'NgayLap', N'Ngày');
     INSERT INTO dbo.sys_I18n (I18nForm, I18nCode, I18nCaption) VALUES (N'PhaiTraChiTiet', N'SoCT', N'Số chứng từ');
     INSERT INTO dbo.sys_I18n (I18nForm, I18nCode, I18nCaption) VALUES (N'PhaiTraChiTiet', N'DienGiai', N'Diễn giải');
