@@ -118,6 +118,24 @@ public sealed class PurchasePayablesTests(AppFixture app) : IAsyncDisposable
     }
 
     [Fact]
+    public async Task Purchase_order_without_a_link_finds_the_sales_order_that_lists_it()
+    {
+        var order = await SaveDocumentAsync("DonHangMua", new EntityRow { ["NgayLap"] = "2026-11-06 09:00:00", ["MaKH"] = "NCC-F", ["TrangThaiCT"] = "Moi" }, ("H2-A", 1, 1000));
+        var id1 = order.GetValue("ID1");
+        var dhb = await Schema("DonHangBan");
+        var sale = new EntityRow { ["NgayLap"] = "2026-11-06 10:00:00", ["MaKH"] = "KH-F", ["TrangThaiCT"] = "Moi" };
+        await Repo.InsertAsync(dhb, sale);
+        await using (var conn = Get<AppDatabase>().CreateConnection("test"))
+            await conn.ExecuteAsync("UPDATE dbo.S04T_DonDatHangBan_INFO SET ID1Ref = @list WHERE ID1 = @sale", new { list = "X" + id1 + ", " + id1 + " ,Y", sale = sale.GetValue("ID1") });
+        var row = Assert.Single((await Repo.ListPagedAsync(new EntityListRequest(await Schema("DonHangMua"), 1, 20, order.GetValue("ID2"), null, false, false))).Items);
+
+        var dialogs = UseAppServices();
+        var menu = _ctx.Render<DonHangMuaRowActions>(p => p.Add(x => x.Row, row));
+        await menu.InvokeAsync(() => menu.FindAll(".mud-menu-item").Single(e => e.TextContent.Contains("Truy vấn đơn hàng bán")).Click());
+        dialogs.WaitForAssertion(() => Assert.Contains(sale.GetValue("ID2"), dialogs.Markup), TimeSpan.FromSeconds(20));
+    }
+
+    [Fact]
     public async Task Purchase_invoice_row_menu_opens_its_purchase_order_and_prefills_an_issue_slip()
     {
         var order = await SaveDocumentAsync("DonHangMua", new EntityRow { ["NgayLap"] = "2026-11-07 08:00:00", ["MaKH"] = "NCC-L", ["TrangThaiCT"] = "Moi" }, ("H2-A", 1, 1000));
