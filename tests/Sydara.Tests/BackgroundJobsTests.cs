@@ -2,12 +2,27 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using Bunit;
 using Dapper;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Localization;
 using MimeKit;
+using MudBlazor;
+using MudBlazor.Services;
+using Sydara.Auth;
+using Sydara.Components.Pages.Entity;
+using Sydara.Components.Pages.Settings;
+using Sydara.Components.Shared;
 using Sydara.Email;
+using Sydara.Hosting;
+using Sydara.Initialize;
+using Sydara.Maui.Auth;
+using Sydara.Notifications;
+using Sydara.Services;
 using Sydara.Maui;
 using Sydara.Maui.Initialize;
 using Sydara.Maui.Licensing;
@@ -156,6 +171,99 @@ public sealed class BackgroundJobsTests(AppFixture fixture)
             app.Services.GetRequiredService<MauiAppLifetime>().TryRequestShutdown();
             Directory.Delete(mailDir, true);
         }
+    }
+
+    [Fact]
+    public async Task Profile_and_rule_saved_on_the_settings_page_mail_a_customer_saved_in_its_editor()
+    {
+        var mailDir = Directory.CreateTempSubdirectory("sydara-mail-").FullName;
+        using var smtp = Stub.Start("Smtp", mailDir);
+        var config = fixture.Services.GetRequiredService<IConfiguration>();
+        (config["Email:Host"], config["Email:Port"], config["Email:FromAddress"]) = ("127.0.0.1", smtp.Port.ToString(), "sydara@shop.example");
+        using var scope = fixture.Services.CreateScope();
+        await using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddMudServices();
+        ctx.Services.AddScoped<EntityNavigation>();
+        ctx.Services.AddFallbackServiceProvider(scope.ServiceProvider);
+        ctx.AddAuthorization().SetAuthorized("admin");
+        var popovers = ctx.Render<MudPopoverProvider>();
+        try
+        {
+            var page = ctx.Render<EmailNotificationsPage>();
+            Task Type(string label, string value) => page.InvokeAsync(() => page.FindAll(".mud-input-control")
+                .First(c => c.QuerySelector("label")?.TextContent.Trim() == label).QuerySelector("input,textarea")!.Change(value));
+            Task Save() => page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Trim() == "Lưu").Click());
+
+            page.WaitForAssertion(() => Assert.NotEmpty(page.FindAll(".mud-input-control label")), TimeSpan.FromSeconds(20));
+            // Both forms take a password, which goes in encrypted as @SmtpPasswordEnc.
+            await Type("Mã cấu hình", "SMTP1");
+            await Type("Máy chủ SMTP", "127.0.0.1");
+            await Type("Mật khẩu mới", "bí mật");
+            await Save();
+            await using var conn = new SqlConnection(fixture.ConnectionString);
+            page.WaitForAssertion(() => Assert.Contains("SMTP1", page.Markup), TimeSpan.FromSeconds(20));
+            var enc = await conn.ExecuteScalarAsync<string>("SELECT SmtpPasswordEnc FROM dbo.sys_EmailSettings WHERE ProfileKey = N'SMTP1'");
+            Assert.Equal("bí mật", scope.ServiceProvider.GetRequiredService<EncryptionService>().Decrypt(enc!));
+
+            await page.InvokeAsync(() => page.FindAll(".mud-tab").Last().Click());
+            await page.InvokeAsync(() => page.Find(".mud-autocomplete input").Input("KhachHang"));
+            popovers.WaitForAssertion(() => Assert.NotEmpty(popovers.FindAll(".mud-list-item")), TimeSpan.FromSeconds(10));
+            await popovers.InvokeAsync(() => popovers.FindAll(".mud-list-item").First(i => i.TextContent.Trim() == "KhachHang").Click());
+            await Type("Người nhận", "ketoan@shop.example");
+            await Type("Tiêu đề", "Khách mới {{MaKH}}");
+            await Type("Mật khẩu mới", "khác");
+            await Save();
+            page.WaitForAssertion(() => Assert.Contains("ketoan@shop.example", page.Markup), TimeSpan.FromSeconds(20));
+
+            // What a user does at Danh mục > Khách hàng > Thêm mới.
+            var editor = ctx.Render<EntityEditPage>(p => p.Add(x => x.EntityKey, "KhachHang"));
+            editor.WaitForAssertion(() => Assert.NotNull(editor.Instance.GetType().GetField("_model", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(editor.Instance)), TimeSpan.FromSeconds(20));
+            var model = (EntityRow)editor.Instance.GetType().GetField("_model", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(editor.Instance)!;
+            (model["MaKH"], model["TenKH_V"]) = ("KH-MAIL", "Lê Văn Cường");
+            await editor.InvokeAsync(() => editor.FindAll("button").First(b => b.TextContent.Trim() == "Lưu").Click());
+
+            fixture.Services.GetRequiredService<MauiEmailOutboxStarter>().StartInBackground();
+            var subjects = new List<string>();
+            for (var i = 0; i < 150 && !subjects.Contains("Khách mới KH-MAIL"); i++)
+            {
+                await Task.Delay(200);
+                subjects = [.. Directory.GetFiles(mailDir).Select(f => { try { return MimeMessage.Load(f).Subject; } catch (Exception) { return ""; } })];
+            }
+
+            Assert.Contains("Khách mới KH-MAIL", subjects);
+            // The save is also the notifications menu's entity event.
+            var notice = (await scope.ServiceProvider.GetRequiredService<ISysNotifyService>().ListLatestAsync(5)).First(n => n.Id1 == "KH-MAIL");
+            Assert.Equal(("KhachHang", 0), (notice.EntityKey, notice.ActionType));
+        }
+        finally
+        {
+            await using var conn = new SqlConnection(fixture.ConnectionString);
+            await conn.ExecuteAsync("DELETE FROM dbo.sys_EmailNotificationRule WHERE EntityKey = N'KhachHang'; DELETE FROM dbo.sys_EmailSettings WHERE ProfileKey = N'SMTP1'; DELETE FROM dbo.S00T_KhachHang WHERE MaKH = N'KH-MAIL'");
+            Directory.Delete(mailDir, true);
+        }
+    }
+
+    [Fact]
+    public async Task Google_sign_in_on_the_web_host_signs_a_known_user_in_with_the_profile_database_and_refuses_others()
+    {
+        using var web = Stub.Start("WebSignIn", fixture.ConnectionString);
+        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        var handoff = fixture.Services.GetRequiredService<MauiExternalLoginHandoffService>();
+        async Task<ExternalLoginResult> SignInAsync(string username)
+        {
+            // The browser posts the sign-in page; the operating system hands the callback it is sent to to the app.
+            var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["returnUrl"] = NativeAuthConstants.MauiRedirectUri, ["username"] = username });
+            var callback = (await http.PostAsync($"http://127.0.0.1:{web.Port}/login/google", form)).Headers.Location!;
+            Assert.True(MauiExternalLoginHandoffService.TryHandleCallback(callback));
+            return await handoff.CompleteProtocolCallbackAsync(callback);
+        }
+
+        Assert.True((await SignInAsync("admin")).Success);
+        var user = (await fixture.Services.GetRequiredService<AuthenticationStateProvider>().GetAuthenticationStateAsync()).User;
+        Assert.Equal(("admin", "SydaraTest"), (user.FindFirst("Username")?.Value, user.FindFirst("InitialCatalog")?.Value));
+        var refused = fixture.Services.GetRequiredService<IStringLocalizer<Sydara.Resources.SharedResource>>()["Login_Error_GoogleNotProvisioned"].Value;
+        Assert.Equal(refused, (await SignInAsync("ghost")).Error);
     }
 
     /// <summary>A stand-in server from stubs/, run from its own build output (the test project builds it).</summary>

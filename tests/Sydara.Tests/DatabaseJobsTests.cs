@@ -1,13 +1,22 @@
 using System.Globalization;
+using System.Reflection;
+using Bunit;
 using Dapper;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using MudBlazor;
+using MudBlazor.Services;
+using Sydara.Components.Dashboard;
+using Sydara.Components.Pages.Home;
+using Sydara.Components.Pages.Settings;
 using Sydara.Application.Services.Auth;
 using Sydara.Auth;
 using Sydara.Components.Shared;
 using Sydara.Desktop;
 using Sydara.Initialize;
+using Sydara.Notifications;
 using Sydara.Schema;
 using Sydara.Settings;
 
@@ -33,6 +42,9 @@ public sealed class DatabaseJobsTests(AppFixture app) : IDisposable
         Assert.True((await signIn.SignInAsync("admin", "admin", true)).Success);
         var principal = (await Get<AuthenticationStateProvider>().GetAuthenticationStateAsync()).User;
         Assert.Equal(("admin", "3"), (principal.FindFirst("Username")?.Value, principal.FindFirst("GroupType")?.Value));
+        // The active profile's database, as lists show it, and the sign-in in the notifications menu.
+        Assert.Equal("SydaraTest", principal.FindFirst("InitialCatalog")?.Value);
+        Assert.Contains(await Get<ISysNotifyService>().ListLatestAsync(5, 1001), n => n.Id1 == "admin");
         // Remember me keeps a session the next start can restore.
         Assert.True(Get<DesktopSettingsService>().TryGetRememberedDesktopLogin(out var user, out var sessionId));
         Assert.Equal("admin", user);
@@ -208,5 +220,58 @@ public sealed class DatabaseJobsTests(AppFixture app) : IDisposable
 
         var option = Assert.Single(await Get<IDropdownDataRepository>().SearchAsync(column, "chì đỏ", default));
         Assert.Equal(("PK01", "Bút chì đỏ"), (option.Key, option.Display));
+    }
+
+    private BunitContext Screen()
+    {
+        var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddMudServices();
+        ctx.Services.AddSingleton(Get<AuthenticationStateProvider>());
+        ctx.Services.AddFallbackServiceProvider(_scope.ServiceProvider);
+        ctx.Render<MudPopoverProvider>();
+        return ctx;
+    }
+
+    [Fact]
+    public async Task Dashboard_figures_follow_a_database_switch_made_while_it_is_open()
+    {
+        var second = new SqlConnectionStringBuilder(app.ConnectionString) { InitialCatalog = "SydaraDash" };
+        Assert.True(await MenuSchemaDbMigrator.MigrateAsync(second.ConnectionString, NullLogger.Instance, default, false, true));
+        const string count = "SELECT COUNT(*) FROM dbo.S00T_KhachHang WHERE NgayTao >= @Start";
+        var start = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
+        await using var conn2 = new SqlConnection(second.ConnectionString);
+        await using var conn1 = Get<AppDatabase>().CreateConnection("test");
+        var first = await conn1.ExecuteScalarAsync<int>(count, new { Start = start });
+        for (var i = 0; i <= first; i++)
+            await conn2.ExecuteAsync("INSERT INTO dbo.S00T_KhachHang (MaKH, TenKH_V, NgayTao) VALUES (@Ma, N'Khách', GETDATE())", new { Ma = $"DB{i}" });
+        var expected = await conn2.ExecuteScalarAsync<int>(count, new { Start = start });
+
+        var before = (await Get<AuthenticationStateProvider>().GetAuthenticationStateAsync()).User;
+        await using var ctx = Screen();
+        try
+        {
+            var page = ctx.Render<Microsoft.AspNetCore.Components.Authorization.CascadingAuthenticationState>(p => p.AddChildContent<DashboardPage>());
+            var dashboard = page.FindComponent<DashboardPage>();
+            int? Shown() => ((DashboardMetricsSnapshot?)typeof(DashboardPage).GetField("_m", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(dashboard.Instance))?.NewCustomersThisMonth;
+            page.WaitForAssertion(() => Assert.Equal(first, Shown()), TimeSpan.FromSeconds(20));
+
+            // What the database menu does on desktop: the principal takes the other database, the page stays on "/".
+            await page.InvokeAsync(() => Get<IAuthPrincipalUpdater>().ReplacePrincipal(before.WithDatabaseSelection(-7, second.DataSource, second.InitialCatalog)));
+            page.WaitForAssertion(() => Assert.Equal(expected, Shown()), TimeSpan.FromSeconds(20));
+        }
+        finally
+        {
+            Get<IAuthPrincipalUpdater>().ReplacePrincipal(before);
+        }
+    }
+
+    [Fact]
+    public async Task System_options_without_a_group_prefix_show_under_a_captioned_title()
+    {
+        await using var ctx = Screen();
+        var page = ctx.Render<SystemOptionsPage>();
+        page.WaitForAssertion(() => Assert.Contains("ApTheoTyLeCKMaster", page.Markup), TimeSpan.FromSeconds(20));
+        Assert.DoesNotContain("_ungrouped", page.Markup);
     }
 }

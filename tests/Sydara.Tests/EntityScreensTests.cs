@@ -11,6 +11,7 @@ using Sydara.Components.Pages.Entity;
 using Sydara.Components.Shared;
 using Sydara.Components.Views.MasterView;
 using Sydara.Initialize;
+using Sydara.Notifications;
 using Sydara.Schema;
 using Sydara.Services;
 
@@ -230,6 +231,7 @@ public sealed class EntityScreensDatabaseTests(AppFixture app) : IDisposable
         var audit = JsonSerializer.Deserialize<AuditData>(changes, new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
         Assert.Equal("KH-PF", audit.Info["MaKH"].ToString());
         Assert.Equal("SP-PF", Assert.Single(audit.Items)["MaHang"].ToString());
+        Assert.Contains(await Get<ISysNotifyService>().ListLatestAsync(10), n => n.Id1 == master.ID1 && n.EntityKey == "HoaDonBan" && n.ActionType == 0);
         await conn.ExecuteAsync("DELETE FROM dbo.S04T_HOADONBAN_ITEM WHERE ID1 = @ID1; DELETE FROM dbo.S04T_HOADONBAN_INFO WHERE ID1 = @ID1;", new { master.ID1 });
     }
 

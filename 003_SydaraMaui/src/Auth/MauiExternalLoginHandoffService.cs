@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Localization;
 using Sydara.Auth;
 
 namespace Sydara.Maui.Auth;
@@ -17,10 +18,13 @@ public sealed class MauiExternalLoginHandoffService : IExternalLoginHandoffServi
     private readonly IServiceScopeFactory _scopeFactory;
     private readonly IConfiguration _config;
     private readonly IAuthPrincipalUpdater _principalUpdater;
+    private readonly IStringLocalizer<Sydara.Resources.SharedResource> _l;
     private TaskCompletionSource<ExternalLoginResult>? _pending;
 
-    public MauiExternalLoginHandoffService(IServiceScopeFactory scopeFactory, IConfiguration config, IAuthPrincipalUpdater principalUpdater)
+    public MauiExternalLoginHandoffService(IServiceScopeFactory scopeFactory, IConfiguration config, IAuthPrincipalUpdater principalUpdater,
+        IStringLocalizer<Sydara.Resources.SharedResource> l)
     {
+        _l = l;
         _scopeFactory = scopeFactory;
         _config = config;
         _principalUpdater = principalUpdater;
@@ -70,6 +74,13 @@ public sealed class MauiExternalLoginHandoffService : IExternalLoginHandoffServi
     public async Task<ExternalLoginResult> CompleteProtocolCallbackAsync(Uri uri)
     {
         var result = await ConsumeAsync(uri);
+        // The login page shows a failure as it is: the web host's codes (and this check's own) become their messages.
+        if (!result.Success && result.Error is { } code)
+            result = ExternalLoginResult.Fail(code switch
+            {
+                "missing" => _l["Login_Error_MissingCredentials"], "invalid" => _l["Login_Error_InvalidSecurityToken"],
+                "noemail" => _l["Login_Error_GoogleNoEmail"], "notprovisioned" => _l["Login_Error_GoogleNotProvisioned"], _ => code,
+            });
         // A callback that no SignInWithGoogleAsync waits for still signs in; the caller navigates.
         Interlocked.Exchange(ref _pending, null)?.TrySetResult(result);
         return result;

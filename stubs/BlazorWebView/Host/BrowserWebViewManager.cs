@@ -16,6 +16,7 @@ public sealed class BrowserWebViewManager : WebViewManager
 {
     private const string MessagePath = "/_blazorwebview";
     private const string NavigatePrefix = "__host:navigate:";
+    private const string OpenPrefix = "__host:open:";
 
     private static readonly string HostScript = """
         <script>
@@ -26,6 +27,7 @@ public sealed class BrowserWebViewManager : WebViewManager
             socket.onopen = () => outgoing.splice(0).forEach(m => socket.send(m));
             socket.onmessage = e => {
                 if (e.data.startsWith("__host:navigate:")) { location.href = e.data.substring(16); return; }
+                if (e.data.startsWith("__host:open:")) { window.open(e.data.substring(12), "_blank"); return; }
                 receiver ? receiver(e.data) : incoming.push(e.data);
             };
             socket.onclose = () => { const ui = document.getElementById("blazor-error-ui"); if (ui) ui.style.display = "block"; };
@@ -50,6 +52,9 @@ public sealed class BrowserWebViewManager : WebViewManager
     protected override void NavigateCore(Uri absoluteUri) => SendMessage(NavigatePrefix + absoluteUri);
 
     protected override void SendMessage(string message) => _outgoing?.Writer.TryWrite(message);
+
+    /// <summary>Opens the address in a new tab of the browser that shows the page; false with no page attached.</summary>
+    public bool OpenInBrowser(Uri uri) => _outgoing?.Writer.TryWrite(OpenPrefix + uri.AbsoluteUri) == true;
 
     public async Task HandleRequestAsync(HttpContext context)
     {

@@ -32,6 +32,7 @@ public sealed class HostPlatform : IPlatformApplication, IDisposable
     public Task StartAsync() => _dispatcher.RunAsync(() =>
     {
         DispatcherProvider.SetCurrent(new HostDispatcherProvider(_dispatcher));
+        new HostEssentials(() => _webViewManager).Install();
         IPlatformApplication.Current = this;
         _mauiApp = MauiProgram.CreateMauiApp();
 
@@ -61,7 +62,9 @@ public sealed class HostPlatform : IPlatformApplication, IDisposable
         blazorWebView.WebViewManager = _webViewManager;
     });
 
-    public Task HandleRequestAsync(HttpContext context) => _webViewManager!.HandleRequestAsync(context);
+    public Task HandleRequestAsync(HttpContext context) => context.Request.Path == HostEssentials.ActivatePath
+        ? HostEssentials.ActivateAsync(context, _dispatcher)
+        : _webViewManager!.HandleRequestAsync(context);
 
     /// <summary>The window closes: the app's shutdown path (App.RequestShutdown) runs.</summary>
     public void CloseWindow()
