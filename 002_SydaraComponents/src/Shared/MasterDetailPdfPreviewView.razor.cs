@@ -359,8 +359,8 @@ public class MasterDetailPdfPreviewView : ComponentBase
 
     /// <summary>
     /// Layout resolution order: the selected saved layout by id, then the layout loaded from the
-    /// database by report type, then whatever is already cached for the entity. If all are null,
-    /// the built-in export is used instead of a template.
+    /// database by report type, then whatever is already cached for the entity. If all are null, a
+    /// category (no detail) prints its own fields and a document the built-in export.
     /// </summary>
     private async Task<byte[]> BuildPdfAsync()
     {
@@ -381,7 +381,7 @@ public class MasterDetailPdfPreviewView : ComponentBase
         // A category has no detail lines, so the sales slip does not fit it: without a saved layout
         // its record prints its own fields under their captions.
         if (template is null && _schema.Detail is null)
-            template = await BuildRecordTemplateAsync(_schema);
+            template = await BuildRecordTemplateAsync(_schema, GridColumnProvider, EntityKey);
 
         var (masterRow, detailRows) =
             await MasterDetailPdfPreviewDataLoader.LoadMasterDetailAsync(AppDb, _schema, PrimaryKey, CancellationToken.None);
@@ -398,17 +398,18 @@ public class MasterDetailPdfPreviewView : ComponentBase
         return MasterDetailPdfExport.Build(EntityKey, masterRow, detailRows, company);
     }
 
-    private async Task<PdfTemplate> BuildRecordTemplateAsync(EntitySchema schema)
+    /// <summary>Layout of one category record: company header, the category's title, its form fields under their captions.</summary>
+    internal static async Task<PdfTemplate> BuildRecordTemplateAsync(EntitySchema schema, Sydara.Settings.IGridColumnProvider gridColumnProvider, string entityKey)
     {
         var columns = schema.GetFormColumns().Where(c => !c.Hidden).Select(c => c.Name).ToList();
-        var captions = await GridColumnProvider.GetPreferredTranslatedCaptionsAsync(schema.LangKey ?? schema.EntityKey, columns);
+        var captions = await gridColumnProvider.GetPreferredTranslatedCaptionsAsync(schema.LangKey ?? schema.EntityKey, columns);
         return new PdfTemplate
         {
-            EntityKey = EntityKey,
+            EntityKey = entityKey,
             Sections =
             [
                 PdfSectionTypes.CreateDefault(PdfSectionTypes.CompanyHeader),
-                new PdfTemplateSection { Type = PdfSectionTypes.Title, Text = schema.Title ?? EntityKey, FontSize = 15, Bold = true, Align = "Center" },
+                new PdfTemplateSection { Type = PdfSectionTypes.Title, Text = schema.Title ?? entityKey, FontSize = 15, Bold = true, Align = "Center" },
                 new PdfTemplateSection
                 {
                     Type = PdfSectionTypes.MasterFields,

@@ -415,6 +415,7 @@ public partial class EntityList : ComponentBase, IDisposable
                 report.AddComponentParameter(123, "LoadRowsAsync", new Func<Task<(EntityRow, IReadOnlyList<EntityRow>)>>(LoadMasterReportRowsAsync));
                 report.AddComponentParameter(124, "LoadCompanyValuesAsync", new Func<Task<IReadOnlyDictionary<string, string>>>(LoadMasterReportCompanyValuesAsync));
                 report.AddComponentParameter(125, "LoadCompanyLogoAsync", new Func<Task<byte[]?>>(LoadMasterReportCompanyLogoAsync));
+                report.AddComponentParameter(126, "Schema", _masterSchema);
                 report.CloseComponent();
             }));
             builder.CloseComponent();

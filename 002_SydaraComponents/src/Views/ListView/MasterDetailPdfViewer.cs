@@ -13,7 +13,7 @@ namespace Sydara.Components.Views.ListView;
 /// <summary>
 /// PDF of one master record from a list: a print button and a download button. Rows, company
 /// values and logo come lazily from the caller's delegates; the layout is the saved template of
-/// <see cref="LoaiBaoCao"/> (else the built-in master/detail export).
+/// <see cref="LoaiBaoCao"/> (else a category's own fields, or the built-in master/detail export).
 /// </summary>
 public sealed class MasterDetailPdfViewer : ComponentBase
 {
@@ -22,11 +22,14 @@ public sealed class MasterDetailPdfViewer : ComponentBase
     [Inject] private AppDatabase AppDb { get; set; } = default!;
     [Inject] private IJSRuntime JS { get; set; } = default!;
     [Inject] private ISnackbar Snackbar { get; set; } = default!;
+    [Inject] private Sydara.Settings.IGridColumnProvider GridColumnProvider { get; set; } = default!;
 
     [Parameter] public bool Visible { get; set; } = true;
     [Parameter] public string? Title { get; set; }
     [Parameter] public string EntityKey { get; set; } = "";
     [Parameter] public string? LoaiBaoCao { get; set; }
+    /// <summary>The list's schema: a category (no detail) without a saved layout prints its own fields.</summary>
+    [Parameter] public EntitySchema? Schema { get; set; }
     [Parameter] public string MasterDetailRoutePrefix { get; set; } = "dm";
     [Parameter] public string? DocumentPrimaryKey { get; set; }
     [Parameter] public string? OutputFileName { get; set; }
@@ -49,6 +52,8 @@ public sealed class MasterDetailPdfViewer : ComponentBase
             await TemplateProvider.LoadFromDatabaseAsync(LoaiBaoCao, EntityKey);
             template = TemplateProvider.GetCached(EntityKey);
         }
+        if (template == null && Schema is { Detail: null })
+            template = await MasterDetailPdfPreviewView.BuildRecordTemplateAsync(Schema, GridColumnProvider, EntityKey);
         return template != null
             ? TemplatePdfRenderer.Render(template, master, details, company, logo, CancellationToken.None, PdfImagePathResolver)
             : MasterDetailPdfExport.Build(Title ?? EntityKey, master, details, company);
