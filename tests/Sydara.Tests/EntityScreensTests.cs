@@ -9,7 +9,9 @@ using MudBlazor.Services;
 using Sydara.Audit;
 using Sydara.Components.Pages.Entity;
 using Sydara.Components.Shared;
+using Sydara.Components.Shared.Dialogs;
 using Sydara.Components.Views.MasterView;
+using Microsoft.Extensions.Localization;
 using Sydara.Initialize;
 using Sydara.Schema;
 using Sydara.Services;
@@ -199,6 +201,10 @@ public sealed class EntityScreensDatabaseTests(AppFixture app) : IDisposable
         return ctx;
     }
 
+    /// <summary>A desktop-wide window, so the list shows its grid rather than the phone cards.</summary>
+    private static void Desktop(BunitContext ctx) =>
+        ctx.JSInterop.Setup<BrowserWindowSize>("mudResizeListener.getBrowserWindowSize", _ => true).SetResult(new BrowserWindowSize { Width = 1400, Height = 900 });
+
     private static T Field<T>(object component, string name) =>
         (T)component.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(component)!;
 
@@ -258,6 +264,73 @@ public sealed class EntityScreensDatabaseTests(AppFixture app) : IDisposable
             await using var conn = Get<AppDatabase>().CreateConnection("test");
             await conn.ExecuteAsync("DELETE FROM dbo.S00T_HangHoa WHERE MaHang LIKE 'LST%'");
         }
+    }
+
+    [Fact]
+    public async Task ListEditsAndImportsChangeOnlyTheirColumns()
+    {
+        await using (var conn = Get<AppDatabase>().CreateConnection("test"))
+        {
+            await conn.ExecuteAsync("DELETE FROM dbo.S00T_HangHoa WHERE MaHang = '00LF1'; DELETE FROM dbo.S00T_KhachHang WHERE MaKH = 'LFKH'");
+            await conn.ExecuteAsync("INSERT INTO dbo.S00T_HangHoa (MaHang, MaHang2, TenHang_V, DVT, LoaiHH, IsVatTu, Huy) VALUES ('00LF1', '893LF1', N'Cũ', N'Cái', 2, 0, 0)");
+            await conn.ExecuteAsync("INSERT INTO dbo.S00T_KhachHang (MaKH, TenKH_V, MaBG, NhomKH, Huy) VALUES ('LFKH', N'Cũ', 'BGSI', 'NLF', 0)");
+        }
+
+        await using var ctx = Screen("/dm/HangHoa");
+        Desktop(ctx);
+        var list = ctx.Render<Sydara.Components.Views.ListView.EntityList>(p => p.Add(x => x.EntityKey, "HangHoa").Add(x => x.MasterDetailRoutePrefix, "dm"));
+        list.WaitForAssertion(() => Assert.Contains("00LF1", list.Markup), TimeSpan.FromSeconds(20));
+        // A cell committed in the grid (here a switch) saves through the list's handler.
+        var grid = list.FindComponent<Sydara.Components.Views.ListView.EntityGrid>().Instance;
+        var row = Field<IReadOnlyList<EntityRow>>(list.Instance, "_masterRows").Single(r => r.GetValue("MaHang") == "00LF1");
+        var schema = Field<EntitySchema>(list.Instance, "_masterSchema");
+        await list.InvokeAsync(() => grid.OnInlineBoolChangedAsync(row, schema.Columns.Single(c => c.Name == "IsVatTu"), true));
+
+        // The import's update keeps the columns the sheet lacks.
+        var kh = ctx.Render<Sydara.Components.Views.ListView.EntityList>(p => p.Add(x => x.EntityKey, "KhachHang").Add(x => x.MasterDetailRoutePrefix, "dm"));
+        kh.WaitForAssertion(() => Assert.Contains("LFKH", kh.Markup), TimeSpan.FromSeconds(20));
+        var import = typeof(Sydara.Components.Views.ListView.EntityList).GetMethod("OnImportRowsAsync", BindingFlags.Instance | BindingFlags.NonPublic)!;
+        var batch = new ImportListDialog.ImportRowsBatch([new EntityRow { ["MaKH"] = "LFKH", ["TenKH_V"] = "Mới" }]);
+        await kh.InvokeAsync(() => (Task)import.Invoke(kh.Instance, [batch])!);
+
+        await using var db = Get<AppDatabase>().CreateConnection("test");
+        Assert.Equal(("893LF1", 2, true), await db.QuerySingleAsync<(string, int, bool)>("SELECT MaHang2, LoaiHH, IsVatTu FROM dbo.S00T_HangHoa WHERE MaHang = '00LF1'"));
+        Assert.Equal((1, "Mới", "BGSI", "NLF"), (batch.Updated, await db.QuerySingleAsync<string>("SELECT TenKH_V FROM dbo.S00T_KhachHang WHERE MaKH = 'LFKH'"),
+            await db.QuerySingleAsync<string>("SELECT MaBG FROM dbo.S00T_KhachHang WHERE MaKH = 'LFKH'"), await db.QuerySingleAsync<string>("SELECT NhomKH FROM dbo.S00T_KhachHang WHERE MaKH = 'LFKH'")));
+    }
+
+    [Fact]
+    public async Task TheListToggleShowsDeletedRowsAClickedRowPrintsAndADialogEntityEditsInPlace()
+    {
+        await using (var conn = Get<AppDatabase>().CreateConnection("test"))
+        {
+            await conn.ExecuteAsync("DELETE FROM dbo.S00T_NhomKH WHERE MaNhom LIKE 'LT%'");
+            await conn.ExecuteAsync("INSERT INTO dbo.S00T_NhomKH (MaNhom, TenNhom_V, Huy) VALUES ('LT1', N'Một', 0), ('LT2', N'Hai', 0), ('LT3', N'Ba', 1)");
+        }
+
+        await using var ctx = Screen("/dm/NhomKh");
+        Desktop(ctx);
+        var list = ctx.Render<Sydara.Components.Views.ListView.EntityList>(p => p.Add(x => x.EntityKey, "NhomKh").Add(x => x.MasterDetailRoutePrefix, "dm"));
+        list.WaitForAssertion(() => Assert.Contains("LT2", list.Markup), TimeSpan.FromSeconds(20));
+        var pdf = list.FindComponent<Sydara.Components.Views.ListView.MasterDetailPdfViewer>();
+        await list.InvokeAsync(() => list.FindAll("tr").First(tr => tr.TextContent.Contains("LT2")).Click());
+        Assert.Equal("LT2", pdf.Instance.DocumentPrimaryKey);
+
+        // editDetail "dialog": the row opens in the quick-edit dialog, whose save updates the list.
+        var dialog = list.FindComponent<EntityQuickEditDialog>();
+        await list.InvokeAsync(() => list.FindAll("button").First(b => b.TextContent.Contains("LT2")).Click());
+        list.WaitForAssertion(() => Assert.True(dialog.Instance.Open), TimeSpan.FromSeconds(10));
+        dialog.Instance.Model!["TenNhom_V"] = "Hai mới";
+        await list.InvokeAsync(() => dialog.Instance.OnSave.InvokeAsync());
+        list.WaitForAssertion(() => Assert.Contains("Hai mới", list.Markup));
+        Assert.False(dialog.Instance.Open);
+
+        // Off, the toggle shows the deleted rows only, and says so.
+        await list.InvokeAsync(() => list.FindComponents<MudSwitch<bool>>().First().Instance.ValueChanged.InvokeAsync(false));
+        list.WaitForAssertion(() => Assert.Contains("LT3", list.Markup));
+        Assert.DoesNotContain("LT1", list.Markup);
+        Assert.Contains(Get<IStringLocalizer<Sydara.Resources.SharedResource>>()["EntityList_FilterAll"].Value, list.Markup);
+        Assert.Equal("Đã hủy", Get<IStringLocalizer<Sydara.Resources.SharedResource>>()["EntityList_FilterAll"].Value);
     }
 
     [Fact]

@@ -7,6 +7,7 @@ using MudBlazor.Services;
 using Sydara.BanHang;
 using Sydara.Components.HoaDonLe;
 using Sydara.Components.KhachHang;
+using Sydara.Components.Shared;
 using Sydara.Components.Views.MasterView;
 using Sydara.Initialize;
 using Sydara.Schema;
@@ -73,6 +74,53 @@ public sealed class SalesScreensTests(AppFixture app) : IAsyncDisposable
         Assert.Equal((30000m, "KhachLe", true), (inv.TongTien, inv.MaKH, inv.SiLe));
         var line = Assert.Single(await QueryAsync<(double SoLuong, decimal GiaBan, decimal ThanhTien)>($"SELECT SoLuong, GiaBan, ThanhTien FROM dbo.S04T_HOADONBAN_ITEM WHERE ID1 = '{inv.ID1}'"));
         Assert.Equal((2d, 15000m, 30000m), line);
+    }
+
+    [Fact]
+    public async Task Pos_keeps_only_a_found_vip_card_saves_invoice_defaults_and_picks_customers_with_quick_create()
+    {
+        await ExecAsync("""
+            INSERT INTO dbo.S00T_HangHoa (MaHang, TenHang_V, DVT, Huy) VALUES ('K1-VIP', N'Hàng thẻ', 'cai', 0);
+            INSERT INTO dbo.S00T_DMGiaBan_Item (MaBG, MaHang, MaHangPrimary, MaDVT, Gia1, Huy) VALUES ('BGLE', 'K1-VIP', 'K1-VIP', 'cai', 5000, 0);
+            """);
+        UseAppServices();
+        var pos = _ctx.Render<HoaDonLePos>();
+        pos.WaitForAssertion(() => Assert.Contains("Hàng thẻ", pos.Markup), TimeSpan.FromSeconds(20));
+        Assert.True(pos.FindComponent<KhachHangDropdownEditor>().Instance.UseQuickCreate);
+
+        var L = _scope.ServiceProvider.GetRequiredService<Microsoft.Extensions.Localization.IStringLocalizer<Sydara.Resources.SharedResource>>();
+        var vip = pos.FindComponents<MudTextField<string>>().First(f => Equals(f.Instance.Label, L["HoaDonLe_Pos_VipCard"].Value));
+        await pos.InvokeAsync(() => vip.Instance.ValueChanged.InvokeAsync("K1-NO-CARD"));
+        await pos.InvokeAsync(() => pos.FindAll(".cursor-pointer").First(e => e.TextContent.Contains("Hàng thẻ")).Click());
+        await pos.InvokeAsync(() => pos.FindAll("button").First(b => b.TextContent.Contains(L["HoaDonLe_Pos_Pay"].Value)).Click());
+
+        const string savedSql = "SELECT i.MaTheVip, i.TrangThaiCT, i.Huy FROM dbo.S04T_HOADONBAN_INFO i WHERE EXISTS (SELECT 1 FROM dbo.S04T_HOADONBAN_ITEM d WHERE d.ID1 = i.ID1 AND d.MaHang = 'K1-VIP')";
+        for (var i = 0; i < 50 && (await QueryAsync<string>(savedSql)).Count == 0; i++)
+            await Task.Delay(200);
+        Assert.Equal((null, "Moi", false), Assert.Single(await QueryAsync<(string?, string?, bool?)>(savedSql)));
+    }
+
+    [Fact]
+    public async Task Scan_and_enter_adds_a_code_once_even_when_the_open_list_picks_it_too()
+    {
+        await ExecAsync("""
+            INSERT INTO dbo.S00T_HangHoa (MaHang, TenHang_V, DVT, Huy) VALUES ('K1-SCAN', N'Hàng quét', 'cai', 0);
+            INSERT INTO dbo.S00T_DMGiaBan_Item (MaBG, MaHang, MaHangPrimary, MaDVT, Gia1, Huy) VALUES ('BGLE', 'K1-SCAN', 'K1-SCAN', 'cai', 7000, 0);
+            """);
+        UseAppServices();
+        var forwarded = new List<string>();
+        var scan = _ctx.Render<PosHangHoaScanEditor>(p => p.Add(x => x.Column, new EntityColumn { Name = "MaBienThe" }).Add(x => x.MaBG, "BGLE")
+            .Add(x => x.SelectedOptionChanged, (DropdownEditorOption? o) => { if (o is not null) forwarded.Add(o.Key); }));
+        var option = await scan.Instance.FindOptionByKeyAsync("K1-SCAN");
+        for (var n = 1; n <= 2; n++)
+        {
+            await scan.InvokeAsync(() => scan.Find("input").Input("K1-SCAN"));
+            scan.WaitForAssertion(() => Assert.Equal("K1-SCAN", scan.Instance.GetAutocompleteInputText()), TimeSpan.FromSeconds(10));
+            await scan.InvokeAsync(() => scan.Find("input").KeyDownAsync(new Microsoft.AspNetCore.Components.Web.KeyboardEventArgs { Key = "Enter" }));
+            // The open list's own Enter selection of the same code.
+            await scan.InvokeAsync(() => scan.FindComponent<MudAutocomplete<DropdownEditorOption>>().Instance.ValueChanged.InvokeAsync(option));
+            Assert.Equal(n, forwarded.Count);
+        }
     }
 
     [Fact]

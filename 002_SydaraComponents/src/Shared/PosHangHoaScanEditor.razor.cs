@@ -55,6 +55,9 @@ public partial class PosHangHoaScanEditor : ComponentBase
     private string? _resolvedColumnName;
     private bool _appliedSkipFindOption;
     private string? _lastForwardedSelectionKey;
+    /// <summary>Code that the current scan's Enter forwarded, and whether that forward is starting.</summary>
+    private string? _scanEnterKey;
+    private bool _scanForwarding;
 
     private string _text = "";
     private string ResolvedLabel => Label switch
@@ -179,6 +182,12 @@ public partial class PosHangHoaScanEditor : ComponentBase
             return;
         }
 
+        if (!_scanForwarding && string.Equals((option.Key ?? "").Trim(), _scanEnterKey, StringComparison.OrdinalIgnoreCase))
+        {
+            _scanEnterKey = null;
+            return;
+        }
+
         _selectedOption = option;
         _text = FormatOption(option);
         _resolvedValue = (option.Key ?? string.Empty).Trim();
@@ -253,6 +262,8 @@ public partial class PosHangHoaScanEditor : ComponentBase
         if (Disabled || _autocompleteRef is null)
             return;
 
+        _scanEnterKey = null;
+        _lastForwardedSelectionKey = null;
         // Reads the text from the autocomplete's own state, not _text, so it reflects what is in
         // the input when Enter is pressed.
         var query = (GetAutocompleteInputText() ?? "").Trim();
@@ -287,8 +298,17 @@ public partial class PosHangHoaScanEditor : ComponentBase
             return;
         }
         // Selection is forwarded first so the grid receives the found item's price, name and unit,
-        // then the input is cleared so the next scan starts from empty text.
-        await OnDropdownSelectedChanged(option);
+        // then the input is cleared so the next scan starts from empty text. The open list's own
+        // Enter selection of the same code may come before this (during the lookup) or after it;
+        // either way the code is forwarded once.
+        _scanEnterKey = (option.Key ?? "").Trim();
+        if (!string.Equals(_lastForwardedSelectionKey, _scanEnterKey, StringComparison.OrdinalIgnoreCase))
+        {
+            _scanForwarding = true;
+            var forward = OnDropdownSelectedChanged(option);
+            _scanForwarding = false;
+            await forward;
+        }
         await ClearAutocompleteAsync();
     }
 

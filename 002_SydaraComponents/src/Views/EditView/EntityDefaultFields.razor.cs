@@ -2,6 +2,8 @@ using Sydara.Components.Shared;
 using Sydara.Components.Shared.Forms;
 using Sydara.Resources;
 using Sydara.Schema;
+using Sydara.Settings;
+using Sydara.Components.Views.MasterView;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.Extensions.Localization;
@@ -20,6 +22,27 @@ public class EntityDefaultFields : ComponentBase
 {
     [Inject]
     private IStringLocalizer<SharedResource> L { get; set; } = null!;
+
+    [Inject]
+    private IFormProvider FormProvider { get; set; } = null!;
+
+    /// <summary>The form's captions (sys_I18n by LangKey, as the invoice form reads them), loaded once per schema.</summary>
+    private IReadOnlyDictionary<string, ColumnDisplayMetadata> _captions = new Dictionary<string, ColumnDisplayMetadata>(StringComparer.OrdinalIgnoreCase);
+    private EntitySchema? _captionsSchema;
+
+    protected override async Task OnParametersSetAsync()
+    {
+        if (ReferenceEquals(_captionsSchema, Schema))
+            return;
+        _captionsSchema = Schema;
+        _captions = await FormI18nLoader.LoadAsync(FormProvider, Schema, Schema.EntityKey);
+    }
+
+    /// <summary>The column's caption when one is set, else its name; a required field is marked " *".</summary>
+    private string FieldLabel(EntityColumn column) =>
+        _captions.TryGetValue(column.Name, out var m) && !string.IsNullOrWhiteSpace(m.HeaderCaption)
+            ? m.HeaderCaption + (column.Required ? " *" : "")
+            : EntityFormColumns.LabelWithHint(column);
 
     [Parameter, EditorRequired]
     public EntitySchema Schema { get; set; } = null!;
@@ -305,7 +328,7 @@ public class EntityDefaultFields : ComponentBase
         if (!IsCreate && column.Primary)
         {
             builder.OpenComponent<MudTextField<string>>(77);
-            builder.AddComponentParameter(78, "Label", column.Name);
+            builder.AddComponentParameter(78, "Label", FieldLabel(column));
             builder.AddComponentParameter(79, "Value", EditorValue(column.Name));
             builder.AddComponentParameter(80, "Disabled", true);
             builder.AddComponentParameter(81, "Class", "mud-width-full");
@@ -318,7 +341,7 @@ public class EntityDefaultFields : ComponentBase
         builder.AddComponentParameter(84, "Column", column);
         builder.AddComponentParameter(85, "Model", Model);
         builder.AddComponentParameter(86, "Schema", Schema);
-        builder.AddComponentParameter(87, "Label", EntityFormColumns.LabelWithHint(column));
+        builder.AddComponentParameter(87, "Label", FieldLabel(column));
         builder.AddComponentParameter(88, "IsCreateMode", IsCreate);
         builder.AddComponentParameter(89, "Disabled", !IsColumnEditable(column));
         builder.AddComponentParameter(90, "Required", column.Required);
