@@ -297,6 +297,7 @@ public sealed class EntityScreensDatabaseTests(AppFixture app) : IDisposable
         Assert.Equal(("893LF1", 2, true), await db.QuerySingleAsync<(string, int, bool)>("SELECT MaHang2, LoaiHH, IsVatTu FROM dbo.S00T_HangHoa WHERE MaHang = '00LF1'"));
         Assert.Equal((1, "Mới", "BGSI", "NLF"), (batch.Updated, await db.QuerySingleAsync<string>("SELECT TenKH_V FROM dbo.S00T_KhachHang WHERE MaKH = 'LFKH'"),
             await db.QuerySingleAsync<string>("SELECT MaBG FROM dbo.S00T_KhachHang WHERE MaKH = 'LFKH'"), await db.QuerySingleAsync<string>("SELECT NhomKH FROM dbo.S00T_KhachHang WHERE MaKH = 'LFKH'")));
+        await db.ExecuteAsync("DELETE FROM dbo.S00T_HangHoa WHERE MaHang = '00LF1'; DELETE FROM dbo.S00T_KhachHang WHERE MaKH = 'LFKH'");
     }
 
     [Fact]

@@ -60,6 +60,7 @@ public sealed class ListFaultsTests(AppFixture app) : IDisposable
         Assert.All(await conn.QueryAsync<(string MaHang, string MaHang2)>("SELECT MaHang, MaHang2 FROM dbo.S00T_HangHoa WHERE MaHang LIKE 'IMP%'"),
             r => Assert.Equal("BC" + r.MaHang[3..], r.MaHang2));
         Assert.Equal("Nhóm nhập", await conn.QuerySingleAsync<string>("SELECT TenNhom_V FROM dbo.S00T_NhomHang WHERE MaNhom = 'IMPN'"));
+        await conn.ExecuteAsync("DELETE FROM dbo.S00T_HangHoa WHERE MaHang LIKE 'IMP%'; DELETE FROM dbo.S00T_NhomHang WHERE MaNhom = 'IMPN'");
     }
 
     [Fact]
@@ -112,6 +113,7 @@ public sealed class ListFaultsTests(AppFixture app) : IDisposable
                 ["TienHang"] = "36000", ["CK2"] = "6", ["TienCK2"] = "2160", ["ThanhTien"] = "33840" });
             Assert.Equal((6m, 2160m), await conn.QuerySingleAsync<(decimal, decimal)>("SELECT CK2, TienCK2 FROM dbo.S04T_HOADONBAN_ITEM WHERE ID1 = @own", new { own }));
         }
+        await conn.ExecuteAsync("DELETE FROM dbo.S04T_HOADONBAN_ITEM WHERE ID1 IN ('K1-HB', 'K1-HL'); DELETE FROM dbo.S04T_HOADONBAN_INFO WHERE ID1 IN ('K1-HB', 'K1-HL')");
     }
 
     [Fact]

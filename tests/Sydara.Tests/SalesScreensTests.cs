@@ -149,6 +149,32 @@ public sealed class SalesScreensTests(AppFixture app) : IAsyncDisposable
     }
 
     [Fact]
+    public async Task A_typed_master_discount_goes_to_the_lines_in_full()
+    {
+        UseAppServices();
+        var edit = _ctx.Render<EntityDetailsEdit>(p => p.Add(x => x.EntityKey, "HoaDonBan"));
+        edit.WaitForAssertion(() => Assert.Equal(1, edit.Instance.GetDraftDetailRowCount()), TimeSpan.FromSeconds(20));
+        await edit.InvokeAsync(() => edit.Instance.ApplyPromotionDraftAsync((ctx, _) =>
+        {
+            foreach (var (row, ma, gia) in new[] { (ctx.DetailRows[0], "K1-A", "24000"), (new EntityRow(), "K1-B", "12000") })
+            {
+                row["MaHang"] = row["MaBienThe"] = ma;
+                row["SoLuong"] = "1";
+                row["GiaBan"] = row["TienHang"] = gia;
+                if (!ctx.DetailRows.Contains(row)) ctx.DetailRows.Add(row);
+            }
+            return Task.CompletedTask;
+        }));
+
+        var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+        ((EntityRow)typeof(EntityDetailsEdit).GetField("_model", flags)!.GetValue(edit.Instance)!)["TienCKMaster"] = "2000";
+        await edit.InvokeAsync(() => typeof(EntityDetailsEdit).GetMethod("ApplyMasterCkDiscountIfNeeded", flags)!.Invoke(edit.Instance, ["TienCKMaster"]));
+        // To the cent, as the money columns store it.
+        Assert.Equal((36000m, 2000m, 34000m), (edit.Instance.GetDraftDetailNumericSum("TienHang"),
+            Math.Round(edit.Instance.GetDraftDetailNumericSum("TienCK2"), 2), Math.Round(edit.Instance.GetDraftDetailNumericSum("ThanhTien"), 2)));
+    }
+
+    [Fact]
     public async Task Customer_view_shows_sales_collected_and_outstanding()
     {
         await ExecAsync("""

@@ -1141,6 +1141,9 @@ public partial class EntityDetailsEdit : ComponentBase, IDisposable
             // amount. Example: amount 100 on total 1,234 gives 8.10, stored as CK 8.
             discount = Math.Round(ckAmt / totalThanhTien * 100m, 0, MidpointRounding.AwayFromZero);
             _model["CK"] = discount.ToString(CultureInfo.InvariantCulture);
+            // The lines take the typed amount's exact share, so their discounts add up to it (2,000
+            // on 36,000 stays 2,000, not 6%); only CK shows the rounded rate.
+            discount = ckAmt / totalThanhTien * 100m;
         }
 
         // Rows with zero or negative TienHang keep their own CK2 and TienCK2, so the detail
