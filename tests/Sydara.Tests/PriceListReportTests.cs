@@ -153,10 +153,10 @@ public sealed class PriceListReportTests(AppFixture app) : IDisposable
     [Fact]
     public async Task TheReportMenuListsTheStockReportWhichTotalsOpeningInOutAndClosingOverTheRange()
     {
-        await using (var ctx = Screen("/bc/report"))
+        await using (var ctx = Screen("/kho/report"))
         {
-            var menu = ctx.Render<ReportMenuPage>(p => p.Add(x => x.MenuId, "bc"));
-            menu.WaitForAssertion(() => Assert.Contains(menu.FindAll("a"), a => a.GetAttribute("href") == "/bc/BcTonKho" && a.TextContent == "Báo cáo tồn kho"));
+            var menu = ctx.Render<ReportMenuPage>(p => p.Add(x => x.MenuId, "kho"));
+            menu.WaitForAssertion(() => Assert.Contains(menu.FindAll("a"), a => a.GetAttribute("href") == "/kho/BcTonKho" && a.TextContent == "Báo cáo tồn kho"));
         }
 
         await ExecAsync("""
