@@ -55,6 +55,8 @@ GO
 -- stock issues, a receivable line and a general-ledger line; stock slips post receipts (PNK) or
 -- issues (PXK); purchase invoices (HDMH) post stock receipts and a payable line; receipts (TCN/TTH)
 -- a credit line and a general-ledger line; a cancelled document posts nothing.
+-- A stock-ledger row's LoaiPhieu is the document's LoaiCT code, which a product's related-documents
+-- tab resolves to the document it opens (Drilldown/LoaiCtEntityResolver).
 CREATE OR ALTER PROCEDURE dbo.sys_GhiSo
     @sID1 nvarchar(50),
     @MaNVu nvarchar(50),
@@ -70,7 +72,7 @@ BEGIN
     IF @MaNVu IN (N'HDBH', N'HDBLe')
     BEGIN
         INSERT INTO dbo.S10T_SoHangHoa (ID1, ID2, LoaiPhieu, LoaiCT, NgayLap, MaKH, MaKho, MaHang, MaBienThe, DVT, SLNhap, SLXuat, SoLuong, Gia, DonGia, TienHang)
-        SELECT m.ID1, m.ID2, N'Xuất', @LoaiCT, m.NgayLap, m.MaKH, ISNULL(i.MaKho, m.MaKho), i.MaHang, ISNULL(i.MaBienThe, i.MaHang), i.MaDVT,
+        SELECT m.ID1, m.ID2, @LoaiCT, @LoaiCT, m.NgayLap, m.MaKH, ISNULL(i.MaKho, m.MaKho), i.MaHang, ISNULL(i.MaBienThe, i.MaHang), i.MaDVT,
                0, ISNULL(i.SoLuong, 0), ISNULL(i.SoLuong, 0), i.GiaBan, i.GiaBan, i.ThanhTien
         FROM dbo.S04T_HOADONBAN_ITEM i
         INNER JOIN dbo.S04T_HOADONBAN_INFO m ON m.ID1 = i.ID1
@@ -90,7 +92,7 @@ BEGIN
     IF @MaNVu = N'PNK'
     BEGIN
         INSERT INTO dbo.S10T_SoHangHoa (ID1, ID2, LoaiPhieu, LoaiCT, NgayLap, MaKH, MaKho, MaHang, MaBienThe, DVT, SLNhap, SLXuat, SoLuong, Gia, DonGia, TienHang)
-        SELECT m.ID1, m.ID2, N'Nhập', @LoaiCT, m.NgayLap, m.MaKH, ISNULL(NULLIF(i.MaKho, N''), m.KhoNhap), i.MaHang, ISNULL(i.MaBienThe, i.MaHang), i.MaDVT,
+        SELECT m.ID1, m.ID2, @LoaiCT, @LoaiCT, m.NgayLap, m.MaKH, ISNULL(NULLIF(i.MaKho, N''), m.KhoNhap), i.MaHang, ISNULL(i.MaBienThe, i.MaHang), i.MaDVT,
                ISNULL(i.SoLuong, 0), 0, ISNULL(i.SoLuong, 0), i.GiaVon, i.GiaVon, i.ThanhTien
         FROM dbo.S01T_PhieuNXCKho_ITEM i
         INNER JOIN dbo.S01T_PhieuNXCKho_INFO m ON m.ID1 = i.ID1
@@ -100,7 +102,7 @@ BEGIN
     IF @MaNVu = N'PXK'
     BEGIN
         INSERT INTO dbo.S10T_SoHangHoa (ID1, ID2, LoaiPhieu, LoaiCT, NgayLap, MaKH, MaKho, MaHang, MaBienThe, DVT, SLNhap, SLXuat, SoLuong, Gia, DonGia, TienHang)
-        SELECT m.ID1, m.ID2, N'Xuất', @LoaiCT, m.NgayLap, m.MaKH, ISNULL(NULLIF(i.MaKho, N''), m.KhoXuat), i.MaHang, ISNULL(i.MaBienThe, i.MaHang), i.MaDVT,
+        SELECT m.ID1, m.ID2, @LoaiCT, @LoaiCT, m.NgayLap, m.MaKH, ISNULL(NULLIF(i.MaKho, N''), m.KhoXuat), i.MaHang, ISNULL(i.MaBienThe, i.MaHang), i.MaDVT,
                0, ISNULL(i.SoLuong, 0), ISNULL(i.SoLuong, 0), i.GiaVon, i.GiaVon, i.ThanhTien
         FROM dbo.S01T_PhieuNXCKho_ITEM i
         INNER JOIN dbo.S01T_PhieuNXCKho_INFO m ON m.ID1 = i.ID1
@@ -110,7 +112,7 @@ BEGIN
     IF @MaNVu = N'HDMH'
     BEGIN
         INSERT INTO dbo.S10T_SoHangHoa (ID1, ID2, LoaiPhieu, LoaiCT, NgayLap, MaKH, MaKho, MaHang, MaBienThe, DVT, SLNhap, SLXuat, SoLuong, Gia, DonGia, TienHang)
-        SELECT m.ID1, m.ID2, N'Nhập', @LoaiCT, m.NgayLap, m.MaKH, ISNULL(i.MaKho, m.MaKho), i.MaHang, ISNULL(i.MaBienThe, i.MaHang), i.MaDVT,
+        SELECT m.ID1, m.ID2, @LoaiCT, @LoaiCT, m.NgayLap, m.MaKH, ISNULL(i.MaKho, m.MaKho), i.MaHang, ISNULL(i.MaBienThe, i.MaHang), i.MaDVT,
                ISNULL(i.SoLuong, 0), 0, ISNULL(i.SoLuong, 0), i.DonGia, i.DonGia, i.ThanhTien
         FROM dbo.S03T_HoaDonMua_ITEM i
         INNER JOIN dbo.S03T_HoaDonMua_INFO m ON m.ID1 = i.ID1

@@ -628,6 +628,11 @@ public class EntityDetailsGridEditor : ComponentBase, IAsyncDisposable
         if (string.Equals(column.Name, "MaDVT", StringComparison.OrdinalIgnoreCase))
             return "min-width: 110px;";
 
+        // The warehouse picker has its add/edit menu beside the arrow; at the 60px default its
+        // input had no room left to show the warehouse name.
+        if (string.Equals(column.Name, "MaKho", StringComparison.OrdinalIgnoreCase))
+            return "min-width: 160px;";
+
         var percentRateCols = new List<string>{"CK", "CK2"};
         if (percentRateCols.Contains(column.Name))
             return "min-width: 20px;";
