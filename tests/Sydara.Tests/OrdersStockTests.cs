@@ -129,6 +129,26 @@ public sealed class OrdersStockTests(AppFixture app) : IAsyncDisposable
     }
 
     [Fact]
+    public async Task A_stored_line_warehouse_shows_by_name_in_a_cell_wide_enough_for_it()
+    {
+        var nhap = await SchemaAsync("NhapKho");
+        var master = new EntityRow { ["KhoNhap"] = "KHO1", ["NgayLap"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") };
+        EntityFormDefaults.ApplyCreateDefaults(nhap, master);
+        await Repo.InsertAsync(nhap, master);
+        await Repo.InsertAsync(nhap.Detail!, new EntityRow { ["ID1"] = master.GetValue("ID1"), ["MaBienThe"] = "H1-G", ["MaHang"] = "H1-G", ["SoLuong"] = "1", ["MaKho"] = "KHO1" });
+
+        UseAppServices();
+        // A desktop window, where the lines are an editable grid.
+        _ctx.JSInterop.Setup<BrowserWindowSize>("mudResizeListener.getBrowserWindowSize").SetResult(new BrowserWindowSize { Width = 1400, Height = 900 });
+        _ctx.JSInterop.Setup<bool>("mudResizeListener.matchMedia", _ => true).SetResult(true);
+        var edit = _ctx.Render<EntityDetailsEdit>(p => p.Add(x => x.EntityKey, "NhapKho").Add(x => x.MenuId, "kho").Add(x => x.PrimaryKey, master.GetValue("ID1")));
+        edit.WaitForAssertion(() => Assert.Equal("Kho chính", edit.Find("[data-sydara-grid-cell='0:MaKho'] input").GetAttribute("value")), TimeSpan.FromSeconds(20));
+        // The picker's arrow and add/edit menu share the cell; at the 60px default the name had no room.
+        var minWidth = System.Text.RegularExpressions.Regex.Match(edit.Find("[data-sydara-grid-cell='0:MaKho']").GetAttribute("style")!, @"min-width:\s*(\d+)px");
+        Assert.True(int.Parse(minWidth.Groups[1].Value) >= 150, minWidth.Value);
+    }
+
+    [Fact]
     public async Task Slips_post_receipts_in_and_issues_out_each_listed_under_its_own_key_and_a_cancelled_slip_posts_nothing()
     {
         var nhap = await SchemaAsync("NhapKho");

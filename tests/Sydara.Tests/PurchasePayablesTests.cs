@@ -7,6 +7,8 @@ using MudBlazor.Services;
 using Sydara.CongNo;
 using Sydara.Components.DonHangMua;
 using Sydara.Components.HoaDonMua;
+using Sydara.Components.HangHoa;
+using Sydara.Components.Views.MasterView;
 using Microsoft.AspNetCore.Components;
 using Sydara.Components.Pages.Entity;
 using Sydara.Components.Views.ReportView;
@@ -96,6 +98,31 @@ public sealed class PurchasePayablesTests(AppFixture app) : IAsyncDisposable
     }
 
     [Fact]
+    public async Task A_new_purchase_invoice_starts_unlinked_and_its_product_row_opens_the_posted_invoice()
+    {
+        // An open order the link could pick by itself.
+        await SaveDocumentAsync("DonHangMua", new EntityRow { ["NgayLap"] = "2026-11-08 08:00:00", ["MaKH"] = "NCC-D", ["TrangThaiCT"] = "Moi" }, ("H2-D", 1, 1000));
+        var inv = await SaveHoaDonMuaAsync("NCC-D", "2026-11-08 09:00:00", null, ("H2-D", 2, 1000));
+        UseAppServices();
+
+        // The order link waits for the user's pick while the warehouse takes its default.
+        var edit = _ctx.Render<EntityDetailsEdit>(p => p.Add(x => x.EntityKey, "HoaDonMua").Add(x => x.MenuId, "mh"));
+        edit.WaitForAssertion(() => Assert.Equal("KHO1", edit.Instance.GetDraftMasterValue("MaKho")), TimeSpan.FromSeconds(20));
+        await Task.Delay(500);
+        Assert.True(string.IsNullOrEmpty(edit.Instance.GetDraftMasterValue("ID1Ref")));
+        await _ctx.DisposeComponentsAsync(); // the unsaved draft would hold back navigation
+
+        // The product's related-documents tab opens the invoice from its stock-ledger row.
+        var hangHoa = await Get<ISchemaMenuRepository>().ResolveEntitySchemaAsync("HangHoa");
+        var product = _ctx.Render<HangHoaEditView>(p => p.Add(x => x.Schema, hangHoa).Add(x => x.Model, new EntityRow { ["MaHang"] = "H2-D" }));
+        await product.InvokeAsync(() => product.FindAll(".mud-tab").First(t => t.TextContent.Contains("Chứng từ liên quan")).Click());
+        product.WaitForAssertion(() => Assert.Contains(product.FindAll("a.hanghoa-drilldown-link"), a => a.TextContent == inv.GetValue("ID2")), TimeSpan.FromSeconds(20));
+        await product.FindAll("a.hanghoa-drilldown-link").First(a => a.TextContent == inv.GetValue("ID2")).ClickAsync(new Microsoft.AspNetCore.Components.Web.MouseEventArgs());
+        var nav = _ctx.Services.GetRequiredService<NavigationManager>();
+        Assert.EndsWith("/mh/hoadonmua/edit/" + inv.GetValue("ID1"), nav.Uri);
+    }
+
+    [Fact]
     public async Task Purchase_order_row_menu_opens_its_sales_order_and_closes_the_order()
     {
         var sale = new EntityRow { ["NgayLap"] = "2026-11-05 08:00:00", ["MaKH"] = "KH-O", ["TrangThaiCT"] = "Moi" };
@@ -179,6 +206,8 @@ public sealed class PurchasePayablesTests(AppFixture app) : IAsyncDisposable
         // An opening row, then each invoice with its running balance; the document number opens the invoice.
         var balances = page.FindAll(".entity-mobile-card").Select(c => c.QuerySelectorAll(".entity-mobile-card__value").Last().TextContent.Trim().Replace('.', ','));
         Assert.Equal(["50,000", "70,000", "100,000"], balances);
+        // Keyed by the document number as the receivables detail is: no row-number column.
+        Assert.DoesNotContain(page.FindAll(".entity-mobile-card"), c => c.TextContent.Contains("STT"));
         var link = page.FindAll("a").Single(a => a.TextContent.Trim() == first.GetValue("ID2"));
         Assert.Equal("/mh/hoadonmua/edit/" + first.GetValue("ID1"), link.GetAttribute("href"));
     }
