@@ -268,10 +268,13 @@ CREATE OR ALTER PROCEDURE dbo.S07S_LayChietKhauHangTangHang
     @MaKM_In nvarchar(50)
 AS
 BEGIN
-    SELECT NhomKM = ISNULL(NhomKM, 0), KMai = ISNULL(KMai, 0), MaHang, TenHang, DVT = MaDVT, SoLuong = ISNULL(SoLuong, 0)
-    FROM dbo.S07T_ChuongTrinhKM_ITEM
-    WHERE ID1 = @MaKM_In
-    ORDER BY NhomKM, ID;
+    -- The programme line's own name, else the product's.
+    SELECT NhomKM = ISNULL(i.NhomKM, 0), KMai = ISNULL(i.KMai, 0), i.MaHang,
+           TenHang = ISNULL(NULLIF(i.TenHang, N''), h.TenHang_V), DVT = i.MaDVT, SoLuong = ISNULL(i.SoLuong, 0)
+    FROM dbo.S07T_ChuongTrinhKM_ITEM i
+    LEFT JOIN dbo.S00T_HangHoa h ON h.MaHang = i.MaHang
+    WHERE i.ID1 = @MaKM_In
+    ORDER BY i.NhomKM, i.ID;
 END
 GO
 -- Lines of sales order @masterId1, for import into a sales invoice.

@@ -2,6 +2,7 @@ using Sydara.Components.Shared.Dialogs;
 using Sydara.Components.Views.MasterView;
 using Sydara.Initialize;
 using Sydara.Resources;
+using Sydara.Schema;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Localization;
@@ -137,6 +138,16 @@ public partial class BangGiaPage
         _adjustPanelExpanded = !_adjustPanelExpanded;
     }
 
+    /// <summary>
+    /// The grid reloads its rows only when this page's nonce moves; the list's own refresh
+    /// reloads the selected master.
+    /// </summary>
+    private async Task RefreshGridAsync(SelectableEditListContext context)
+    {
+        _groupedRowsReloadNonce++;
+        await context.RefreshAsync();
+    }
+
     private async Task StartAddDetailRowAsync(SelectableEditListContext context)
     {
         // With no list selected, Add creates a new master list instead of a detail row.
@@ -184,6 +195,41 @@ public partial class BangGiaPage
             {
                 _groupedRowsReloadNonce++;
                 await context.RefreshAsync();
+            }
+        }
+        catch (Exception ex)
+        {
+            Snackbar.Add(L["Shared_Msg_Error", ex.Message], Severity.Error);
+        }
+    }
+
+    /// <summary>
+    /// Row editor of the grid: "Thêm" hands over a draft row holding only the list key (create), a
+    /// row's edit button a listed row (edit by its key).
+    /// </summary>
+    private async Task OpenDetailRowDialogAsync(SelectableEditListContext context, EntityRow row)
+    {
+        string pk = row.GetPrimaryKeyValue(context.DetailSchema) ?? "";
+        bool isCreate = string.IsNullOrWhiteSpace(pk);
+        try
+        {
+            DialogParameters<EntityQuickEditDialog> parameters = new()
+            {
+                { x => x.Schema, context.DetailSchema },
+                { x => x.IsCreate, isCreate },
+                { x => x.PrimaryKey, pk },
+                { x => x.CreatePrefill, row.ToDictionary(kv => kv.Key, kv => Convert.ToString(kv.Value) ?? "", StringComparer.OrdinalIgnoreCase) }
+            };
+            DialogOptions options = new() { CloseButton = true, MaxWidth = MaxWidth.Large, FullWidth = true };
+
+            IDialogReference dialog = await DialogService.ShowAsync<EntityQuickEditDialog>(
+                L[isCreate ? "Shared_Title_Create" : "Shared_Button_Edit"],
+                parameters,
+                options);
+            DialogResult? result = await dialog.Result;
+            if (result != null && !result.Canceled)
+            {
+                await RefreshGridAsync(context);
             }
         }
         catch (Exception ex)

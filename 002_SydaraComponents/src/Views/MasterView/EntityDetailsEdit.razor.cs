@@ -380,6 +380,8 @@ public partial class EntityDetailsEdit : ComponentBase, IDisposable
             AppendDetailRow = AppendPromotionDetailRow
         };
 
+        var ckBefore = _model.GetValue("CK", "");
+        var tienCkMasterBefore = _model.GetValue("TienCKMaster", "");
         await applyAsync(ctx, cancellationToken);
         // The promotion callback may change master and rows through the context; the pipeline
         // finalizes them before totals are recomputed.
@@ -387,6 +389,12 @@ public partial class EntityDetailsEdit : ComponentBase, IDisposable
             ctx.Master,
             ctx.DetailRows,
             _schema.EntityKey);
+        // An invoice-level programme sets the header CK or TienCKMaster; it reaches the lines (CK2)
+        // and the total as typing that field does.
+        if (_model.GetValue("TienCKMaster", "") != tienCkMasterBefore && _model.GetBool("STTien", false))
+            ApplyMasterCkDiscountIfNeeded("TienCKMaster");
+        else if (_model.GetValue("CK", "") != ckBefore)
+            ApplyMasterCkDiscountIfNeeded("CK");
         await RecalculateMasterTotalsLocalAsync();
         _detailError = null;
         _isDirty = true;
