@@ -135,9 +135,45 @@ public sealed class LoyaltyPromotionTests(AppFixture app) : IDisposable
         await promotions.ApplyProgramAsync(offered, new MasterPromotionApplyContext { Master = master, DetailRows = lines, AppendDetailRow = lines.Add }, new HoaDonBanPromotionOptions());
         Assert.Equal(5m, master.GetDecimal("CK"));
 
+        // Applied on a sales invoice draft, the header discount reaches the lines and the total as typing CK does.
+        var edit = ctx.Render<EntityDetailsEdit>(p => p.Add(x => x.EntityKey, "HoaDonBan"));
+        edit.WaitForAssertion(() => Assert.Equal(1, edit.Instance.GetDraftDetailRowCount()), TimeSpan.FromSeconds(20));
+        await edit.InvokeAsync(() => edit.Instance.ApplyPromotionDraftAsync(async (draft, ct) =>
+        {
+            draft.DetailRows[0]["MaHang"] = "A";
+            draft.DetailRows[0]["SoLuong"] = "2";
+            draft.DetailRows[0]["GiaBan"] = "100000";
+            draft.DetailRows[0]["TienHang"] = "200000";
+            await promotions.ApplyProgramAsync(offered, draft, new HoaDonBanPromotionOptions(PatchMoneyAfterQtyChange: true, "GiaBan"), ct);
+        }));
+        var invoice = edit.Instance.GetDraftMasterRow()!;
+        Assert.Equal((10000m, 190000m, 10000m), (invoice.GetDecimal("TienCKMaster"), invoice.GetDecimal("TongTien"), edit.Instance.GetDraftDetailNumericSum("TienCK2")));
+
         // The programme belongs to its own kind's list only.
         var mh = await Get<ISchemaMenuRepository>().ResolveEntitySchemaAsync("KhuyenMaiMaHang");
         Assert.Equal("LoaiKMai:KMMaHang", mh.List!.FixedFilter);
+    }
+
+    [Fact]
+    public async Task AGiftProgrammeLineKeepsThePickedItemsNameAndTheGiftLineIsNamedByIt()
+    {
+        await ExecAsync("DELETE FROM dbo.S00T_HangHoa WHERE MaHang IN ('F2-A', 'F2-G'); INSERT INTO dbo.S00T_HangHoa (MaHang, TenHang_V, DVT, Huy) VALUES ('F2-A', N'Hàng F2', 'cai', 0), ('F2-G', N'Quà F2', 'cai', 0)");
+        await using var ctx = Screen("/km/KhuyenMaiTangHang/new");
+        // The line gets what the product picker binds: its code and TenHang2.
+        await SaveNewAsync(ctx, "KhuyenMaiTangHang", (programme, lines) =>
+        {
+            programme["TenKM_V"] = "F2 mua 2 tặng quà";
+            lines[0]["MaHang"] = "F2-A";
+            lines[0]["SoLuong"] = "2";
+            lines.Add(new EntityRow(lines[0]) { ["MaHang"] = "F2-G", ["TenHang2"] = "Quà F2", ["KMai"] = "true", ["SoLuong"] = "1" });
+        });
+        Assert.Equal(["Quà F2"], await QueryAsync<string>("SELECT TenHang2 FROM dbo.S07T_ChuongTrinhKM_ITEM WHERE MaHang = 'F2-G'"));
+
+        var promotions = Get<IHoaDonBanPromotionService>();
+        var offered = Assert.Single(await promotions.FetchProgramsAsync(DateTime.Today, "", "v"), p => p.TenKmV == "F2 mua 2 tặng quà");
+        var lines = new List<EntityRow> { new() { ["MaHang"] = "F2-A", ["MaBienThe"] = "F2-A", ["SoLuong"] = "2", ["GiaBan"] = "10", ["TienHang"] = "20" } };
+        await promotions.ApplyProgramAsync(offered, new MasterPromotionApplyContext { Master = new EntityRow(), DetailRows = lines, AppendDetailRow = lines.Add }, new HoaDonBanPromotionOptions());
+        Assert.Equal("Quà F2", Assert.Single(lines, l => l.GetValue("MaHang") == "F2-G").GetValue("TenHang2"));
     }
 
     [Fact]

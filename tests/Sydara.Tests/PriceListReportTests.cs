@@ -1,3 +1,4 @@
+using System.Reflection;
 using Bunit;
 using Dapper;
 using Microsoft.AspNetCore.Components;
@@ -10,6 +11,7 @@ using Sydara.Components.HoaDonLe;
 using Sydara.Components.Pages.BangGia;
 using Sydara.Components.Pages.Entity;
 using Sydara.Components.Shared.Dialogs;
+using Sydara.Components.Views.MasterView;
 using Sydara.Initialize;
 using Sydara.Resources;
 using Sydara.Schema;
@@ -107,6 +109,50 @@ public sealed class PriceListReportTests(AppFixture app) : IDisposable
         // The POS gallery prices its lines from the list.
         var gallery = await HoaDonLeRepository.LoadGalleryPageAsync(Get<AppDatabase>(), "0J1-BG", true, 0, 10, "J1-P");
         Assert.Equal([("J1-P2", 20000m), ("J1-P1", 10000m)], gallery.Select(r => (r.MaBienThe, r.Gia1)));
+    }
+
+    [Fact]
+    public async Task ThePriceListPageRefreshesItsGridAddsRowsThroughItsEditorAndKeepsNamesAfterAPriceEdit()
+    {
+        await ExecAsync("""
+            DELETE FROM dbo.S00T_DMGiaBan_Item WHERE MaBG = '00F2-BG';
+            DELETE FROM dbo.S00T_DMGiaBan_Info WHERE MaBG = '00F2-BG';
+            DELETE FROM dbo.S00T_HangHoa WHERE MaHang LIKE 'F2-P%';
+            INSERT INTO dbo.S00T_HangHoa (MaHang, TenHang_V, DVT, Huy) VALUES ('F2-P1', N'Hàng F2 một', 'cai', 0), ('F2-P2', N'Hàng F2 hai', 'cai', 0), ('F2-P3', N'Hàng F2 ba', 'cai', 0);
+            INSERT INTO dbo.S00T_DMGiaBan_Info (MaBG, TenBG_V, LoaiBG, SuDung, Huy) VALUES ('00F2-BG', N'Bảng giá lẻ F2', 1, 1, 0);
+            INSERT INTO dbo.S00T_DMGiaBan_Item (MaBG, MaHang, MaHangPrimary, MaDVT, Gia1, Huy) VALUES ('00F2-BG', 'F2-P1', 'F2-P1', 'cai', 10000, 0);
+            """);
+        await using var ctx = Screen("/bh/BangGiaLe");
+        var dialogs = ctx.Render<MudDialogProvider>();
+        var l = Get<IStringLocalizer<SharedResource>>();
+        var page = ctx.Render<BangGiaPage>();
+        page.WaitForAssertion(() => Assert.Contains("Hàng F2 một", page.Markup), TimeSpan.FromSeconds(20));
+        Task Click(string text) => page.InvokeAsync(() => page.FindAll("button").Last(b => b.TextContent.Trim() == text).Click());
+
+        // A row added elsewhere shows after "Làm mới".
+        await ExecAsync("INSERT INTO dbo.S00T_DMGiaBan_Item (MaBG, MaHang, MaHangPrimary, MaDVT, Gia1, Huy) VALUES ('00F2-BG', 'F2-P2', 'F2-P2', 'cai', 20000, 0)");
+        await Click(l["Shared_Button_Refresh"]);
+        page.WaitForAssertion(() => Assert.Contains("Hàng F2 hai", page.Markup), TimeSpan.FromSeconds(10));
+
+        // "Thêm" opens the row editor for the selected list.
+        await Click(l["Shared_Button_Add"]);
+        dialogs.WaitForAssertion(() => Assert.True(dialogs.FindAll("input.mud-input-slot").Count >= 5), TimeSpan.FromSeconds(10));
+        await dialogs.InvokeAsync(() => dialogs.FindAll("input.mud-input-slot")[0].Change("F2-P3"));
+        await dialogs.InvokeAsync(() => dialogs.FindAll("input.mud-input-slot")[4].Change("7000"));
+        await dialogs.InvokeAsync(() => dialogs.FindAll("button").Last(b => b.TextContent.Trim() == l["Shared_Button_Save"].Value).Click());
+        page.WaitForAssertion(() => Assert.Contains("Hàng F2 ba", page.Markup), TimeSpan.FromSeconds(10));
+        Assert.Equal([7000m], await QueryAsync<decimal>("SELECT Gia1 FROM dbo.S00T_DMGiaBan_Item WHERE MaBG = '00F2-BG' AND MaHang = 'F2-P3'"));
+
+        // A price typed in a grid cell is saved and the row keeps its product name (the grid's cell handler; the test renderer shows the narrow-screen cards).
+        var grid = page.FindComponent<SelectableEditListGrid>();
+        var rows = (List<EntityRow>)typeof(SelectableEditListGrid).GetField("_groupedRows", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(grid.Instance)!;
+        var row = rows.First(r => r.GetValue("MaHang") == "F2-P1");
+        var gia1 = grid.Instance.EntitySchema!.Detail!.Columns.First(c => c.Name == "Gia1");
+        await grid.InvokeAsync(() => (Task)typeof(SelectableEditListGrid).GetMethod("OnGridFieldChangedAsync", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(grid.Instance, [row, gia1, 12000m])!);
+        Assert.Equal([12000m], await QueryAsync<decimal>("SELECT Gia1 FROM dbo.S00T_DMGiaBan_Item WHERE MaBG = '00F2-BG' AND MaHang = 'F2-P1'"));
+        Assert.Equal("Hàng F2 một", rows.First(r => r.GetValue("MaHang") == "F2-P1").GetValue("TenHang_V"));
+        // The list sorts first only while this test runs.
+        await ExecAsync("UPDATE dbo.S00T_DMGiaBan_Info SET Huy = 1 WHERE MaBG = '00F2-BG'");
     }
 
     [Fact]
