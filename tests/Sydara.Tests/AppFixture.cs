@@ -1,7 +1,12 @@
+using Bunit;
+using Microsoft.AspNetCore.Components;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Maui.Hosting;
+using MudBlazor;
+using MudBlazor.Services;
+using Sydara.Services;
 using Sydara.Desktop;
 using Sydara.Maui;
 using Sydara.Schema;
@@ -62,3 +67,20 @@ public sealed class AppFixture : IAsyncLifetime
 
 [CollectionDefinition(nameof(AppFixture))]
 public sealed class AppCollection : ICollectionFixture<AppFixture>;
+
+/// <summary>A screen as the web view renders it: MudBlazor, the app's services of <paramref name="scope"/>, an administrator, at <paramref name="uri"/>.</summary>
+public static class AppScreens
+{
+    public static BunitContext Open(IServiceScope scope, string uri)
+    {
+        var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddMudServices();
+        ctx.Services.AddScoped<EntityNavigation>();
+        ctx.Services.AddFallbackServiceProvider(scope.ServiceProvider);
+        ctx.AddAuthorization().SetAuthorized("admin");
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo(uri);
+        ctx.Render<MudPopoverProvider>();
+        return ctx;
+    }
+}

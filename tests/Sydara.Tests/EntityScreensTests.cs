@@ -189,18 +189,7 @@ public sealed class EntityScreensDatabaseTests(AppFixture app) : IDisposable
         Assert.Null(menus.FindNavMenuGroup("thu"));
     }
 
-    private BunitContext Screen(string uri)
-    {
-        var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        ctx.Services.AddMudServices();
-        ctx.Services.AddScoped<EntityNavigation>();
-        ctx.Services.AddFallbackServiceProvider(_scope.ServiceProvider);
-        ctx.AddAuthorization().SetAuthorized("admin");
-        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo(uri);
-        ctx.Render<MudPopoverProvider>();
-        return ctx;
-    }
+    private BunitContext Screen(string uri) => AppScreens.Open(_scope, uri);
 
     /// <summary>A desktop-wide window, so the list shows its grid rather than the phone cards.</summary>
     private static void Desktop(BunitContext ctx) =>

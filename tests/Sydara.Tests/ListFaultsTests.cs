@@ -24,18 +24,7 @@ public sealed class ListFaultsTests(AppFixture app) : IDisposable
     private T Get<T>() where T : notnull => _scope.ServiceProvider.GetRequiredService<T>();
     public void Dispose() => _scope.Dispose();
 
-    private BunitContext Screen(string uri)
-    {
-        var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        ctx.Services.AddMudServices();
-        ctx.Services.AddScoped<EntityNavigation>();
-        ctx.Services.AddFallbackServiceProvider(_scope.ServiceProvider);
-        ctx.AddAuthorization().SetAuthorized("admin");
-        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo(uri);
-        ctx.Render<MudPopoverProvider>();
-        return ctx;
-    }
+    private BunitContext Screen(string uri) => AppScreens.Open(_scope, uri);
 
     [Fact]
     public async Task ProductImportKeepsEveryRowsBarcodeAndNamesNewGroupsFromTheSheet()

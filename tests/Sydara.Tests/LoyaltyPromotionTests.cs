@@ -36,18 +36,7 @@ public sealed class LoyaltyPromotionTests(AppFixture app) : IDisposable
         await conn.ExecuteAsync(sql);
     }
 
-    private BunitContext Screen(string uri)
-    {
-        var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        ctx.Services.AddMudServices();
-        ctx.Services.AddScoped<EntityNavigation>();
-        ctx.Services.AddFallbackServiceProvider(_scope.ServiceProvider);
-        ctx.AddAuthorization().SetAuthorized("admin");
-        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo(uri);
-        ctx.Render<MudPopoverProvider>();
-        return ctx;
-    }
+    private BunitContext Screen(string uri) => AppScreens.Open(_scope, uri);
 
     private static T Field<T>(object component, string name) =>
         (T)component.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(component)!;

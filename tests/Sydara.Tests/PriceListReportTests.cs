@@ -41,18 +41,7 @@ public sealed class PriceListReportTests(AppFixture app) : IDisposable
         return (await conn.QueryAsync<T>(sql)).ToList();
     }
 
-    private BunitContext Screen(string uri)
-    {
-        var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        ctx.Services.AddMudServices();
-        ctx.Services.AddScoped<EntityNavigation>();
-        ctx.Services.AddFallbackServiceProvider(_scope.ServiceProvider);
-        ctx.AddAuthorization().SetAuthorized("admin");
-        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo(uri);
-        ctx.Render<MudPopoverProvider>();
-        return ctx;
-    }
+    private BunitContext Screen(string uri) => AppScreens.Open(_scope, uri);
 
     [Fact]
     public async Task TheRetailPriceListPageAdjustsByPercentAndByAmountRevertsEachAndThePosPricesFromIt()
