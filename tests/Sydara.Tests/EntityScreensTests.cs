@@ -8,6 +8,7 @@ using MudBlazor;
 using MudBlazor.Services;
 using Sydara.Audit;
 using Sydara.Components.Pages.Entity;
+using Sydara.Components.SchemaMenu;
 using Sydara.Components.Shared;
 using Sydara.Components.Shared.Dialogs;
 using Sydara.Components.Views.MasterView;
@@ -187,6 +188,28 @@ public sealed class EntityScreensDatabaseTests(AppFixture app) : IDisposable
             await conn.ExecuteAsync("DELETE FROM dbo.sys_MenuSchema WHERE EntityKey IN ('BcThu', 'HoaDonBan')");
         }
         Assert.Null(menus.FindNavMenuGroup("thu"));
+    }
+
+    [Fact]
+    public async Task MenuDesignerStartsFromTheNavMenuWithTheStoredRowsMerged()
+    {
+        // A stored row renames the shipped group "dm" and its shipped item NhomHang.
+        var menus = Get<INavMenuRepository>();
+        await menus.SaveMenuSchemaConfigAsync(new() { MenuGroups = [new() { Id = "dm", Title = "Danh mục hàng", Items = [new() { EntityKey = "NhomHang", Title = "Nhóm hàng hoá", Mode = "custom" }] }] }, "admin");
+        try
+        {
+            var groups = (await Get<SchemaMenuDesignerLogic>().LoadLatestAsync()).MenuGroupRows;
+            Assert.DoesNotContain(groups, g => g.Id == "settings");
+            Assert.Contains(groups, g => g.Id == "bh" && g.Items.Any(i => i.EntityKey == "HoaDonBan"));
+            var dm = Assert.Single(groups, g => g.Id == "dm");
+            var item = Assert.Single(dm.Items, i => i.EntityKey == "NhomHang");
+            Assert.Equal(("Danh mục hàng", "Nhóm hàng hoá", "custom"), (dm.Title, item.Title, item.Mode));
+            Assert.Contains(dm.Items, i => i.EntityKey == "KhachHang");
+        }
+        finally
+        {
+            await menus.SaveMenuSchemaConfigAsync(new(), "admin");
+        }
     }
 
     private BunitContext Screen(string uri) => AppScreens.Open(_scope, uri);

@@ -129,8 +129,8 @@ public sealed class NavMenuRepository : INavMenuRepository
                 }
                 else
                 {
-                    var mergedItems = found.Items.ToList();
-                    mergedItems.AddRange(customItems);
+                    var mergedItems = customItems.ToList();
+                    mergedItems.AddRange(found.Items);
                     mergedItems = mergedItems
                         .GroupBy(RuntimeNavItemMergeKey, StringComparer.OrdinalIgnoreCase)
                         .Select(g => g.First())
@@ -671,9 +671,9 @@ public sealed class NavMenuRepository : INavMenuRepository
                     continue;
                 }
 
-                var merged = found.Items.ToList();
-                merged.AddRange(customItems);
-                // Same route/key may appear in base menu and runtime menu (e.g. reload sync) — keep first only.
+                var merged = customItems.ToList();
+                merged.AddRange(found.Items);
+                // Same route/key may appear in base menu and runtime menu (e.g. reload sync) — keep first only, the stored row (it may retitle the item).
                 merged = merged
                     .GroupBy(RuntimeNavItemMergeKey, StringComparer.OrdinalIgnoreCase)
                     .Select(g => g.First())
