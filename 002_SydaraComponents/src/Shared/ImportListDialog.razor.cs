@@ -269,6 +269,7 @@ public class ImportListDialog : ComponentBase
 				content.AddComponentParameter(6, "Elevation", 0);
 				content.AddComponentParameter(7, "Items", _previewRows);
 				content.AddComponentParameter(8, "HeaderContent", (RenderFragment)RenderPreviewHeader);
+				content.AddComponentParameter(8, "CustomHeader", true);
 				content.AddComponentParameter(9, "RowTemplate", (RenderFragment<PreviewRow>)(context => row =>
 				{
 					row.OpenComponent<MudTd>(0);
