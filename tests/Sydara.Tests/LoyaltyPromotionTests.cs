@@ -73,7 +73,8 @@ public sealed class LoyaltyPromotionTests(AppFixture app) : IDisposable
 
         var view = ctx.Render<TheVipView>(p => p.Add(x => x.PrimaryKey, "J2-VIP"));
         view.WaitForAssertion(() => Assert.Contains("J2-HD1", view.Markup), TimeSpan.FromSeconds(20));
-        Assert.Contains("<strong>150</strong>", view.Markup);
+        // The card's 150 points and what its sale earned at the form's default rate (one point a đồng).
+        Assert.Contains($"<strong>{250150d:N0}</strong>", view.Markup);
         // The card type's rate reaches the redemption dialog through the view's card query.
         Assert.Equal("1000", Field<EntityRow>(view.Instance, "_model").GetValue("HeSoQuyDoiTien"));
     }
@@ -102,6 +103,48 @@ public sealed class LoyaltyPromotionTests(AppFixture app) : IDisposable
         await provider.InvokeAsync(() => provider.FindAll("button").Last(b => b.TextContent.Contains("Đổi điểm")).Click());
         Assert.False((await dialog.Result)!.Canceled);
         Assert.Equal([150000m], await QueryAsync<decimal>("SELECT TongTien FROM dbo.S04T_PhieuTraHangKH_INFO WHERE MaTheVip = 'J2-VIP2'"));
+    }
+
+    private async Task<(EntitySchema Schema, EntityRow Sale)> SellWithCardAsync(string entityKey, string card, string tongTien)
+    {
+        var schema = await Get<ISchemaMenuRepository>().ResolveEntitySchemaAsync(entityKey);
+        var sale = new EntityRow { ["NgayLap"] = "2026-12-01 09:30:00", ["MaKH"] = "KhachLe", ["MaTheVip"] = card, ["TongTien"] = tongTien };
+        await Get<IEntityRepository>().InsertAsync(schema, sale);
+        await Get<IEntityRepository>().InvokeGhiSoAsync(schema, sale, sale.GetPrimaryKeyValue(schema));
+        return (schema, sale);
+    }
+
+    private Task<List<(double DoanhSo, double Diem, double DaSuDung, double ConLai)>> CardAsync(string card) =>
+        QueryAsync<(double, double, double, double)>($"SELECT DoanhSoTichLuy, DiemTichLuy, DiemDaSuDung, DiemConLai FROM dbo.S07T_TheVip WHERE MaThe = '{card}'");
+
+    [Fact]
+    public async Task APosSaleWithTheCardEarnsPointsAndARedemptionLeavesTheRest()
+    {
+        await ExecAsync("INSERT INTO dbo.S07T_TheVip (MaThe, TenThe_V, SoDiemMacDinh, HeSoQuyDoiDiem, HeSoQuyDoiDiem_SoDiem, HeSoQuyDoiTien, DiemQuyDoiMD) VALUES ('L-VIP', N'Thẻ L', 100, 10000, 1, 1000, 40)");
+        await SellWithCardAsync("HoaDonLe", "L-VIP", "600000");
+
+        await using var ctx = Screen("/km/TheVip/view/L-VIP");
+        var provider = ctx.Render<MudDialogProvider>();
+        var view = ctx.Render<TheVipView>(p => p.Add(x => x.PrimaryKey, "L-VIP"));
+        // 600,000 đ at 10,000 đ a point: 60 points beside the card's 100.
+        view.WaitForAssertion(() => Assert.Contains($"<strong>{160d:N0}</strong>", view.Markup), TimeSpan.FromSeconds(20));
+        await view.InvokeAsync(() => view.FindAll("button").First(b => b.TextContent.Contains("Đổi điểm")).Click());
+        provider.WaitForAssertion(() => Assert.Equal("40", provider.Find("input").GetAttribute("value")), TimeSpan.FromSeconds(10));
+        await provider.InvokeAsync(() => provider.FindAll("button").Last(b => b.TextContent.Contains("Đổi điểm")).Click());
+
+        view.WaitForAssertion(() => Assert.Equal("120", Field<EntityRow>(view.Instance, "_model").GetValue("DiemConLai")), TimeSpan.FromSeconds(10));
+        Assert.Equal([(600000d, 60d, 40d, 120d)], await CardAsync("L-VIP"));
+    }
+
+    [Fact]
+    public async Task ADeletedSaleEarnsTheCardNothing()
+    {
+        await ExecAsync("INSERT INTO dbo.S07T_TheVip (MaThe, TenThe_V, SoDiemMacDinh, HeSoQuyDoiDiem, HeSoQuyDoiDiem_SoDiem) VALUES ('L-VIP2', N'Thẻ L2', 100, 1000, 1)");
+        var (hdb, sale) = await SellWithCardAsync("HoaDonBan", "L-VIP2", "50000");
+        Assert.Equal([(50000d, 50d, 0d, 150d)], await CardAsync("L-VIP2"));
+
+        await Get<IEntityRepository>().DeleteAsync(hdb, sale.GetPrimaryKeyValue(hdb)!);
+        Assert.Equal([(0d, 0d, 0d, 100d)], await CardAsync("L-VIP2"));
     }
 
     [Fact]

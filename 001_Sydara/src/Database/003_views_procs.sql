@@ -52,7 +52,7 @@ BEGIN
 END
 GO
 -- Posting: rewrites the ledger rows of document @sID1. Sales invoices (MaNVu HDBH/HDBLe) post
--- stock issues, a receivable line and a general-ledger line; stock slips post receipts (PNK) or
+-- stock issues, a receivable line and a general-ledger line, and update their loyalty card; stock slips post receipts (PNK) or
 -- issues (PXK); purchase invoices (HDMH) post stock receipts and a payable line; receipts (TCN/TTH)
 -- a credit line and a general-ledger line; a cancelled document posts nothing.
 -- A stock-ledger row's LoaiPhieu is the document's LoaiCT code, which a product's related-documents
@@ -87,6 +87,18 @@ BEGIN
         SELECT ID1, MaKH, NgayLap, TenKH, N'Hóa đơn bán hàng', ID2, N'Hóa đơn', @LoaiCT, ISNULL(TongTien, 0)
         FROM dbo.S04T_HOADONBAN_INFO
         WHERE ID1 = @sID1 AND ISNULL(Huy, 0) = 0;
+
+        -- The loyalty card the sale counted on before and the one it counts on now are recomputed
+        -- (S10T_SoTheVip and dbo.S07S_TinhDiemTheVip in 016_loyalty_points.sql).
+        DECLARE @TheVipCu nvarchar(50) = (SELECT MaTheVip FROM dbo.S10T_SoTheVip WHERE ID1 = @sID1);
+        DELETE FROM dbo.S10T_SoTheVip WHERE ID1 = @sID1;
+        INSERT INTO dbo.S10T_SoTheVip (ID1, MaTheVip)
+        SELECT ID1, MaTheVip FROM dbo.S04T_HOADONBAN_INFO
+        WHERE ID1 = @sID1 AND ISNULL(Huy, 0) = 0 AND ISNULL(MaTheVip, N'') <> N'';
+        DECLARE @TheVipMoi nvarchar(50) = (SELECT MaTheVip FROM dbo.S10T_SoTheVip WHERE ID1 = @sID1);
+        EXEC dbo.S07S_TinhDiemTheVip @TheVipCu;
+        IF ISNULL(@TheVipMoi, N'') <> ISNULL(@TheVipCu, N'')
+            EXEC dbo.S07S_TinhDiemTheVip @TheVipMoi;
     END
     -- Goods receipt (NhapKho): stock in, to the line's warehouse or the slip's KhoNhap.
     IF @MaNVu = N'PNK'

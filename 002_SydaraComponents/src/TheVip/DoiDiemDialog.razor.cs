@@ -11,8 +11,8 @@ using MudBlazor;
 namespace Sydara.Components.TheVip;
 
 /// <summary>
-/// Dialog that turns a VIP card's points into money. The total is default plus earned points, and
-/// the amount is points times the money rate, rounded to whole units. Confirming writes one
+/// Dialog that turns a VIP card's points into money. The total is default plus earned points less
+/// the points already used, and the amount is points times the money rate, rounded to whole units. Confirming writes one
 /// customer return slip for that amount.
 /// </summary>
 public class DoiDiemDialog : ComponentBase
@@ -30,6 +30,7 @@ public class DoiDiemDialog : ComponentBase
     [Parameter] public string TenThe { get; set; } = "";
     [Parameter] public double SoDiemMacDinh { get; set; }
     [Parameter] public double DiemTichLuy { get; set; }
+    [Parameter] public double DiemDaSuDung { get; set; }
     [Parameter] public double HeSoQuyDoiDiem { get; set; }
     [Parameter] public double HeSoQuyDoiTien { get; set; }
     [Parameter] public double DiemQuyDoiMD { get; set; }
@@ -363,7 +364,7 @@ public class DoiDiemDialog : ComponentBase
     {
         try
         {
-            _tongDiem = SoDiemMacDinh + DiemTichLuy;
+            _tongDiem = SoDiemMacDinh + DiemTichLuy - DiemDaSuDung;
             // A money rate of zero or below falls back to HeSoQuyDoiDiem, so the caller can pass
             // either rate.
             _heSoQuyDoiTien = HeSoQuyDoiTien > 0 ? HeSoQuyDoiTien : HeSoQuyDoiDiem;
@@ -459,7 +460,9 @@ public class DoiDiemDialog : ComponentBase
                     (@id, @id, @ngay, @ngay, 'KhachLe', 0, 0, 0, @soTien, @soTien, 0, @maThe, 0)
                 """,
                 new { id, ngay, soTien, maThe = MaThe });
-            
+            // The card's used and remaining points take in the slip.
+            await conn.ExecuteAsync("EXEC dbo.S07S_TinhDiemTheVip @maThe", new { maThe = MaThe });
+
             Snackbar.Add(L["TheVip_DoiDiem_Success"], Severity.Success);
             // The dialog closes with Ok(true) only after the insert returns. If the insert throws,
             // the dialog stays open and shows the message.

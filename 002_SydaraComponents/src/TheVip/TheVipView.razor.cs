@@ -491,6 +491,8 @@ public class TheVipView : EntityViewViewBase
         {
             await using var conn = AppDb.CreateConnection("theVipViewLoad");
             await conn.OpenAsync();
+            // The card's totals are brought up to date first (a new card, or one edited since).
+            await conn.ExecuteAsync("EXEC dbo.S07S_TinhDiemTheVip @maThe", new { maThe });
             // HeSoQuyDoiTien uses the card value, then falls back to the card type value.
             // DiemQuyDoiMD tries the card, then the card type, then the system setting. The LEFT
             // JOIN keeps the card even when its type has no matching row.
@@ -541,6 +543,7 @@ public class TheVipView : EntityViewViewBase
             ["TenThe"] = _model.GetValue("TenThe_V", "") ?? "",
             ["SoDiemMacDinh"] = GetDouble("SoDiemMacDinh"),
             ["DiemTichLuy"] = GetDouble("DiemTichLuy"),
+            ["DiemDaSuDung"] = GetDouble("DiemDaSuDung"),
             ["HeSoQuyDoiDiem"] = GetDouble("HeSoQuyDoiDiem"),
             ["HeSoQuyDoiTien"] = GetDouble("HeSoQuyDoiTien"),
             ["DiemQuyDoiMD"] = GetDouble("DiemQuyDoiMD"),
