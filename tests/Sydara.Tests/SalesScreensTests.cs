@@ -124,6 +124,29 @@ public sealed class SalesScreensTests(AppFixture app) : IAsyncDisposable
     }
 
     [Fact]
+    public async Task A_code_scanned_before_the_open_list_searched_it_adds_that_item_only()
+    {
+        await ExecAsync("INSERT INTO dbo.S00T_HangHoa (MaHang, TenHang_V, DVT, Huy) VALUES ('M1-A', N'Hàng A', 'cai', 0), ('M1-B', N'Hàng B', 'cai', 0);");
+        await using var ctx = AppScreens.Open(_scope, "/bh/HoaDonLe/new");
+        var forwarded = new List<string>();
+        var scan = ctx.Render<PosHangHoaScanEditor>(p => p.Add(x => x.Column, new EntityColumn { Name = "MaBienThe" }).Add(x => x.MaBG, "BGLE")
+            .Add(x => x.SelectedOptionChanged, (DropdownEditorOption? o) => { if (o is not null) forwarded.Add(o.Key); }));
+        var list = scan.FindComponent<MudAutocomplete<DropdownEditorOption>>();
+        var enter = new Microsoft.AspNetCore.Components.Web.KeyboardEventArgs { Key = "Enter" };
+        foreach (var code in new[] { "M1-B", "M1-NONE" })
+        {
+            // The list opens on focus with every item; the code and its Enter come before it searches the code.
+            await scan.InvokeAsync(() => scan.Find("input").FocusAsync(new Microsoft.AspNetCore.Components.Web.FocusEventArgs()));
+            scan.WaitForAssertion(() => Assert.True(list.Instance.Open), TimeSpan.FromSeconds(10));
+            await scan.InvokeAsync(() => scan.Find("input").Input(code));
+            var down = scan.InvokeAsync(() => scan.Find("input").KeyDownAsync(enter));
+            await scan.InvokeAsync(() => scan.Find("input").KeyUpAsync(enter));
+            await down;
+        }
+        Assert.Equal(["M1-B"], forwarded);
+    }
+
+    [Fact]
     public async Task Gift_promotion_lands_in_the_sales_invoice_draft_as_a_numbered_line()
     {
         await ExecAsync("""

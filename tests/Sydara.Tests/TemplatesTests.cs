@@ -9,6 +9,7 @@ using MudBlazor.Services;
 using Sydara.Components.Pages.Admin;
 using Sydara.Components.Pages.CRM;
 using Sydara.Components.Pages.Entity;
+using Sydara.Components.Pages.HangHoa;
 using Sydara.Components.Pages.Settings;
 using Sydara.Components.Views.ListView;
 using Sydara.Initialize;
@@ -183,5 +184,26 @@ public sealed class TemplatesTests(AppFixture app) : IDisposable
         string Under(string header) => ws.Cell(3, ws.Row(2).CellsUsed().Single(c => c.GetString() == header).Address.ColumnNumber).GetString();
         Assert.Equal("Nguyễn Văn An", Under("Nhân viên"));
         Assert.Contains("Tình trạng: Đạt", Under("Câu trả lời"));
+    }
+
+    [Fact]
+    public async Task BarcodeLabelsComeOutOnTheWidePageChosen()
+    {
+        await ExecAsync<int>("""
+            DELETE FROM dbo.S00T_HangHoa WHERE MaHang = 'M1-TEM';
+            INSERT INTO dbo.S00T_HangHoa (MaHang, TenHang_V, DVT, Huy) VALUES ('M1-TEM', N'Hàng tem', 'cai', 0);
+            INSERT INTO dbo.S00T_DMGiaBan_Item (MaBG, MaHang, MaHangPrimary, MaDVT, Gia1, Huy) VALUES ('BGSI', 'M1-TEM', 'M1-TEM', 'cai', 5000, 0);
+            """);
+        await using var ctx = Screen("/dm/hanghoa-barcode-labels");
+        var page = ctx.Render<HangHoaBarcodeLabelsPage>();
+        page.WaitForAssertion(() => Assert.False(page.FindAll("button").First(b => b.TextContent.Contains("Tải danh sách")).HasAttribute("disabled")), Wait);
+        await ClickAsync(page, "button", "Tải danh sách");
+        page.WaitForAssertion(() => Assert.Contains("M1-TEM", page.Markup), Wait);
+        await ClickAsync(page, "button", "Export matched PDF");
+        page.WaitForAssertion(() => Assert.NotEmpty(ctx.JSInterop.Invocations["sydaraDownloadBase64File"]), Wait);
+
+        // The page opens with the preset "Barcode 100 x 50 mm": 283.5 x 141.7 pt.
+        using var pdf = PdfDocument.Open(Handed(ctx, "sydaraDownloadBase64File"));
+        Assert.Equal((283, 141), ((int)pdf.GetPage(1).Width, (int)pdf.GetPage(1).Height));
     }
 }

@@ -269,6 +269,9 @@ public partial class PosHangHoaScanEditor : ComponentBase
         var query = (GetAutocompleteInputText() ?? "").Trim();
         if (query.Length == 0)
             return;
+        // The open list may still show an earlier search: it is closed so that its own Enter picks
+        // nothing from it.
+        await _autocompleteRef.CloseMenuAsync();
 
         DropdownEditorOption? option;
         try

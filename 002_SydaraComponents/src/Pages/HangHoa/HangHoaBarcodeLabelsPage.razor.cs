@@ -1012,6 +1012,8 @@ public class HangHoaBarcodeLabelsPage : ComponentBase
         // 20 mm becomes 40, and a page height of 700 mm becomes 600.
         template.PageWidthMm = (float)Math.Clamp(_pageWidthMm, 40m, 400m);
         template.PageHeightMm = (float)Math.Clamp(_pageHeightMm, 40m, 600m);
+        // The renderer turns a page to the orientation named, so it is named from the chosen size.
+        template.Orientation = template.PageWidthMm > template.PageHeightMm ? "Landscape" : "Portrait";
 
         // Sections are matched by their Type string, ignoring case. Sections of any other type
         // keep their template defaults.
