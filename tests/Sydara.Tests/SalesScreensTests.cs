@@ -7,6 +7,7 @@ using MudBlazor.Services;
 using Sydara.BanHang;
 using Sydara.Components.HoaDonLe;
 using Sydara.Components.KhachHang;
+using Sydara.Components.Pages.Entity;
 using Sydara.Components.Shared;
 using Sydara.Components.Views.MasterView;
 using Sydara.Initialize;
@@ -172,6 +173,19 @@ public sealed class SalesScreensTests(AppFixture app) : IAsyncDisposable
         // To the cent, as the money columns store it.
         Assert.Equal((36000m, 2000m, 34000m), (edit.Instance.GetDraftDetailNumericSum("TienHang"),
             Math.Round(edit.Instance.GetDraftDetailNumericSum("TienCK2"), 2), Math.Round(edit.Instance.GetDraftDetailNumericSum("ThanhTien"), 2)));
+    }
+
+    [Fact]
+    public async Task A_sales_invoice_line_offers_the_saved_formulas()
+    {
+        await ExecAsync("INSERT INTO dbo.sys_List (ListType, ListCode, ListName, Note, SapXep, Nhom, MultiSelect, GhiSo, MacDinh) VALUES ('cboPosCongThuc', 'M2B-CT', N'Công thức M2B', N'ThanhTien = SoLuong × GiaBan', 0, 'HoaDonBan', 0, 0, 0)");
+        await using var ctx = AppScreens.Open(_scope, "/bh/HoaDonBan/new");
+        ctx.JSInterop.Setup<BrowserWindowSize>("mudResizeListener.getBrowserWindowSize", _ => true).SetResult(new BrowserWindowSize { Width = 1400, Height = 900 });
+        var page = ctx.Render<MasterEditPage>(p => p.Add(x => x.MenuId, "bh").Add(x => x.EntityKey, "HoaDonBan"));
+        page.WaitForAssertion(() => Assert.NotEmpty(page.FindComponents<CongThucDropdownEditor>()), TimeSpan.FromSeconds(20));
+        var column = page.FindComponent<CongThucDropdownEditor>().Instance.Column;
+        var options = await _scope.ServiceProvider.GetRequiredService<IDropdownDataRepository>().SearchAsync(column, "M2B", default);
+        Assert.Equal(("CongThuc", "ThanhTien = SoLuong × GiaBan"), (column.Name, Assert.Single(options, o => o.Display == "Công thức M2B").Key));
     }
 
     [Fact]

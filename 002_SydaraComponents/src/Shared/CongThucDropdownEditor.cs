@@ -25,9 +25,10 @@ public class CongThucDropdownEditor : DropdownEditorWrapperBase
         Column.Dropdown ??= new EntityDropdownDefinition();
         // Code and Expression both take the trimmed Note, falling back to ListCode when Note is
         // null or blank. The selected key is therefore the expression itself, and Label carries
-        // only the display name.
+        // only the display name. TOP lets the ORDER BY stand inside the derived table the dropdown
+        // search wraps the source in.
         Column.Dropdown.Source = """
-SELECT
+SELECT TOP (500)
     Code = CAST(COALESCE(NULLIF(LTRIM(RTRIM(Note)), ''), ListCode) AS nvarchar(max)),
     Label = CAST(ListName AS nvarchar(255)),
     Expression = CAST(COALESCE(NULLIF(LTRIM(RTRIM(Note)), ''), ListCode) AS nvarchar(max))
