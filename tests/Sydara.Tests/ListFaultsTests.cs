@@ -49,6 +49,9 @@ public sealed class ListFaultsTests(AppFixture app) : IDisposable
         Assert.All(await conn.QueryAsync<(string MaHang, string MaHang2)>("SELECT MaHang, MaHang2 FROM dbo.S00T_HangHoa WHERE MaHang LIKE 'IMP%'"),
             r => Assert.Equal("BC" + r.MaHang[3..], r.MaHang2));
         Assert.Equal("Nhóm nhập", await conn.QuerySingleAsync<string>("SELECT TenNhom_V FROM dbo.S00T_NhomHang WHERE MaNhom = 'IMPN'"));
+        // A sheet with one stored and two new codes reports 2 new, 1 updated.
+        var again = await ImportHangHoaRepository.ImportBatchAsync(Get<AppDatabase>(), [rows[0], new() { ["MaHang"] = "IMP26" }, new() { ["MaHang"] = "IMP27" }], false, null, null, null);
+        Assert.Equal((2, 1), (again.Inserted, again.Updated));
         await conn.ExecuteAsync("DELETE FROM dbo.S00T_HangHoa WHERE MaHang LIKE 'IMP%'; DELETE FROM dbo.S00T_NhomHang WHERE MaNhom = 'IMPN'");
     }
 
