@@ -24,10 +24,10 @@ public sealed class LoyaltyPromotionTests(AppFixture app) : IDisposable
     private T Get<T>() where T : notnull => _scope.ServiceProvider.GetRequiredService<T>();
     public void Dispose() => _scope.Dispose();
 
-    private async Task<List<T>> QueryAsync<T>(string sql)
+    private async Task<List<T>> QueryAsync<T>(string sql, object? param = null)
     {
         await using var conn = Get<AppDatabase>().CreateConnection("test");
-        return (await conn.QueryAsync<T>(sql)).ToList();
+        return (await conn.QueryAsync<T>(sql, param)).ToList();
     }
 
     private async Task ExecAsync(string sql)
@@ -115,7 +115,7 @@ public sealed class LoyaltyPromotionTests(AppFixture app) : IDisposable
     }
 
     private Task<List<(double DoanhSo, double Diem, double DaSuDung, double ConLai)>> CardAsync(string card) =>
-        QueryAsync<(double, double, double, double)>($"SELECT DoanhSoTichLuy, DiemTichLuy, DiemDaSuDung, DiemConLai FROM dbo.S07T_TheVip WHERE MaThe = '{card}'");
+        QueryAsync<(double, double, double, double)>("SELECT DoanhSoTichLuy, DiemTichLuy, DiemDaSuDung, DiemConLai FROM dbo.S07T_TheVip WHERE MaThe = @card", new { card });
 
     [Fact]
     public async Task APosSaleWithTheCardEarnsPointsAndARedemptionLeavesTheRest()
