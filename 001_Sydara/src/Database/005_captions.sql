@@ -77,3 +77,9 @@ BEGIN
     INSERT INTO dbo.sys_I18n (I18nForm, I18nCode, I18nCaption) VALUES (N'HoaDonBan_Item', N'ThanhTien', N'Thành tiền');
 END
 GO
+-- The lines' second discount (a database made before these rows got its block above without them).
+IF NOT EXISTS (SELECT 1 FROM dbo.sys_I18n WHERE I18nForm = N'HoaDonBan_Item' AND I18nCode = N'CK2')
+    INSERT INTO dbo.sys_I18n (I18nForm, I18nCode, I18nCaption) VALUES (N'HoaDonBan_Item', N'CK2', N'CK2 (%)');
+IF NOT EXISTS (SELECT 1 FROM dbo.sys_I18n WHERE I18nForm = N'HoaDonBan_Item' AND I18nCode = N'TienCK2')
+    INSERT INTO dbo.sys_I18n (I18nForm, I18nCode, I18nCaption) VALUES (N'HoaDonBan_Item', N'TienCK2', N'Tiền CK2');
+GO

@@ -16,7 +16,8 @@ GO
 -- HeSoQuyDoiDiem of it earns HeSoQuyDoiDiem_SoDiem points (DiemTichLuy); a point is worth the card's
 -- HeSoQuyDoiTien, else its type's, else HeSoQuyDoiDiem (as the dialog pays it), which turns the slips'
 -- money (TienDaSuDung) into points used (DiemDaSuDung) and the points into money (TienTichLuy,
--- TienConLai); DiemConLai is the default points plus the earned ones less the used ones.
+-- TienConLai); DiemConLai is the default points plus the earned ones less the used ones; MucChietKhau is
+-- the level those points reach.
 CREATE OR ALTER PROCEDURE dbo.S07S_TinhDiemTheVip
     @MaThe nvarchar(50)
 AS
@@ -47,5 +48,16 @@ BEGIN
         DiemConLai = ISNULL(SoDiemMacDinh, 0) + DiemTichLuy - DiemDaSuDung,
         TienConLai = (ISNULL(SoDiemMacDinh, 0) + DiemTichLuy - DiemDaSuDung) * ISNULL(@GiaTriDiem, 0)
     WHERE MaThe = @MaThe;
+    -- The card's level follows its points as the card form picks it: default plus earned points in
+    -- [TuGiaTri, DenGiaTri), the card type's rows before the general ones, else 0.
+    UPDATE a
+    SET MucChietKhau = ISNULL((SELECT TOP 1 k.ChietKhau
+                               FROM dbo.S07T_KhaiBaoMucChietKhau k
+                               WHERE ISNULL(a.SoDiemMacDinh, 0) + ISNULL(a.DiemTichLuy, 0) >= k.TuGiaTri
+                                 AND ISNULL(a.SoDiemMacDinh, 0) + ISNULL(a.DiemTichLuy, 0) < k.DenGiaTri
+                                 AND (k.MaLoaiThe = a.LoaiThe OR ISNULL(k.MaLoaiThe, N'') = N'')
+                               ORDER BY CASE WHEN k.MaLoaiThe = a.LoaiThe THEN 0 ELSE 1 END, k.MaCK), 0)
+    FROM dbo.S07T_TheVip a
+    WHERE a.MaThe = @MaThe;
 END
 GO

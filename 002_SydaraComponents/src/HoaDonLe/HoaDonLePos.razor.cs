@@ -131,12 +131,12 @@ namespace Sydara.Components.HoaDonLe
                 LEFT JOIN (
                     SELECT MaHang, MaHangPrimary, MaDVT, Gia1, Gia2
                     FROM dbo.S00T_DMGiaBan_Item WITH (NOLOCK)
-                    WHERE MaBG = @maBG
+                    WHERE MaBG = @maBG AND ISNULL(Huy, 0) = 0
                 ) g ON h.MaHang = g.MaHang AND h.DVT = g.MaDVT
                 LEFT JOIN (
                     SELECT MaHang, MaDVT, Gia1, Gia2
                     FROM dbo.S00T_DMGiaBan_Item WITH (NOLOCK)
-                    WHERE MaHang = MaHangPrimary AND MaBG = @maBG
+                    WHERE MaHang = MaHangPrimary AND MaBG = @maBG AND ISNULL(Huy, 0) = 0
                 ) gp ON h.MaHang = gp.MaHang AND h.DVT = gp.MaDVT
                 WHERE ISNULL(h.Huy, 0) = 0
                 {{GallerySearchFilter}}

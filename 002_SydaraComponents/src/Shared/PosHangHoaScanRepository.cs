@@ -31,12 +31,12 @@ FROM dbo.S00T_HangHoa h
     LEFT JOIN (
         SELECT MaHang,MaHangPrimary,MaDVT,Gia1,Gia2
         FROM dbo.S00T_DMGiaBan_Item
-        WHERE MaBG = @maBG
+        WHERE MaBG = @maBG AND ISNULL(Huy, 0) = 0
     ) g ON (h.MaHang = g.MaHang AND h.DVT = g.MaDVT)
     LEFT JOIN (
         select MaHang,MaDVT,Gia1,Gia2
             from dbo.S00T_DMGiaBan_Item
-            WHERE MaHang=MaHangPrimary AND MaBG = @maBG
+            WHERE MaHang=MaHangPrimary AND MaBG = @maBG AND ISNULL(Huy, 0) = 0
     ) AS gp ON (h.MaHang = gp.MaHang AND h.DVT = gp.MaDVT)
     LEFT JOIN dbo.S00T_DonViTinh dvt WITH(NOLOCK) ON h.DVT = dvt.MaDVT
 """;
@@ -57,12 +57,12 @@ FROM dbo.S00T_HangHoa h
     LEFT JOIN (
         SELECT MaHang,MaHangPrimary,MaDVT,Gia1,Gia2
         FROM dbo.S00T_DMGiaBan_Item
-        WHERE MaBG = @maBG
+        WHERE MaBG = @maBG AND ISNULL(Huy, 0) = 0
     ) g ON (h.MaHang = g.MaHang AND h.DVT = g.MaDVT)
     LEFT JOIN (
         select MaHang,MaDVT,Gia1,Gia2
             from dbo.S00T_DMGiaBan_Item
-            WHERE MaHang=MaHangPrimary AND MaBG = @maBG
+            WHERE MaHang=MaHangPrimary AND MaBG = @maBG AND ISNULL(Huy, 0) = 0
         ) AS gp ON (h.MaHang = gp.MaHang AND h.DVT = gp.MaDVT)
     LEFT JOIN dbo.S00T_DonViTinh dvt WITH(NOLOCK) ON h.DVT = dvt.MaDVT
 WHERE LTRIM(RTRIM(@scan)) <> ''

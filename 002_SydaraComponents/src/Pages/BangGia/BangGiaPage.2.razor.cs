@@ -5,6 +5,7 @@ using Sydara.Resources;
 using Sydara.Schema;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.Extensions.Localization;
 using MudBlazor;
 
@@ -14,7 +15,7 @@ namespace Sydara.Components.Pages.BangGia;
 [Route("/bh/BangGiaSi")]
 [Route("/bh/BangGiaLe")]
 [Route("/mh/BangGiaMua")]
-public partial class BangGiaPage
+public partial class BangGiaPage : IDisposable
 {
     [Inject]
     private NavigationManager Navigation { get; set; } = null!;
@@ -48,6 +49,24 @@ public partial class BangGiaPage
     protected override void OnParametersSet()
     {
         _resolvedEntityKey = ResolveEntityKeyFromRoute();
+    }
+
+    // A page with no parameters gets no new parameter set when the router keeps this instance for
+    // another of its routes, so the key is also re-resolved on each navigation.
+    protected override void OnInitialized()
+    {
+        Navigation.LocationChanged += OnLocationChanged;
+    }
+
+    private void OnLocationChanged(object? sender, LocationChangedEventArgs e)
+    {
+        _resolvedEntityKey = ResolveEntityKeyFromRoute();
+        _ = InvokeAsync(StateHasChanged);
+    }
+
+    public void Dispose()
+    {
+        Navigation.LocationChanged -= OnLocationChanged;
     }
 
     private static string? NormalizeFilters(string? value)

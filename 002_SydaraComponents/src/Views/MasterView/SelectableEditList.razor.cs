@@ -321,6 +321,12 @@ public partial class SelectableEditList : ComponentBase
         var first = _sidebarEntries.FirstOrDefault().Key;
         if (!string.IsNullOrWhiteSpace(first))
             await SelectGroupAsync(first);
+        else
+        {
+            // An entity with no rows keeps no selection from the entity shown before.
+            _selectedGroup = null;
+            _masterModel = null;
+        }
     }
 
     private async Task<EntitySchema> ResolveEntitySchemaAsync(string entityKey)
