@@ -148,6 +148,24 @@ public sealed class LoyaltyPromotionTests(AppFixture app) : IDisposable
     }
 
     [Fact]
+    public async Task ASaleThatTakesTheCardPastALevelGivesTheCardThatLevelsRate()
+    {
+        await ExecAsync("""
+            INSERT INTO dbo.S07T_LoaiTheVip (MaLoaiThe, TenLoaiThe_V) VALUES ('N-LT', N'Thẻ vàng N');
+            INSERT INTO dbo.S07T_KhaiBaoMucChietKhau (MaCK, MaLoaiThe, TuGiaTri, DenGiaTri, ChietKhau) VALUES ('N-CK0', NULL, 0, 1000000, 1), ('N-CK1', 'N-LT', 0, 200, 2), ('N-CK2', 'N-LT', 200, 1000000, 5);
+            INSERT INTO dbo.S07T_TheVip (MaThe, TenThe_V, LoaiThe, SoDiemMacDinh, HeSoQuyDoiDiem, HeSoQuyDoiDiem_SoDiem) VALUES ('N-VIP', N'Thẻ N', 'N-LT', 100, 1000, 1);
+            """);
+        Task<List<double>> Level() => QueryAsync<double>("SELECT MucChietKhau FROM dbo.S07T_TheVip WHERE MaThe = 'N-VIP'");
+
+        // 100 + 58 points: the type's first level, ahead of the general one.
+        await SellWithCardAsync("HoaDonLe", "N-VIP", "58800");
+        Assert.Equal([2d], await Level());
+        // 100 + 117 points: past 200.
+        await SellWithCardAsync("HoaDonLe", "N-VIP", "58800");
+        Assert.Equal([5d], await Level());
+    }
+
+    [Fact]
     public async Task AnInvoiceProgrammeSavedFromTheKmMenuIsOfferedAndDiscountsTheInvoice()
     {
         await using var ctx = Screen("/km/KhuyenMaiHoaDon/new");

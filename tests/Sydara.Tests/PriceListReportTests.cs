@@ -10,6 +10,7 @@ using Sydara.Components.HangHoa;
 using Sydara.Components.HoaDonLe;
 using Sydara.Components.Pages.BangGia;
 using Sydara.Components.Pages.Entity;
+using Sydara.Components.Shared;
 using Sydara.Components.Shared.Dialogs;
 using Sydara.Components.Views.MasterView;
 using Sydara.Initialize;
@@ -101,6 +102,24 @@ public sealed class PriceListReportTests(AppFixture app) : IDisposable
     }
 
     [Fact]
+    public async Task ADeletedPriceRowPricesNothingInThePosGalleryOrScan()
+    {
+        await ExecAsync("""
+            DELETE FROM dbo.S00T_DMGiaBan_Item WHERE MaBG = 'N-BG';
+            DELETE FROM dbo.S00T_DMGiaBan_Info WHERE MaBG = 'N-BG';
+            DELETE FROM dbo.S00T_HangHoa WHERE MaHang = 'N-P1';
+            INSERT INTO dbo.S00T_HangHoa (MaHang, TenHang_V, DVT, Huy) VALUES ('N-P1', N'Hàng N một', 'cai', 0);
+            INSERT INTO dbo.S00T_DMGiaBan_Info (MaBG, TenBG_V, LoaiBG, SuDung, Huy) VALUES ('N-BG', N'Bảng giá lẻ N', 1, 1, 0);
+            INSERT INTO dbo.S00T_DMGiaBan_Item (MaBG, MaHang, MaHangPrimary, MaDVT, Gia1, Huy) VALUES ('N-BG', 'N-P1', 'N-P1', 'cai', 120000, 1), ('N-BG', 'N-P1', 'N-P1', 'cai', 150000, 0);
+            """);
+
+        var gallery = await HoaDonLeRepository.LoadGalleryPageAsync(Get<AppDatabase>(), "N-BG", true, 0, 10, "N-P1");
+        Assert.Equal([("N-P1", 150000m)], gallery.Select(r => (r.MaBienThe, r.Gia1)));
+        var scanned = await PosHangHoaScanRepository.FindHangHoaByAlternateCodesAsync(Get<AppDatabase>(), "N-BG", "N-P1", System.Globalization.NumberFormatInfo.InvariantInfo);
+        Assert.Equal(150000d, scanned!.GetDouble("GiaBan"));
+    }
+
+    [Fact]
     public async Task ThePriceListPageRefreshesItsGridAddsRowsThroughItsEditorAndKeepsNamesAfterAPriceEdit()
     {
         await ExecAsync("""
@@ -123,14 +142,16 @@ public sealed class PriceListReportTests(AppFixture app) : IDisposable
         await Click(l["Shared_Button_Refresh"]);
         page.WaitForAssertion(() => Assert.Contains("Hàng F2 hai", page.Markup), TimeSpan.FromSeconds(10));
 
-        // "Thêm" opens the row editor for the selected list.
+        // "Thêm" opens the row editor for the selected list; its product picker fills the codes and the unit.
         await Click(l["Shared_Button_Add"]);
         dialogs.WaitForAssertion(() => Assert.True(dialogs.FindAll("input.mud-input-slot").Count >= 5), TimeSpan.FromSeconds(10));
-        await dialogs.InvokeAsync(() => dialogs.FindAll("input.mud-input-slot")[0].Change("F2-P3"));
+        var picker = dialogs.FindComponent<HangHoaDropdownEditor>();
+        var option = (await Get<IDropdownDataRepository>().SearchAsync(picker.Instance.Column, "F2-P3", default)).First(o => o.Key == "F2-P3");
+        await picker.InvokeAsync(() => (Task)typeof(HangHoaDropdownEditor).GetMethod("OnSelectedOptionChanged", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(picker.Instance, [option])!);
         await dialogs.InvokeAsync(() => dialogs.FindAll("input.mud-input-slot")[4].Change("7000"));
         await dialogs.InvokeAsync(() => dialogs.FindAll("button").Last(b => b.TextContent.Trim() == l["Shared_Button_Save"].Value).Click());
         page.WaitForAssertion(() => Assert.Contains("Hàng F2 ba", page.Markup), TimeSpan.FromSeconds(10));
-        Assert.Equal([7000m], await QueryAsync<decimal>("SELECT Gia1 FROM dbo.S00T_DMGiaBan_Item WHERE MaBG = '00F2-BG' AND MaHang = 'F2-P3'"));
+        Assert.Equal([(7000m, "F2-P3", "cai")], await QueryAsync<(decimal, string, string)>("SELECT Gia1, MaHangPrimary, MaDVT FROM dbo.S00T_DMGiaBan_Item WHERE MaBG = '00F2-BG' AND MaHang = 'F2-P3'"));
 
         // A price typed in a grid cell is saved and the row keeps its product name (the grid's cell handler; the test renderer shows the narrow-screen cards).
         var grid = page.FindComponent<SelectableEditListGrid>();

@@ -254,17 +254,18 @@ WHERE LTRIM(RTRIM(@scan)) <> ''
         var firstKey = reader["Code"]?.ToString()?.Trim() ?? "";
         if (firstKey.Length == 0)
             return null;
-        // The lookup selects TOP 2 so a second row can be detected. An ambiguous scan, where two
-        // rows match the code, returns null rather than guessing.
-        if (await reader.ReadAsync(cancellationToken))
-            return null;
-
         var row = new Dictionary<string, string?>(StringComparer.OrdinalIgnoreCase);
         for (var i = 0; i < reader.FieldCount; i++)
         {
             var name = reader.GetName(i);
             row[name] = reader.IsDBNull(i) ? null : reader.GetValue(i)?.ToString()?.Trim();
         }
+
+        // The lookup selects TOP 2 so a second row can be detected. An ambiguous scan, where two
+        // rows match the code, returns null rather than guessing. The first row is read before
+        // that check moves the reader on.
+        if (await reader.ReadAsync(cancellationToken))
+            return null;
 
         var label = row.GetValueOrDefault("Label") ?? firstKey;
         var gia = row.GetValueOrDefault("GiaBan");
