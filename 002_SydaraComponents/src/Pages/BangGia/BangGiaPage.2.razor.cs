@@ -43,16 +43,15 @@ public partial class BangGiaPage : IDisposable
     private LastAdjustmentSnapshot? _lastAdjustment;
 
     /// <summary>
-    /// The key is re-resolved on every parameter set, because the same component instance can be
-    /// reused when navigating between the three routes.
+    /// The key is re-resolved on every parameter set. The same component instance is reused when
+    /// navigating between the three routes, and that brings no parameter set, so each navigation
+    /// re-resolves it too (OnLocationChanged).
     /// </summary>
     protected override void OnParametersSet()
     {
         _resolvedEntityKey = ResolveEntityKeyFromRoute();
     }
 
-    // A page with no parameters gets no new parameter set when the router keeps this instance for
-    // another of its routes, so the key is also re-resolved on each navigation.
     protected override void OnInitialized()
     {
         Navigation.LocationChanged += OnLocationChanged;
