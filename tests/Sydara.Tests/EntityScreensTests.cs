@@ -372,6 +372,39 @@ public sealed class EntityScreensDatabaseTests(AppFixture app) : IDisposable
     }
 
     [Fact]
+    public async Task AProductViewTotalsItsWholesaleAndRetailSales()
+    {
+        const string clean = "DELETE FROM dbo.S04T_HOADONBAN_ITEM WHERE ID1 LIKE 'PV-%'; DELETE FROM dbo.S04T_HOADONBAN_INFO WHERE ID1 LIKE 'PV-%'; DELETE FROM dbo.S00T_HangHoa WHERE MaHang = 'PV-A'";
+        await using var conn = Get<AppDatabase>().CreateConnection("test");
+        await conn.ExecuteAsync(clean);
+        await conn.ExecuteAsync("""
+            INSERT INTO dbo.S00T_HangHoa (MaHang, TenHang_V, Huy) VALUES ('PV-A', N'Áo thun PV', 0);
+            INSERT INTO dbo.S04T_HOADONBAN_INFO (ID1, ID2, NgayLap, MaKH, TenKH, SiLe, Huy) VALUES
+                ('PV-1', 'PV-HD1', GETDATE(), 'PV-K1', N'Khách Một', 0, 0), ('PV-2', 'PV-HD2', GETDATE(), 'PV-K2', N'Khách Hai', 0, 0),
+                ('PV-3', 'PV-HL3', GETDATE(), 'KhachLe', N'Khách lẻ', 1, 0), ('PV-4', 'PV-HD4', GETDATE(), 'PV-K1', N'Khách Một', 0, 1);
+            INSERT INTO dbo.S04T_HOADONBAN_ITEM (ID1, MaHang, MaBienThe, SoLuong, ThanhTien) VALUES
+                ('PV-1', 'PV-A', 'PV-A', 3, 300000), ('PV-2', 'PV-A', 'PV-A', 1, 100000), ('PV-3', 'PV-A', 'PV-A', 2, 190000), ('PV-4', 'PV-A', 'PV-A', 9, 900000);
+            """);
+        try
+        {
+            await using var ctx = Screen("/dm/HangHoa/view/PV-A");
+            var page = ctx.Render<EntityViewPage>(p => p.Add(x => x.EntityKey, "HangHoa").Add(x => x.PrimaryKey, "PV-A"));
+            page.WaitForAssertion(() => Assert.Contains("Khách Hai", page.Markup), TimeSpan.FromSeconds(20));
+            var view = page.FindComponent<Sydara.Components.HangHoa.HangHoaView>();
+            var overview = Field<Sydara.Components.HangHoa.HangHoaOverviewSnapshot>(view.Instance, "_overview");
+            // The cancelled invoice counts nowhere; the retail sale counts only in the retail totals.
+            Assert.Equal((400000m, 4m, 2, 190000m, 2m, 1), (overview.TongDoanhSo, overview.TongSoLuong, overview.SoGiaoDich, overview.TongDoanhSoLe, overview.TongSoLuongLe, overview.SoGiaoDichLe));
+            Assert.Equal(["PV-K1", "PV-K2"], overview.TopKhachHang.Select(k => k.MaKH));
+            Assert.Equal(2, overview.RecentSales.Count);
+            Assert.Contains("Áo thun PV", page.Markup);
+        }
+        finally
+        {
+            await conn.ExecuteAsync(clean);
+        }
+    }
+
+    [Fact]
     public async Task AReportSchemaRunsItsSqlAndItsSummary()
     {
         await using var conn = Get<AppDatabase>().CreateConnection("test");

@@ -147,6 +147,28 @@ public sealed class ReceivablesTests(AppFixture app) : IAsyncDisposable
     }
 
     [Fact]
+    public async Task A_customer_receipt_line_without_a_note_keeps_its_amount_and_lowers_the_receivable()
+    {
+        await InvoiceAsync("KH-R5", 500000m);
+        await using var ctx = AppScreens.Open(_scope, "/thuchi/ThuKhachHang/new");
+        var page = ctx.Render<MasterEditPage>(p => p.Add(x => x.MenuId, "thuchi").Add(x => x.EntityKey, "ThuKhachHang"));
+        var edit = page.FindComponent<Sydara.Components.Views.MasterView.EntityDetailsEdit>();
+        var flags = BindingFlags.Instance | BindingFlags.NonPublic;
+        T Field<T>(string name) => (T)edit.Instance.GetType().GetField(name, flags)!.GetValue(edit.Instance)!;
+        page.WaitForAssertion(() => Assert.Single(Field<List<EntityRow>>("_detailRows")), TimeSpan.FromSeconds(20));
+        Field<EntityRow>("_model")["MaKH"] = "KH-R5";
+        Field<List<EntityRow>>("_detailRows")[0]["TongTien"] = "300000";
+
+        await Task.Delay(1000);
+        await page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Trim() == "Lưu").Click());
+        page.WaitForAssertion(() => Assert.Contains("/ThuKhachHang/edit/", ctx.Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>().Uri), TimeSpan.FromSeconds(20));
+
+        Assert.Equal((300000m, 300000m), Assert.Single(await QueryAsync<(decimal, decimal)>(
+            "SELECT m.TongThanhToan, i.TongTien FROM dbo.S05T_ThuChiTien m INNER JOIN dbo.S05T_ThuChiTien_ITEM i ON i.ID1 = m.ID1 WHERE m.MaKH = N'KH-R5' AND m.LoaiCT = N'TTH'")));
+        Assert.Equal(200000m, (await QueryAsync<(string MaKH, decimal DuDK)>("EXEC dbo.S10S_LayCongNoDK_PhaiThu_HDS @DenNgay = N'', @MaKH = N'KH-R5'")).Single().DuDK);
+    }
+
+    [Fact]
     public async Task A_deleted_invoice_or_receipt_stops_counting_in_stock_and_receivables()
     {
         var inv1 = await InvoiceAsync("KH-R4", 100000m);

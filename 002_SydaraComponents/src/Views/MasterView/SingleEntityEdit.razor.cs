@@ -57,6 +57,9 @@ namespace Sydara.Components.Views.MasterView
         [Inject]
         private ISchemaMenuRepository SchemaMenuRepository { get; set; } = default!;
 
+        [Inject]
+        private IFormProvider FormProvider { get; set; } = default!;
+
         /// <summary>Khóa entity (cùng <c>entityKey</c> trên route luồng Master/Detail).</summary>
         [Parameter]
         public string? EntityKey { get; set; } = "";
@@ -196,6 +199,7 @@ namespace Sydara.Components.Views.MasterView
                     _error = L["MasterDetailEdit_MasterSchemaMissing"];
                     return;
                 }
+                _masterFormI18n = await FormI18nLoader.LoadAsync(FormProvider, _masterSchema, EntityKey, CancellationToken.None);
 
                 // Nếu đang tạo mới thì chỉ cần initialize EntityRow với default value
                 if (_isCreate)
