@@ -76,6 +76,17 @@ public sealed class SalesDatabaseRulesTests(AppFixture app) : IDisposable
 
         var gift = Assert.Single(details, r => r.GetBool("KhuyenMai"));
         Assert.Equal(("C3-G", 2m, 0m, "cai"), (gift.GetValue("MaHang"), gift.GetDecimal("SoLuong"), gift.GetDecimal("ThanhTien"), gift.GetValue("MaDVT")));
+
+        // A group with a gift row and no condition row gives nothing, and returns.
+        await ExecAsync("""
+            INSERT INTO dbo.S07T_ChuongTrinhKM_INFO (ID1, ID2, TenKM_V, LoaiKMai, Huy) VALUES ('C3-KM9', 'C3-KM9', N'Chỉ có quà', 'KMTangHang', 0);
+            INSERT INTO dbo.S07T_ChuongTrinhKM_ITEM (ID1, NhomKM, MaHang, TenHang, MaDVT, SoLuong, KMai) VALUES ('C3-KM9', 1, 'C3-G', N'Quà', 'cai', 1, 1);
+            """);
+        var giftOnly = Assert.Single(await Promotions.FetchProgramsAsync(DateTime.Today, "KH1", "v"), p => p.Id1 == "C3-KM9");
+        var lines = new List<EntityRow> { new() { ["MaHang"] = "C3-A", ["SoLuong"] = "7", ["GiaBan"] = "10" } };
+        var giftOnlyCtx = new MasterPromotionApplyContext { Master = new EntityRow(), DetailRows = lines, AppendDetailRow = lines.Add };
+        await Task.Run(() => Promotions.ApplyProgramAsync(giftOnly, giftOnlyCtx, new HoaDonBanPromotionOptions(PatchMoneyAfterQtyChange: true, "GiaBan"))).WaitAsync(TimeSpan.FromSeconds(20));
+        Assert.DoesNotContain(lines, r => r.GetBool("KhuyenMai"));
     }
 
     [Fact]

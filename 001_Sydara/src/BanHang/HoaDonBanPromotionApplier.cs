@@ -430,6 +430,11 @@ internal static class HoaDonBanPromotionApplier
             temp.Add((qty, needSl));
         }
 
+        if (!temp.Any(t => t.NeedQty > 0m))
+        {
+            return false;
+        }
+
         // If two conditions name the same code, each is checked against the full stock, so the
         // subtraction can go below zero.
         foreach (var (qty, needQty) in temp)
