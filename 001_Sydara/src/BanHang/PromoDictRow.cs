@@ -77,7 +77,7 @@ internal sealed class PromoDictRow
         d = 0;
         if (v is null || v is DBNull) return false;
         if (v is decimal dd) { d = dd; return true; }
-        var s = Convert.ToString(v);
+        var s = Convert.ToString(v, CultureInfo.InvariantCulture);
         return !string.IsNullOrWhiteSpace(s)
             && decimal.TryParse(s, System.Globalization.NumberStyles.Any, CultureInfo.InvariantCulture, out d);
     }
