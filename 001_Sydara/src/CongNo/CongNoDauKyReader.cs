@@ -54,7 +54,7 @@ public static class CongNoDauKyReader
         // take the first row.
         var expectedMaKh = (maKh ?? "").Trim();
         var rows = await connection
-            .QueryAsync<CongNoDauKyRow>(
+            .QueryAsync(
                 new CommandDefinition(
                     store,
                     new
@@ -69,21 +69,20 @@ public static class CongNoDauKyReader
                     cancellationToken: cancellationToken))
             .ConfigureAwait(false);
 
-        CongNoDauKyRow? first = null;
-        foreach (var r in rows)
+        IDictionary<string, object>? first = null;
+        foreach (IDictionary<string, object> r in rows)
         {
-            // The first row is kept as a fallback, so when MaKH is given but no row matches, the
-            // first row is returned instead of null.
-            first ??= r;
+            // The first row is only taken when MaKH is not given; otherwise a matching row is required.
             if (expectedMaKh.Length == 0)
             {
                 // Backward compatibility: khi caller kh√¥ng cung c·∫•p MaKH th√¨ l·∫•y h√†ng ƒë·∫ßu ti√™n.
+                first = r;
                 break;
             }
 
             // Rows are matched on trimmed MaKH, ignoring case; the first match wins over any later
             // duplicates.
-            if (string.Equals(r.MaKH?.Trim(), expectedMaKh, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(Convert.ToString(GetValue(r, "MaKH"), System.Globalization.CultureInfo.InvariantCulture)?.Trim(), expectedMaKh, StringComparison.OrdinalIgnoreCase))
             {
                 first = r;
                 break;
@@ -97,13 +96,26 @@ public static class CongNoDauKyReader
             return null;
         }
 
-        // Only DuDK is read here; resultColumn is trimmed above but does not choose the field.
-        if (!TryConvertDecimal(first.DuDK, out var value))
+        // resultColumn chooses the field; a blank name falls back to DuDK.
+        if (!TryConvertDecimal(GetValue(first, string.IsNullOrWhiteSpace(resultColumn) ? "DuDK" : resultColumn), out var value))
         {
             return null;
         }
 
         return value;
+    }
+
+    private static object? GetValue(IDictionary<string, object> row, string column)
+    {
+        foreach (var kv in row)
+        {
+            if (string.Equals(kv.Key, column, StringComparison.OrdinalIgnoreCase))
+            {
+                return kv.Value;
+            }
+        }
+
+        return null;
     }
 
     private static bool TryConvertDecimal(object? raw, out decimal value)
