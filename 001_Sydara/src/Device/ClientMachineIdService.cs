@@ -62,8 +62,8 @@ material = Environment.MachineName;
 string digested = MachineFingerprint.Md5HexLowerAscii(material);
 string shortId = ShortId(digested);
 
-// Unlike the other platforms, the raw material is logged as well.
-log.LogInformation("Client machine id. Material: {Material}, {shortId}", material, shortId);
+// As on the other platforms, only the shortened id is logged.
+log.LogInformation("Client machine id: {shortId}", shortId);
 
 return digested;
 }
