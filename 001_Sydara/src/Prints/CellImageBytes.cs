@@ -51,9 +51,9 @@ public static class CellImageBytes
             return fromPath;
         }
 
-        // Only strings over 80 characters without path separators are treated as Base64, so short
-        // values and paths are not misdecoded. Invalid Base64 yields null.
-        if (t.Length > 80 && !t.Contains('/') && !t.Contains('\\'))
+        // Only strings over 80 characters without backslashes are treated as Base64 ('/' belongs to the
+        // Base64 alphabet), so short values and Windows paths are not misdecoded. Invalid Base64 yields null.
+        if (t.Length > 80 && !t.Contains('\\'))
         {
             try
             {
