@@ -177,6 +177,9 @@ public static class EntityXlsxExport
         {
             // Inserts count minus one rows because the header row already holds the first record.
             ws.Row(startRow).InsertRowsBelow(dataRows.Count - 1);
+            // The row below the header has moved down past the inserted rows.
+            if (cloneSourceRow > startRow)
+                cloneSourceRow += dataRows.Count - 1;
             // Reapply style so appended lines keep borders and fill.
             for (var br = startRow + 1; br <= startRow + dataRows.Count - 1; br++)
                 CloneTemplateRowStyle(ws, cloneSourceRow, br, firstCol, lastCol);
