@@ -44,10 +44,14 @@ public static class ExcelTemplatePictureHelper
                 : ws.AddPicture(ms, format);
             // Offsets the picture 2 pixels from the cell's top-left corner.
             picture.MoveTo(cell, 2, 2);
-            // Size is held within 24..400 px, e.g. 1000 becomes 400 and 10 becomes 24.
+            // Box size is held within 24..400 px, e.g. 1000 becomes 400 and 10 becomes 24.
+            // The picture is scaled to fit inside the box, keeping its aspect ratio.
+            var boxW = Math.Clamp(maxWidthPx, 24, 400);
+            var boxH = Math.Clamp(maxHeightPx, 24, 400);
+            var scale = Math.Min((double)boxW / picture.OriginalWidth, (double)boxH / picture.OriginalHeight);
             picture.WithSize(
-                Math.Clamp(maxWidthPx, 24, 400),
-                Math.Clamp(maxHeightPx, 24, 400));
+                Math.Max(1, (int)Math.Round(picture.OriginalWidth * scale)),
+                Math.Max(1, (int)Math.Round(picture.OriginalHeight * scale)));
 
             // Row height is in points, roughly 0.75 of a pixel: the default 82 px becomes 61.5 pt.
             // Rows are only grown, never shrunk.
