@@ -13,6 +13,8 @@ public static class SurveyDictionaryTemplateXlsxExport {
 
     private static readonly Regex ShortDayMonthYear = new(@"^\d{2}-\d{2}-\d{4}$", RegexOptions.CultureInvariant);
 
+    private static readonly Regex IsoDatePrefix = new(@"^\d{4}-\d{2}-\d{2}", RegexOptions.CultureInvariant);
+
     public static byte[] Build(
         byte[] templateBytes,
         IReadOnlyList<IReadOnlyDictionary<string, string>> dataRows
@@ -209,10 +211,11 @@ public static class SurveyDictionaryTemplateXlsxExport {
             return;
         }
 
-        // Invariant round-trip parsing runs first so ISO values like 2024-03-05T10:00Z keep their
-        // kind; the current culture is only a fallback.
+        // Invariant round-trip parsing runs first, for ISO-shaped values only, so values like
+        // 2024-03-05T10:00Z keep their kind; the current culture is only a fallback.
         if (
-            DateTime.TryParse(
+            IsoDatePrefix.IsMatch(t)
+            && DateTime.TryParse(
                 t,
                 CultureInfo.InvariantCulture,
                 DateTimeStyles.RoundtripKind,
