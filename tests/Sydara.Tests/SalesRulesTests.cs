@@ -28,6 +28,20 @@ public class SalesRulesTests
         Assert.Equal((200m, 10m, 20m, 17m, 187m),
             (row.GetDecimal("TienHang"), row.GetDecimal("TienCK"), row.GetDecimal("TienCK2"), row.GetDecimal("TienVAT"), row.GetDecimal("ThanhTien")));
 
+        // Under a comma-decimal culture a stored 100.5 reads as 100.5, not 1005.
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("vi-VN");
+        try
+        {
+            var stored = new EntityRow { ["SoLuong"] = 2m, ["GiaBan"] = 100.5m };
+            DetailRowCalculator.Apply(stored, DetailCalculatedRuleRegistry.GetForEntityKey("HoaDonLe"));
+            Assert.Equal(201m, stored.GetDecimal("ThanhTien"));
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
+
         var posLine = HoaDonBanDetailRow.FromGallery("A", "Hàng A", 3m, 10.005m);
         Assert.Equal(30.02m, posLine.ThanhTien);
         posLine.TienCk2 = 50m;

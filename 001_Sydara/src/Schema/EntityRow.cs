@@ -67,7 +67,7 @@ public sealed class EntityRow : Dictionary<string, object?>
         if (string.IsNullOrWhiteSpace(raw)) return null;
         // Invariant culture is tried first so "1234.5" reads as 1234.5 even under a comma-decimal
         // culture; the current culture is only a fallback.
-        if (decimal.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out var iv)) return iv;
+        if (decimal.TryParse(raw, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var iv)) return iv;
         if (decimal.TryParse(raw, NumberStyles.Any, CultureInfo.CurrentCulture, out var cv)) return cv;
         return null;
     }
