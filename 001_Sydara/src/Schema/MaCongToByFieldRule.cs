@@ -15,6 +15,21 @@ public sealed class MaCongToByFieldRule
     /// Keys match ignoring case.
     /// </summary>
     [JsonPropertyName("map")]
-    public Dictionary<string, string> Map { get; set; } =
-        new(StringComparer.OrdinalIgnoreCase);
+    public Dictionary<string, string> Map
+    {
+        get => _map;
+        set => _map = value is null || value.Comparer == StringComparer.OrdinalIgnoreCase
+            ? value!
+            : IgnoreCase(value);
+    }
+
+    private Dictionary<string, string> _map = new(StringComparer.OrdinalIgnoreCase);
+
+    private static Dictionary<string, string> IgnoreCase(Dictionary<string, string> source)
+    {
+        var copy = new Dictionary<string, string>(source.Count, StringComparer.OrdinalIgnoreCase);
+        foreach (var pair in source)
+            copy[pair.Key] = pair.Value;
+        return copy;
+    }
 }
