@@ -138,8 +138,11 @@ string entityFileKey)
             }
 
             // Every concurrent caller gets the same task. If that task faults or is cancelled it
-            // stays cached and is returned again.
-            _initTask ??= Task.Run(Initialize, cancellationToken);
+            // is replaced by a new one on the next call.
+            if (_initTask is null || _initTask.IsFaulted || _initTask.IsCanceled)
+            {
+                _initTask = Task.Run(Initialize, cancellationToken);
+            }
             return _initTask;
         }
     }
