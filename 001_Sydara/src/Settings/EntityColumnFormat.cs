@@ -57,8 +57,10 @@ public static class EntityColumnFormat
 				return dt.ToString("dd/MM/yyyy", culture);
 		}
 
-		// Any text that parses as a date becomes dd/MM/yyyy, even in non-date columns.
-		if (DateTime.TryParse(raw, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d2))
+		// Any text that parses as a date, but not as a number, becomes dd/MM/yyyy, even in
+		// non-date columns.
+		if (!decimal.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out _) &&
+		    DateTime.TryParse(raw, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d2))
 			return d2.ToString("dd/MM/yyyy", culture);
 
 		return raw;
