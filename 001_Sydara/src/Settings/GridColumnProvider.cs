@@ -71,9 +71,10 @@ public sealed class GridColumnProvider : IGridColumnProvider
 
         var providerMetadata = await GetAsync(gridKey, metadataColumnNames, cancellationToken)
             .ConfigureAwait(false);
-        // GetAsync returns one entry per normalized requested name, so this is empty only when
-        // every name was filtered out, for example when the only name was STT.
-        var resolvedMetadata = providerMetadata.Count > 0
+        // GetAsync returns one default entry per normalized requested name, so the provider
+        // result is used only when at least one entry carries stored values or a caption.
+        var resolvedMetadata = providerMetadata.Values.Any(m =>
+                HasPersistedModuleGridMetadata(m) || !string.IsNullOrWhiteSpace(m.HeaderCaption))
             ? providerMetadata
             : fallbackMetadata;
         // Captions alone do not count as persisted; only Mask, DisplayIndex, ColSize or Format
