@@ -69,8 +69,9 @@ public static class SurveyRequestAnswerDisplay
         if (col.ChoiceTextByValue != null && col.ChoiceTextByValue.TryGetValue(raw.Trim(), out var mapped))
             return mapped;
 
-        // Non-date columns still get date formatting when the whole value parses as a date.
-        if (TryFormatSurveyDateAnswer(raw, out var anyDate))
+        // Non-date columns still get date formatting when the whole value parses as a date that
+        // states its year.
+        if (HasExplicitYear(raw) && TryFormatSurveyDateAnswer(raw, out var anyDate))
             return anyDate;
 
         return raw;
@@ -108,6 +109,14 @@ public static class SurveyRequestAnswerDisplay
             t = t[1..^1].Trim();
 
         return t.Trim('"').Trim();
+    }
+
+    private static bool HasExplicitYear(string raw)
+    {
+        var t = NormalizeAnswerForDateParse(raw);
+        return (DateTime.TryParse(t, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var d)
+                || DateTime.TryParse(t, CultureInfo.CurrentCulture, DateTimeStyles.AssumeLocal, out d))
+               && t.Contains(d.Year.ToString(CultureInfo.InvariantCulture), StringComparison.Ordinal);
     }
 
     private static bool TryFormatSurveyDateAnswer(string raw, out string formatted)
