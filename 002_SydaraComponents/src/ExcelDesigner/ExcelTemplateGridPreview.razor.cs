@@ -36,6 +36,7 @@ public class ExcelTemplateGridPreview : ComponentBase
     /// second time nor commits a cancelled edit.
     /// </summary>
     private bool _suppressBlurCommit;
+    private bool _renderAfterInlineClose;
     private ElementReference _inlineInputRef;
 
     [Inject] private IStringLocalizer<SharedResource> L { get; set; }
@@ -171,9 +172,9 @@ public class ExcelTemplateGridPreview : ComponentBase
         builder.CloseElement();
     }
 
-    // Re-renderiza enquanto há edição inline aberta ou quando o RenderKey do pai muda.
+    // Re-renderiza enquanto há edição inline aberta, logo após fechá-la ou quando o RenderKey do pai muda.
     protected override bool ShouldRender()
-        => _inlineR.HasValue || RenderKey != _lastRenderedKey;
+        => _inlineR.HasValue || _renderAfterInlineClose || RenderKey != _lastRenderedKey;
 
     /// <summary>
     /// Focus can only be set after the input exists in the DOM, so the request from the double
@@ -198,6 +199,7 @@ public class ExcelTemplateGridPreview : ComponentBase
         // Recording the key after every render lets ShouldRender skip later renders until the
         // parent changes RenderKey.
         _lastRenderedKey = RenderKey;
+        _renderAfterInlineClose = false;
         await base.OnAfterRenderAsync(firstRender);
     }
 
@@ -221,6 +223,7 @@ public class ExcelTemplateGridPreview : ComponentBase
         // no change is reported.
         _inlineDraft = _inlineOriginal ?? "";
         _pendingInlineFocus = true;
+        _suppressBlurCommit = false;
 
         await InvokeAsync(StateHasChanged);
     }
@@ -283,6 +286,7 @@ public class ExcelTemplateGridPreview : ComponentBase
         _inlineC = null;
         _inlineDraft = "";
         _inlineOriginal = null;
+        _renderAfterInlineClose = true;
     }
 
     private string GetCellClass(int rowIndex, int colIndex)
