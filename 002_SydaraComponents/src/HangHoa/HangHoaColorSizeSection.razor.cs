@@ -346,17 +346,41 @@ namespace Sydara.Components.HangHoa
             // MaHang differs, compared ordinally and so case-sensitively.
             if (string.Equals(_lastLoadedMaHang, _maHang, System.StringComparison.Ordinal))
             {
+                // A load still running is for another code and its rows are dropped, so its
+                // progress bar must not stay.
+                _loadingRows = false;
                 return;
             }
 
             // Lookups load before rows because LoadRowsAsync adds any colour or size that a stored
             // row uses but the lookup lists lack. Run in the other order, the fresh lookup lists
             // would replace those additions.
-            await LoadLookupsAsync();
+            try
+            {
+                await LoadLookupsAsync();
+            }
+            catch (System.Exception ex)
+            {
+                if (string.Equals(maHang, _maHang, System.StringComparison.Ordinal))
+                {
+                    _loadError = ex.Message;
+                }
+
+                return;
+            }
+
+            if (!string.Equals(maHang, _maHang, System.StringComparison.Ordinal))
+            {
+                return;
+            }
+
             await LoadRowsAsync();
             // This is set only after both loads have awaited. If LoadLookupsAsync throws, it stays
             // at the old value and the next parameter set tries again.
-            _lastLoadedMaHang = _maHang;
+            if (string.Equals(maHang, _maHang, System.StringComparison.Ordinal))
+            {
+                _lastLoadedMaHang = maHang;
+            }
         }
 
         // ==============================
@@ -373,6 +397,7 @@ namespace Sydara.Components.HangHoa
 
         private async Task LoadRowsAsync()
         {
+            string maHang = _maHang;
             _loadingRows = true;
             _loadError = null;
             await InvokeAsync(StateHasChanged);
@@ -380,13 +405,18 @@ namespace Sydara.Components.HangHoa
             try
             {
                 IReadOnlyList<HangHoaColorSizeRepository.HangHoaColorSizeRow> loaded =
-                    await HangHoaColorSizeRepository.LoadRowsAsync(AppDb, _maHang);
+                    await HangHoaColorSizeRepository.LoadRowsAsync(AppDb, maHang);
+                if (!string.Equals(maHang, _maHang, System.StringComparison.Ordinal))
+                {
+                    return;
+                }
+
                 _rows = loaded.ToList();
                 foreach (HangHoaColorSizeRepository.HangHoaColorSizeRow row in _rows)
                 {
                     // Stored rows are stamped with the current MaHang so that the read-only column
                     // and BuildMaBienThe use the same value as the page.
-                    row.MaHang = _maHang;
+                    row.MaHang = maHang;
                     // OriginalMaBienThe records the stored code before any edit. _loadedKeys is
                     // built from it, so SaveRowsAsync receives the set of codes that existed at
                     // load time even after rows are removed or their colour or size changes.
@@ -405,13 +435,22 @@ namespace Sydara.Components.HangHoa
             }
             catch (System.Exception ex)
             {
+                if (!string.Equals(maHang, _maHang, System.StringComparison.Ordinal))
+                {
+                    return;
+                }
+
                 _loadError = ex.Message;
                 _rows = new List<HangHoaColorSizeRepository.HangHoaColorSizeRow>();
                 _loadedKeys = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
             }
             finally
             {
-                _loadingRows = false;
+                if (string.Equals(maHang, _maHang, System.StringComparison.Ordinal))
+                {
+                    _loadingRows = false;
+                }
+
                 await InvokeAsync(StateHasChanged);
             }
         }
