@@ -31,6 +31,7 @@ public partial class HangHoaPriceSection : ComponentBase
     /// marker.
     /// </summary>
     private string? _savingGia1RowKey;
+    private int _priceLoadVersion;
 
     protected override async Task OnParametersSetAsync()
     {
@@ -42,13 +43,23 @@ public partial class HangHoaPriceSection : ComponentBase
             _priceRows = new();
             _lastQueriedMaHang = null;
             _priceLoadError = null;
+            _priceLoadVersion++;
+            _loadingPrices = false;
             return;
         }
 
         // Skips reloading when the code is unchanged, so re-renders from the parent don't
         // re-query; cleared on empty code so the same code entered again reloads.
         if (string.Equals(_lastQueriedMaHang, _maHang, System.StringComparison.Ordinal))
+        {
+            // A query still running is for another code; dropping it keeps its rows out.
+            if (_loadingPrices)
+            {
+                _priceLoadVersion++;
+                _loadingPrices = false;
+            }
             return;
+        }
 
         await LoadPricesAsync();
     }
@@ -58,6 +69,8 @@ public partial class HangHoaPriceSection : ComponentBase
         if (string.IsNullOrWhiteSpace(_maHang))
             return;
 
+        var version = ++_priceLoadVersion;
+        var maHang = _maHang;
         _loadingPrices = true;
         _priceLoadError = null;
         // Renders the progress bar before the query awaits.
@@ -65,7 +78,9 @@ public partial class HangHoaPriceSection : ComponentBase
 
         try
         {
-            var rows = await HangHoaPriceRepository.LoadPricesAsync(AppDb, _maHang);
+            var rows = await HangHoaPriceRepository.LoadPricesAsync(AppDb, maHang);
+            if (version != _priceLoadVersion)
+                return;
             _priceRows = rows.Select(r => new HangHoaBangGiaPriceRow
             {
                 MaBG = r.MaBG,
@@ -85,16 +100,21 @@ public partial class HangHoaPriceSection : ComponentBase
         }
         catch (System.Exception ex)
         {
+            if (version != _priceLoadVersion)
+                return;
             _priceLoadError = ex.Message;
             _priceRows = new();
         }
         finally
         {
-            _loadingPrices = false;
-            // Recorded even after a failure, so a failed code is not retried until the code
-            // changes.
-            _lastQueriedMaHang = _maHang;
-            await InvokeAsync(StateHasChanged);
+            if (version == _priceLoadVersion)
+            {
+                _loadingPrices = false;
+                // Recorded even after a failure, so a failed code is not retried until the code
+                // changes.
+                _lastQueriedMaHang = maHang;
+                await InvokeAsync(StateHasChanged);
+            }
         }
     }
 
