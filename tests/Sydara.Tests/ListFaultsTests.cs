@@ -52,6 +52,10 @@ public sealed class ListFaultsTests(AppFixture app) : IDisposable
         // A sheet with one stored and two new codes reports 2 new, 1 updated.
         var again = await ImportHangHoaRepository.ImportBatchAsync(Get<AppDatabase>(), [rows[0], new() { ["MaHang"] = "IMP26" }, new() { ["MaHang"] = "IMP27" }], false, null, null, null);
         Assert.Equal((2, 1), (again.Inserted, again.Updated));
+        // A code on two rows is imported once, and a blank name keeps the stored one.
+        var twice = await ImportHangHoaRepository.ImportBatchAsync(Get<AppDatabase>(), [new() { ["MaHang"] = "IMP01" }, new() { ["MaHang"] = "IMP28", ["DVT"] = "Cai" }, new() { ["MaHang"] = "IMP28", ["DVT"] = "Hop" }], false, null, null, null);
+        Assert.Equal((1, 1), (twice.Inserted, twice.Updated));
+        Assert.Equal("Hàng 1", await conn.QuerySingleAsync<string>("SELECT TenHang_V FROM dbo.S00T_HangHoa WHERE MaHang = 'IMP01'"));
         await conn.ExecuteAsync("DELETE FROM dbo.S00T_HangHoa WHERE MaHang LIKE 'IMP%'; DELETE FROM dbo.S00T_NhomHang WHERE MaNhom = 'IMPN'");
     }
 

@@ -69,12 +69,12 @@ internal static class ImportHangHoaRepository
         WHEN MATCHED THEN
             UPDATE SET
                 T.MaHang2 = S.MaHang2,
-                T.TenHang_V = S.TenHang_V,
+                T.TenHang_V = ISNULL(S.TenHang_V, T.TenHang_V),
                 T.DVT = S.DVT,
                 T.NhomHang = S.NhomHang
         WHEN NOT MATCHED BY TARGET THEN
             INSERT (MaHang, MaHang2, TenHang_V, DVT, NhomHang)
-            VALUES (S.MaHang, S.MaHang2, S.TenHang_V, S.DVT, S.NhomHang)
+            VALUES (S.MaHang, S.MaHang2, ISNULL(S.TenHang_V, S.MaHang), S.DVT, S.NhomHang)
         OUTPUT $action INTO @mergeActions(ActionName);
 
         SELECT ActionName FROM @mergeActions;
@@ -249,6 +249,8 @@ internal static class ImportHangHoaRepository
                 NhomHang = NullIfEmpty(r.GetValue("NhomHang", "").Trim())
             })
             .Where(x => !string.IsNullOrWhiteSpace(x.MaHang))
+            .GroupBy(x => x.MaHang, StringComparer.OrdinalIgnoreCase)
+            .Select(g => g.First())
             .ToList();
         if (sourceRows.Count == 0)
         {
@@ -262,9 +264,9 @@ internal static class ImportHangHoaRepository
             p.Add($"MaHang{i}", sourceRows[i].MaHang);
             // "MaHang2_{i}", not "MaHang2{i}": row 1's "MaHang21" would be row 21's "MaHang{i}".
             p.Add($"MaHang2_{i}", sourceRows[i].MaHang2);
-            // TenHang_V falls back to the product code, so an inserted product never gets a NULL
-            // name.
-            p.Add($"TenHangV{i}", sourceRows[i].TenHangV ?? sourceRows[i].MaHang);
+            // A blank TenHang_V falls back to the product code on insert, so an inserted product
+            // never gets a NULL name.
+            p.Add($"TenHangV{i}", sourceRows[i].TenHangV);
             p.Add($"Dvt{i}", sourceRows[i].Dvt);
             p.Add($"NhomHang{i}", sourceRows[i].NhomHang);
             valuesList.Add($"(@MaHang{i}, @MaHang2_{i}, @TenHangV{i}, @Dvt{i}, @NhomHang{i})");
@@ -343,6 +345,8 @@ internal static class ImportHangHoaRepository
                 Price = priceSelector(x)
             })
             .Where(x => !string.IsNullOrWhiteSpace(x.MaHang) && x.Price.HasValue)
+            .GroupBy(x => (x.MaHang.ToUpperInvariant(), (x.MaDvt ?? "").ToUpperInvariant()))
+            .Select(g => g.First())
             .ToList();
         if (activeRows.Count == 0)
         {
