@@ -380,6 +380,16 @@ public class DonHangBanImportDialog : ComponentBase, IDisposable
                 }
             }
         }
+        catch (Exception ex)
+        {
+            // Only the latest load reports its error. The message is shown inline and in a
+            // snackbar, and the dialog stays open so the user can change the selection again.
+            if (gen == Volatile.Read(ref _detailLoadGeneration))
+            {
+                _error = ex.Message;
+                Snackbar.Add(L["Shared_Msg_Error", ex.Message], Severity.Error);
+            }
+        }
         finally
         {
             // Only the latest load clears the loading flag. An older load that returns early would
