@@ -59,6 +59,7 @@ public class HoaDonBanEditView : MasterEditViewBase
     /// and this stops a second concurrent query from overwriting the first.
     /// </summary>
     private bool _noCuHydrateGate;
+    private EntityEditContext? _noCuPendingCtx;
     /// <summary>
     /// Bounds both opening the connection and the reads, so a slow database cannot stall the form
     /// indefinitely.
@@ -288,6 +289,7 @@ public class HoaDonBanEditView : MasterEditViewBase
 
         if (_noCuHydrateGate)
         {
+            _noCuPendingCtx = ctx;
             return;
         }
 
@@ -310,7 +312,8 @@ public class HoaDonBanEditView : MasterEditViewBase
             var empId = await AuthStateProvider.GetEmpIdAsync() ?? "";
 
             var du = await HoaDonBanNoCuReader.TryReadDuDKAsync(conn, denNgay, maKh, id1, empId, lookupCts.Token);
-            if (du.HasValue)
+            if (du.HasValue
+                && string.Equals(ctx.Model.GetValue("MaKH", "").Trim(), maKh, StringComparison.Ordinal))
             {
                 // Stored as an invariant-culture string, so a decimal separator is always "."
                 // regardless of the UI locale.
@@ -330,13 +333,19 @@ public class HoaDonBanEditView : MasterEditViewBase
             // Always reset, including on timeout or error, so later interactions can retry the
             // lookup.
             _noCuHydrateGate = false;
+            var pendingCtx = _noCuPendingCtx;
+            _noCuPendingCtx = null;
+            if (pendingCtx != null)
+            {
+                await OnMasterInteractionAsync(pendingCtx);
+            }
         }
     }
 
     /// <summary>Ngày cuối kỳ nợ cũ — theo <c>NgayLap</c> trên form, không gọi <c>GETDATE()</c> SQL Server.</summary>
     private static string ResolveDenNgayForNoCu(EntityRow model)
     {
-        // Tries the invariant format first, then the current culture, so "2024-03-05" and
+        // Tries the current culture first, then the invariant format, so "2024-03-05" and
         // locale-formatted dates both parse; blank or unparseable input uses today.
         var raw = model.GetValue("NgayLap", "").Trim();
         DateTime d;
@@ -344,8 +353,8 @@ public class HoaDonBanEditView : MasterEditViewBase
         {
             d = DateTime.Now;
         }
-        else if (!DateTime.TryParse(raw, Invariant, DateTimeStyles.AssumeLocal, out d)
-                 && !DateTime.TryParse(raw, CultureInfo.CurrentCulture, DateTimeStyles.AssumeLocal, out d))
+        else if (!DateTime.TryParse(raw, CultureInfo.CurrentCulture, DateTimeStyles.AssumeLocal, out d)
+                 && !DateTime.TryParse(raw, Invariant, DateTimeStyles.AssumeLocal, out d))
         {
             d = DateTime.Now;
         }
