@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Sydara.Initialize;
 using Sydara.Resources;
@@ -62,6 +63,8 @@ namespace Sydara.Components.HoaDonLe
         /// </summary>
         private string _loadedMaBg;
         private string _searchText = "";
+        private readonly SemaphoreSlim _searchGate = new(1, 1);
+        private int _searchVersion;
 
         /// <summary>
         /// Reloads the current page for the current price list, search text and sort. It is public
@@ -153,7 +156,18 @@ namespace Sydara.Components.HoaDonLe
         {
             _searchText = value?.Trim() ?? "";
             _page = 1;
-            await RefreshAsync();
+            var version = ++_searchVersion;
+            // Search loads run one at a time, and only the latest text is loaded.
+            await _searchGate.WaitAsync();
+            try
+            {
+                if (version == _searchVersion)
+                    await RefreshAsync();
+            }
+            finally
+            {
+                _searchGate.Release();
+            }
         }
 
         /// <summary>
