@@ -137,7 +137,7 @@ namespace Sydara.Components.HoaDonLe
                     SELECT MaHang, MaDVT, Gia1, Gia2
                     FROM dbo.S00T_DMGiaBan_Item WITH (NOLOCK)
                     WHERE MaHang = MaHangPrimary AND MaBG = @maBG AND ISNULL(Huy, 0) = 0
-                ) gp ON h.MaHang = gp.MaHang AND h.DVT = gp.MaDVT
+                ) gp ON h.MaHang = gp.MaHang AND g.MaHang IS NULL
                 WHERE ISNULL(h.Huy, 0) = 0
                 {{GallerySearchFilter}}
                 ORDER BY h.TenHang_V {{ob}}
