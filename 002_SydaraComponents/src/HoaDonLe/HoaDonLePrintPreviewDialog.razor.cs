@@ -70,14 +70,15 @@ public class HoaDonLePrintPreviewDialog : ComponentBase
     /// parameter updates.
     /// </summary>
     private string? _renderSignature;
+    private bool _wasVisible;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         builder.OpenComponent<MudDialog>(0);
         builder.AddComponentParameter(1, "Options", DialogOptions);
         builder.AddComponentParameter(2, "Visible", Visible);
-        // Updates only the local Visible field; VisibleChanged is raised only by the Close button.
-        builder.AddComponentParameter(3, "VisibleChanged", EventCallback.Factory.Create<bool>(this, (Action<bool>)(value => Visible = value)));
+        // Updates the local Visible field and passes the change on to the parent.
+        builder.AddComponentParameter(3, "VisibleChanged", EventCallback.Factory.Create<bool>(this, (Func<bool, Task>)(value => { Visible = value; return VisibleChanged.InvokeAsync(value); })));
         builder.AddAttribute(4, "TitleContent", (RenderFragment)(title =>
         {
             title.OpenComponent<MudText>(5);
@@ -139,13 +140,22 @@ public class HoaDonLePrintPreviewDialog : ComponentBase
     {
         // Hidden dialogs build nothing, so the PDF is generated only when the dialog is shown.
         if (!Visible)
+        {
+            _wasVisible = false;
             return;
+        }
 
+        var reopened = !_wasVisible;
+        _wasVisible = true;
         var signature = BuildRenderSignature();
         // A failed build leaves no cached PDF, so the same parameters will retry on the next
         // update.
         if (string.Equals(signature, _renderSignature, StringComparison.Ordinal) && _lastPdfBytes is not null)
+        {
+            // A reopened dialog renders a fresh iframe that still needs the cached PDF.
+            _shouldUpdateIframe |= reopened;
             return;
+        }
 
         _renderSignature = signature;
         await RenderPreviewAsync();
