@@ -214,11 +214,12 @@ public partial class CalendarPage : ComponentBase, IDisposable
                 else
                 {
                     var firstDayOfMonth = new DateTime(_currentDate.Year, _currentDate.Month, 1);
-                    // Loads one week before the month and one week after it, so the leading and
-                    // trailing days of the 42-cell grid from RebuildCalendarStructures have job
+                    // Loads the same 42 days as the grid from RebuildCalendarStructures, starting on
+                    // the Monday on or before the 1st, so the leading and trailing days have job
                     // data too.
-                    rangeStart = firstDayOfMonth.AddDays(-7);
-                    rangeEnd = firstDayOfMonth.AddMonths(1).AddDays(7);
+                    int firstDayOffset = ((int)firstDayOfMonth.DayOfWeek + 6) % 7;
+                    rangeStart = firstDayOfMonth.AddDays(-firstDayOffset);
+                    rangeEnd = rangeStart.AddDays(41);
                 }
             }
 
