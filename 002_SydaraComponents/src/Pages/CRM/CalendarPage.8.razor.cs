@@ -169,13 +169,22 @@ public partial class CalendarPage : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Only _weekStart is passed to the query. Day and month views therefore show only jobs from
-    /// the week that contains the current date.
+    /// Day and week views load the week of _weekStart. The month view loads every week that
+    /// overlaps the month of the current date.
     /// </summary>
     private async Task LoadJobsAsync()
     {
         // Load trực tiếp KHÔNG bọc PageWorkflow để không gây vòng lặp vô tận khi người dùng chuyển tuần
-        _allJobs = await CalendarPageRepository.GetJobsAsync(null, _weekStart);
+        if (_viewMode == CalendarViewMode.Month)
+        {
+            var monthStart = new DateTime(_currentDate.Year, _currentDate.Month, 1);
+            var jobs = new List<CalendarPageRepository.JobItem>();
+            for (var week = monthStart.GetMondayStart().Date; week < monthStart.AddMonths(1); week = week.AddDays(7))
+                jobs.AddRange(await CalendarPageRepository.GetJobsAsync(null, week));
+            _allJobs = jobs.DistinctBy(j => j.ID).ToList();
+        }
+        else
+            _allJobs = await CalendarPageRepository.GetJobsAsync(null, _weekStart);
         Console.WriteLine("DEBUG: Jobs loaded in week: " + _allJobs.Count);
     }
 
@@ -300,6 +309,7 @@ public partial class CalendarPage : ComponentBase, IDisposable
             "Tháng" => CalendarViewMode.Month,
             _ => CalendarViewMode.Week
         };
+        _ = LoadJobsAsync().ContinueWith(_ => InvokeAsync(StateHasChanged));
     }
 
     private List<CalendarPageRepository.EmployeeItem> GetFilteredEmployees()
