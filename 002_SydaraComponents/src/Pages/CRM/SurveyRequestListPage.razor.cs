@@ -110,6 +110,8 @@ public partial class SurveyRequestListPage : ComponentBase
 
     private async Task OnSurveyFilterChanged(long? value)
     {
+        if (_selectedSurveyId != value)
+            _dropdownAnswerFilterByFieldId.Clear();
         _selectedSurveyId = value;
         _currentPage = 1;
         await LoadAsync();
