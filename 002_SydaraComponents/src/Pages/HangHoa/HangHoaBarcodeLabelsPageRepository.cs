@@ -51,7 +51,7 @@ internal static class HangHoaBarcodeLabelsPageRepository
           SELECT MaHang,MaDVT,Gia1,Gia2
           FROM dbo.S00T_DMGiaBan_Item
           WHERE MaHang = MaHangPrimary AND MaBG = @maBG AND ISNULL(Huy,0) = 0
-        ) gp ON (h.MaHang = gp.MaHang AND h.DVT = gp.MaDVT)
+        ) gp ON (h.MaHang = gp.MaHang AND g.MaHang IS NULL)
         WHERE ISNULL(h.Huy,0) = 0
           AND (g.MaHang IS NOT NULL OR gp.MaHang IS NOT NULL)
         ORDER BY h.MaHang
