@@ -249,7 +249,8 @@ namespace Sydara.Components.Pages.Settings
                 await LoadAsync();
                 // Set after the reload so the next new formula defaults to the imported document
                 // type.
-                _form.EntityKey = ek;
+                if (_form.Id == 0)
+                    _form.EntityKey = ek;
             }
             catch (Exception ex)
             {
