@@ -419,9 +419,16 @@ public class CompanyHeaderEditor : ComponentBase
         // browser-file stream throws while reading, so `LogoBase64` is left unchanged. Base64
         // grows the data by 4/3, so a file at the cap becomes a string of about 2.8 million
         // characters in the section.
-        await using var stream = file.OpenReadStream(maxAllowedSize: 2 * 1024 * 1024);
         using var ms = new MemoryStream();
-        await stream.CopyToAsync(ms);
+        try
+        {
+            await using var stream = file.OpenReadStream(maxAllowedSize: 2 * 1024 * 1024);
+            await stream.CopyToAsync(ms);
+        }
+        catch (IOException)
+        {
+            return;
+        }
         // The whole image is kept as Base64 text in the template section rather than as a file
         // reference.
         Section.LogoBase64 = Convert.ToBase64String(ms.ToArray());
