@@ -35,10 +35,14 @@ public class SeparatorEditor: ComponentBase
             content.AddComponentParameter(6, "Min", (float?)0.5f);
             content.AddComponentParameter(7, "Max", (float?)10f);
             content.AddComponentParameter(8, "Value", Section!.Thickness);
-            // Only Section.Thickness is written here; OnChanged is not raised, so the caller is
-            // not told about the edit.
+            // Section.Thickness is written here and OnChanged is raised so the caller is told
+            // about the edit.
             content.AddComponentParameter(9, "ValueChanged",
-                EventCallback.Factory.Create<float?>(this, value => Section!.Thickness = value));
+                EventCallback.Factory.Create<float?>(this, async value =>
+                {
+                    Section!.Thickness = value;
+                    await OnChanged.InvokeAsync();
+                }));
             content.CloseComponent();
 
             content.OpenComponent<MudTextField<string>>(11);
@@ -48,7 +52,11 @@ public class SeparatorEditor: ComponentBase
             content.AddComponentParameter(15, "Value", Section!.Color);
             // The colour is stored as typed, with no hex validation.
             content.AddComponentParameter(16, "ValueChanged",
-                EventCallback.Factory.Create<string>(this, value => Section!.Color = value));
+                EventCallback.Factory.Create<string>(this, async value =>
+                {
+                    Section!.Color = value;
+                    await OnChanged.InvokeAsync();
+                }));
             content.CloseComponent();
         }));
         builder.CloseComponent();
