@@ -36,9 +36,9 @@ public class TextSectionEditor : ComponentBase
         // gets a single line.
         builder.AddComponentParameter(3, "Lines", Section.Type == "Text" ? 3 : 1);
         builder.AddComponentParameter(4, "Value", Section.Text);
-        // Only the section is updated here; OnChanged is never invoked by this component, so a
-        // parent relying on it is not notified of edits.
-        builder.AddComponentParameter(5, "ValueChanged", EventCallback.Factory.Create<string>(this, value => Section.Text = value));
+        // The section is updated here and OnChanged is then invoked, so a parent relying on it is
+        // notified of edits.
+        builder.AddComponentParameter(5, "ValueChanged", EventCallback.Factory.Create<string>(this, async value => { Section.Text = value; await OnChanged.InvokeAsync(); }));
         builder.CloseComponent();
 
         builder.OpenComponent<MudNumericField<float?>>(6);
@@ -49,14 +49,14 @@ public class TextSectionEditor : ComponentBase
         builder.AddComponentParameter(9, "Min", (float?)6f);
         builder.AddComponentParameter(10, "Max", (float?)36f);
         builder.AddComponentParameter(11, "Value", Section.FontSize);
-        builder.AddComponentParameter(12, "ValueChanged", EventCallback.Factory.Create<float?>(this, value => Section.FontSize = value));
+        builder.AddComponentParameter(12, "ValueChanged", EventCallback.Factory.Create<float?>(this, async value => { Section.FontSize = value; await OnChanged.InvokeAsync(); }));
         builder.CloseComponent();
 
         // A nullable checkbox leaves room for an unset bold value rather than forcing false.
         builder.OpenComponent<MudCheckBox<bool?>>(13);
         builder.AddComponentParameter(14, "Label", L["PdfDesigner_TextSection_Label_Bold"].Value);
         builder.AddComponentParameter(15, "Value", Section.Bold);
-        builder.AddComponentParameter(16, "ValueChanged", EventCallback.Factory.Create<bool?>(this, value => Section.Bold = value));
+        builder.AddComponentParameter(16, "ValueChanged", EventCallback.Factory.Create<bool?>(this, async value => { Section.Bold = value; await OnChanged.InvokeAsync(); }));
         builder.CloseComponent();
 
         builder.OpenComponent<MudSelect<string>>(17);
@@ -65,7 +65,7 @@ public class TextSectionEditor : ComponentBase
         builder.AddComponentParameter(20, "Value", Section.Align);
         // The stored alignment is the untranslated key ("Left", "Center", "Right"); only the
         // displayed text is localized.
-        builder.AddComponentParameter(21, "ValueChanged", EventCallback.Factory.Create<string>(this, value => Section.Align = value));
+        builder.AddComponentParameter(21, "ValueChanged", EventCallback.Factory.Create<string>(this, async value => { Section.Align = value; await OnChanged.InvokeAsync(); }));
         builder.AddComponentParameter(22, "ChildContent", (RenderFragment)(items =>
         {
             AddSelectItem(items, "Left", L["PdfDesigner_Align_Left"].Value);
