@@ -193,7 +193,7 @@ public partial class SchemaMenuColumnsTab : ComponentBase
             return;
         }
 
-        if (decimal.TryParse(t, NumberStyles.Number, CultureInfo.InvariantCulture, out var d))
+        if (decimal.TryParse(t, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var d))
         {
             col.DefaultValue = d;
             return;
