@@ -149,7 +149,8 @@ public partial class SchemaMenuTab
         var builder = new UriBuilder(BuildPreviewUrl(_selectedEntityKey!));
         // Two clicks in the same millisecond yield the same URL.
         string marker = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
-        builder.Query = "preview=" + Uri.EscapeDataString(marker);
+        string existingQuery = builder.Query.TrimStart('?');
+        builder.Query = (existingQuery.Length > 0 ? existingQuery + "&" : "") + "preview=" + Uri.EscapeDataString(marker);
         _previewUrl = builder.Uri.ToString();
     }
 }
