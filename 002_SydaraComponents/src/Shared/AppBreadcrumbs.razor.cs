@@ -90,7 +90,7 @@ public class AppBreadcrumbs : ComponentBase, IDisposable
                 if (segs.Length >= 2 && MasterDetailNav.IsPrefix(segs[0]))
                 {
                     var prefix = segs[0];
-                    var decodedEntity = segs[1];
+                    var decodedEntity = Uri.UnescapeDataString(segs[1]);
                     var entityTitle = decodedEntity;
                     try
                     {
@@ -124,7 +124,7 @@ public class AppBreadcrumbs : ComponentBase, IDisposable
                             {
                                 new("Dashboard", "/", false),
                                 new(entityTitle, $"/{prefix}/{Uri.EscapeDataString(decodedEntity)}", false),
-                                new("Edit", $"/{prefix}/{Uri.EscapeDataString(decodedEntity)}/edit/{Uri.EscapeDataString(segs[3])}", true)
+                                new("Edit", $"/{prefix}/{Uri.EscapeDataString(decodedEntity)}/edit/{Uri.EscapeDataString(Uri.UnescapeDataString(segs[3]))}", true)
                             };
                         }
                         else if (isNew)
