@@ -127,9 +127,10 @@ namespace Sydara.Components.Shared.Charts
             var target = System.Math.Clamp(info.IndexInZone, 0, _charts.Count);
             _charts.Insert(target, info.Item);
             // Rewrites Order for every chart so it stays 0..n-1 with no gaps after a move. The
-            // parent is not notified here.
+            // parent is then notified of the new order.
             for (var i = 0; i < _charts.Count; i++)
                 _charts[i].Order = i;
+            _ = ChartsChanged.InvokeAsync(_charts);
         }
 
         /// <summary>
