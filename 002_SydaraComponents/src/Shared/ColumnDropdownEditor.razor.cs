@@ -291,10 +291,9 @@ public class ColumnDropdownEditor : ComponentBase
             if (CustomEditorType?.GetProperty("OnEditClicked") is not null)
                 parameters["OnEditClicked"] = OnEditClicked;
 
-            // Unlike the keys above, ItemTemplate is not checked against the editor's properties.
-            // A custom editor without an ItemTemplate parameter will fail to render whenever the
-            // caller supplies one.
-            if (ItemTemplate is not null)
+            // Like the keys above, ItemTemplate is added only when the caller supplies one and the
+            // resolved type has a property with that name.
+            if (ItemTemplate is not null && CustomEditorType?.GetProperty("ItemTemplate") is not null)
                 parameters["ItemTemplate"] = ItemTemplate;
 
             if (CustomEditorType?.GetProperty("EnterPressed") is not null)
