@@ -414,6 +414,7 @@ public class AuditList : ComponentBase
             return;
 
         _isLoading = true;
+        _error = null;
         try
         {
             await LoadSchemasAsync();
