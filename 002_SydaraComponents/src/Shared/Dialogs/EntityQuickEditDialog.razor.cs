@@ -59,6 +59,8 @@ public class EntityQuickEditDialog : ComponentBase
     /// so <see cref="BuildRenderTree"/> can show a loading UI instead of the empty form during schema/row loading.
     /// </summary>
     private bool _loading;
+    private bool _schemaLoadedFromKey;
+    private bool _modelLoadedFromKey;
 
     [CascadingParameter]
     private IMudDialogInstance? MudDialog { get; set; }
@@ -363,6 +365,17 @@ public class EntityQuickEditDialog : ComponentBase
         {
             _lastOpen = false;
             _saveError = null;
+            if (_modelLoadedFromKey)
+            {
+                Model = null;
+                _modelLoadedFromKey = false;
+            }
+
+            if (_schemaLoadedFromKey)
+            {
+                Schema = null;
+                _schemaLoadedFromKey = false;
+            }
         }
         else if (!_lastOpen)
         {
@@ -389,6 +402,7 @@ public class EntityQuickEditDialog : ComponentBase
                 if (Schema is null && !string.IsNullOrWhiteSpace(EntityKey))
                 {
                     Schema = await SchemaMenuRepository.ResolveEntitySchemaAsync(EntityKey);
+                    _schemaLoadedFromKey = true;
                 }
 
                 // A row is fetched only in edit mode with a non-blank PrimaryKey. With neither,
@@ -398,10 +412,12 @@ public class EntityQuickEditDialog : ComponentBase
                     if (IsCreate)
                     {
                         Model = CreateBlankCreateModel(Schema);
+                        _modelLoadedFromKey = true;
                     }
                     else if (!string.IsNullOrWhiteSpace(PrimaryKey))
                     {
                         Model = await Repository.GetByPrimaryKeyAsync(Schema, PrimaryKey);
+                        _modelLoadedFromKey = true;
                     }
                 }
 
