@@ -44,8 +44,8 @@ internal static class DropdownDefaultSelection
     private static bool IsTruthy(string? raw)
     {
         if (string.IsNullOrWhiteSpace(raw)) return false;
-        var v = raw.Trim();
-        // Comparison is case-sensitive after trimming, so " true " matches but "TRUE" does not.
+        var v = raw.Trim().ToLowerInvariant();
+        // Comparison is case-insensitive after trimming, so " true " and "TRUE" both match.
         return v is "1" or "true" or "yes" or "y";
     }
 }
