@@ -41,11 +41,11 @@ public sealed record DropdownEditorOption(
 
         // Invariant culture is tried first so values stored as "1234.5" parse the same on every
         // server; current culture is only a fallback for locally formatted text such as "1234,5".
-        if (double.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out var inv))
+        if (double.TryParse(raw, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var inv))
             return inv;
 
-        // With NumberStyles.Any, a comma that is a group separator in one culture may be accepted,
-        // so "1,5" can parse as 15 under invariant rules before the current-culture attempt runs.
+        // Group separators are not accepted by the invariant attempt, so "1,5" is not read as 15
+        // there and falls through to the current-culture attempt.
         if (double.TryParse(raw, NumberStyles.Any, CultureInfo.CurrentCulture, out var cur))
             return cur;
 
