@@ -568,7 +568,7 @@ public class EntityFieldEditor : ComponentBase
 
     /// <summary>
     /// A dropdown selection can set several other columns. Each value is stored as text, using
-    /// ToString with the current culture, or removed when empty. FieldChanged then fires once, with
+    /// the invariant culture, or removed when empty. FieldChanged then fires once, with
     /// this column's name, after all the writes.
     /// </summary>
     private async Task OnBindColumnsChangedAsync(IReadOnlyDictionary<string, object?> values)
@@ -580,7 +580,7 @@ public class EntityFieldEditor : ComponentBase
 
         foreach (var kv in values)
         {
-            var text = kv.Value?.ToString() ?? "";
+            var text = Convert.ToString(kv.Value, CultureInfo.InvariantCulture) ?? "";
             if (RemoveWhenEmpty && string.IsNullOrEmpty(text))
             {
                 Model.Remove(kv.Key);
