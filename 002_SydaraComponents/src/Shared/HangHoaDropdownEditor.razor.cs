@@ -154,13 +154,13 @@ FROM dbo.S00T_HangHoa h
 
                 var raw = badge.ToString() ?? string.Empty;
 
-                // Tries the invariant culture first, then the current culture, so both "1234.5"
-                // and the locale's own form parse; text that parses in neither is shown as it
+                // Tries the current culture first, then the invariant culture, so both the
+                // locale's own form and "1234.5" parse; text that parses in neither is shown as it
                 // came.
                 if (decimal.TryParse(raw, System.Globalization.NumberStyles.Any,
-                        System.Globalization.CultureInfo.InvariantCulture, out var dInvariant) ||
+                        System.Globalization.CultureInfo.CurrentCulture, out var dInvariant) ||
                     decimal.TryParse(raw, System.Globalization.NumberStyles.Any,
-                        System.Globalization.CultureInfo.CurrentCulture, out dInvariant))
+                        System.Globalization.CultureInfo.InvariantCulture, out dInvariant))
                 {
                     // Decimals are cut off, not rounded: 1999,9 shows as "1.999".
                     var truncated = decimal.Truncate(dInvariant);
