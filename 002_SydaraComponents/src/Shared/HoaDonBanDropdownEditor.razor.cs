@@ -83,8 +83,9 @@ WHERE MaKH = @MaKH
         }
 
         /// <summary>
-        /// Order of precedence: the MaKH parameter, then the row model's MaKH, then a MaKH already
-        /// stored in the dropdown parameters; otherwise empty. Each value is trimmed.
+        /// Order of precedence: the MaKH parameter, then the row model's MaKH, then (only when there
+        /// is no row model) a MaKH already stored in the dropdown parameters; otherwise empty. Each
+        /// value is trimmed.
         /// </summary>
         private string ResolveMaKh()
         {
@@ -97,7 +98,7 @@ WHERE MaKH = @MaKH
                 return modelMaKh;
             }
 
-            if (Column.Dropdown?.Parameters != null) {
+            if (Model == null && Column.Dropdown?.Parameters != null) {
                 var paramKey = FindParameterKey(Column.Dropdown.Parameters, "MaKH");
                 if (paramKey != null
                     && Column.Dropdown.Parameters.TryGetValue(paramKey, out var existingMaKH)
