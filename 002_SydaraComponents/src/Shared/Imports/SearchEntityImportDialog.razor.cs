@@ -27,6 +27,7 @@ public class SearchEntityImportDialog : ComponentBase, IDisposable
     private string? _ngayLapDateRangeParameterKey;
     private string? _ngayLapDateRangeLabel;
     private CancellationTokenSource? _searchDebounceCts;
+    private int _refreshVersion;
     private DateRange _ngayLapRange = BuildDefaultNgayLapMonthRange();
 
     private IReadOnlyList<string> _displayColumnNames = Array.Empty<string>();
@@ -457,7 +458,13 @@ public class SearchEntityImportDialog : ComponentBase, IDisposable
             };
         }
 
+        var version = ++_refreshVersion;
         var page = await Repository.ListPagedAsync(request);
+        if (version != _refreshVersion)
+        {
+            return;
+        }
+
         _rows = page.Items;
         RehydrateSelectedRowsFromCurrentGrid();
         await InvokeAsync(StateHasChanged);
