@@ -220,10 +220,14 @@ public class MasterDetailPdfPreviewView : ComponentBase
         _busy = true;
         // Renders now so the progress bar and disabled buttons show while the awaits below run.
         StateHasChanged();
+        bool IsStale() => !string.Equals(signature, _loadSignature, StringComparison.Ordinal);
 
         try
         {
-            _schema = await SchemaMenuRepository.ResolveEntitySchemaAsync(EntityKey, CancellationToken.None);
+            var schema = await SchemaMenuRepository.ResolveEntitySchemaAsync(EntityKey, CancellationToken.None);
+            if (IsStale())
+                return;
+            _schema = schema;
             // The schema's own key takes precedence over the parameter when looking up saved
             // layouts.
             _loaiBaoCao = string.IsNullOrWhiteSpace(_schema.EntityKey)
@@ -233,6 +237,8 @@ public class MasterDetailPdfPreviewView : ComponentBase
             if (!string.IsNullOrWhiteSpace(_loaiBaoCao))
             {
                 var saved = await TemplateProvider.ListSavedAsync(_loaiBaoCao);
+                if (IsStale())
+                    return;
                 // Only .json rows are PDF layouts; the entity's Excel templates share its LoaiBaoCao.
                 _reports = saved.Where(r => r.FileReport?.EndsWith(".json", StringComparison.OrdinalIgnoreCase) == true).ToList();
                 // The first saved layout becomes the default selection.
@@ -240,19 +246,24 @@ public class MasterDetailPdfPreviewView : ComponentBase
                     _selectedReportId = _reports[0].ID;
             }
 
-            _lastPdfBytes = await BuildPdfAsync();
+            var pdf = await BuildPdfAsync();
+            if (IsStale())
+                return;
+            _lastPdfBytes = pdf;
             // The iframe is filled after the render that follows this method, not here.
             _shouldUpdateIframe = true;
         }
         catch (Exception ex)
         {
-            _error = GetRootError(ex);
+            if (!IsStale())
+                _error = GetRootError(ex);
         }
         finally
         {
             // No StateHasChanged here: the framework re-renders after OnParametersSetAsync
             // completes, and that render runs OnAfterRenderAsync.
-            _busy = false;
+            if (!IsStale())
+                _busy = false;
         }
     }
 
