@@ -61,16 +61,16 @@ namespace Sydara.Components.Shared
 
             // VBA: Len(CStr(num))
             var s = num.ToString(CultureInfo.InvariantCulture) ?? "";
-            // Above about 1e15, double prints in exponent form ("1E+15"), which this limit also
-            // turns away, so the digit parse below only sees plain digits.
-            if (s.Length > 12) return ""; // VBA gán "" nếu > 12
+            // Above about 1e15, double prints in exponent form ("1E+15"), which is turned away
+            // along with the length limit, so the digit parse below only sees plain digits.
+            if (s.Length > 12 || s.Contains('E')) return ""; // VBA gán "" nếu > 12
 
             // so[k] là chữ số thứ k tính từ trái sang (so[0] là chữ số cao nhất)
             var so = new int[s.Length];
             for (var k = 0; k < s.Length; k++)
             {
                 // Each character must be a digit; a '.' or 'E' here would throw, which the ceiling
-                // and the length limit above keep out.
+                // and the checks above keep out.
                 so[k] = int.Parse(s.Substring(k, 1), CultureInfo.InvariantCulture);
             }
 
