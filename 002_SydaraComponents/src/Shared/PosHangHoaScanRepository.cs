@@ -258,7 +258,7 @@ WHERE LTRIM(RTRIM(@scan)) <> ''
         for (var i = 0; i < reader.FieldCount; i++)
         {
             var name = reader.GetName(i);
-            row[name] = reader.IsDBNull(i) ? null : reader.GetValue(i)?.ToString()?.Trim();
+            row[name] = reader.IsDBNull(i) ? null : Convert.ToString(reader.GetValue(i), CultureInfo.InvariantCulture)?.Trim();
         }
 
         // The lookup selects TOP 2 so a second row can be detected. An ambiguous scan, where two
@@ -402,7 +402,7 @@ WHERE LTRIM(RTRIM(@scan)) <> ''
             var badgeColumn = FindExistingColumn(availableColumns, dd.BadgeColumn);
             if (badgeColumn != null)
                 badge = dd.FormatBadge != null
-                    ? dd.FormatBadge(reader[badgeColumn]?.ToString()?.Trim() ?? string.Empty)
+                    ? dd.FormatBadge(Convert.ToString(reader[badgeColumn], CultureInfo.InvariantCulture)?.Trim() ?? string.Empty)
                     : reader[badgeColumn]?.ToString()?.Trim();
         }
 
