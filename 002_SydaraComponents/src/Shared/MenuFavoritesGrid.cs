@@ -361,10 +361,17 @@ public class MenuFavoritesGrid : ComponentBase, IDisposable
 
   private async Task LoadFavoritesAsync()
   {
-    await Favorites.EnsureFavoritesLoadedAsync();
-    // InvokeAsync moves the re-render onto the renderer's context, because the await may resume
-    // elsewhere.
-    await InvokeAsync(StateHasChanged);
+    try
+    {
+      await Favorites.EnsureFavoritesLoadedAsync();
+    }
+    finally
+    {
+      // Re-renders after a failed load as well, so the spinner gives way to the empty state.
+      // InvokeAsync moves the re-render onto the renderer's context, because the await may
+      // resume elsewhere.
+      await InvokeAsync(StateHasChanged);
+    }
   }
 
   /// <summary>

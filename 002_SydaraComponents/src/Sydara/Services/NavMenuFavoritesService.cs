@@ -78,7 +78,7 @@ public sealed class NavMenuFavoritesService
 
   public async Task EnsureFavoritesLoadedAsync(CancellationToken cancellationToken = default)
   {
-    if (_loadTask?.IsCompleted == true)
+    if (_loadTask?.IsCompletedSuccessfully == true)
     {
       return;
     }
@@ -88,7 +88,7 @@ public sealed class NavMenuFavoritesService
     {
       // Checked again under the lock because another caller may have finished loading while this
       // one waited.
-      if (_loadTask?.IsCompleted == true)
+      if (_loadTask?.IsCompletedSuccessfully == true)
       {
         return;
       }
@@ -105,7 +105,7 @@ public sealed class NavMenuFavoritesService
 
       // Only reached when the id is unchanged and an earlier load was started but has not
       // completed, so wait for it rather than starting a second one.
-      if (_loadTask is not null)
+      if (_loadTask is { IsCompleted: false })
       {
         await _loadTask;
         return;
@@ -216,7 +216,7 @@ public sealed class NavMenuFavoritesService
     catch (Exception ex)
     {
       _logger.LogWarning(ex, "Nav menu favorites load failed");
-      MarkLoadedEmpty();
+      throw;
     }
   }
 
