@@ -518,7 +518,9 @@ public class TheVipView : EntityViewViewBase
             var dict = (IDictionary<string, object>)row;
             var entityRow = new EntityRow();
             foreach (var kvp in dict)
-                entityRow[kvp.Key] = kvp.Value?.ToString() ?? "";
+                entityRow[kvp.Key] = kvp.Value is decimal or double or float
+                    ? Convert.ToString(kvp.Value, System.Globalization.CultureInfo.InvariantCulture) ?? ""
+                    : kvp.Value?.ToString() ?? "";
             return entityRow;
         }
         catch
