@@ -33,6 +33,9 @@ public class ThuChungTuQuickCreateDialog : ComponentBase
     private bool _loading = true;
     private string? _error;
     private bool _saveBusy;
+    private bool _masterInserted;
+    private bool _detailPersisted;
+    private bool _ghiSoDone;
     private readonly Dictionary<string, string> _masterCreatePrefill = new(StringComparer.OrdinalIgnoreCase);
     private IReadOnlyDictionary<string, string>? _initialHoaDonCongNoRow;
     /// <summary>
@@ -678,9 +681,13 @@ public class ThuChungTuQuickCreateDialog : ComponentBase
             // The master is inserted first so its primary key exists before the detail is
             // persisted against it. Posting and the audit entry follow only after both rows are
             // written.
-            await Repository.InsertAsync(_masterSchema, _masterModel);
+            if (!_masterInserted)
+            {
+                await Repository.InsertAsync(_masterSchema, _masterModel);
+                _masterInserted = true;
+            }
 
-            if (_detailSchema != null && _detailModel != null && _schema != null)
+            if (_detailSchema != null && _detailModel != null && _schema != null && !_detailPersisted)
             {
                 await EntityQuickEditDialog.PersistSingleDetailAsync(
                     _masterSchema,
@@ -691,14 +698,16 @@ public class ThuChungTuQuickCreateDialog : ComponentBase
                     Repository,
                     AppDb,
                     "ThuChungTuQuickCreate");
+                _detailPersisted = true;
             }
 
             // Posting runs only when the schema allows it. A blank primary key is passed as null
             // rather than as an empty string.
-            if (_masterSchema.GhiSo?.Allow ?? false)
+            if ((_masterSchema.GhiSo?.Allow ?? false) && !_ghiSoDone)
             {
                 var pk = _masterModel.GetPrimaryKeyValue(_masterSchema)?.Trim();
                 await Repository.InvokeGhiSoAsync(_masterSchema, _masterModel, string.IsNullOrWhiteSpace(pk) ? null : pk);
+                _ghiSoDone = true;
             }
 
             if (_detailSchema != null && _detailModel != null)
