@@ -48,6 +48,7 @@ public class ThuKhachHangQuickCreateDialog : ComponentBase
     private string? _error;
     private bool _loading = true;
     private bool _saveBusy;
+    private bool _masterInserted;
 
     private const string EntityKey = "ThuKhachHang";
     private const string QuickCreateBodyScrollStyle = "max-height:calc(100vh - 220px); overflow-y:auto; padding-right:4px;";
@@ -392,7 +393,16 @@ public class ThuKhachHangQuickCreateDialog : ComponentBase
 
             // The master is inserted alone; the detail line is expected to already exist after
             // this insert and is patched below, not inserted here.
-            await Repository.InsertAsync(_masterSchema, _masterModel);
+            if (!_masterInserted)
+            {
+                await Repository.InsertAsync(_masterSchema, _masterModel);
+                _masterInserted = true;
+            }
+            else
+            {
+                // A retry after a failed save updates the receipt that the first attempt inserted.
+                await Repository.UpdateAsync(_masterSchema, _masterModel.GetPrimaryKeyValue(_masterSchema)?.Trim() ?? "", _masterModel);
+            }
 
             var masterPk = _masterModel.GetPrimaryKeyValue(_masterSchema)?.Trim();
             if (!string.IsNullOrWhiteSpace(masterPk))
