@@ -280,6 +280,7 @@ namespace Sydara.Components.Views.ListView
             // Clear first so that every early return leaves an empty tree rather than the tree
             // from the previous definition.
             _roots = Array.Empty<EntityListTreeNode>();
+            var signature = _treeSignature;
             if (treeDef == null || string.IsNullOrWhiteSpace(treeDef.EntityKey))
                 return;
 
@@ -332,6 +333,9 @@ namespace Sydara.Components.Views.ListView
             // byCode. Otherwise the nodes are sorted by name.
             if (!hasCustomOrderBy)
                 SortTree(roots);
+
+            if (!string.Equals(signature, _treeSignature, StringComparison.Ordinal))
+                return;
 
             _roots = roots;
         }
