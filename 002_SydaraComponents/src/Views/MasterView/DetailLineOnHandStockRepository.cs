@@ -89,10 +89,10 @@ internal static class DetailLineOnHandStockRepository
                 d = l;
                 return true;
             case string s:
-                if (decimal.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out d))
+                if (decimal.TryParse(s, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out d))
                     return true;
-                // Current culture is tried only after invariant, so "1,5" parses as 15 invariantly
-                // before a comma-decimal culture is ever consulted.
+                // Invariant parsing allows no thousands separator, so "1,5" fails there and a
+                // comma-decimal current culture reads it as 1.5.
                 if (decimal.TryParse(s, NumberStyles.Any, CultureInfo.CurrentCulture, out d))
                     return true;
                 break;
