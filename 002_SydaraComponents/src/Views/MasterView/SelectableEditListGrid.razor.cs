@@ -198,6 +198,7 @@ public partial class SelectableEditListGrid : ComponentBase
         {
             // With no group chosen, the list is cleared and the load key reset, so choosing the
             // same group again reloads it.
+            _groupedLoadSession++;
             _groupedRows = new List<EntityRow>();
             _lastGroupedLoadKey = null;
             _groupedLoading = false;
