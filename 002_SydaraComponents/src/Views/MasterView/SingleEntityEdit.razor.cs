@@ -183,6 +183,7 @@ namespace Sydara.Components.Views.MasterView
             _isDirty = false;
             // A blank or whitespace key means create mode.
             _isCreate = string.IsNullOrWhiteSpace(PrimaryKey);
+            _masterInserted = false;
 
             try
             {
@@ -350,6 +351,7 @@ namespace Sydara.Components.Views.MasterView
         private EntitySchema? _masterSchema;
         private EntityRow? _masterModel;
         private bool _isCreate;
+        private bool _masterInserted;
         private string? _error;
 
         private EntitySchema? _detailSchema;
@@ -649,12 +651,14 @@ namespace Sydara.Components.Views.MasterView
                         }
                     }
 
-                    if (_isCreate)
+                    // A retry after a failed create save updates the master row the first attempt inserted.
+                    if (_isCreate && !_masterInserted)
                     {
                         // The insert is expected to fill the master primary key into the model.
                         // The detail foreign key, posting and the post-create redirect below all
                         // read it back from the model.
                         await Repository.InsertAsync(_masterSchema, _masterModel);
+                        _masterInserted = true;
                     }
                     else
                     {
@@ -687,6 +691,7 @@ namespace Sydara.Components.Views.MasterView
                     }
 
                     _isDirty = false;
+                    _masterInserted = false;
                     _error = null;
                     Snackbar.Configuration.PositionClass = Defaults.Classes.Position.BottomRight;
                     Snackbar.Add(L["Shared_Msg_SavedSuccessfully"], Severity.Success);
