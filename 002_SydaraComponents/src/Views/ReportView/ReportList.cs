@@ -636,8 +636,9 @@ namespace Sydara.Components.Views.ReportView
                 RebuildMasterOptions();
 
             }
-            catch
+            catch (Exception ex)
             {
+                _schemaError = ex.Message;
             }
         }
 
