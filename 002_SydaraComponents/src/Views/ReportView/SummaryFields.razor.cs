@@ -22,6 +22,7 @@ public class SummaryFields : ComponentBase
   private bool _loading;
   private string? _error;
   private string? _lastSignature;
+  private int _generation;
 
   [Inject]
   private IStringLocalizer<SharedResource> L { get; set; } = default!;
@@ -129,6 +130,7 @@ public class SummaryFields : ComponentBase
       return;
 
     _lastSignature = signature;
+    var generation = ++_generation;
     // Clear old values before evaluating so that stale results never mix with new ones.
     _metricValues.Clear();
     _error = null;
@@ -140,12 +142,13 @@ public class SummaryFields : ComponentBase
     }
 
     _loading = true;
+    var values = new Dictionary<string, decimal?>(StringComparer.OrdinalIgnoreCase);
 
     try
     {
       foreach (var metric in Metrics)
       {
-        // Non-expression metrics run first and store their results in _metricValues, so the
+        // Non-expression metrics run first and store their results in values, so the
         // expression pass below can read them. Running an expression before its inputs exist would
         // leave those inputs missing.
         if (
@@ -161,18 +164,18 @@ public class SummaryFields : ComponentBase
           await EntityToolbarMetricEvaluator.EvaluateAsync(
             metric,
             Rows,
-            _metricValues,
+            values,
             AppDb,
             MetricConnectionScope ?? "SummaryFields",
             MetricSqlParameters,
             SelectedGroup
           );
 
-        _metricValues[metric.Key] = result;
+        values[metric.Key] = result;
       }
 
       // This pass evaluates only expression metrics, after every other metric has a value in
-      // _metricValues.
+      // values.
       foreach (var metric in Metrics)
       {
         if (
@@ -188,25 +191,32 @@ public class SummaryFields : ComponentBase
           await EntityToolbarMetricEvaluator.EvaluateAsync(
             metric,
             Rows,
-            _metricValues,
+            values,
             AppDb,
             MetricConnectionScope ?? "SummaryFields",
             MetricSqlParameters,
             SelectedGroup
           );
 
-        _metricValues[metric.Key] = result;
+        values[metric.Key] = result;
       }
+
+      if (generation != _generation)
+        return;
+      foreach (var pair in values)
+        _metricValues[pair.Key] = pair.Value;
     }
     catch (Exception ex)
     {
       // Any failure sets _error, and GetMetricText then blanks every field, including metrics that
       // were already computed.
-      _error = ex.Message;
+      if (generation == _generation)
+        _error = ex.Message;
     }
     finally
     {
-      _loading = false;
+      if (generation == _generation)
+        _loading = false;
     }
   }
 
