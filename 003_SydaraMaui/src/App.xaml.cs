@@ -17,7 +17,15 @@ namespace Sydara.Maui
         {
             _appLifetime = appLifetime;
             InitializeComponent();
-            DrainPendingProtocolUris();
+        }
+
+        protected override void OnHandlerChanged()
+        {
+            base.OnHandlerChanged();
+            if (Handler?.MauiContext is not null)
+            {
+                DrainPendingProtocolUris();
+            }
         }
 
 
