@@ -1660,7 +1660,8 @@ public class DesktopSetup : ComponentBase
         _testMessage = "";
         try
         {
-            var f  = GetFields(_selectedProfile);
+            var profile = _selectedProfile;
+            var f  = GetFields(profile);
             var cs = BuildConnectionString(f);
             using var timeoutCts = new CancellationTokenSource(TimeSpan.FromSeconds(8));
             // Save always tests first. Nothing is persisted unless the connection opens.
@@ -1677,7 +1678,7 @@ public class DesktopSetup : ComponentBase
             {
                 // The settings write runs on a worker thread, keeping the UI responsive while it
                 // runs.
-                await Task.Run(() => DesktopSettings.SaveMauiDatabaseSetup(_selectedProfile, cs));
+                await Task.Run(() => DesktopSettings.SaveMauiDatabaseSetup(profile, cs));
             }
             catch (Exception ex)
             {
@@ -1690,7 +1691,7 @@ public class DesktopSetup : ComponentBase
             // Reload so the fields reflect what was actually stored. The selection is kept because
             // the saved name is still present.
             ReloadProfiles();
-            Snackbar.Add($"{_selectedProfile} saved", Severity.Success);
+            Snackbar.Add($"{profile} saved", Severity.Success);
         }
         finally
         {
