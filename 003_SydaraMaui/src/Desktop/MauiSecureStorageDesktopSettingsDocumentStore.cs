@@ -71,6 +71,11 @@ public sealed class MauiSecureStorageDesktopSettingsDocumentStore : IDesktopSett
             }
             catch (Exception ex)
             {
+                if (TryRecoverWithMachineKey() is { } recovered)
+                {
+                    return recovered;
+                }
+
                 // A damaged or undecryptable file gives an empty document rather than an
                 // exception, and the next SaveRoot overwrites it.
                 _log.LogWarning(ex, "Failed to decrypt settings from {Path}; file will be replaced on next save.", _encryptedPath);
@@ -144,7 +149,15 @@ public sealed class MauiSecureStorageDesktopSettingsDocumentStore : IDesktopSett
             return cached;
         }
 
-        var existing = GetSecure(KeyStorageKey);
+        if (!TryGetSecure(KeyStorageKey, out var existing))
+        {
+            // The stored key is left in place and no new one is written; this run uses the
+            // machine-derived key, as when SecureStorage is unavailable.
+            _log.LogWarning("SecureStorage could not be read for AES key; using machine-derived key.");
+            _cachedKey = DeriveMachineKey();
+            return _cachedKey;
+        }
+
         if (!string.IsNullOrWhiteSpace(existing))
         {
             try
@@ -163,8 +176,8 @@ public sealed class MauiSecureStorageDesktopSettingsDocumentStore : IDesktopSett
         }
 
         // Reached when no key is stored or the stored one is not valid 32-byte Base64. A file
-        // written under an earlier key then fails to decrypt, and LoadRoot returns an empty
-        // document.
+        // written under an earlier key then fails to decrypt; LoadRoot tries the machine-derived
+        // key, and otherwise returns an empty document.
         var newKey = RandomNumberGenerator.GetBytes(32);
         var encoded = Convert.ToBase64String(newKey);
         if (!TrySetSecure(KeyStorageKey, encoded))
@@ -178,6 +191,41 @@ public sealed class MauiSecureStorageDesktopSettingsDocumentStore : IDesktopSett
 
         _cachedKey = newKey;
         return newKey;
+    }
+
+    private JsonObject? TryRecoverWithMachineKey()
+    {
+        var previous = _cachedKey;
+        JsonObject? node;
+        try
+        {
+            _cachedKey = DeriveMachineKey();
+            node = JsonNode.Parse(Decrypt(File.ReadAllBytes(_encryptedPath)))?.AsObject();
+        }
+        catch
+        {
+            return null;
+        }
+        finally
+        {
+            _cachedKey = previous;
+        }
+
+        if (node is null)
+        {
+            return null;
+        }
+
+        try
+        {
+            SaveRoot(node);
+        }
+        catch (Exception ex)
+        {
+            _log.LogWarning(ex, "Failed to re-encrypt settings at {Path}.", _encryptedPath);
+        }
+
+        return node;
     }
 
     private static byte[] DeriveMachineKey()
@@ -279,6 +327,20 @@ public sealed class MauiSecureStorageDesktopSettingsDocumentStore : IDesktopSett
             // throwing again.
             try { SecureStorage.Default.Remove(key); } catch { /* ignore */ }
             return null;
+        }
+    }
+
+    private static bool TryGetSecure(string key, out string? value)
+    {
+        try
+        {
+            value = SecureStorage.Default.GetAsync(key).ConfigureAwait(false).GetAwaiter().GetResult();
+            return true;
+        }
+        catch
+        {
+            value = null;
+            return false;
         }
     }
 
