@@ -236,7 +236,15 @@ public sealed class AppUpdateCoordinator : IAppUpdateCoordinator
             return Task.FromResult(false);
         }
 
-        var restartExecutablePath = GetRestartExecutablePath(preparedUpdate.StagingDirectory);
+        string restartExecutablePath;
+        try
+        {
+            restartExecutablePath = GetRestartExecutablePath(preparedUpdate.StagingDirectory);
+        }
+        catch (FileNotFoundException)
+        {
+            restartExecutablePath = string.Empty;
+        }
         if (!File.Exists(restartExecutablePath))
         {
             Log.Warning("Resolved restart executable not found in extracted staging directory.");
