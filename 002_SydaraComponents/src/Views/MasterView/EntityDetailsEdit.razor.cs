@@ -111,6 +111,7 @@ public partial class EntityDetailsEdit : ComponentBase, IDisposable
     private IReadOnlyDictionary<string, ColumnDisplayMetadata> _masterFormI18n = new Dictionary<string, ColumnDisplayMetadata>(StringComparer.OrdinalIgnoreCase);
     protected EntityRow? _model;
     private bool _isCreate;
+    private bool _masterInserted;
     private string? _error;
     private EntitySchema? _detailSchema;
     private int _detailGridRevision;
@@ -595,6 +596,7 @@ public partial class EntityDetailsEdit : ComponentBase, IDisposable
         // A blank or missing PrimaryKey means a new record; the flag stays fixed for the life of
         // this load.
         _isCreate = string.IsNullOrWhiteSpace(PrimaryKey);
+        _masterInserted = false;
         // Every load starts a new detail session, invalidating any detail fetch still in flight
         // from the previous record.
         _detailLoadSession++;
@@ -1279,11 +1281,13 @@ public partial class EntityDetailsEdit : ComponentBase, IDisposable
             }
 
             var pkVal = "";
-            if (_isCreate)
+            // A retry after a failed create save updates the master row the first attempt inserted.
+            if (_isCreate && !_masterInserted)
             {
                 // InsertAsync is expected to fill the generated primary key into _model, which is
                 // read back right after.
                 await Repository.InsertAsync(_masterSchema, _model);
+                _masterInserted = true;
                 pkVal = _model.GetPrimaryKeyValue(_masterSchema)?.Trim() ?? "";
             }
             else
@@ -1319,6 +1323,7 @@ public partial class EntityDetailsEdit : ComponentBase, IDisposable
             await TryWriteAuditAsync();
 
             _isDirty = false;
+            _masterInserted = false;
             _error = null;
             // Bottom-right toast after a successful save.
             Snackbar.Configuration.PositionClass = "mud-snackbar-location-bottom-right";
