@@ -87,9 +87,9 @@ public class FieldBindingListEditor
         builder.AddComponentParameter(11, "dense", "true");
         builder.AddComponentParameter(12, "Style", "flex:1");
         builder.AddComponentParameter(13, "Value", binding.Label);
-        // Text, column and format edits only update the binding and never raise OnChanged; only
-        // adding, removing or toggling a switch notifies the parent.
-        builder.AddComponentParameter(14, "ValueChanged", EventCallback.Factory.Create<string>(this, value => { binding.Label = value; }));
+        // Text, column and format edits update the binding and then notify the parent, as adding,
+        // removing or toggling a switch does.
+        builder.AddComponentParameter(14, "ValueChanged", EventCallback.Factory.Create<string>(this, async value => { binding.Label = value; await OnChanged.InvokeAsync(); }));
         builder.CloseComponent();
 
         // With no known columns the field name is typed freely instead of picked, so a template
@@ -102,7 +102,7 @@ public class FieldBindingListEditor
             builder.AddComponentParameter(18, "Dense", true);
             builder.AddComponentParameter(19, "Style", "flex:1");
             builder.AddComponentParameter(20, "Value", binding.Field);
-            builder.AddComponentParameter(21, "ValueChanged", EventCallback.Factory.Create<string>(this, value => { binding.Field = value; }));
+            builder.AddComponentParameter(21, "ValueChanged", EventCallback.Factory.Create<string>(this, async value => { binding.Field = value; await OnChanged.InvokeAsync(); }));
             builder.AddAttribute(22, "ChildContent", (RenderFragment)(items =>
             {
                 foreach (var column in AvailableColumns)
@@ -120,7 +120,7 @@ public class FieldBindingListEditor
             builder.AddComponentParameter(30, "dense", "true");
             builder.AddComponentParameter(31, "Style", "flex:1");
             builder.AddComponentParameter(32, "Value", binding.Field);
-            builder.AddComponentParameter(33, "ValueChanged", EventCallback.Factory.Create<string>(this, value => { binding.Field = value; }));
+            builder.AddComponentParameter(33, "ValueChanged", EventCallback.Factory.Create<string>(this, async value => { binding.Field = value; await OnChanged.InvokeAsync(); }));
             builder.CloseComponent();
         }
 
@@ -131,7 +131,7 @@ public class FieldBindingListEditor
         builder.AddComponentParameter(38, "Clearable", true);
         builder.AddComponentParameter(39, "Style", "flex:0.6");
         builder.AddComponentParameter(40, "Value", binding.Format);
-        builder.AddComponentParameter(41, "ValueChanged", EventCallback.Factory.Create<string>(this, value => { binding.Format = value; }));
+        builder.AddComponentParameter(41, "ValueChanged", EventCallback.Factory.Create<string>(this, async value => { binding.Format = value; await OnChanged.InvokeAsync(); }));
         builder.AddAttribute(42, "ChildContent", (RenderFragment)(items =>
         {
             // A null value is the "None" choice and leaves Format unset; Clearable also resets the

@@ -48,9 +48,8 @@ public class MasterFieldsEditor
         builder.AddComponentParameter(4, "Label", "Layout");
         builder.AddComponentParameter(5, "Variant", Variant.Outlined);
         builder.AddComponentParameter(6, "Value", Section.Layout);
-        // Changing the layout does not raise OnChanged; the parent is only told about field-level
-        // changes.
-        builder.AddComponentParameter(7, "ValueChanged", EventCallback.Factory.Create<string>(this, value => { Section.Layout = value; }));
+        // Changing the layout raises OnChanged, as field-level changes do.
+        builder.AddComponentParameter(7, "ValueChanged", EventCallback.Factory.Create<string>(this, async value => { Section.Layout = value; await OnChanged.InvokeAsync(); }));
         builder.AddAttribute(8, "ChildContent", (RenderFragment)(items =>
         {
             AddSelectItem(items, "TwoColumn", "Two Column");

@@ -47,7 +47,7 @@ public class TotalsEditor : ComponentBase
         builder.AddComponentParameter(1, "Label", "Layout");
         builder.AddComponentParameter(2, "Variant", Variant.Outlined);
         builder.AddComponentParameter(3, "Value", Section.Layout);
-        builder.AddComponentParameter(4, "ValueChanged", EventCallback.Factory.Create<string>(this, value => Section.Layout = value));
+        builder.AddComponentParameter(4, "ValueChanged", EventCallback.Factory.Create<string>(this, async value => { Section.Layout = value; await OnChanged.InvokeAsync(); }));
         builder.AddComponentParameter(5, "ChildContent", (RenderFragment)(items =>
         {
             AddSelectItem(items, "TwoColumn", "Two Column");
@@ -59,7 +59,7 @@ public class TotalsEditor : ComponentBase
         builder.AddComponentParameter(7, "Label", "Alignment");
         builder.AddComponentParameter(8, "Variant", Variant.Outlined);
         builder.AddComponentParameter(9, "Value", Section.Align);
-        builder.AddComponentParameter(10, "ValueChanged", EventCallback.Factory.Create<string>(this, value => Section.Align = value));
+        builder.AddComponentParameter(10, "ValueChanged", EventCallback.Factory.Create<string>(this, async value => { Section.Align = value; await OnChanged.InvokeAsync(); }));
         builder.AddComponentParameter(11, "ChildContent", (RenderFragment)(items =>
         {
             AddSelectItem(items, "Left", "Left");
