@@ -879,7 +879,7 @@ public static class TemplatePdfRenderer
         // Invariant parsing is tried before the current culture, so "1234.5" is read as 1234.5
         // even where the comma is the decimal separator. Output always uses invariant grouping,
         // e.g. 1,235.
-        if (decimal.TryParse(raw, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var d)
+        if (decimal.TryParse(raw, System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out var d)
             || decimal.TryParse(raw, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out d))
             return d.ToString("N0", System.Globalization.CultureInfo.InvariantCulture);
         return raw;
@@ -887,7 +887,7 @@ public static class TemplatePdfRenderer
 
     private static string TryNumericFormat(string raw, string format)
     {
-        if (decimal.TryParse(raw, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var d)
+        if (decimal.TryParse(raw, System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out var d)
             || decimal.TryParse(raw, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out d))
             return d.ToString(format, System.Globalization.CultureInfo.InvariantCulture);
         return raw;
