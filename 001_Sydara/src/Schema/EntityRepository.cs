@@ -1617,7 +1617,7 @@ public sealed class EntityRepository : IEntityRepository
             schema.TableName,
             maCongTo);
 
-        // NgayLap is parsed with the invariant culture first, then the current culture, and
+        // NgayLap is parsed with the current culture first, then the invariant culture, and
         // otherwise set to now. It is always rewritten as "yyyy-MM-dd HH:mm:ss" and passed to the
         // counter procedure as MM/dd/yyyy.
         var ngayLapStr = values.GetValue("NgayLap").Trim();
@@ -1627,11 +1627,11 @@ public sealed class EntityRepository : IEntityRepository
             ngay = DateTime.Now;
             values["NgayLap"] = ngay.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
         }
-        else if (DateTime.TryParse(ngayLapStr, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var parsed))
+        else if (DateTime.TryParse(ngayLapStr, CultureInfo.CurrentCulture, DateTimeStyles.AssumeLocal, out var parsed))
         {
             ngay = parsed;
         }
-        else if (DateTime.TryParse(ngayLapStr, CultureInfo.CurrentCulture, DateTimeStyles.AssumeLocal, out var parsedAlt))
+        else if (DateTime.TryParse(ngayLapStr, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var parsedAlt))
         {
             ngay = parsedAlt;
         }

@@ -10,7 +10,7 @@ namespace Sydara.Components.HoaDonBan;
 internal static class HoaDonBanChuongTrinhKmPickUi
 {
     /// <summary>
-    /// Invoice date from the draft's NgayLap text (invariant, then current culture); blank or
+    /// Invoice date from the draft's NgayLap text (current, then invariant culture); blank or
     /// unreadable gives null, which the dialog treats as today.
     /// </summary>
     public static DateTime? ResolveNgayLapDocument(string? raw)
@@ -18,8 +18,8 @@ internal static class HoaDonBanChuongTrinhKmPickUi
         var s = (raw ?? "").Trim();
         if (s.Length == 0)
             return null;
-        if (DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var d)
-            || DateTime.TryParse(s, CultureInfo.CurrentCulture, DateTimeStyles.AssumeLocal, out d))
+        if (DateTime.TryParse(s, CultureInfo.CurrentCulture, DateTimeStyles.AssumeLocal, out var d)
+            || DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out d))
             return d;
         return null;
     }
