@@ -201,14 +201,15 @@ public static class MasterDetailPdfExport
     }
 
     /// <summary>
-    /// Invariant parsing is tried before current culture, so "1,234.5" always reads as 1234.5; the
+    /// Invariant parsing, without group separators, is tried before current culture, so "1234.5"
+    /// reads as 1234.5 and a comma-decimal "1234,5" falls to the current culture; the
     /// result is rounded with thousands separators, e.g. 1234.5 becomes "1,234" under banker's
     /// rounding. Text that does not parse is returned unchanged.
     /// </summary>
     private static string FormatMoney(string raw)
     {
         if (decimal.TryParse(raw,
-                System.Globalization.NumberStyles.Any,
+                System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands,
                 System.Globalization.CultureInfo.InvariantCulture,
                 out var m) ||
             decimal.TryParse(raw,

@@ -92,7 +92,7 @@ public sealed class EntityRow : Dictionary<string, object?>
             int i => i,
             long l => (int)l,
             short s => s,
-            _ => int.TryParse(Convert.ToString(v), NumberStyles.Any, CultureInfo.InvariantCulture, out var p) ? p : null
+            _ => int.TryParse(Convert.ToString(v, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out var p) ? p : null
         };
     }
 
