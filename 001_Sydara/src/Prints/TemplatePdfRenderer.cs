@@ -748,9 +748,9 @@ public static class TemplatePdfRenderer
         if (fromFile is { Length: > 0 })
             return fromFile;
 
-        // Only long strings without path separators are tried as bare Base64, so short codes and
-        // file paths are not decoded by mistake.
-        if (trimmed.Length > 80 && !trimmed.Contains('/') && !trimmed.Contains('\\'))
+        // Only long strings without backslashes are tried as bare Base64 ('/' belongs to the Base64
+        // alphabet), so short codes and Windows paths are not decoded by mistake.
+        if (trimmed.Length > 80 && !trimmed.Contains('\\'))
         {
             try { return Convert.FromBase64String(trimmed); }
             catch { /* not valid base64 */ }
