@@ -93,6 +93,10 @@ public static class SurveyDictionaryTemplateXlsxExport {
             // Inserting directly below row 3 pushes any footer down, so rows 3 to 3+n-1 hold
             // exactly n records.
             ws.Row(firstDataRow).InsertRowsBelow(dataRows.Count - 1);
+            // The row below the variable row has moved down past the inserted rows.
+            if (styleSource > firstDataRow) {
+                styleSource += dataRows.Count - 1;
+            }
             for (var r = firstDataRow + 1; r <= firstDataRow + dataRows.Count - 1; r++) {
                 CloneTemplateRowStyle(ws, styleSource, r, c0, cMax);
             }
