@@ -37,7 +37,7 @@ FROM dbo.S00T_HangHoa h
         select MaHang,MaDVT,Gia1,Gia2
             from dbo.S00T_DMGiaBan_Item
             WHERE MaHang=MaHangPrimary AND MaBG = @maBG AND ISNULL(Huy, 0) = 0
-    ) AS gp ON (h.MaHang = gp.MaHang AND h.DVT = gp.MaDVT)
+    ) AS gp ON (h.MaHang = gp.MaHang AND g.MaHang IS NULL)
     LEFT JOIN dbo.S00T_DonViTinh dvt WITH(NOLOCK) ON h.DVT = dvt.MaDVT
 """;
 
@@ -63,7 +63,7 @@ FROM dbo.S00T_HangHoa h
         select MaHang,MaDVT,Gia1,Gia2
             from dbo.S00T_DMGiaBan_Item
             WHERE MaHang=MaHangPrimary AND MaBG = @maBG AND ISNULL(Huy, 0) = 0
-        ) AS gp ON (h.MaHang = gp.MaHang AND h.DVT = gp.MaDVT)
+        ) AS gp ON (h.MaHang = gp.MaHang AND g.MaHang IS NULL)
     LEFT JOIN dbo.S00T_DonViTinh dvt WITH(NOLOCK) ON h.DVT = dvt.MaDVT
 WHERE LTRIM(RTRIM(@scan)) <> ''
   AND (
