@@ -48,9 +48,9 @@ internal static class ThuChungTuRepository
         var row = new Dictionary<string, string?>(StringComparer.OrdinalIgnoreCase);
         for (var i = 0; i < reader.FieldCount; i++)
         {
-            // DB nulls stay null; other values are stringified and trimmed, so padded char columns
-            // come back without trailing spaces.
-            row[reader.GetName(i)] = reader.IsDBNull(i) ? null : reader.GetValue(i)?.ToString()?.Trim();
+            // DB nulls stay null; other values are stringified in the invariant culture and trimmed,
+            // so padded char columns come back without trailing spaces.
+            row[reader.GetName(i)] = reader.IsDBNull(i) ? null : Convert.ToString(reader.GetValue(i), System.Globalization.CultureInfo.InvariantCulture)?.Trim();
         }
 
         return row;
