@@ -21,6 +21,8 @@ namespace Sydara.Components.Views.ListView;
 
 public partial class EntityList : ComponentBase, IDisposable
 {
+	int _masterRefreshVersion;
+
 	/// <summary>Reloads the main list for advanced pages that leave <see cref="RefreshListAsync"/> to the owner.</summary>
 	public async Task RefreshMasterAsync()
 	{
@@ -86,9 +88,13 @@ public partial class EntityList : ComponentBase, IDisposable
 				request = request with { SqlParameters = sqlParams };
 		}
 
+		var version = ++_masterRefreshVersion;
 		try
 		{
 			var page = await Repository.ListPagedAsync(request);
+			// A later refresh has started, so these rows are for an older search.
+			if (version != _masterRefreshVersion)
+				return;
 			_masterRows = page.Items;
 			_masterTotalCount = page.TotalCount;
 			_masterPageCount = page.PageCount;
@@ -110,7 +116,8 @@ public partial class EntityList : ComponentBase, IDisposable
 		{
 			// The loading flag is cleared even when the repository call throws; the exception
 			// itself still reaches the caller.
-			_loading = false;
+			if (version == _masterRefreshVersion)
+				_loading = false;
 		}
 	}
 
