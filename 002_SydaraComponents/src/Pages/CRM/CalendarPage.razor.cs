@@ -1,136 +1,99 @@
-using Sydara.Initialize;
-using Dapper;
-using Microsoft.Data.SqlClient;
+using Microsoft.JSInterop;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Authorization;
+using MudBlazor;
 
 namespace Sydara.Components.Pages.CRM;
 
-internal static class CalendarPageRepository
+[Authorize]
+[Route("/crm/calendar")]
+public partial class CalendarPage : ComponentBase, IDisposable
 {
-    /// <summary>
-    /// Rows whose MaNV is null or empty are left out, so every returned Code is non-empty.
-    /// </summary>
-    public const string QueryEmployees =
-        "SELECT MaNV AS Code, TenNV_V AS Name FROM dbo.S00V_NhanVien WHERE ISNULL(MaNV, '') <> '' ORDER BY TenNV_V;";
-
-    public const string QueryJobs =
-        "SELECT \r\n    a.RowID AS RowId,\r\n    a.NgayThucHien, \r\n    a.NgayHoanThanh,\r\n    a.TenCongViec,\r\n    a.MaNVPhuTrach AS MaNvPhuTrach,\r\n    a.TenNVPhuTrach AS TenNvPhuTrach,\r\n    a.TrangThai, \r\n    a.GhiChu,\r\n    b.ListName AS TenTrangThai, \r\n    b.MaMau AS MauTrangThai \r\nFROM dbo.CRM_PhanBoCongViec a\r\nLEFT JOIN (SELECT ListCode,ListName,MaMau FROM dbo.sys_List WHERE ListType = 'cboTrangThaiPBCV') b ON a.TrangThai = b.ListCode\r\nWHERE a.NgayThucHien >= @StartDate\r\n  AND a.NgayThucHien < DATEADD(day, 1, @EndDate)\r\nORDER BY a.NgayThucHien, a.RowID;";
-
-    public const string QueryStatuses =
-        "SELECT ListCode, ListName, MaMau FROM dbo.sys_List WHERE ListType = 'cboTrangThaiPBCV' ORDER BY SapXep;";
+    private CalendarPageRepository.EmployeeItem? _selectedEmployee;
 
     /// <summary>
-    /// Runs three queries in sequence on one open connection. Only the job query depends on the
-    /// date range; the employee and status lists are read in full every time.
+    /// Старт календарной сетки (0:00).
     /// </summary>
-    public static async Task<CalendarDataResult> LoadAsync(AppDatabase appDb, DateTime startDate, DateTime endDate)
-    {
-        await using SqlConnection conn = appDb.CreateConnection("crm:calendar");
-        await conn.OpenAsync();
-
-        List<EmployeeItem>? employees = (await conn.QueryAsync<EmployeeItem>(QueryEmployees)).ToList();
-        List<JobItem>? jobs = (await conn.QueryAsync<JobItem>(QueryJobs, new { StartDate = startDate, EndDate = endDate })).ToList();
-        List<StatusItem>? statuses = (await conn.QueryAsync<StatusItem>(QueryStatuses)).ToList();
-
-        return new CalendarDataResult(employees, jobs, statuses);
-    }
-
-    public static async Task CreateJobAsync(AppDatabase appDb, JobItem job, string userName)
-    {
-        await using SqlConnection conn = appDb.CreateConnection("crm:calendar:save");
-        await conn.OpenAsync();
-        // NgayTao is set by the database clock, not the caller, and the RowId on the job is not
-        // used. The new row's id is not returned, so callers must reload to find it.
-        await conn.ExecuteAsync(
-            "INSERT INTO dbo.CRM_PhanBoCongViec\r\n(TenCongViec, MaNVPhuTrach, TenNVPhuTrach, TrangThai, NgayThucHien, NgayHoanThanh, GhiChu, NguoiTao, NgayTao)\r\nVALUES\r\n(@TenCongViec, @MaNvPhuTrach, @TenNvPhuTrach, @TrangThai, @NgayThucHien, @NgayHoanThanh, @GhiChu, @NguoiTao, GETDATE());",
-            new
-            {
-                job.TenCongViec,
-                job.MaNvPhuTrach,
-                job.TenNvPhuTrach,
-                job.TrangThai,
-                job.NgayThucHien,
-                job.NgayHoanThanh,
-                job.GhiChu,
-                NguoiTao = userName
-            });
-    }
-
-    public static async Task UpdateJobAsync(AppDatabase appDb, JobItem job, string userName)
-    {
-        await using SqlConnection conn = appDb.CreateConnection("crm:calendar:save");
-        await conn.OpenAsync();
-        // Every editable column is overwritten from the job, so fields the caller left null are
-        // cleared. When no row has that RowId, nothing is changed and no error is raised.
-        await conn.ExecuteAsync(
-            "UPDATE dbo.CRM_PhanBoCongViec\r\nSET TenCongViec = @TenCongViec,\r\n    MaNVPhuTrach = @MaNvPhuTrach,\r\n    TenNVPhuTrach = @TenNvPhuTrach,\r\n    TrangThai = @TrangThai,\r\n    NgayThucHien = @NgayThucHien,\r\n    NgayHoanThanh = @NgayHoanThanh,\r\n    GhiChu = @GhiChu,\r\n    UserCapNhat = @UserCapNhat,\r\n    NgayCapNhat = GETDATE()\r\nWHERE RowID = @RowId;",
-            new
-            {
-                job.TenCongViec,
-                job.MaNvPhuTrach,
-                job.TenNvPhuTrach,
-                job.TrangThai,
-                job.NgayThucHien,
-                job.NgayHoanThanh,
-                job.GhiChu,
-                UserCapNhat = userName,
-                job.RowId
-            });
-    }
-
-    public static async Task DeleteJobAsync(AppDatabase appDb, long rowId)
-    {
-        await using SqlConnection conn = appDb.CreateConnection("crm:calendar:delete");
-        await conn.OpenAsync();
-        await conn.ExecuteAsync("DELETE FROM dbo.CRM_PhanBoCongViec WHERE RowID = @RowId",
-            new { RowId = rowId });
-    }
+    private const int CalendarStartHour = 0;
 
     /// <summary>
-    /// Changes only the status and the audit columns, leaving the other fields of the job
-    /// untouched.
+    /// Конец календарной сетки (24:00).
     /// </summary>
-    public static async Task UpdateJobStatusAsync(AppDatabase appDb, long rowId, string status, string userName)
-    {
-        await using SqlConnection conn = appDb.CreateConnection("crm:calendar:status");
-        await conn.OpenAsync();
-        await conn.ExecuteAsync(
-            "UPDATE dbo.CRM_PhanBoCongViec\r\nSET TrangThai = @Status,\r\n    UserCapNhat = @UserCapNhat,\r\n    NgayCapNhat = GETDATE()\r\nWHERE RowID = @RowId;",
-            new { Status = status, UserCapNhat = userName, RowId = rowId });
-    }
-
-    internal sealed record CalendarDataResult(
-        IReadOnlyList<EmployeeItem> Employees,
-        IReadOnlyList<JobItem> Jobs,
-        IReadOnlyList<StatusItem> Statuses);
-
-    internal sealed class EmployeeItem
-    {
-        public string Code { get; set; }
-        public string Name { get; set; }
-    }
+    private const int CalendarEndHour = 24;
 
     /// <summary>
-    /// RowId is a long here, matching the delete and status methods.
+    /// Высота одного часа во вьюхах с вертикальным расписанием (Day/Week).
     /// </summary>
-    internal sealed class JobItem
-    {
-        public long RowId { get; set; }
+    private const int CalendarHourHeightPx = 80;
 
-        public DateTime NgayThucHien { get; set; }
-        public DateTime? NgayHoanThanh { get; set; }
-        public string TenCongViec { get; set; }
-        public string MaNvPhuTrach { get; set; }
-        public string TenNvPhuTrach { get; set; }
-        public string TrangThai { get; set; }
-        public string GhiChu { get; set; }
-        public string TenTrangThai { get; set; }
-        public string MauTrangThai { get; set; }
-    }
+    /// <summary>
+    /// Ширина одного часа в timeline (Month).
+    /// </summary>
+    private const int CalendarTimelineHourWidthPx = 120;
 
-    internal sealed class StatusItem
-    {
-        public string ListCode { get; set; }
-        public string ListName { get; set; }
-        public string MaMau { get; set; }
-    }
+    /// <summary>
+    /// Высота header-строки внутри колонки дня.
+    /// </summary>
+    private const int CalendarHeaderHeightPx = 50;
+
+    /// <summary>
+    /// Полная высота body-области календарной сетки.
+    /// Считается как количество часов календарной сетки, умноженное на высоту часа.
+    /// </summary>
+    private const int CalendarDayBodyHeightPx = (CalendarEndHour - CalendarStartHour) * CalendarHourHeightPx;
+
+    /// <summary>
+    /// Полная высота day-колонки = 1 компактный header + body-область календаря.
+    /// </summary>
+    private const int CalendarDayGridHeightPx = CalendarHeaderHeightPx + CalendarDayBodyHeightPx;
+
+    /// <summary>
+    /// Дата, для которой сейчас открыт popover в month view.
+    /// </summary>
+    private DateTime? _openPopoverDate;
+
+    private CalendarViewMode _viewMode;
+
+    /// <summary>
+    /// Month renders as a horizontal timeline, 120 px per hour, instead of the vertical 80
+    /// px-per-hour grid.
+    /// </summary>
+    private bool _isTimelineView;
+
+    /// <summary>
+    /// Drives the view's tracking of the current time; it is disposed together with the page.
+    /// </summary>
+    private System.Threading.Timer? _timer;
+
+    /// <summary>
+    /// These flags ask for a scroll after the next render, since the grid must exist in the DOM
+    /// before JavaScript can scroll it.
+    /// </summary>
+    private bool _shouldScrollToCurrentTime;
+    private bool _shouldRestoreCalendarScroll;
+    /// <summary>
+    /// The saved offsets are reapplied after a re-render so the user keeps their place in the grid.
+    /// </summary>
+    private double _restoreCalendarScrollTop;
+    private double _restoreCalendarScrollLeft;
+
+    /// <summary>
+    /// Dialog state для create/edit popup.
+    /// isNew определяет, это создание или редактирование.
+    /// </summary>
+    private bool _dialogVisible;
+    private bool isNew;
+
+    private MudForm _form = null!;
+    private bool _formIsValid;
+
+    /// <summary>
+    /// Date and time are held apart for the dialog pickers; an entry's start is the date plus the
+    /// time, so both must be set before a start can be formed. For example, a date of the 5th with
+    /// 14:30 gives 14:30 on the 5th.
+    /// </summary>
+    private DateTime? _editDate;
+    private TimeSpan? _editStartTime;
+    private DateTime? _editEndDate;
+    private TimeSpan? _editEndTime;
 }

@@ -6,8 +6,8 @@ using MudBlazor;
 namespace Sydara.Components.Pages.CRM;
 
 /// <summary>
-/// The helpers .3 calls that no other piece of this version defines. The view-mode enum is the one
-/// kept from .8 (the later department-board variant, which stays out of the build).
+/// The helpers CalendarPage.Render calls that no other piece of this version defines. The view-mode
+/// enum is the one kept from CalendarPage.DepartmentBoard (the later variant, which stays out of the build).
 /// </summary>
 public partial class CalendarPage
 {
