@@ -32,7 +32,7 @@ using Sydara.Schema;
 namespace Sydara.Tests;
 
 /// <summary>
-/// The desktop app's background jobs (issue 12) with the app's own registrations (MauiProgram), the
+/// The desktop app's background jobs with the app's own registrations (MauiProgram), the
 /// fixture's database profile, and the licence, update and SMTP stand-ins as the servers.
 /// </summary>
 [Collection(nameof(AppFixture))]

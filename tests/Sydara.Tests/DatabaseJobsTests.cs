@@ -22,7 +22,7 @@ using Sydara.Settings;
 
 namespace Sydara.Tests;
 
-/// <summary>The jobs of issue 7 (and the repositories issue 5 names) on the database the app's migrator made, one web-view scope per test.</summary>
+/// <summary>The database jobs (and the repositories they name) on the database the app's migrator made, one web-view scope per test.</summary>
 [Collection(nameof(AppFixture))]
 public sealed class DatabaseJobsTests(AppFixture app) : IDisposable
 {

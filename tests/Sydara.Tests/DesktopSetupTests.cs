@@ -23,7 +23,7 @@ using Sydara.Stubs.SqlServer;
 namespace Sydara.Tests;
 
 /// <summary>
-/// Issue 11, the first-run database setup, through the app's own services (MauiProgram): the demo
+/// The first-run database setup, through the app's own services (MauiProgram): the demo
 /// catalog's parsing rules, and the Docker demo install through the docker CLI stand-in (stubs/Docker,
 /// first on PATH) and the download stand-in (stubs/DemoServer). App data goes to a temp folder
 /// (XDG_DATA_HOME), so these tests run alone.

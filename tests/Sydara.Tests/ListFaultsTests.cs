@@ -16,7 +16,7 @@ using Sydara.Uploads;
 
 namespace Sydara.Tests;
 
-/// <summary>Faults seen in use (issue K1): product import, column setup, uploads, invoice schemas and form captions.</summary>
+/// <summary>Faults seen in use: product import, column setup, uploads, invoice schemas and form captions.</summary>
 [Collection(nameof(AppFixture))]
 public sealed class ListFaultsTests(AppFixture app) : IDisposable
 {

@@ -16,7 +16,7 @@ using Sydara.Services;
 
 namespace Sydara.Tests;
 
-/// <summary>Loyalty cards, point redemption and promotions from the km menu, on the fixture's database (issue J2).</summary>
+/// <summary>Loyalty cards, point redemption and promotions from the km menu, on the fixture's database.</summary>
 [Collection(nameof(AppFixture))]
 public sealed class LoyaltyPromotionTests(AppFixture app) : IDisposable
 {

@@ -20,7 +20,7 @@ using Sydara.Services;
 
 namespace Sydara.Tests;
 
-/// <summary>Price lists, colour and size categories and the stock report on the fixture's database (issue J1).</summary>
+/// <summary>Price lists, colour and size categories and the stock report on the fixture's database.</summary>
 [Collection(nameof(AppFixture))]
 public sealed class PriceListReportTests(AppFixture app) : IDisposable
 {

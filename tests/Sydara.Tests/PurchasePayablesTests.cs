@@ -17,7 +17,7 @@ using Sydara.Schema;
 
 namespace Sydara.Tests;
 
-/// <summary>Purchase orders, purchase invoices and payables on the database the app's migrator made (issue H2).</summary>
+/// <summary>Purchase orders, purchase invoices and payables on the database the app's migrator made.</summary>
 [Collection(nameof(AppFixture))]
 public sealed class PurchasePayablesTests(AppFixture app) : IAsyncDisposable
 {

@@ -12,7 +12,7 @@ using Sydara.Schema;
 
 namespace Sydara.Tests;
 
-/// <summary>Receipts from an invoice and from a sales order, their posting, the receivable reports and deleting a posted document (issue I).</summary>
+/// <summary>Receipts from an invoice and from a sales order, their posting, the receivable reports and deleting a posted document.</summary>
 [Collection(nameof(AppFixture))]
 public sealed class ReceivablesTests(AppFixture app) : IAsyncDisposable
 {

@@ -50,7 +50,7 @@ public class SalesRulesTests
     }
 }
 
-/// <summary>Promotions, stock guard, price list fill and point redemption on the fixture's database (issue C3).</summary>
+/// <summary>Promotions, stock guard, price list fill and point redemption on the fixture's database.</summary>
 [Collection(nameof(AppFixture))]
 public sealed class SalesDatabaseRulesTests(AppFixture app) : IDisposable
 {

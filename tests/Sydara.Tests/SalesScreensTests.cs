@@ -15,7 +15,7 @@ using Sydara.Schema;
 
 namespace Sydara.Tests;
 
-/// <summary>The POS, the sales invoice's promotion draft and the customer view, rendered with the app's own services (issue C3).</summary>
+/// <summary>The POS, the sales invoice's promotion draft and the customer view, rendered with the app's own services.</summary>
 [Collection(nameof(AppFixture))]
 public sealed class SalesScreensTests(AppFixture app) : IAsyncDisposable
 {

@@ -18,7 +18,7 @@ using UglyToad.PdfPig;
 
 namespace Sydara.Tests;
 
-/// <summary>Excel and PDF templates, the grid-column editor and the survey export, with the app's own services (issue K3).</summary>
+/// <summary>Excel and PDF templates, the grid-column editor and the survey export, with the app's own services.</summary>
 [Collection(nameof(AppFixture))]
 public sealed class TemplatesTests(AppFixture app) : IDisposable
 {
