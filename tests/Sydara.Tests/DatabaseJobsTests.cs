@@ -134,6 +134,20 @@ public sealed class DatabaseJobsTests(AppFixture app) : IDisposable
         // Posting (sys_GhiSo) puts the invoice on the customer's receivables.
         using var db = Get<AppDatabase>().CreateConnection();
         Assert.Equal(60000m, await db.ExecuteScalarAsync<decimal>("SELECT TongThanhToan FROM dbo.S10T_CongNoCT_PhaiThu WHERE ID1 = @id1 AND MaKH = N'KH-HD'", new { id1 }));
+
+        // Under a day-first culture a stored 5 March stays 5 March when the invoice is numbered.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("vi-VN");
+        try
+        {
+            var march = new EntityRow { ["NgayLap"] = new DateTime(2026, 3, 5, 9, 30, 0), ["MaKH"] = "KH-HD", ["TrangThaiCT"] = "Moi" };
+            await Repo.InsertAsync(hdb, march);
+            Assert.Equal("2026-03-05 09:30:00", march.GetValue("NgayLap"));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]

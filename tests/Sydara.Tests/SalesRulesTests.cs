@@ -91,6 +91,26 @@ public sealed class SalesDatabaseRulesTests(AppFixture app) : IDisposable
         var gift = Assert.Single(details, r => r.GetBool("KhuyenMai"));
         Assert.Equal(("C3-G", 2m, 0m, "cai"), (gift.GetValue("MaHang"), gift.GetDecimal("SoLuong"), gift.GetDecimal("ThanhTien"), gift.GetValue("MaDVT")));
 
+        // Under a comma-decimal culture a gift of 1.5 per pack gives 3 for two packs, not 30.
+        await ExecAsync("""
+            INSERT INTO dbo.S07T_ChuongTrinhKM_INFO (ID1, ID2, TenKM_V, LoaiKMai, Huy) VALUES ('C3-KM8', 'C3-KM8', N'Mua 3 tặng 1,5', 'KMTangHang', 0);
+            INSERT INTO dbo.S07T_ChuongTrinhKM_ITEM (ID1, NhomKM, MaHang, SoLuong, KMai) VALUES ('C3-KM8', 1, 'C3-A', 3, 0);
+            INSERT INTO dbo.S07T_ChuongTrinhKM_ITEM (ID1, NhomKM, MaHang, TenHang, MaDVT, SoLuong, KMai) VALUES ('C3-KM8', 1, 'C3-G', N'Quà', 'kg', 1.5, 1);
+            """);
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("vi-VN");
+        try
+        {
+            var halfProgram = Assert.Single(await Promotions.FetchProgramsAsync(DateTime.Today, "KH1", "v"), p => p.Id1 == "C3-KM8");
+            var halfLines = new List<EntityRow> { new() { ["MaHang"] = "C3-A", ["SoLuong"] = "7", ["GiaBan"] = "10" } };
+            await Promotions.ApplyProgramAsync(halfProgram, new MasterPromotionApplyContext { Master = new EntityRow(), DetailRows = halfLines, AppendDetailRow = halfLines.Add }, new HoaDonBanPromotionOptions(PatchMoneyAfterQtyChange: true, "GiaBan"));
+            Assert.Equal(3m, Assert.Single(halfLines, r => r.GetBool("KhuyenMai")).GetDecimal("SoLuong"));
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
+
         // A group with a gift row and no condition row gives nothing, and returns.
         await ExecAsync("""
             INSERT INTO dbo.S07T_ChuongTrinhKM_INFO (ID1, ID2, TenKM_V, LoaiKMai, Huy) VALUES ('C3-KM9', 'C3-KM9', N'Chỉ có quà', 'KMTangHang', 0);
