@@ -95,8 +95,18 @@ public sealed class ReceivablesTests(AppFixture app) : IAsyncDisposable
         await Repo.InvokeGhiSoAsync(await Get<SchemaProvider>().GetEntitySchemaAsync("HoaDonBan"), invoice, id1);
         Assert.Equal((40000m, 60000m, false), Assert.Single(await QueryAsync<(decimal, decimal, bool)>(open, new { id1 })));
 
-        // The second receipt takes the whole remaining 60,000 as the dialog proposes it.
-        Assert.NotNull(await ReceiveAsync(dialogs, invoice));
+        // The second receipt takes the whole remaining 60,000 as the dialog proposes it, also under
+        // a comma-decimal culture.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("vi-VN");
+        try
+        {
+            Assert.NotNull(await ReceiveAsync(dialogs, invoice));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
         Assert.Equal((100000m, 0m, true), Assert.Single(await QueryAsync<(decimal, decimal, bool)>(open, new { id1 })));
 
         // Nothing is left to collect: the dialog refuses and writes no receipt.
