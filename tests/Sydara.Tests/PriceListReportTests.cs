@@ -117,6 +117,15 @@ public sealed class PriceListReportTests(AppFixture app) : IDisposable
         Assert.Equal([("N-P1", 150000m)], gallery.Select(r => (r.MaBienThe, r.Gia1)));
         var scanned = await PosHangHoaScanRepository.FindHangHoaByAlternateCodesAsync(Get<AppDatabase>(), "N-BG", "N-P1", System.Globalization.NumberFormatInfo.InvariantInfo);
         Assert.Equal(150000d, scanned!.GetDouble("GiaBan"));
+
+        // An item with no row in its own unit takes its primary row in another unit.
+        await ExecAsync("""
+            DELETE FROM dbo.S00T_HangHoa WHERE MaHang = 'N-P2';
+            INSERT INTO dbo.S00T_HangHoa (MaHang, TenHang_V, DVT, Huy) VALUES ('N-P2', N'Hàng N hai', 'cai', 0);
+            INSERT INTO dbo.S00T_DMGiaBan_Item (MaBG, MaHang, MaHangPrimary, MaDVT, Gia1, Huy) VALUES ('N-BG', 'N-P2', 'N-P2', 'hop', 90000, 0);
+            """);
+        Assert.Equal([("N-P2", 90000m)], (await HoaDonLeRepository.LoadGalleryPageAsync(Get<AppDatabase>(), "N-BG", true, 0, 10, "N-P2")).Select(r => (r.MaHang, r.Gia1)));
+        Assert.Equal(90000d, (await PosHangHoaScanRepository.FindHangHoaByAlternateCodesAsync(Get<AppDatabase>(), "N-BG", "N-P2", System.Globalization.NumberFormatInfo.InvariantInfo))!.GetDouble("GiaBan"));
     }
 
     [Fact]
