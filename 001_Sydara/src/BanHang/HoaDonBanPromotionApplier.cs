@@ -412,7 +412,7 @@ internal static class HoaDonBanPromotionApplier
         List<ItemTemp> qtyList)
     {
         // Mọi dòng điều kiện của nhóm phải đủ số lượng thì mới trừ; thiếu một dòng ⇒ không tiêu thụ gì.
-        var temp = new List<(ItemTemp Qty, decimal NeedQty)>();
+        var matched = new List<(ItemTemp Qty, decimal NeedQty)>();
         foreach (var rKhuyenMai in dtNhomKm)
         {
             var needHang = rKhuyenMai.Text("MaHang", "").Trim();
@@ -427,17 +427,17 @@ internal static class HoaDonBanPromotionApplier
 
             // Nothing is subtracted until every condition is found, so a failed pack leaves
             // qtyList untouched.
-            temp.Add((qty, needSl));
+            matched.Add((qty, needSl));
         }
 
-        if (!temp.Any(t => t.NeedQty > 0m))
+        if (!matched.Any(t => t.NeedQty > 0m))
         {
             return false;
         }
 
         // If two conditions name the same code, each is checked against the full stock, so the
         // subtraction can go below zero.
-        foreach (var (qty, needQty) in temp)
+        foreach (var (qty, needQty) in matched)
         {
             qty.SoLuong -= needQty;
         }

@@ -8,7 +8,7 @@ namespace Sydara.BanHang;
 /// </summary>
 internal sealed class PromoDictRow
 {
-    private readonly Dictionary<string, object?> _m;
+    private readonly Dictionary<string, object?> _values;
 
     /// <summary>
     /// Wraps the given dictionary without copying it. Lookups stay case-insensitive only if the
@@ -16,7 +16,7 @@ internal sealed class PromoDictRow
     /// </summary>
     public PromoDictRow(Dictionary<string, object?> backing)
     {
-        _m = backing;
+        _values = backing;
     }
 
     public PromoDictRow(IEnumerable<KeyValuePair<string, object?>> pairs)
@@ -39,7 +39,7 @@ internal sealed class PromoDictRow
     /// </summary>
     public string Text(string column, string fallback = "")
     {
-        if (!Try(column, out var v)) return fallback;
+        if (!TryGetColumn(column, out var v)) return fallback;
         return Convert.ToString(v)?.Trim() ?? fallback;
     }
 
@@ -49,7 +49,7 @@ internal sealed class PromoDictRow
     /// </summary>
     public bool Flag(string column)
     {
-        if (!Try(column, out var v) || v is null || v is DBNull) return false;
+        if (!TryGetColumn(column, out var v) || v is null || v is DBNull) return false;
         return v switch
         {
             bool b => b,
@@ -68,7 +68,7 @@ internal sealed class PromoDictRow
     /// </summary>
     public decimal Number(string column)
     {
-        if (!Try(column, out var v) || !TryDec(v, out var d)) return 0m;
+        if (!TryGetColumn(column, out var v) || !TryDec(v, out var d)) return 0m;
         return d;
     }
 
@@ -86,11 +86,11 @@ internal sealed class PromoDictRow
     /// The linear case-insensitive scan is a fallback for a backing dictionary built with a
     /// case-sensitive comparer.
     /// </summary>
-    private bool Try(string column, out object? val) => _m.TryGetValue(column, out val) || TryInsensitive(column, out val);
+    private bool TryGetColumn(string column, out object? val) => _values.TryGetValue(column, out val) || TryInsensitive(column, out val);
 
     private bool TryInsensitive(string column, out object? val)
     {
-        foreach (var kv in _m)
+        foreach (var kv in _values)
             if (column.Equals(kv.Key, StringComparison.OrdinalIgnoreCase))
             {
                 val = kv.Value;

@@ -100,10 +100,10 @@ public class EntitySchema
     /// </summary>
     public IReadOnlyList<EntityColumn> GetListSearchColumns()
     {
-        var grambasBands = GetListColumns();
+        var listColumns = GetListColumns();
         // Columns flagged search on the list win; show columns are only the fallback when none is
         // flagged.
-        IReadOnlyList<EntityColumn> listSearch = grambasBands.Where(c => c.Search).ToList();
+        IReadOnlyList<EntityColumn> listSearch = listColumns.Where(c => c.Search).ToList();
         if (listSearch.Count == 0)
         {
             var showSel = List?.ShowColumns;
@@ -120,10 +120,10 @@ public class EntitySchema
                 // Show columns that are all unknown or blank fall back to the list columns instead
                 // of searching nothing.
                 if (combo.Count == 0)
-                    combo = grambasBands.ToList();
+                    combo = listColumns.ToList();
             }
             else
-                combo = grambasBands.ToList();
+                combo = listColumns.ToList();
             listSearch = combo;
         }
 

@@ -259,7 +259,7 @@ public class DonHangBanImportDialog : ComponentBase, IDisposable
     {
         builder.OpenComponent<MudButton>(94);
         builder.AddComponentParameter(95, "Variant", Variant.Text);
-        builder.AddComponentParameter(96, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, CancelAsync));
+        builder.AddComponentParameter(96, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, Cancel));
         builder.AddAttribute(97, "ChildContent",
             (RenderFragment)(t => t.AddContent(98, L["Shared_Button_Cancel"].Value)));
         builder.CloseComponent();
@@ -597,7 +597,7 @@ public class DonHangBanImportDialog : ComponentBase, IDisposable
         detail[ImportDialogLineSelectionKey] = $"{masterId1}|{lineNo}";
     }
 
-    private void CancelAsync()
+    private void Cancel()
     {
         MudDialog.Cancel();
     }

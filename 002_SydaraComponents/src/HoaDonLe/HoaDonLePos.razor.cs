@@ -384,7 +384,7 @@ namespace Sydara.Components.HoaDonLe
             {
                 actions.OpenComponent<MudButton>(39);
                 actions.AddComponentParameter(40, "Variant", Variant.Text);
-                actions.AddComponentParameter(41, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, CancelAsync));
+                actions.AddComponentParameter(41, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, Cancel));
                 actions.AddAttribute(42, "ChildContent", (RenderFragment)(button =>
                     button.AddContent(43, (string)L["Shared_Button_Cancel"])));
                 actions.CloseComponent();
@@ -444,7 +444,7 @@ namespace Sydara.Components.HoaDonLe
             }
         }
 
-        private void CancelAsync() => MudDialog.Cancel();
+        private void Cancel() => MudDialog.Cancel();
 
         private async Task SaveAsync()
         {

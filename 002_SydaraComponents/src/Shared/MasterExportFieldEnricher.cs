@@ -18,20 +18,20 @@ public static class MasterExportFieldEnricher
         var noCu = master.GetDecimal("NoCu") ?? 0m;
         var coNoCu = tongTien + noCu;
 
-        Set(master, "NgayHT", DateTime.Now.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture));
-        Set(master, "TongTienHangVaDV", Number(master.GetDecimal("TienHang") ?? tongTien));
-        Set(master, "TongTienPhaiTra", Number(tongTien));
-        Set(master, "TongTienBangChu", NumberToTextConverter.ConvertToText(tongTien));
-        Set(master, "TienBangChu", NumberToTextConverter.ConvertToText(tongTien));
-        Set(master, "TienPhaiThu", Number(coNoCu));
-        Set(master, "TienPhaiThuBangChu", NumberToTextConverter.ConvertToText(coNoCu));
-        Set(master, "TongTienCoNoCu", Number(coNoCu));
-        Set(master, "TongTienCoNoCuBangChu", NumberToTextConverter.ConvertToText(coNoCu));
+        SetIfBlank(master, "NgayHT", DateTime.Now.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture));
+        SetIfBlank(master, "TongTienHangVaDV", Number(master.GetDecimal("TienHang") ?? tongTien));
+        SetIfBlank(master, "TongTienPhaiTra", Number(tongTien));
+        SetIfBlank(master, "TongTienBangChu", NumberToTextConverter.ConvertToText(tongTien));
+        SetIfBlank(master, "TienBangChu", NumberToTextConverter.ConvertToText(tongTien));
+        SetIfBlank(master, "TienPhaiThu", Number(coNoCu));
+        SetIfBlank(master, "TienPhaiThuBangChu", NumberToTextConverter.ConvertToText(coNoCu));
+        SetIfBlank(master, "TongTienCoNoCu", Number(coNoCu));
+        SetIfBlank(master, "TongTienCoNoCuBangChu", NumberToTextConverter.ConvertToText(coNoCu));
     }
 
     private static string Number(decimal value) => value.ToString(CultureInfo.InvariantCulture);
 
-    private static void Set(EntityRow row, string key, string value)
+    private static void SetIfBlank(EntityRow row, string key, string value)
     {
         if (string.IsNullOrWhiteSpace(row.GetValue(key, "")))
             row[key] = value;

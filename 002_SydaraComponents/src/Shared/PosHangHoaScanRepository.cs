@@ -384,7 +384,7 @@ WHERE LTRIM(RTRIM(@scan)) <> ''
         string key)
     {
         var valueCell = reader[valueCol]?.ToString()?.Trim();
-        var key2 = valueCell;
+        var description = valueCell;
         // The label falls back to the value cell and then to the key, so it is never empty.
         var label = !string.IsNullOrWhiteSpace(labelCol) ? reader[labelCol]?.ToString()?.Trim() : valueCell;
         label = string.IsNullOrWhiteSpace(label) ? key : label;
@@ -393,7 +393,7 @@ WHERE LTRIM(RTRIM(@scan)) <> ''
         {
             var descColumn = FindExistingColumn(availableColumns, dd.DescriptionColumn);
             if (descColumn != null)
-                key2 = reader[descColumn]?.ToString()?.Trim() ?? key2;
+                description = reader[descColumn]?.ToString()?.Trim() ?? description;
         }
 
         string? badge = null;
@@ -417,7 +417,7 @@ WHERE LTRIM(RTRIM(@scan)) <> ''
         foreach (var c in availableColumns)
             row[c] = reader[c]?.ToString()?.Trim();
 
-        return new DropdownEditorOption(key, label, key2, badge, row);
+        return new DropdownEditorOption(key, label, description, badge, row);
     }
 
     private static string ResolveValueColumn(IReadOnlyList<string> availableColumns) =>

@@ -11,16 +11,16 @@ namespace Sydara.Components.Crm.SurveyRequest;
 
 public sealed class SurveyRequestRepository : ISurveyRequestRepository
 {
-    private AppDatabase fcc;
+    private AppDatabase _appDb;
 
     public SurveyRequestRepository(AppDatabase appDb)
     {
-        fcc = appDb;
+        _appDb = appDb;
     }
 
     public async Task<IEnumerable<SurveyOptionRow>> GetSurveyOptionsAsync()
     {
-        await using SqlConnection conn = fcc.CreateConnection("crm:surveyRequests:options");
+        await using SqlConnection conn = _appDb.CreateConnection("crm:surveyRequests:options");
         await conn.OpenAsync();
 
         // Requests whose survey row is missing still appear, titled by their id as text. DISTINCT
@@ -35,7 +35,7 @@ ORDER BY Id;";
 
     public async Task<IEnumerable<DefSqlRow>> GetSurveyDefinitionRowsAsync(long surveyId)
     {
-        await using SqlConnection conn = fcc.CreateConnection("crm:surveyRequests:definition");
+        await using SqlConnection conn = _appDb.CreateConnection("crm:surveyRequests:definition");
         await conn.OpenAsync();
 
         // Sorted by display_order and then id, so fields with equal or NULL order still come out
@@ -73,7 +73,7 @@ ORDER BY display_order, id;";
 
     public async Task<PagedSurveyRequestResult> GetSurveyRequestsPageAsync(SurveyRequestPageQuery query)
     {
-        await using SqlConnection conn = fcc.CreateConnection("crm:surveyRequests:paged");
+        await using SqlConnection conn = _appDb.CreateConnection("crm:surveyRequests:paged");
         await conn.OpenAsync();
 
         // Page is clamped to at least 1, and a non-positive size becomes 20. For example, page 3
@@ -237,7 +237,7 @@ OFFSET @Offset ROWS FETCH NEXT @PageSize ROWS ONLY;";
     public async Task<IEnumerable<(long SurveyRequestId, long? FieldId, string ResponseText)>> GetRequestItemsAsync(
         long surveyId, IEnumerable<long> requestIds)
     {
-        await using SqlConnection conn = fcc.CreateConnection("crm:surveyRequests:items");
+        await using SqlConnection conn = _appDb.CreateConnection("crm:surveyRequests:items");
         await conn.OpenAsync();
 
         var itemSql = @"SELECT i.request_id AS RequestId, i.field_id AS FieldId, i.answer AS Answer
@@ -251,7 +251,7 @@ WHERE i.survey_id = @SurveyId AND i.request_id IN @RequestIds;";
 
     public async Task<SurveyRequestListRow?> GetSurveyRequestHeaderAsync(long requestId)
     {
-        await using SqlConnection conn = fcc.CreateConnection("crm:surveyRequests:header");
+        await using SqlConnection conn = _appDb.CreateConnection("crm:surveyRequests:header");
         await conn.OpenAsync();
 
         var sql = @"SELECT

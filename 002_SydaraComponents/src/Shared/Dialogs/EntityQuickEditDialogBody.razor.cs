@@ -303,14 +303,14 @@ public class EntityQuickEditDialogBody : ComponentBase
         // EditableWhen names a field of the main record whose value gates editing; a leading '!'
         // inverts it. Example: "!IsLocked" leaves the field editable only while IsLocked parses as
         // false.
-        var editabeWhen = column.EditableWhen?.Trim();
-        if (string.IsNullOrWhiteSpace(editabeWhen))
+        var editableWhen = column.EditableWhen?.Trim();
+        if (string.IsNullOrWhiteSpace(editableWhen))
         {
             return true;
         }
 
-        var negate = editabeWhen.StartsWith('!');
-        var expr = negate ? editabeWhen.Substring(1).Trim() : editabeWhen;
+        var negate = editableWhen.StartsWith('!');
+        var expr = negate ? editableWhen.Substring(1).Trim() : editableWhen;
         // A bare "!" with no field name after it places no condition, so the column stays
         // editable.
         if (string.IsNullOrWhiteSpace(expr))

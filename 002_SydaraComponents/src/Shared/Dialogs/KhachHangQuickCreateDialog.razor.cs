@@ -93,7 +93,7 @@ public class KhachHangQuickCreateDialog : ComponentBase
     {
         builder.OpenComponent<MudButton>(0);
         builder.AddComponentParameter(1, "Variant", Variant.Text);
-        builder.AddComponentParameter(2, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, CancelAsync));
+        builder.AddComponentParameter(2, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, Cancel));
         builder.AddComponentParameter(3, "Disabled", _saveBusy);
         builder.AddAttribute(4, "ChildContent", (RenderFragment)(content => content.AddContent(0, L["Shared_Button_Cancel"].Value)));
         builder.CloseComponent();
@@ -140,7 +140,7 @@ public class KhachHangQuickCreateDialog : ComponentBase
         }
     }
 
-    private void CancelAsync() => MudDialog.Cancel();
+    private void Cancel() => MudDialog.Cancel();
 
     private async Task SaveAsync()
     {

@@ -15,7 +15,7 @@ namespace Sydara.Components.Shared.Imports;
 
 public class SearchEntityImportDialog : ComponentBase, IDisposable
 {
-    private EntitySchema? _md;
+    private EntitySchema? _masterDetailSchema;
     private EntitySchema? _masterSchema;
     private EntitySchema? _detailSchema;
     private IReadOnlyList<EntityRow> _rows = Array.Empty<EntityRow>();
@@ -77,7 +77,7 @@ public class SearchEntityImportDialog : ComponentBase, IDisposable
     [Parameter]
     public bool ShowNgayLapDateRange { get; set; } = true;
 
-    public EntitySchema? MasterDetailSchema => _md;
+    public EntitySchema? MasterDetailSchema => _masterDetailSchema;
 
     public EntitySchema? MasterSchema => _masterSchema;
 
@@ -266,9 +266,9 @@ public class SearchEntityImportDialog : ComponentBase, IDisposable
         try
         {
             var schema = await SchemaMenuRepository.ResolveEntitySchemaAsync(MasterDetailEntityKey);
-            _md = schema;
-            _masterSchema = _md;
-            _detailSchema = _md.Detail;
+            _masterDetailSchema = schema;
+            _masterSchema = _masterDetailSchema;
+            _detailSchema = _masterDetailSchema.Detail;
             // Must run before the date-range check below and before RefreshRowsAsync, which both
             // depend on the resolved parameter key.
             ResolveNgayLapDateRangeParameterBinding();

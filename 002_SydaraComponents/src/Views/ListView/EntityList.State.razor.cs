@@ -38,7 +38,7 @@ public partial class EntityList
     private string _excelProgressText = "";
 
     /// <summary>Appends one CSV cell, quoted when it holds a comma, quote or line break.</summary>
-    private static void cmw(StringBuilder sb, string? value)
+    private static void AppendCsvCell(StringBuilder sb, string? value)
     {
         var v = value ?? "";
         if (v.IndexOfAny([',', '"', '\r', '\n']) >= 0)

@@ -510,7 +510,7 @@ public partial class EntityList : ComponentBase, IDisposable
 			// page only, in the order of the shown columns.
 			for (var i = 0; i < _masterListColumns.Count; i++)
 			{
-				cmw(sb, _masterListColumns[i].Name);
+				AppendCsvCell(sb, _masterListColumns[i].Name);
 				if (i < _masterListColumns.Count - 1)
 					sb.Append(',');
 			}
@@ -519,7 +519,7 @@ public partial class EntityList : ComponentBase, IDisposable
 			{
 				for (var i = 0; i < _masterListColumns.Count; i++)
 				{
-					cmw(sb, row.GetValue(_masterListColumns[i].Name, ""));
+					AppendCsvCell(sb, row.GetValue(_masterListColumns[i].Name, ""));
 					if (i < _masterListColumns.Count - 1)
 						sb.Append(',');
 				}

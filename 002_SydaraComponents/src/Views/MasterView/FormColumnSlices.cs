@@ -10,7 +10,7 @@ internal static class FormColumnSlices
     /// <summary>
     /// Columns in these areas never appear among the other columns or the tabs.
     /// </summary>
-    private static readonly string[] PredictLocations = ["top", "right", "bottom", "toolbar"];
+    private static readonly string[] StructuredLocations = ["top", "right", "bottom", "toolbar"];
     private static readonly IReadOnlyDictionary<string, string> EmptyTabs = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
@@ -76,7 +76,7 @@ internal static class FormColumnSlices
         // Excludes columns shown in tabs, so each visible column is placed in exactly one region.
         return schema.Columns.Where(c => {
                 var normalized = NormalizeLocation(c.Location);
-                return !PredictLocations.Contains(normalized);
+                return !StructuredLocations.Contains(normalized);
             })
             .Where(c => !IsColumnAssignedToConfiguredTab(schema, c))
             .Where(c => !c.Hidden)
@@ -101,7 +101,7 @@ internal static class FormColumnSlices
         // own share below.
         var visiblePool = schema.Columns.Where(c => {
                 var normalized = NormalizeLocation(c.Location);
-                return !PredictLocations.Contains(normalized);
+                return !StructuredLocations.Contains(normalized);
             })
             .Where(c => !c.Hidden)
             .Where(c => !IsColumnHidden(hiddenColumnNames, c.Name))

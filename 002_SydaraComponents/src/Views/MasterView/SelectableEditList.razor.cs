@@ -111,7 +111,7 @@ public partial class SelectableEditList : ComponentBase
                     var loc = NormalizeLocation(c.Location);
                     // Info-located and unrecognised locations end up here, because the Info tab
                     // itself shows only "top" columns.
-                    return !PredictLocations.Contains(loc);
+                    return !StructuredLocations.Contains(loc);
                 })
                 .Where(c => !IsColumnAssignedToConfiguredTab(c))
                 .Where(c => !c.Hidden)
@@ -138,7 +138,7 @@ public partial class SelectableEditList : ComponentBase
                 .Where(c =>
                 {
                     var loc = NormalizeLocation(c.Location);
-                    return !PredictLocations.Contains(loc);
+                    return !StructuredLocations.Contains(loc);
                 })
                 .Where(c => !c.Hidden)
                 .ToList();
@@ -201,7 +201,7 @@ public partial class SelectableEditList : ComponentBase
         return !string.IsNullOrWhiteSpace(tab) && defs.ContainsKey(tab);
     }
 
-    private static readonly string[] PredictLocations = ["top", "right", "bottom", "toolbar"];
+    private static readonly string[] StructuredLocations = ["top", "right", "bottom", "toolbar"];
 
     private static readonly IReadOnlyDictionary<string, string> EmptyTabs =
         new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);

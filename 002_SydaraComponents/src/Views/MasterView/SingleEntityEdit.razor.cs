@@ -114,7 +114,7 @@ namespace Sydara.Components.Views.MasterView
                     IsCreate = _isCreate
                 };
 
-        private static readonly string[] PredictLocations = ["top", "right", "bottom", "toolbar"];
+        private static readonly string[] StructuredLocations = ["top", "right", "bottom", "toolbar"];
 
         private IReadOnlyList<EntityColumn> MasterBottomColumns => GetColumnsByLocation(_masterSchema, "bottom");
         private IReadOnlyList<EntityColumn> MasterTopColumns => GetColumnsByLocation(_masterSchema, "top");
@@ -147,7 +147,7 @@ namespace Sydara.Components.Views.MasterView
                 var location = NormalizeLocation(c.Location);
                 // Blank locations normalize to "info", so columns without a location land in the
                 // extended section. Toolbar columns are excluded here as well.
-                return !PredictLocations.Contains(location);
+                return !StructuredLocations.Contains(location);
             })
             .Where(c => !c.Hidden)
             .ToList();
@@ -157,7 +157,7 @@ namespace Sydara.Components.Views.MasterView
             string.IsNullOrWhiteSpace(location) ? "info" : location.Trim().ToLowerInvariant();
         #endregion Properties
 
-        #region State Initializaion
+        #region State Initialization
         protected override async Task OnParametersSetAsync()
         {
             string sig = BuildLoadSignature();
@@ -316,7 +316,7 @@ namespace Sydara.Components.Views.MasterView
                 return ([], ex.Message);
             }
         }
-        #endregion State Initializaion
+        #endregion State Initialization
 
         #region Lifecycle Methods
         protected override void OnAfterRender(bool firstRender)

@@ -1718,11 +1718,11 @@ public class DesktopSetup : ComponentBase
             var builder = new SqlConnectionStringBuilder(cs);
             var auth = await AuthStateProvider.GetAuthenticationStateAsync();
             // The synthetic id ties the database selection to this profile name, not to a stored
-            // bank record.
-            var synthBank = MauiProfileAccessibleDatabaseProvider.SyntheticProfileId(profile);
+            // database record.
+            var syntheticProfileId = MauiProfileAccessibleDatabaseProvider.SyntheticProfileId(profile);
             var merged = SydaraAuthClaims.WithDatabaseSelection(
                 auth.User,
-                synthBank,
+                syntheticProfileId,
                 builder.DataSource,
                 builder.InitialCatalog);
             // The principal is replaced before navigating, so the login page sees the new database
