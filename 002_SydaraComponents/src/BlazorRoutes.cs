@@ -219,8 +219,7 @@ public class BlazorRoutes : ComponentBase
     /// </summary>
     private (NavMenuGroupView Group, NavMenuItemView? Item)? TryResolveRouteMatch(string normalizedPath)
     {
-        var fromSegments = TryResolveRouteMatchFromSegments(normalizedPath);
-        return fromSegments;
+        return TryResolveRouteMatchFromSegments(normalizedPath);
     }
 
     private (NavMenuGroupView Group, NavMenuItemView? Item)? TryResolveRouteMatchFromSegments(string normalizedPath)

@@ -129,8 +129,7 @@ public class EntitySchema
 
         // Whichever source was picked, only columns accepted as string-search columns remain, so
         // the result may be empty.
-        var picked = listSearch.Where(EntityFormColumns.IsStringSearchColumn).ToList();
-        return picked;
+        return listSearch.Where(EntityFormColumns.IsStringSearchColumn).ToList();
     }
 
     /// <summary>

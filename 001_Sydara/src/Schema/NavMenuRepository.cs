@@ -35,8 +35,7 @@ public sealed class NavMenuRepository : INavMenuRepository
         public async Task<NavMenuRuntimeData> GetRuntimeMenusAsync(string context, CancellationToken cancellationToken = default)
         {
             _log.LogInformation("Nav menu runtime data loading {context}", context);
-            var runtimeData = await LoadRuntimeDataAsync(cancellationToken).ConfigureAwait(false);
-            return runtimeData;
+            return await LoadRuntimeDataAsync(cancellationToken).ConfigureAwait(false);
         }
 
         /// <summary>Base code menus (embedded + code patches), no sys_ runtime merge.</summary>

@@ -117,8 +117,7 @@ internal static class BangGiaPageRepository
         await using SqlConnection conn = appDb.CreateConnection("bangGiaAdjustPrice");
         await conn.OpenAsync();
 
-        int preview = await conn.ExecuteAsync(AdjustPriceGia1, new { maBg, percentDelta, amountDelta });
-        return preview;
+        return await conn.ExecuteAsync(AdjustPriceGia1, new { maBg, percentDelta, amountDelta });
     }
 
     public static async Task<int> RevertAdjustPriceGia1Async(AppDatabase appDb, string maBg, decimal? percentDelta, decimal? amountDelta)
@@ -128,8 +127,7 @@ internal static class BangGiaPageRepository
 
         // This runs the same statement with the deltas the caller passes. Undoing a change relies
         // on the caller passing the inverse deltas.
-        int preview = await conn.ExecuteAsync(AdjustPriceGia1, new { maBg, percentDelta, amountDelta });
-        return preview;
+        return await conn.ExecuteAsync(AdjustPriceGia1, new { maBg, percentDelta, amountDelta });
     }
 
     public static async Task<int> FillMissingMaHangAsync(AppDatabase appDb, string maBg)
@@ -138,8 +136,7 @@ internal static class BangGiaPageRepository
         await conn.OpenAsync();
 
         // The returned number counts restored rows and inserted rows together.
-        int affected = await conn.QuerySingleAsync<int>(FillMissingMaHang, new { maBg });
-        return affected;
+        return await conn.QuerySingleAsync<int>(FillMissingMaHang, new { maBg });
     }
 
 
@@ -148,7 +145,6 @@ internal static class BangGiaPageRepository
         await using SqlConnection conn = appDb.CreateConnection("bangGiaUpdateLatestPrice");
         await conn.OpenAsync();
 
-        int affected = await conn.ExecuteAsync(UpdateLatestPriceGia1, new { maBg, loaiBg });
-        return affected;
+        return await conn.ExecuteAsync(UpdateLatestPriceGia1, new { maBg, loaiBg });
     }
 }
