@@ -20,7 +20,7 @@ public partial class CalendarPage : ComponentBase, IDisposable
         foreach (var emp in _allEmployees
             .Where(e => !_visibleEmployees.Any(ve =>
                 string.Equals(ve.Code?.Trim(), e.Code?.Trim(), StringComparison.OrdinalIgnoreCase)))
-            .Take(15))
+            .Take(EmployeeMenuLimit))
         {
             // All items from this loop share one sequence number because the number marks a place
             // in the code, not an item. Changing the set of hidden employees can therefore make
@@ -43,7 +43,7 @@ public partial class CalendarPage : ComponentBase, IDisposable
         foreach (var emp in _allEmployees
             .Where(e => !_visibleEmployees.Any(ve =>
                 string.Equals(ve.Code?.Trim(), e.Code?.Trim(), StringComparison.OrdinalIgnoreCase)))
-            .Take(15))
+            .Take(EmployeeMenuLimit))
         {
             builder.OpenComponent<MudMenuItem>(515);
             builder.AddAttribute(516, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => AddEmployeeColumn(emp.Code)));

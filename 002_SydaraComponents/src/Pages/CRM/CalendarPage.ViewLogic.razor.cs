@@ -468,12 +468,12 @@ public partial class CalendarPage : ComponentBase, IDisposable
         double currentHours = now.Hour + now.Minute / 60.0;
 
         // Vertical position for the day grid
-        if (currentHours >= 0 && currentHours <= 24)
+        if (currentHours >= CalendarStartHour && currentHours <= CalendarEndHour)
         {
-            // 80 must match the hour height used in GetCardStyle, so the line sits in line with
+            // The hour height is the one GetCardStyle uses, so the line sits in line with
             // the cards. Example: 13:30 is 13.5 × 80 = 1080px. The hour range check always passes,
             // so the -1 value is never set here.
-            _nowIndicatorTop = (currentHours - 0) * 80;
+            _nowIndicatorTop = (currentHours - CalendarStartHour) * CalendarHourHeightPx;
         }
         else
         {
@@ -481,11 +481,11 @@ public partial class CalendarPage : ComponentBase, IDisposable
         }
 
         // Horizontal position for the timeline
-        if (currentHours >= 0 && currentHours <= 24)
+        if (currentHours >= CalendarStartHour && currentHours <= CalendarEndHour)
         {
-            // 120 must match the hour width used in GetTimelineCardStyle. Example: 13:30 is 13.5 ×
+            // The hour width is the one GetTimelineCardStyle uses. Example: 13:30 is 13.5 ×
             // 120 = 1620px.
-            _nowIndicatorLeft = (currentHours - 0) * 120;
+            _nowIndicatorLeft = (currentHours - CalendarStartHour) * CalendarTimelineHourWidthPx;
         }
         else
         {
@@ -540,8 +540,8 @@ public partial class CalendarPage : ComponentBase, IDisposable
         var (startHour, durationHours) = GetCalendarDayRange(job);
         // Uses a scale of 120px per hour. Jobs shorter than 45 minutes get a width of at least
         // 60px, and longer jobs get at least 120px, so the text still fits.
-        double left = (startHour - 0) * 120;
-        double width = durationHours * 120;
+        double left = (startHour - CalendarStartHour) * CalendarTimelineHourWidthPx;
+        double width = durationHours * CalendarTimelineHourWidthPx;
 
         if (durationHours * 60 < 45)
         {
@@ -577,8 +577,8 @@ public partial class CalendarPage : ComponentBase, IDisposable
         var (startHour, durationHours) = GetCalendarDayRange(job);
         // Uses a scale of 80px per hour. Jobs shorter than 45 minutes get a height of at least
         // 32px, and longer jobs get at least 52px.
-        double top = (startHour - 0) * 80;
-        double height = durationHours * 80;
+        double top = (startHour - CalendarStartHour) * CalendarHourHeightPx;
+        double height = durationHours * CalendarHourHeightPx;
 
         if (durationHours * 60 < 45)
         {
@@ -603,8 +603,8 @@ public partial class CalendarPage : ComponentBase, IDisposable
     /// </summary>
     private static (double StartHour, double DurationHours) GetCalendarDayRange(CalendarPageRepository.JobItem job)
     {
-        var dayStart = job.NgayThucHien.Date.AddHours(0);
-        var dayEnd = job.NgayThucHien.Date.AddHours(24);
+        var dayStart = job.NgayThucHien.Date.AddHours(CalendarStartHour);
+        var dayEnd = job.NgayThucHien.Date.AddHours(CalendarEndHour);
         var start = job.NgayThucHien < dayStart ? dayStart : job.NgayThucHien;
         var fallbackEnd = job.NgayHoanThanh ?? job.NgayThucHien.AddMinutes(45);
         var end = fallbackEnd <= job.NgayThucHien ? job.NgayThucHien.AddMinutes(45) : fallbackEnd;
