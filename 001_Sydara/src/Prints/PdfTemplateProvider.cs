@@ -569,7 +569,7 @@ public sealed class PdfTemplateProvider
 
     /// <summary>
     /// Extracts the entity key from an embedded resource name like
-    /// "Sydara.Application.Config.schemas.pdfTemplates.BangBaoGiaBan.json" → "BangBaoGiaBan".
+    /// "Config.schemas.pdfTemplates.BangBaoGiaBan.json" → "BangBaoGiaBan".
     /// </summary>
     private static string ExtractKeyFromResourceName(string resourceName)
     {
