@@ -47,16 +47,16 @@ public sealed class JsonStringLocalizer : IStringLocalizer {
   public IEnumerable<LocalizedString> GetAllStrings(bool includeParentCultures) {
     var current = CultureInfo.CurrentUICulture;
     var merged = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-    // The layers are merged in order default, current, then parent. Each later layer overwrites
-    // earlier keys, so parent entries win over the current culture here, unlike in GetString.
+    // The layers are merged in order default, parent, then current. Each later layer overwrites
+    // earlier keys, so the current culture wins over its parent, as in GetString.
     foreach (var kv in LoadCulture(DefaultCulture))
-      merged[kv.Key] = kv.Value;
-    foreach (var kv in LoadCulture(current.Name))
       merged[kv.Key] = kv.Value;
     if (includeParentCultures && !string.IsNullOrWhiteSpace(current.Parent?.Name)) {
       foreach (var kv in LoadCulture(current.Parent!.Name))
         merged[kv.Key] = kv.Value;
     }
+    foreach (var kv in LoadCulture(current.Name))
+      merged[kv.Key] = kv.Value;
     return merged.Select(x => new LocalizedString(x.Key, x.Value));
   }
 
