@@ -69,6 +69,19 @@ public class SettingsRulesTests
         Assert.NotNull(grid);
         Assert.Equal("[MaKH]", grid!.Rows[2 - grid.OriginRow][3 - grid.OriginCol]);
         Assert.Equal("Mã", grid.Rows[1 - grid.OriginRow][1 - grid.OriginCol]);
+
+        // Saving the loaded grid back unedited keeps its formulas and numbers.
+        using (var withFormula = new XLWorkbook(new MemoryStream(xlsx)))
+        {
+            withFormula.Worksheet("Data").Cell(2, 1).Value = 12;
+            withFormula.Worksheet("Data").Cell(2, 2).FormulaA1 = "A2*2";
+            using var saved = new MemoryStream();
+            withFormula.SaveAs(saved);
+            xlsx = saved.ToArray();
+        }
+        grid = ExcelTemplateGridHelper.TryLoad(xlsx, "Data")!;
+        using var back = new XLWorkbook(new MemoryStream(ExcelTemplateGridHelper.Apply(xlsx, "Data", grid.OriginRow, grid.OriginCol, grid.Rows)));
+        Assert.Equal((true, "A2*2", 12d), (back.Worksheet("Data").Cell(2, 1).Value.IsNumber, back.Worksheet("Data").Cell(2, 2).FormulaA1, back.Worksheet("Data").Cell(2, 1).GetDouble()));
     }
 
     private static NavMenuRepository MenuRepository() => new(

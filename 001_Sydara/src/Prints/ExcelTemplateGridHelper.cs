@@ -451,7 +451,12 @@ public static class ExcelTemplateGridHelper
             {
                 var cell = sheet.Cell(originRow + r, originCol + c);
                 var v = row[c];
-                if (string.IsNullOrEmpty(v))
+                // A cell whose text is unchanged from TryLoad keeps its value, so formulas,
+                // numbers and dates are not rewritten as text.
+                if (string.Equals(ReadCellText(cell) ?? string.Empty, v ?? string.Empty, StringComparison.Ordinal))
+                {
+                }
+                else if (string.IsNullOrEmpty(v))
                 {
                     cell.Clear(XLClearOptions.Contents);
                 }
