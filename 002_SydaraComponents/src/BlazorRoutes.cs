@@ -165,8 +165,7 @@ public class BlazorRoutes : ComponentBase
         }
 
         // A single-segment path such as /my-menu resolved to a group with no item. Access is then
-        // granted when the group contains any item the user may see. The group view built from one
-        // segment has an empty Items list, so this test never succeeds and the user is redirected.
+        // granted when the group contains any item the user may see.
         if (match.Value.Item is null)
         {
             if (!match.Value.Group.Items.Any(item =>
@@ -255,7 +254,7 @@ public class BlazorRoutes : ComponentBase
                 group.GroupTitle,
                 group.GroupId,
                 NavMenuKind.MenuItem,
-                Array.Empty<NavMenuItemView>());
+                NavMenuRepository.FindNavMenuGroup(group.GroupId).Items);
             return (groupView, null);
         }
 

@@ -21,6 +21,7 @@ public class ShellTests
         protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name switch
         {
             nameof(INavMenuRepository.FindNavMenuGroupReference) => (string)args![0]! == "bh" ? new NavMenuGroupReferenceView("bh", "Bán hàng") : null,
+            nameof(INavMenuRepository.FindNavMenuGroup) => new NavMenuGroupView("bh", "Bán hàng", "bh", NavMenuKind.MenuItem, [HoaDonBan, DonHangBan]),
             nameof(INavMenuRepository.FindNavMenuItemReference) => Find((string)args![0]!),
             nameof(INavMenuRepository.FindNavMenuItemReferenceByPath) => (string)args![0]! == "bh" ? Find((string)args[1]!) : null,
             _ => throw new NotSupportedException(method.Name),
@@ -80,8 +81,9 @@ public class ShellTests
         Assert.Null(await NavigateAsync("/bh/HoaDonBan", Seller, allow));
         Assert.Null(await NavigateAsync("/bh/HoaDonBan/edit/5?x=1", Seller, allow));
         Assert.Equal("/not-found", await NavigateAsync("/bh/DonHangBan", Seller, allow));
-        // The group page alone is denied when no item of the group view is allowed.
-        Assert.Equal("/not-found", await NavigateAsync("/bh", Seller, allow));
+        // The group page alone opens when one of its items is allowed, and is denied when none is.
+        Assert.Null(await NavigateAsync("/bh", Seller, allow));
+        Assert.Equal("/not-found", await NavigateAsync("/bh", Seller, Allow(2, "menu:dm/hanghoa")));
     }
 
     [Fact]
