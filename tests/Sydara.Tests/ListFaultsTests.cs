@@ -56,7 +56,10 @@ public sealed class ListFaultsTests(AppFixture app) : IDisposable
         var twice = await ImportHangHoaRepository.ImportBatchAsync(Get<AppDatabase>(), [new() { ["MaHang"] = "IMP01" }, new() { ["MaHang"] = "IMP28", ["DVT"] = "Cai" }, new() { ["MaHang"] = "IMP28", ["DVT"] = "Hop" }], false, null, null, null);
         Assert.Equal((1, 1), (twice.Inserted, twice.Updated));
         Assert.Equal("Hàng 1", await conn.QuerySingleAsync<string>("SELECT TenHang_V FROM dbo.S00T_HangHoa WHERE MaHang = 'IMP01'"));
-        await conn.ExecuteAsync("DELETE FROM dbo.S00T_HangHoa WHERE MaHang LIKE 'IMP%'; DELETE FROM dbo.S00T_NhomHang WHERE MaNhom = 'IMPN'");
+        // A retail price typed with a decimal comma keeps its scale.
+        await ImportHangHoaRepository.ImportBatchAsync(Get<AppDatabase>(), [new() { ["MaHang"] = "IMP29", ["DVT"] = "Cai", ["GiaLe"] = "1500,5" }], true, null, "BGLE", null);
+        Assert.Equal(1500.5m, await conn.QuerySingleAsync<decimal>("SELECT Gia1 FROM dbo.S00T_DMGiaBan_Item WHERE MaBG = 'BGLE' AND MaHang = 'IMP29'"));
+        await conn.ExecuteAsync("DELETE FROM dbo.S00T_DMGiaBan_Item WHERE MaHang LIKE 'IMP%'; DELETE FROM dbo.S00T_HangHoa WHERE MaHang LIKE 'IMP%'; DELETE FROM dbo.S00T_NhomHang WHERE MaNhom = 'IMPN'");
     }
 
     [Fact]

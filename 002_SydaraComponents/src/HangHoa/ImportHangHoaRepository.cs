@@ -387,9 +387,9 @@ internal static class ImportHangHoaRepository
 
         // Spaces are removed so grouped input such as "1 000" parses as 1000.
         var s = raw.Trim().Replace(" ", string.Empty);
-        // Invariant culture is tried first. Any string it accepts never reaches the vi-VN attempt,
-        // which only handles text invariant parsing rejects.
-        if (decimal.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out var invariant))
+        // Invariant culture is tried first, without thousands separators, so a comma-decimal
+        // "1500,5" reaches the vi-VN attempt instead of being read as 15005.
+        if (decimal.TryParse(s, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var invariant))
         {
             return invariant;
         }

@@ -34,7 +34,7 @@ namespace Sydara.Components.Shared
             }
 
             var s = Convert.ToString(num, CultureInfo.InvariantCulture) ?? "";
-            if (double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out value))
+            if (double.TryParse(s, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value))
                 return true;
 
             // fallback theo current culture
