@@ -415,7 +415,7 @@ public partial class SelectableEditListGrid : ComponentBase
 
         // The nonce is consumed even when creation is not possible here, so a later unrelated
         // parameter pass does not replay it.
-        if (!GridCanEdit || string.IsNullOrWhiteSpace(SelectedGroup) || EntitySchema == null || !OnEditRow.HasDelegate) return;
+        if (!GridCanEdit || string.IsNullOrWhiteSpace(SelectedGroup) || EntitySchema == null) return;
         await StartCreateAsync();
     }
 
