@@ -37,6 +37,7 @@ public sealed class DemoDatabaseSetupService : IDemoDatabaseSetupService
     private readonly ILogger<DemoDatabaseSetupService> _log;
     private readonly string _catalogUrl;
     private readonly string _downloadBaseUrl;
+    private readonly string _dockerSaPassword;
 
     /// <summary>Catalog of available demo databases (HTTP text file, one entry per line); setting DemoDatabase:CatalogUrl.</summary>
     private const string CatalogUrl = "https://download.demo-host.example/dbsources/pos/pos_db.json";
@@ -50,7 +51,7 @@ public sealed class DemoDatabaseSetupService : IDemoDatabaseSetupService
     /// <summary>Docker container name — kept in sync with the connection string builder.</summary>
     private const string DockerContainerName = "sydara-sql";
 
-    /// <summary>Pre-built SA password for the demo container — satisfies SQL Server strong-password policy.</summary>
+    /// <summary>Default SA password for the demo container — satisfies SQL Server strong-password policy; setting DemoDatabase:DockerSaPassword.</summary>
     private const string DockerSaPassword = "CHANGE_ME_Str0ng!Passw0rd";
 
     /// <summary>Host port mapped to container port 1433.</summary>
@@ -71,6 +72,7 @@ public sealed class DemoDatabaseSetupService : IDemoDatabaseSetupService
         _log               = log;
         _catalogUrl        = config["DemoDatabase:CatalogUrl"] is { Length: > 0 } c ? c : CatalogUrl;
         _downloadBaseUrl   = config["DemoDatabase:DownloadBaseUrl"] is { Length: > 0 } d ? d : DownloadBaseUrl;
+        _dockerSaPassword  = config["DemoDatabase:DockerSaPassword"] is { Length: > 0 } p ? p : DockerSaPassword;
     }
 
     /// <summary>
@@ -266,7 +268,7 @@ public sealed class DemoDatabaseSetupService : IDemoDatabaseSetupService
         // Step 1: ensure container is running
         var containerResult = await _dockerSetup.EnsureSqlDeveloperContainerAsync(
             DockerContainerName,
-            DockerSaPassword,
+            _dockerSaPassword,
             DockerHostPort,
             databasesRoot,
             progress,
@@ -423,27 +425,27 @@ public sealed class DemoDatabaseSetupService : IDemoDatabaseSetupService
         return builder.ConnectionString;
     }
 
-    private static string BuildDockerConnectionString(string databaseName)
+    private string BuildDockerConnectionString(string databaseName)
     {
         var builder = new SqlConnectionStringBuilder
         {
             DataSource = $"localhost,{DockerHostPort}",
             InitialCatalog = databaseName,
             UserID = "sa",
-            Password = DockerSaPassword,
+            Password = _dockerSaPassword,
             TrustServerCertificate = true
         };
         return builder.ConnectionString;
     }
 
-    private static string BuildDockerMasterConnectionString()
+    private string BuildDockerMasterConnectionString()
     {
         var builder = new SqlConnectionStringBuilder
         {
             DataSource = $"localhost,{DockerHostPort}",
             InitialCatalog = "master",
             UserID = "sa",
-            Password = DockerSaPassword,
+            Password = _dockerSaPassword,
             TrustServerCertificate = true
         };
         return builder.ConnectionString;
