@@ -136,6 +136,9 @@ public sealed class OrdersStockTests(AppFixture app) : IAsyncDisposable
         EntityFormDefaults.ApplyCreateDefaults(nhap, master);
         await Repo.InsertAsync(nhap, master);
         await Repo.InsertAsync(nhap.Detail!, new EntityRow { ["ID1"] = master.GetValue("ID1"), ["MaBienThe"] = "H1-G", ["MaHang"] = "H1-G", ["SoLuong"] = "1", ["MaKho"] = "KHO1" });
+        // A slip of more lines than one page opens with all of them.
+        await ExecAsync(string.Concat(Enumerable.Range(2, 250).Select(i =>
+            $"INSERT INTO dbo.S01T_PhieuNXCKho_ITEM (ID1, MaBienThe, MaHang, SoLuong, MaKho, RowOrder) VALUES ('{master.GetValue("ID1")}', 'H1-G', 'H1-G', 1, 'KHO1', {i});")));
 
         UseAppServices();
         // A desktop window, where the lines are an editable grid.
@@ -143,6 +146,7 @@ public sealed class OrdersStockTests(AppFixture app) : IAsyncDisposable
         _ctx.JSInterop.Setup<bool>("mudResizeListener.matchMedia", _ => true).SetResult(true);
         var edit = _ctx.Render<EntityDetailsEdit>(p => p.Add(x => x.EntityKey, "NhapKho").Add(x => x.MenuId, "kho").Add(x => x.PrimaryKey, master.GetValue("ID1")));
         edit.WaitForAssertion(() => Assert.Equal("Kho chính", edit.Find("[data-sydara-grid-cell='0:MaKho'] input").GetAttribute("value")), TimeSpan.FromSeconds(20));
+        Assert.Equal(251, edit.Instance.GetDraftDetailRowCount());
         // The picker's arrow and add/edit menu share the cell; at the 60px default the name had no room.
         var minWidth = System.Text.RegularExpressions.Regex.Match(edit.Find("[data-sydara-grid-cell='0:MaKho']").GetAttribute("style")!, @"min-width:\s*(\d+)px");
         Assert.True(int.Parse(minWidth.Groups[1].Value) >= 150, minWidth.Value);

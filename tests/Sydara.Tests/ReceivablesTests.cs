@@ -179,6 +179,36 @@ public sealed class ReceivablesTests(AppFixture app) : IAsyncDisposable
     }
 
     [Fact]
+    public async Task A_receipt_line_without_its_amount_is_reported_and_kept_until_it_is_filled()
+    {
+        var inv1 = await InvoiceAsync("KH-R6", 100000m);
+        var inv2 = await InvoiceAsync("KH-R6", 50000m);
+        await using var ctx = AppScreens.Open(_scope, "/thuchi/ThuChungTu/new");
+        var page = ctx.Render<MasterEditPage>(p => p.Add(x => x.MenuId, "thuchi").Add(x => x.EntityKey, "ThuChungTu"));
+        var edit = page.FindComponent<Sydara.Components.Views.MasterView.EntityDetailsEdit>();
+        var flags = BindingFlags.Instance | BindingFlags.NonPublic;
+        T Field<T>(string name) => (T)edit.Instance.GetType().GetField(name, flags)!.GetValue(edit.Instance)!;
+        page.WaitForAssertion(() => Assert.Single(Field<List<EntityRow>>("_detailRows")), TimeSpan.FromSeconds(20));
+        Field<EntityRow>("_model")["MaKH"] = "KH-R6";
+        Field<List<EntityRow>>("_detailRows")[0]["MaHD"] = inv1.GetValue("ID1");
+        Field<List<EntityRow>>("_detailRows")[0]["TienTT"] = "40000";
+        Field<List<EntityRow>>("_detailRows").Add(new EntityRow { ["MaHD"] = inv2.GetValue("ID1") });
+        const string linesSql = "SELECT i.MaHD FROM dbo.S05T_ThuChiTien_ITEM i INNER JOIN dbo.S05T_ThuChiTien m ON m.ID1 = i.ID1 WHERE m.MaKH = N'KH-R6'";
+
+        await Task.Delay(1000);
+        await page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Trim() == "Lưu").Click());
+        page.WaitForAssertion(() => Assert.Contains("1 dòng chi tiết còn thiếu giá trị bắt buộc", page.Markup), TimeSpan.FromSeconds(20));
+        Assert.Equal([inv1.GetValue("ID1")], await QueryAsync<string>(linesSql));
+        var kept = Assert.Single(Field<List<EntityRow>>("_detailRows"), r => r.GetValue("MaHD") == inv2.GetValue("ID1"));
+
+        // Filled in, the next save stores it under the same receipt.
+        kept["TienTT"] = "50000";
+        await page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Trim() == "Lưu").Click());
+        page.WaitForAssertion(() => Assert.Contains("/ThuChungTu/edit/", ctx.Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>().Uri), TimeSpan.FromSeconds(20));
+        Assert.Equal(2, (await QueryAsync<string>(linesSql)).Count);
+    }
+
+    [Fact]
     public async Task A_deleted_invoice_or_receipt_stops_counting_in_stock_and_receivables()
     {
         var inv1 = await InvoiceAsync("KH-R4", 100000m);

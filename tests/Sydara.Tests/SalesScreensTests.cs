@@ -170,6 +170,16 @@ public sealed class SalesScreensTests(AppFixture app) : IAsyncDisposable
 
         Assert.Equal((2, 9m, 70m, 3m), (edit.Instance.GetDraftDetailRowCount(), edit.Instance.GetDraftDetailNumericSum("SoLuong"),
             edit.Instance.GetDraftDetailNumericSum("ThanhTien"), edit.Instance.GetDraftDetailNumericSum("RowOrder")));
+
+        // A line the callback adds to the context after a gift was appended stays in the draft and is priced.
+        await edit.InvokeAsync(() => edit.Instance.ApplyPromotionDraftAsync((ctx, _) =>
+        {
+            ctx.AppendDetailRow(new EntityRow { ["MaHang"] = "C3-G", ["MaBienThe"] = "C3-G", ["SoLuong"] = "1", ["KhuyenMai"] = "True" });
+            ctx.DetailRows.Add(new EntityRow { ["MaHang"] = "C3-B", ["MaBienThe"] = "C3-B", ["SoLuong"] = "2", ["GiaBan"] = "5" });
+            return Task.CompletedTask;
+        }));
+        Assert.Equal((4, 12m, 80m), (edit.Instance.GetDraftDetailRowCount(), edit.Instance.GetDraftDetailNumericSum("SoLuong"),
+            edit.Instance.GetDraftDetailNumericSum("ThanhTien")));
     }
 
     [Fact]

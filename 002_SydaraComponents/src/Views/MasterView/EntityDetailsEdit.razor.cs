@@ -390,6 +390,9 @@ public partial class EntityDetailsEdit : ComponentBase, IDisposable
             ctx.Master,
             ctx.DetailRows,
             _schema.EntityKey);
+        // The context appends to the editor's own list; a new list instance lets the grid notice
+        // appended gift lines.
+        _detailRows = ctx.DetailRows.ToList();
         // An invoice-level programme sets the header CK or TienCKMaster; it reaches the lines (CK2)
         // and the total as typing that field does.
         if (_model.GetValue("TienCKMaster", "") != tienCkMasterBefore && _model.GetBool("STTien", false))
@@ -461,8 +464,6 @@ public partial class EntityDetailsEdit : ComponentBase, IDisposable
             DetailCalculatedRules,
             _detailRows,
             newRow);
-        // A new list instance lets the grid notice appended gift lines.
-        _detailRows = _detailRows.ToList();
     }
 
     /// <summary>Copies import source scalars onto master for non-PK, updatable columns (skipping creator/branch and cancel flags).</summary>
@@ -624,6 +625,9 @@ public partial class EntityDetailsEdit : ComponentBase, IDisposable
             }
 
             await LoadMasterFormI18nAsync();
+            // A load overtaken by a newer navigation leaves the state to that load.
+            if (detailLoadSession != _detailLoadSession)
+                return;
 
             var masterFormType = _masterSchema.EditViewType;
             var masterFormResolved =
@@ -663,6 +667,8 @@ public partial class EntityDetailsEdit : ComponentBase, IDisposable
                 EntityFormDefaults.ApplyCreateDefaults(_masterSchema, _model);
 
                 _defaultMaBG = await ResolveDefaultMaBGAsync();
+                if (detailLoadSession != _detailLoadSession)
+                    return;
                 // Pivot prefill must run before totals recalc: runtime loaders need _model populated first.
                 var prefilledDetailRows = ApplyCreatePrefillFromQuery();
                 await ApplyRuntimeColumnLoadsAsync();
@@ -681,6 +687,8 @@ public partial class EntityDetailsEdit : ComponentBase, IDisposable
                 var masterRowTask = Repository.GetByPrimaryKeyAsync(_masterSchema, pk, includeSoftDeleted: true);
                 var maBgTask = ResolveDefaultMaBGAsync();
                 await Task.WhenAll(masterRowTask, maBgTask);
+                if (detailLoadSession != _detailLoadSession)
+                    return;
                 var row = await masterRowTask;
                 _defaultMaBG = await maBgTask;
 
@@ -712,14 +720,18 @@ public partial class EntityDetailsEdit : ComponentBase, IDisposable
         }
         finally
         {
-            _isApplyingParameters = false;
-            _loadingParameterSignature = null;
-            // The loaded signature is recorded only on success, so a failed load (error, missing
-            // row) is retried on the next parameter set.
-            if (_masterSchema != null && _model != null)
-                _loadedParameterSignature = sig;
-            else
-                _loadedParameterSignature = null;
+            // Flags and signatures belong to the newest load only.
+            if (detailLoadSession == _detailLoadSession)
+            {
+                _isApplyingParameters = false;
+                _loadingParameterSignature = null;
+                // The loaded signature is recorded only on success, so a failed load (error, missing
+                // row) is retried on the next parameter set.
+                if (_masterSchema != null && _model != null)
+                    _loadedParameterSignature = sig;
+                else
+                    _loadedParameterSignature = null;
+            }
         }
     }
 
@@ -1024,26 +1036,31 @@ public partial class EntityDetailsEdit : ComponentBase, IDisposable
 
         try
         {
-            // Only the first 50 detail rows of a document are loaded; rows beyond that are neither
-            // shown, totalled nor resaved.
-            var size = 50;
+            // Every detail row of the document is loaded, page by page, so all of them are shown,
+            // totalled and resaved.
+            var size = EntityRepository.MaxPageSize;
 
             var parameters = new Dictionary<string, object?>
             {
                 [_schema.DetailMasterPkParamName] = masterPk
             };
 
-            var page = await Repository.ListPagedAsync(new EntityListRequest(
-                _detailSchema,
-                1,
-                size,
-                null,
-                null,
-                false,
-                false
-            ) { SqlParameters = parameters }, CancellationToken.None);
-
-            return (page.Items.ToList(), null);
+            var rows = new List<EntityRow>();
+            for (var pageNumber = 1; ; pageNumber++)
+            {
+                var page = await Repository.ListPagedAsync(new EntityListRequest(
+                    _detailSchema,
+                    pageNumber,
+                    size,
+                    null,
+                    null,
+                    false,
+                    false
+                ) { SqlParameters = parameters }, CancellationToken.None);
+                rows.AddRange(page.Items);
+                if (page.Items.Count < size || rows.Count >= page.TotalCount)
+                    return (rows, null);
+            }
         }
         catch (Exception ex)
         {
@@ -1449,8 +1466,6 @@ public partial class EntityDetailsEdit : ComponentBase, IDisposable
 
         // Explicit detail FK column wins; otherwise the master PK name when the detail has it, else ID1.
         var detailFkColumn = _schema.DetailForeignKeyColumn;
-        // This fallback order differs from EnsureDetailForeignKeyValue, which uses ID1 directly
-        // when no FK column is configured.
         if (string.IsNullOrWhiteSpace(detailFkColumn))
             detailFkColumn = _detailSchema.Columns.Any(c => string.Equals(c.Name, masterPkCol.Name, StringComparison.OrdinalIgnoreCase))
                 ? masterPkCol.Name
@@ -1590,6 +1605,7 @@ public partial class EntityDetailsEdit : ComponentBase, IDisposable
         var updatedCount = 0;
         var skippedCount = removedEmptyUnsavedRows;
         var insertedCount = 0;
+        var incompleteRows = new List<EntityRow>();
 
         foreach (var row in _detailRows)
         {
@@ -1599,11 +1615,12 @@ public partial class EntityDetailsEdit : ComponentBase, IDisposable
                 EnsureDetailForeignKeyValue(row);
                 EnsureDetailMaKhoFromMaster(row);
                 EnsureDetailCKFromMaster(row);
-                // New rows missing a required value are skipped silently and stay in memory
-                // unsaved; the save still reports success.
+                // New rows missing a required value are not inserted; they stay in the editor and
+                // the save reports them once the other rows are stored.
                 if (!DetailRowMeetsRequiredForPersist(_detailSchema, row))
                 {
                     skippedCount++;
+                    incompleteRows.Add(row);
                     Logger.LogDebug(
                         "PersistAllDetails skipped new row (required columns not filled). DetailEntity={DetailEntity}",
                         _detailSchema.EntityKey);
@@ -1648,6 +1665,14 @@ public partial class EntityDetailsEdit : ComponentBase, IDisposable
         // Master totals are stored once more because the master update above ran before detail
         // rows were persisted.
         await RecalculateAndPersistMasterTotalsAsync();
+
+        if (incompleteRows.Count > 0)
+        {
+            // The reload above returns only stored rows, so the incomplete ones are put back.
+            _detailRows.AddRange(incompleteRows.Except(_detailRows).ToList());
+            BumpDetailGridRevision();
+            throw new InvalidOperationException(L["MasterDetailEdit_DetailRowsMissingRequired", incompleteRows.Count]);
+        }
     }
 
     /// <summary>
@@ -1771,8 +1796,11 @@ public partial class EntityDetailsEdit : ComponentBase, IDisposable
         if (_detailSchema == null || _masterSchema == null || _model == null || _schema == null)
             return;
 
+        // Explicit detail FK column wins; otherwise the master PK name when the detail has it, else ID1.
         var detailFkColumn = string.IsNullOrWhiteSpace(_schema.DetailForeignKeyColumn)
-            ? "ID1"
+            ? _masterSchema.GetPrimaryKeyColumn() is { } pkCol && _detailSchema.Columns.Any(c => string.Equals(c.Name, pkCol.Name, StringComparison.OrdinalIgnoreCase))
+                ? pkCol.Name
+                : "ID1"
             : _schema.DetailForeignKeyColumn.Trim();
 
         // The FK is only written when the detail schema actually has that column.
