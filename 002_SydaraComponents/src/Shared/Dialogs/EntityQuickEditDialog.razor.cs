@@ -722,7 +722,8 @@ public class EntityQuickEditDialog : ComponentBase
 
     /// <summary>
     /// Copies the master primary-key value onto the detail foreign-key column (the root schema's
-    /// <c>DetailForeignKeyColumn</c>, or <c>ID1</c> when not configured) when the detail schema has that column.
+    /// <c>DetailForeignKeyColumn</c>, or when not configured the master key's name if the detail has it, else <c>ID1</c>)
+    /// when the detail schema has that column.
     /// </summary>
     private static void EnsureDetailForeignKeyValue(
         EntitySchema rootSchema,
@@ -731,10 +732,13 @@ public class EntityQuickEditDialog : ComponentBase
         EntityRow masterModel,
         EntityRow detailRow)
     {
-        // Falls back to "ID1" when the root schema names no foreign-key column. Nothing is written
-        // when the detail schema lacks that column or the master has no primary-key value yet.
+        // Falls back to the master key's name, else "ID1", when the root schema names no foreign-key
+        // column. Nothing is written when the detail schema lacks that column or the master has no
+        // primary-key value yet.
         var detailFkColumn = string.IsNullOrWhiteSpace(rootSchema.DetailForeignKeyColumn)
-            ? "ID1"
+            ? masterSchema.GetPrimaryKeyColumn() is { } pkCol && detailSchema.Columns.Any(c => string.Equals(c.Name, pkCol.Name, StringComparison.OrdinalIgnoreCase))
+                ? pkCol.Name
+                : "ID1"
             : rootSchema.DetailForeignKeyColumn.Trim();
 
         if (!detailSchema.Columns.Any(c => string.Equals(c.Name, detailFkColumn, StringComparison.OrdinalIgnoreCase)))

@@ -760,10 +760,13 @@ namespace Sydara.Components.Views.MasterView
             if (_detailSchema == null || _masterSchema == null || _masterModel == null || _schema == null)
                 return;
 
-            // Falls back to the column named ID1 when the schema names no detail foreign key. If
-            // the detail schema lacks the column, nothing is set.
+            // Falls back to the master key's name when the detail has it, else the column named ID1,
+            // when the schema names no detail foreign key. If the detail schema lacks the column,
+            // nothing is set.
             var detailFkColumn = string.IsNullOrWhiteSpace(_schema.DetailForeignKeyColumn)
-                ? "ID1"
+                ? _masterSchema.GetPrimaryKeyColumn() is { } pkCol && _detailSchema.Columns.Any(c => string.Equals(c.Name, pkCol.Name, StringComparison.OrdinalIgnoreCase))
+                    ? pkCol.Name
+                    : "ID1"
                 : _schema.DetailForeignKeyColumn!.Trim();
 
             if (!_detailSchema.Columns.Any(c =>
