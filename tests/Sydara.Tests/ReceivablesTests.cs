@@ -156,18 +156,26 @@ public sealed class ReceivablesTests(AppFixture app) : IAsyncDisposable
         Assert.Contains(detail.FindAll("a"), a => a.GetAttribute("href")?.StartsWith("/thuchi/ThuChungTu/edit/" + receipt) == true);
     }
 
+    /// <summary>A new document of a Thu chi entity on its edit page, once its blank first line is there.</summary>
+    private static (IRenderedComponent<MasterEditPage> Page, Sydara.Components.Views.MasterView.EntityDetailsEdit Edit) OpenNew(BunitContext ctx, string entityKey)
+    {
+        var page = ctx.Render<MasterEditPage>(p => p.Add(x => x.MenuId, "thuchi").Add(x => x.EntityKey, entityKey));
+        var edit = page.FindComponent<Sydara.Components.Views.MasterView.EntityDetailsEdit>().Instance;
+        page.WaitForAssertion(() => Assert.Single(Field<List<EntityRow>>(edit, "_detailRows")), TimeSpan.FromSeconds(20));
+        return (page, edit);
+    }
+
+    private static T Field<T>(Sydara.Components.Views.MasterView.EntityDetailsEdit edit, string name) =>
+        (T)edit.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(edit)!;
+
     [Fact]
     public async Task A_customer_receipt_line_without_a_note_keeps_its_amount_and_lowers_the_receivable()
     {
         await InvoiceAsync("KH-R5", 500000m);
         await using var ctx = AppScreens.Open(_scope, "/thuchi/ThuKhachHang/new");
-        var page = ctx.Render<MasterEditPage>(p => p.Add(x => x.MenuId, "thuchi").Add(x => x.EntityKey, "ThuKhachHang"));
-        var edit = page.FindComponent<Sydara.Components.Views.MasterView.EntityDetailsEdit>();
-        var flags = BindingFlags.Instance | BindingFlags.NonPublic;
-        T Field<T>(string name) => (T)edit.Instance.GetType().GetField(name, flags)!.GetValue(edit.Instance)!;
-        page.WaitForAssertion(() => Assert.Single(Field<List<EntityRow>>("_detailRows")), TimeSpan.FromSeconds(20));
-        Field<EntityRow>("_model")["MaKH"] = "KH-R5";
-        Field<List<EntityRow>>("_detailRows")[0]["TongTien"] = "300000";
+        var (page, edit) = OpenNew(ctx, "ThuKhachHang");
+        Field<EntityRow>(edit, "_model")["MaKH"] = "KH-R5";
+        Field<List<EntityRow>>(edit, "_detailRows")[0]["TongTien"] = "300000";
 
         await Task.Delay(1000);
         await page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Trim() == "Lưu").Click());
@@ -184,22 +192,18 @@ public sealed class ReceivablesTests(AppFixture app) : IAsyncDisposable
         var inv1 = await InvoiceAsync("KH-R6", 100000m);
         var inv2 = await InvoiceAsync("KH-R6", 50000m);
         await using var ctx = AppScreens.Open(_scope, "/thuchi/ThuChungTu/new");
-        var page = ctx.Render<MasterEditPage>(p => p.Add(x => x.MenuId, "thuchi").Add(x => x.EntityKey, "ThuChungTu"));
-        var edit = page.FindComponent<Sydara.Components.Views.MasterView.EntityDetailsEdit>();
-        var flags = BindingFlags.Instance | BindingFlags.NonPublic;
-        T Field<T>(string name) => (T)edit.Instance.GetType().GetField(name, flags)!.GetValue(edit.Instance)!;
-        page.WaitForAssertion(() => Assert.Single(Field<List<EntityRow>>("_detailRows")), TimeSpan.FromSeconds(20));
-        Field<EntityRow>("_model")["MaKH"] = "KH-R6";
-        Field<List<EntityRow>>("_detailRows")[0]["MaHD"] = inv1.GetValue("ID1");
-        Field<List<EntityRow>>("_detailRows")[0]["TienTT"] = "40000";
-        Field<List<EntityRow>>("_detailRows").Add(new EntityRow { ["MaHD"] = inv2.GetValue("ID1") });
+        var (page, edit) = OpenNew(ctx, "ThuChungTu");
+        Field<EntityRow>(edit, "_model")["MaKH"] = "KH-R6";
+        Field<List<EntityRow>>(edit, "_detailRows")[0]["MaHD"] = inv1.GetValue("ID1");
+        Field<List<EntityRow>>(edit, "_detailRows")[0]["TienTT"] = "40000";
+        Field<List<EntityRow>>(edit, "_detailRows").Add(new EntityRow { ["MaHD"] = inv2.GetValue("ID1") });
         const string linesSql = "SELECT i.MaHD FROM dbo.S05T_ThuChiTien_ITEM i INNER JOIN dbo.S05T_ThuChiTien m ON m.ID1 = i.ID1 WHERE m.MaKH = N'KH-R6'";
 
         await Task.Delay(1000);
         await page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Trim() == "Lưu").Click());
         page.WaitForAssertion(() => Assert.Contains("1 dòng chi tiết còn thiếu giá trị bắt buộc", page.Markup), TimeSpan.FromSeconds(20));
         Assert.Equal([inv1.GetValue("ID1")], await QueryAsync<string>(linesSql));
-        var kept = Assert.Single(Field<List<EntityRow>>("_detailRows"), r => r.GetValue("MaHD") == inv2.GetValue("ID1"));
+        var kept = Assert.Single(Field<List<EntityRow>>(edit, "_detailRows"), r => r.GetValue("MaHD") == inv2.GetValue("ID1"));
 
         // Filled in, the next save stores it under the same receipt.
         kept["TienTT"] = "50000";

@@ -1551,7 +1551,7 @@ public sealed class EntityRepository : IEntityRepository
     /// master key, then ID1. A configured name missing from the detail returns null without trying
     /// the others.
     /// </summary>
-    private static EntityColumn? ResolveDetailForeignKeyColumn(EntitySchema masterSchema, EntitySchema detailSchema)
+    public static EntityColumn? ResolveDetailForeignKeyColumn(EntitySchema masterSchema, EntitySchema detailSchema)
     {
         var detailFkColumn = masterSchema.DetailForeignKeyColumn;
         if (!string.IsNullOrWhiteSpace(detailFkColumn))

@@ -1797,11 +1797,7 @@ public partial class EntityDetailsEdit : ComponentBase, IDisposable
             return;
 
         // Explicit detail FK column wins; otherwise the master PK name when the detail has it, else ID1.
-        var detailFkColumn = string.IsNullOrWhiteSpace(_schema.DetailForeignKeyColumn)
-            ? _masterSchema.GetPrimaryKeyColumn() is { } pkCol && _detailSchema.Columns.Any(c => string.Equals(c.Name, pkCol.Name, StringComparison.OrdinalIgnoreCase))
-                ? pkCol.Name
-                : "ID1"
-            : _schema.DetailForeignKeyColumn.Trim();
+        var detailFkColumn = EntityRepository.ResolveDetailForeignKeyColumn(_masterSchema, _detailSchema)?.Name;
 
         // The FK is only written when the detail schema actually has that column.
         if (!_detailSchema.Columns.Any(c => string.Equals(c.Name, detailFkColumn, StringComparison.OrdinalIgnoreCase)))

@@ -763,11 +763,7 @@ namespace Sydara.Components.Views.MasterView
             // Falls back to the master key's name when the detail has it, else the column named ID1,
             // when the schema names no detail foreign key. If the detail schema lacks the column,
             // nothing is set.
-            var detailFkColumn = string.IsNullOrWhiteSpace(_schema.DetailForeignKeyColumn)
-                ? _masterSchema.GetPrimaryKeyColumn() is { } pkCol && _detailSchema.Columns.Any(c => string.Equals(c.Name, pkCol.Name, StringComparison.OrdinalIgnoreCase))
-                    ? pkCol.Name
-                    : "ID1"
-                : _schema.DetailForeignKeyColumn!.Trim();
+            var detailFkColumn = EntityRepository.ResolveDetailForeignKeyColumn(_masterSchema, _detailSchema)?.Name;
 
             if (!_detailSchema.Columns.Any(c =>
                     string.Equals(c.Name, detailFkColumn, StringComparison.OrdinalIgnoreCase)))
